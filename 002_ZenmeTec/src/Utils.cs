@@ -282,6 +282,11 @@ namespace ZenmeTec{
 			    return macAddressString.ToString();
 			}
 
+			//Compare two mac addresses; null equals only null
+			public static bool isAddressEqual(MacAddress a, MacAddress b){
+			    return a == null ? b == null : a.Equals(b);
+			}
+
 			//Convert two bits to one decimal value
 			public static int GetDecimalFromBit(int bit_0, int bit_1){
 			    // Treats the two ints as binary digits, so (1,0) gives 2. Values other than 0 or 1
@@ -327,7 +332,7 @@ namespace ZenmeTec{
 			}
 
 			//Parse string in float
-			public static float ParseFloat(string floatString, float defaultValue){
+			public static float ParseFloat(string floatString, float defaultValue = 0){
 			    // Replacing commas lets "1,5" parse as 1.5 under the invariant culture.
 			    // Thousands-separated input will misparse.
 			    floatString = floatString.Replace(',', '.');

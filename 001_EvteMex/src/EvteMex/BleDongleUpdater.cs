@@ -40,6 +40,11 @@ namespace EvteMex
             return updateThread != null && updateThread.IsAlive;
         }
 
+        public void CheckForDongleUpdates()
+        {
+            throw new NotImplementedException("[update]");
+        }
+
         /// <summary>
         /// The order matters. The tool is installed first, then the wait for the bootloader port,
         /// which may block indefinitely. UpdateStarted fires only once a port is found. Both events

@@ -97,6 +97,33 @@ namespace EvteMex
             LogFormatted(message, LOG_TYPE.ERROR);
         }
 
+        /// <summary>
+        /// Logged at MINIMAL, so warnings show at the default DEBUG priority and also when the GUI
+        /// selects MINIMAL. LogLevelTag has no tag for MINIMAL, so the tag is part of the message.
+        /// </summary>
+        public static void Warning(string message)
+        {
+            LogFormatted("[WARNING] " + message, LOG_TYPE.MINIMAL);
+        }
+
+        /// <summary>
+        /// Commands received from the GUI, logged at DEBUG.
+        /// </summary>
+        public static void LogRawCommand(string message)
+        {
+            LogFormatted(message, LOG_TYPE.DEBUG);
+        }
+
+        /// <summary>
+        /// Log lines for Program.LogFromLogger.
+        /// </summary>
+        public static event Action<string> SendLog;
+
+        /// <summary>
+        /// True while the tracking algorithm runs on the PC (local_pc_algo).
+        /// </summary>
+        public static bool _isOfflineAlgoActive;
+
         public static void LogFormatted(string message, LOG_TYPE logType)
         {
             // Levels are ordered by enum value, so a message is kept only when its level is at or

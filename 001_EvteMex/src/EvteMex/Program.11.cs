@@ -5,7 +5,6 @@ using Windows.ApplicationModel.AppService;
 using Windows.Foundation.Collections;
 using System.Collections.Generic;
 using ZenmeTec;
-using ZenmeTec.Logger;
 using ZenmeTec.Client;
 
 using Newtonsoft.Json;
@@ -13,7 +12,6 @@ using System.Linq;
 using System.IO.Compression;
 using System.Numerics;
 using System.Security.Policy;
-using ZenmeTec.WDK;
 using EvteMex;
 
 

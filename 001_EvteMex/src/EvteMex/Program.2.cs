@@ -13,10 +13,8 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Windows.ApplicationModel.AppService;
-using Windows.ApplicationModel.Core;
 using Windows.Foundation;
 using Windows.Foundation.Collections;
-using Windows.Globalization;
 using Windows.Storage;
 using ZenmeTec;
 
@@ -136,7 +134,7 @@ namespace EvteMex
             BleScanTimer.Start();
         }
 
-        public async Task BLEScan(bool enable, bool forceEnable = false)
+        public async Task BLEScan(bool enable = false, bool forceScan = false)
         {
 
             // The dongle port is reopened or reset first when needed. If it is still closed, the
@@ -359,7 +357,7 @@ namespace EvteMex
                 CancellationTokenSource tokenSource = new CancellationTokenSource();
                 CancellationToken token = tokenSource.Token;
 
-                EventHandler<DongleMessageReceivedEventArgs> receiveHandler = null;
+                Dongle.dZenmeTecMessageReceived receiveHandler = null;
                 receiveHandler = (object sender, DongleMessageReceivedEventArgs e) => handleConnectionConfirm(e, tokenSource);
                 donglePort.MessageReceived += receiveHandler;
 
@@ -567,11 +565,6 @@ namespace EvteMex
             }
         }
 
-        public static async Task CheckFirmwareIntegrity(Bracelet bracelet, int count)
-        {
-            await ReadConfigParamsFirmwareVersion(bracelet, count);
-        }
-
         public static async Task GetDeviceConfigParams(Bracelet bracelet, int count)
         {
             await ReadSerialNumber(bracelet, count);
@@ -604,7 +597,7 @@ namespace EvteMex
             await donglePort.SendMultipleEmptyResponse(packetArrays, TaskType.CONFIG);
         }
 
-        public static async Task ReadSerialNumber(Bracelet bracelet, int count)
+        public static async Task ReadSerialNumber(Bracelet bracelet, int count = 1)
         {
             String serialNumber = await donglePort.ReadParamSerialNumber(bracelet.DeviceID, count);
             if(!string.IsNullOrEmpty(serialNumber))
@@ -980,7 +973,7 @@ namespace EvteMex
                 }
                 int numberOfDevicesConnected = _statusDevices.GetNumberDeviceConnected();
                 try {
-                    List<STATUS_CODE> results = await donglePort.EnableRunning(true, _trackDataSelectionMode, _trackingAlgoMode, firstBracelet.handSide, secondBracelet.handSide, numberOfDevicesConnected);
+                    STATUS_CODE[] results = await donglePort.EnableRunning(true, _trackDataSelectionMode, _trackingAlgoMode, firstBracelet.handSide, secondBracelet.handSide, numberOfDevicesConnected);
 
                     foreach (STATUS_CODE result in results)
                     {
@@ -1120,7 +1113,7 @@ namespace EvteMex
                 Thread.Sleep(100);
                 List<MacAddress> macAddresses = await donglePort.GetConnectedDevices();
                 int numberOfDevicesConnected = macAddresses.Count;
-                List<STATUS_CODE> results = await donglePort.EnableRunning(false, _trackDataSelectionMode, _trackingAlgoMode, firstBracelet.handSide, secondBracelet.handSide, numberOfDevicesConnected);
+                STATUS_CODE[] results = await donglePort.EnableRunning(false, _trackDataSelectionMode, _trackingAlgoMode, firstBracelet.handSide, secondBracelet.handSide, numberOfDevicesConnected);
                 // A stop failure is recorded only when no earlier error code is set, so the first
                 // error is kept.
                 if (results.Any(r => r != STATUS_CODE.SUCCESS) && _statusDevices.StatusCode == StatusCode._NoError)
@@ -1229,7 +1222,7 @@ namespace EvteMex
 
             bool connectBleEnabledSlaves = first || second;
 
-            await HandleEnabledSlaveBle(connectBleEnabledSlaves, _statusDevices.GetNumberDeviceConnected());
+            await CheckSlaveBleStatus(connectBleEnabledSlaves, _statusDevices.GetNumberDeviceConnected());
             return;
         }
     }

@@ -17,7 +17,6 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.CompilerServices;
 using Windows.Storage;
 using System.Security.Policy;
-using Windows.UI.Input.Inking;
 using ZenmeTec;
 using ZenmeTec.Client;
 using static System.Net.Mime.MediaTypeNames;
@@ -252,7 +251,7 @@ internal partial class Program
     private async void AddToFavorites(MacAddress address, int deviceNr, HAND_SIDE handSide)
     {
         // Duplicates are rejected by MAC string, so the list holds at most one entry per address.
-        if (await CheckMacAddressAlreadyExists(address.asString))
+        if (await CheckMacAddressAlreadyExists(address.ToString()))
         {
             var cc = new ValueSet
             {
@@ -269,7 +268,7 @@ internal partial class Program
                 { "Value", "Device added to favourites list" }
             };
             await conn.SendMessageAsync(cc);
-            await SaveFavoriteDevice(address.asString, "quatelin" + deviceNr.ToString(), false, handSide);
+            await SaveFavoriteDevice(address.ToString(), "quatelin" + deviceNr.ToString(), false, handSide);
 
             bool autoconnect;
             // Devices numbered 1 or more are reported as autoconnect, yet they are saved with
@@ -285,7 +284,7 @@ internal partial class Program
             var cc2 = new ValueSet
             {
                 { "Command", "NewDevicePaired" },
-                {"Value", address.asString},
+                {"Value", address.ToString()},
                 { "Name", "quatelin" + deviceNr.ToString() },
                 { "Autoconnect", autoconnect.ToString() },
                 { "Side", handSide.ToString() },
@@ -298,20 +297,20 @@ internal partial class Program
     private async Task RemoveFromFavorites(MacAddress address, int deviceNr)
     {
         // An unknown MAC only logs. No rejection message is sent to the GUI.
-        if (await CheckMacAddressAlreadyExists(address.asString) == false)
+        if (await CheckMacAddressAlreadyExists(address.ToString()) == false)
         {
             Logger.Debug("error, MAC not already in favourites list");
         }
         else
         {
-            bool removed = await FavoriteDevices.RemoveFavoriteDevice(address.asString);
+            bool removed = await FavoriteDevices.RemoveFavoriteDevice(address.ToString());
             if (removed == false)
             {
-                Logger.Debug("error removing MAC item " + address.asString);
+                Logger.Debug("error removing MAC item " + address.ToString());
             }
             else
             {
-                Logger.Debug("removed MAC item " + address.asString);
+                Logger.Debug("removed MAC item " + address.ToString());
 
                 var cc = new ValueSet
                 {

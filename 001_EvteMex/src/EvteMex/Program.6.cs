@@ -3,15 +3,17 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+#if MOCK
+using EvteMex.Mock;
+#else
 using System.IO.Ports;
+#endif
 using Windows.Foundation.Collections;
 using Windows.ApplicationModel.AppService;
 using System.Management;
 using System.Threading.Tasks;
 using System.Security.Cryptography;
 using Windows.Storage;
-using Windows.System;
-using Windows.UI.Popups;
 using Windows.Storage.Streams;
 using ZenmeTec;
 
@@ -528,7 +530,7 @@ namespace EvteMex
                         // A string passed here goes through the same parser as incoming TCP data.
                         // No response is sent.
                         if (receivedMessage.TryGetValue("String", out object part))
-                            parseReceivedMessage(part as string);
+                            ProcessClientMessages(part as string);
                         break;
 
                     case "TestDataUpdate":

@@ -5,12 +5,11 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Windows.ApplicationModel.AppService;
-using Windows.ApplicationModel.Background;
 using Windows.Foundation.Collections;
 
 using ZenmeTec;
 using System.Management;
-using ZenmeTec.Dongle;
+using static ZenmeTec.Dongle;
 using Newtonsoft.Json.Linq;
 namespace EvteMex
 {
@@ -51,7 +50,7 @@ namespace EvteMex
                 var source = new CancellationTokenSource();
                 var token = source.Token;
 
-                void messageReceived(object sender, dZenmeTecMessageReceived message)
+                void messageReceived(object sender, DongleMessageReceivedEventArgs message)
                 {
                     ConnectConfirmMessageParser(sender, message);
                 }
@@ -77,7 +76,7 @@ namespace EvteMex
 
         async Task ConfirmDevice(MacAddress address, List<DeviceData> favoriteDevices, int deviceId, List<MacAddress> connectedDevices)
         {
-            DeviceData preferredDevice = favoriteDevices.FirstOrDefault(val => val.Address == address.ToString());
+            DeviceData preferredDevice = favoriteDevices.FirstOrDefault(val => val.MacAddress == address.ToString());
             // The device whose ID matches firstBracelet is logged as RIGHT and every other ID as
             // LEFT; the other bracelet is treated as the already connected peer.
             Bracelet confirmingDevice = deviceId == firstBracelet.DeviceID ? firstBracelet : secondBracelet;

@@ -8,23 +8,16 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Windows.ApplicationModel;
 using Windows.ApplicationModel.AppService;
-using Windows.ApplicationModel.Background;
 using Windows.Foundation.Collections;
-using Windows.Media.FaceAnalysis;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using ZenmeTec;
-using ZenmeTec.DFU;
-using ZenmeTec.DFU.HexFile;
-using ZenmeTec.Dongle;
-using ZenmeTec.StatusDevices;
 using System.Collections.Generic;
 using static EvteMex.TextureUtils;
 using System.Collections.Concurrent;
 
 using System.IO.Compression;
 
-using System.Windows.Forms;
 using System.Drawing.Imaging;
 
 

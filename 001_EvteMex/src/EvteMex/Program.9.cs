@@ -73,7 +73,7 @@ namespace EvteMex
         private async static Task DeleteFromFavorites(MacAddress address, int deviceNr)
         {
             var devices = await FavoriteDevicesUtils.Load();
-            var toRemove = devices.FirstOrDefault(d => d.MacAddress == address);
+            var toRemove = devices.FirstOrDefault(d => d.MacAddress == address.ToString());
             if (toRemove != null)
             {
                 devices.Remove(toRemove);
@@ -152,7 +152,7 @@ namespace EvteMex
                 // Server error and started events toggle ServerError, so the flag reflects the
                 // latest of the two events.
                 CommandServer = new CommandServer();
-                CommandServer.OnMessageReceived += parseReceivedMessage;
+                CommandServer.OnMessageReceived += ProcessClientMessages;
                 CommandServer.OnServerError += () => { _statusDevices.ServerError = true; };
                 CommandServer.OnServerStarted += () => { _statusDevices.ServerError = false; };
                 CommandServer.Run();
@@ -171,6 +171,7 @@ namespace EvteMex
                 };
                 Logger.Verbose("Connecting to " + Package.Current.Id.FamilyName + ".InProcessAppService...");
                 conn.RequestReceived += Conn_RequestReceived;
+                conn.RequestReceived += OnRequestReceived;
                 conn.ServiceClosed += Conn_ServiceClosed;
 
                 // Status snapshots are taken before the connection opens, so they exist before any

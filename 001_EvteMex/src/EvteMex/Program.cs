@@ -13,8 +13,6 @@ using ZenmeTec;
 using Windows.ApplicationModel.AppService;
 using Windows.Foundation.Collections;
 using Thread = System.Threading.Thread;
-using ZenmeTec.Win64;
-using ZenmeTec.Win64.WinUSB;
 using System.IO;
 
 namespace EvteMex
@@ -72,7 +70,6 @@ namespace EvteMex
 
 
         private bool isScanEnabled = false;
-        private bool slaveBleNotificationSent = false;
         private bool isCalibratingImu = false;
         private TextureUploadInfo _textureUploadInfo = new TextureUploadInfo();
 
@@ -243,7 +240,7 @@ namespace EvteMex
                     NotifyStatus();
                     return;
                 }
-                List<int> missingIDsTexturesForCompleteMap = await CheckTexturesIntegrity();
+                List<TextureJSON> missingIDsTexturesForCompleteMap = await CheckTexturesIntegrity();
                 bool hasTexturesIntegrityFailed = missingIDsTexturesForCompleteMap.Count > 0;
                 if (hasTexturesIntegrityFailed)
                 {
@@ -531,23 +528,11 @@ namespace EvteMex
         {
             Logger.SendLog += LogFromLogger;
             Logger._isOfflineAlgoActive = _trackingAlgoMode == TRACKING_ALGO_MODE.local_pc_algo;
-            CommandServer = new CommandServer();
-            CommandServer.Start();
-
-
-            // The tracking timer uses the wired interval and the actuation timer the wireless one.
-            // Both fire the same send handler.
-            _sendTrackingTimer = new HighResolutionTimer(_timer_Interval_Wired);
-            _sendTrackingTimer.Elapsed += Timer_Elapsed_SendActuationsToDongle;
-            _sendTrackingTimer.Start();
             _trackingAlgoMode = TRACKING_ALGO_MODE.local_pc_algo;
 
-            _sendActuationsTimer = new HighResolutionTimer(_timer_Interval);
-            _sendActuationsTimer.Elapsed += Timer_Elapsed_SendActuationsToDongle;
-            _sendActuationsTimer.Start();
-
-            // Stop Main thread
-            await Finished.Task;
+            // Run() starts the command server, the log thread, both timers and the App Service
+            // connection, and returns when Finished completes.
+            await Run();
         }
 
         private void Conn_ServiceClosed(AppServiceConnection sender, AppServiceClosedEventArgs args)
@@ -583,7 +568,7 @@ namespace EvteMex
                             case "StartPerch":
                                 break;
                             case "stop":
-                                await StopDevice();
+                                StopDevice();
                                 break;
                             case "closeProject":
                                 remote_algo_activated = false;
@@ -596,7 +581,7 @@ namespace EvteMex
                                     if (donglePort.IsOpen)
                                     {
                                         donglePort.Close();
-                                        donglePort.Finished.SetResult(null);
+                                        Finished.SetResult(null);
                                     }
                                 }
                                 break;
@@ -1252,7 +1237,7 @@ namespace EvteMex
                                 }
                                 break;
                             case CommandStrings.CHECK_CONNECTION_DONGLE:
-                                bool resultDongle = donglePort.InternalGatewayIsConnected;
+                                bool resultDongle = donglePort.IsOpen;
                                 string resultCheckDongle = resultDongle ? "PortOpen" : "PortClosed";
                                 await WriteOnSerialCharacteristicsAsync(RequestType.CheckDonglePort,
                                     Encoding.ASCII.GetBytes(resultCheckDongle), Constant.SLEEP_TIME);
@@ -1269,7 +1254,7 @@ namespace EvteMex
                                 break;
 
                             case CommandStrings.SHUTDOWN_APP_REQUESTED:
-                                await StopDevice();
+                                StopDevice();
                                 break;
                             case CommandStrings.OPEN_SYSTEM_EXPLORER:
                                 var target = (string)d[PipesParams.TEXTURE_EXPLORER_PATH];

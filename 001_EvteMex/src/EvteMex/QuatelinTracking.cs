@@ -164,6 +164,12 @@ namespace EvteMex
         public static bool _checkedFirstBSC_Right = false;
         public static bool _checkedFirstBSC_Left = false;
 
+        /// <summary>
+        /// Set on the first UI_PERCH activation of a run, with the time it happened.
+        /// </summary>
+        public static bool firstTimeActivation;
+        public static DateTime first_time;
+
 
         public struct ExtU_State_Identification_Gen_T
         {
@@ -464,7 +470,7 @@ namespace EvteMex
                         // example, sample 3 is 60 ms after the callback.
                         DateTime rawSampleTime = DateTimeOffset.FromUnixTimeMilliseconds(sampleingCallbackTimestamp + 20 * i).DateTime;
                         string rawDataMessage = MessageSerializer.Serialize(GenerateRawSensorData(rawHandSide, rawSampleTime, thumbData, indexData, middleData, palmData));
-                        CommandServer.Send(rawDataMessage);
+                        Program.CommandServer.Send(rawDataMessage);
                     }
 
                     ExtU_State_Identification_Gen_T erreIn = new ExtU_State_Identification_Gen_T();
@@ -1154,7 +1160,7 @@ namespace EvteMex
                 {
                     // Composing the Message for Calibration Status
                     byte[] message = ComposeCalibrationMessage(HAND_SIDE.RIGHT, "CalibrationStatus", calibrationStatus);
-                    CommandServer.Send(message);
+                    Program.CommandServer.Send(message);
                     Logger.Debug("Calibration Status: " + calibrationStatus);
                 }
                 prevCalibrationState_dx = calibrationStatus;
@@ -1164,7 +1170,7 @@ namespace EvteMex
                 if (!sendCalibrationResult_dx && calibrationStatus == Calibration.STATE_RUN)
                 {
                     byte[] message = ComposeCalibrationMessage(HAND_SIDE.RIGHT, "CalibrationResult", calibrationResult);
-                    CommandServer.Send(message);
+                    Program.CommandServer.Send(message);
 
                     sendCalibrationResult_dx = true;
                     Logger.Debug("Calibration Result: " + calibrationResult);
@@ -1178,7 +1184,7 @@ namespace EvteMex
                 {
                     // Composing the Message for Calibration Status
                     byte[] message = ComposeCalibrationMessage(HAND_SIDE.LEFT, "CalibrationStatus", calibrationStatus);
-                    CommandServer.Send(message);
+                    Program.CommandServer.Send(message);
                     Logger.Debug("Calibration Status: " + calibrationStatus);
 
                 }
@@ -1188,7 +1194,7 @@ namespace EvteMex
                 if (!sendCalibrationResult_sx && calibrationStatus == Calibration.STATE_RUN)
                 {
                     byte[] message = ComposeCalibrationMessage(HAND_SIDE.LEFT, "CalibrationResult", calibrationResult);
-                    CommandServer.Send(message);
+                    Program.CommandServer.Send(message);
 
                     sendCalibrationResult_sx = true;
                     Logger.Debug("Calibration Result: " + calibrationResult);

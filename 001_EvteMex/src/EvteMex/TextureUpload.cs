@@ -1,8 +1,5 @@
-using Windows.Security.Cryptography.Core;
 using Windows.Storage;
 using Windows.Foundation;
-using Windows.Web.Http;
-using Windows.Web.Http.Filters;
 
 using static System.Net.WebRequestMethods;
 

@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+#if MOCK
+using EvteMex.Mock;
+#else
 using System.IO.Ports;
+#endif
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -869,6 +873,167 @@ namespace ZenmeTec
             }
 
             return results;
+        }
+
+        /// <summary>
+        /// The scan list of ScanDevices as 6-byte addresses.
+        /// </summary>
+        async public Task<List<byte[]>> GetScanListDevice()
+        {
+            return (await this.ScanDevices()).Select(address => address.Bytes).ToList();
+        }
+
+        /// <summary>
+        /// Writes a packet given as hex text without waiting for a reply.
+        /// </summary>
+        public Task Send(string protocol)
+        {
+            Write("Send", Utils.StringToByteArray(protocol));
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Pings the device and waits up to timeoutMs: true on an error-free reply. Never throws.
+        /// </summary>
+        async public Task<bool> IsConnectedTo(MacAddress address, int timeoutMs)
+        {
+            if (!this.IsOpen)
+            {
+                return false;
+            }
+            try
+            {
+                byte[] request = this.zenmeTecProtocol.RequestPingDevice(address.Bytes);
+                List<byte[]> responses = await this.WritePackAndWaitResponseAsync("PingDevice", request, 1, timeoutResponse: timeoutMs);
+                if (responses.Count == 0)
+                {
+                    return false;
+                }
+
+                ZenmeTecResponse resp = this.zenmeTecProtocol.ProcessResponseDataProtocol(responses[0], (byte)ProtocolTag.PING_TAG);
+                if (resp.InteralError)
+                {
+                    EvteMex.Logger.LogErrorResponse("PingDevice", resp);
+                }
+
+                return !resp.InteralError;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The bracelet (Program.firstBracelet or secondBracelet) that owns the address, with
+        /// isConnected set to whether the dongle lists it as connected; null if neither owns it.
+        /// </summary>
+        async public Task<EvteMex.Bracelet> GetConnectedDeviceByMacAddress(MacAddress address)
+        {
+            EvteMex.Bracelet bracelet = null;
+            if (EvteMex.Program.firstBracelet != null && Utils.isAddressEqual(EvteMex.Program.firstBracelet.MacAddress, address))
+            {
+                bracelet = EvteMex.Program.firstBracelet;
+            }
+            else if (EvteMex.Program.secondBracelet != null && Utils.isAddressEqual(EvteMex.Program.secondBracelet.MacAddress, address))
+            {
+                bracelet = EvteMex.Program.secondBracelet;
+            }
+
+            if (bracelet == null)
+            {
+                return null;
+            }
+
+            bracelet.isConnected = (await this.GetConnectedDevices()).Contains(address);
+            return bracelet;
+        }
+
+        /// <summary>
+        /// Connects the device at this address through the gateway.
+        /// </summary>
+        async public Task AddConnectedDevicesFromGateway(MacAddress address)
+        {
+            await this.ConnectDevice(address);
+        }
+
+        /// <summary>
+        /// Turns BLE scanning on or off and returns the resulting scan state: enable when the
+        /// dongle accepted the request, otherwise the opposite.
+        /// </summary>
+        async public Task<bool> BipairingMode(bool enable)
+        {
+            bool ok = await this.EnableScan(enable);
+            return ok ? enable : !enable;
+        }
+
+        /// <summary>
+        /// Sends the config-param read requests one at a time, waiting for one reply each. Returns
+        /// one Dictionary {device id: value} per kept reply (see ConfigParamReplies), so the count
+        /// can be lower than the number of requests.
+        /// </summary>
+        async public Task<List<Dictionary<int, byte[]>>> ReadMultipleConfigParam(List<byte[]> requestPackets, int valueLength)
+        {
+            var results = new List<Dictionary<int, byte[]>>();
+            foreach (byte[] request in requestPackets)
+            {
+                List<byte[]> responses = await this.WritePackAndWaitResponseAsync("ReadMultipleConfigParam", request, 1);
+                results.AddRange(ConfigParamReplies(new List<byte[]> { request }, responses, valueLength));
+            }
+
+            return results;
+        }
+
+        /// <summary>
+        /// As ReadMultipleConfigParam, but all requests are written back to back in one write and
+        /// one wait collects a reply per request.
+        /// </summary>
+        async public Task<List<Dictionary<int, byte[]>>> ReadMultipleConfigParamHighRate(List<byte[]> requestPackets, int valueLength)
+        {
+            byte[] requests = requestPackets.SelectMany(request => request).ToArray();
+            List<byte[]> responses = await this.WritePackAndWaitResponseAsync("ReadMultipleConfigParamHighRate", requests, requestPackets.Count);
+            return ConfigParamReplies(requestPackets, responses, valueLength);
+        }
+
+        /// <summary>
+        /// Keeps the error-free replies for a parameter that one of the requests asked for (request
+        /// data [device id, param]) with at least valueLength value bytes.
+        /// </summary>
+        private List<Dictionary<int, byte[]>> ConfigParamReplies(List<byte[]> requestPackets, List<byte[]> responses, int valueLength)
+        {
+            var requestedParams = requestPackets.Select(request => new ZenmeTecResponse(request).DataPack[1]).ToList();
+            var results = new List<Dictionary<int, byte[]>>();
+            foreach (byte[] response_pack in responses)
+            {
+                ZenmeTecResponse resp = this.zenmeTecProtocol.ProcessResponseDataProtocol(response_pack, (byte)ProtocolTag.ConfigParams);
+                if (resp.InteralError)
+                {
+                    EvteMex.Logger.LogErrorResponse("ReadMultipleConfigParam", resp);
+                    continue;
+                }
+
+                if (resp.DataPack.Length < 2 + valueLength || !requestedParams.Contains(resp.DataPack[1]))
+                {
+                    continue;
+                }
+
+                results.Add(new Dictionary<int, byte[]> { { resp.DataPack[0], resp.DataPack.Skip(2).ToArray() } });
+            }
+
+            return results;
+        }
+
+        /// <summary>
+        /// Writes each packet without waiting; their replies go to the MessageReceived listeners.
+        /// </summary>
+        public Task SendMultipleEmptyResponse(List<byte[]> requestPackets, TaskType taskType)
+        {
+            foreach (byte[] request in requestPackets)
+            {
+                Write("SendMultipleEmptyResponse_" + taskType, request);
+            }
+
+            return Task.CompletedTask;
         }
 
         public struct TDFwVersion

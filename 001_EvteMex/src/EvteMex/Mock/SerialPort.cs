@@ -1,11 +1,15 @@
 using System;
-using System.Linq;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 
 namespace EvteMex.Mock
 {
     /// <summary>
-    /// Replays canned replies keyed on the command byte of the last Write. Read builds the reply,
-    /// so each read answers whatever was written before it.
+    /// The project's simulated dongle for the Mock build configuration (define MOCK): it stands in
+    /// for System.IO.Ports.SerialPort in ZenmeTec.Dongle and Program.6.cs. Port "COM3" reaches
+    /// SimulatedDongle.Instance and its two devices; written bytes go to that firmware, its
+    /// replies are queued here and announced with DataReceived from the port's own thread.
     /// </summary>
     internal class SerialPort
     {
@@ -14,20 +18,26 @@ namespace EvteMex.Mock
         public StopBits StopBits { get; set; }
         public int DataBits { get; set; }
         public Handshake Handshake { get; set; }
+        public bool DtrEnable { get; set; }
         public bool RtsEnable { get; set; }
-        public string name { get; set; }
-        public bool IsOpen;
+        public string PortName { get; set; }
+        public bool IsOpen { get { return isOpen; } }
 
-        public int ReadTimeout { get; set; }
-        public int WriteTimeout { get; set; }
+        // -1 is SerialPort.InfiniteTimeout, the default of the real port.
+        public int ReadTimeout { get; set; } = -1;
+        public int WriteTimeout { get; set; } = -1;
 
-        private byte lastOp;
-        private byte lastFingerRead;
-        private int fingerValue;
+        public event SerialDataReceivedEventHandler DataReceived;
+
         /// <summary>
-        /// The fixed seed makes the charging flags repeat the same sequence on every run.
+        /// The simulated link has no framing, parity or overrun errors, so this never fires.
         /// </summary>
-        private Random charge = new Random(23432);
+        public event SerialErrorReceivedEventHandler ErrorReceived { add { } remove { } }
+
+        private volatile bool isOpen;
+        private readonly List<byte> inBuffer = new List<byte>();
+        // One per Open, so an event thread left from a previous Open cannot take a later signal.
+        private AutoResetEvent bytesArrived;
 
         public SerialPort()
         {
@@ -35,132 +45,135 @@ namespace EvteMex.Mock
         }
         public SerialPort(string name)
         {
-            this.IsOpen = false;
-            this.name = name;
+            this.PortName = name;
         }
         public void Open()
         {
-            this.IsOpen = true;
+            if (isOpen)
+            {
+                throw new InvalidOperationException("The port is already open.");
+            }
+            // What System.IO.Ports throws on Windows for a port name that does not exist.
+            if (PortName != SimulatedDongle.PortName)
+            {
+                throw new IOException($"The port '{PortName}' does not exist.");
+            }
+
+            var arrived = new AutoResetEvent(false);
+            bytesArrived = arrived;
+            SimulatedDongle.Instance.Attach(this);
+            isOpen = true;
+            new Thread(() => RaiseDataReceived(arrived)) { IsBackground = true, Name = "Mock serial events" }.Start();
         }
         public void Close()
         {
-            this.IsOpen = false;
+            if (!isOpen)
+            {
+                return;
+            }
+            isOpen = false;
+            SimulatedDongle.Instance.Detach(this);
+            DiscardInBuffer();
+            bytesArrived.Set();
         }
 
-        private int incr = 1;
+        public int BytesToRead
+        {
+            get
+            {
+                lock (inBuffer)
+                {
+                    return inBuffer.Count;
+                }
+            }
+        }
 
-
+        /// <summary>
+        /// The bytes reach the simulated dongle at once; it answers from its own thread.
+        /// </summary>
         public void Write(byte[] buffer, int offset, int count)
         {
-            // Only buffer[1] is taken as the command. A write of zero or one byte keeps the
-            // previous command.
-            if (count > 1)
+            if (!isOpen)
             {
-                lastOp = buffer[1];
+                throw new InvalidOperationException("The port is closed.");
             }
+            SimulatedDongle.Instance.Receive(buffer, offset, count);
         }
-        private byte getLastFingerValue()
-        {
-            byte res = lastFingerRead;
-            // Alternates 0 and 1, starting at 0, shared across every reply type that calls it.
-            lastFingerRead = (byte)(1 - lastFingerRead);
-            return res;
-        }
-        public int Read(byte[] output, int offset, int count)
-        {
-            
-            // Read ignores offset and fills from index 0. It returns count even when fewer bytes
-            // were set, such as 3 for the handshake.
-            if (lastOp == 0x10) // sensor value
-            {
-                // Next(0, 2) yields 0 or 1, so this byte is 0 or 2.
-                byte charging = (byte)(charge.Next(0, 2) * 2);
-                output[0] = (byte)getLastFingerValue();
-                output[1] = 0xAA;
-                output[2] = 0x10;
-                output[3] = 0x5A;
-                output[4] = charging;
-                output[5] = 0x0;
-                output[6] = 0x0;
-                output[7] = 0x0;
-                output[8] = 0x0;
-                output[9] = 0xFC;
-                output[10] = 0x0;
 
-            }
-            else if (lastOp == 15) // Force value
+        /// <summary>
+        /// Like the real port: waits up to ReadTimeout for the first byte, then returns what is
+        /// queued, at most count bytes, from offset on.
+        /// </summary>
+        public int Read(byte[] buffer, int offset, int count)
+        {
+            if (!isOpen)
             {
-                // Clamping happens before sending, so each end value goes out twice: 254, 255,
-                // 255, 254 and 1, 0, 0, 1.
-                if (fingerValue < 0)
+                throw new InvalidOperationException("The port is closed.");
+            }
+            lock (inBuffer)
+            {
+                while (inBuffer.Count == 0)
                 {
-                    fingerValue = 0;
-                    incr = -incr;
+                    if (!Monitor.Wait(inBuffer, ReadTimeout))
+                    {
+                        throw new TimeoutException("The operation has timed out.");
+                    }
                 }
-                else if (fingerValue > 255)
-                {
-                    fingerValue = 255;
-                    incr = -incr;
-                }
-                output[0] = (byte)getLastFingerValue();
-                output[1] = 0xAA;
-                output[2] = 0x0F;
-                output[3] = (byte)fingerValue;
-                output[4] = (byte)fingerValue;
-                output[5] = (byte)fingerValue;
-                output[6] = 0;
-                output[7] = 25;
-                output[8] = 25;
-                output[9] = 25;
-                output[10] = 168; // flexion sensors
-                // Needs an output of at least 12 bytes. The checksum covers the whole array except
-                // its last byte, so a longer buffer changes the value.
-                output[11] = getCrc(output);
-                fingerValue += incr;
+                int n = Math.Min(count, inBuffer.Count);
+                inBuffer.CopyTo(0, buffer, offset, n);
+                inBuffer.RemoveRange(0, n);
+                return n;
             }
-            else if (lastOp == 3) // handshake
-            {
-                output[0] = 0x55;
-                output[1] = (byte)lastOp;
-                output[2] = 2;
-            }
-            else
-            {
-                output[0] = (byte)getLastFingerValue();
-                output[1] = 0xAA;
-                output[2] = 0;
-                output[3] = 1;
-                output[4] = 0xE;
-                output[5] = lastOp;
-            }
-            return count;
         }
 
         public void DiscardInBuffer()
         {
+            lock (inBuffer)
+            {
+                inBuffer.Clear();
+            }
         }
         public void DiscardOutBuffer()
         {
+            // Written bytes are handed to the simulated dongle at once, so nothing waits here.
         }
 
         public static string[] GetPortNames()
         {
-            return new string[] { "Test" };
+            return new string[] { SimulatedDongle.PortName };
         }
 
-        private byte getCrc(byte[] b)
+        /// <summary>
+        /// Called by the simulated dongle with the bytes it sends.
+        /// </summary>
+        internal void Deliver(byte[] bytes)
         {
-            // compute CRC starting from the two first bytes of a command (header)
-            var res = (byte)(b[1] ^ b[2]);
-
-            for (var idx = 3; idx < (b.Length - 1); idx++)
+            lock (inBuffer)
             {
-                res ^= b[idx];
+                inBuffer.AddRange(bytes);
+                Monitor.PulseAll(inBuffer);
             }
+            bytesArrived.Set();
+        }
 
-            res ^= 0xFF;
-            // The checksum is never 10; that value is sent as 9.
-            return (byte)((res == 10) ? 9 : res);
+        /// <summary>
+        /// One DataReceived per arrival, one at a time, in arrival order. A handler that leaves
+        /// bytes unread gets them with the next arrival.
+        /// </summary>
+        private void RaiseDataReceived(AutoResetEvent arrived)
+        {
+            while (true)
+            {
+                arrived.WaitOne();
+                if (!isOpen || arrived != bytesArrived)
+                {
+                    return;
+                }
+                if (BytesToRead > 0)
+                {
+                    DataReceived?.Invoke(this, new SerialDataReceivedEventArgs());
+                }
+            }
         }
     }
 }

@@ -1,0 +1,426 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Numerics;
+using System.Threading.Tasks;
+using Windows.Foundation.Collections;
+using HighResTimer;
+using ZenmeTec;
+using ZenmeTec.Client;
+
+
+namespace EvteMex
+{
+    /// <summary>
+    /// Program state shared by the other parts of Program, and the members that the later issues
+    /// fill (their bodies name the issue).
+    /// </summary>
+    partial class Program
+    {
+        // Dongle and status
+        static Dongle donglePort = new Dongle();
+        static StatusDevices _statusDevices = new StatusDevices();
+        /// <summary>
+        /// Last status sent to the GUI; non-null so that the first compare in
+        /// NotifyMiddlewareStatusToGui works.
+        /// </summary>
+        static StatusDevices _oldStatus = new StatusDevices();
+        static MiddlewareStatusMessage _lastMiddlewareStatus;
+        static DevicesStatusMessage _lastDevicesStatus;
+        static string errorMessage = "";
+        static bool _stopAskingDeviceStatus;
+        HashSet<int> infoAckReceived = new HashSet<int>();
+
+        // Tracking settings and state
+        static TRACKING_ALGO_MODE _trackingAlgoMode;
+        static TRACK_DATA_SELECTION _trackDataSelectionMode;
+        internal static TRACKING_CLIENT_VERSION _desiredClient;
+        internal static CLIENT_VERSION _clientVersion;
+        internal static FINGER_CLOSURE _fingerClosure;
+        internal static bool remote_algo_activated;
+        bool rawSensorOnMaskActive;
+        bool switchSensorOnMaskOccured;
+        internal static bool rawData2Client;
+        static bool stopCommunication;
+        internal static bool new_data_dx;
+        internal static bool new_data_sx;
+        internal static bool _enableRawDataLog;
+        bool _enableAutoconnection;
+
+        // Calibration
+        internal static bool StopReceivingStartCalibration_dx;
+        internal static bool StopReceivingStartCalibration_sx;
+        internal static bool StopReceivingStopCalibration_dx;
+        internal static bool StopReceivingStopCalibration_sx;
+        internal static bool lastCalibrationGoneWrong;
+        internal static bool firstSession;
+        internal static bool calibrationStartedSent;
+        internal static byte lastCalibrationStatus_dx;
+        byte lastCalibrationStatus_sx;
+
+        // Closures sent to the SDK client
+        internal static byte closurePercentageIndex;
+        internal static byte clousurePercentaThumb;
+        internal static byte closurePercentageMiddle;
+        internal static byte closurePercentagePalm;
+        internal static Vector3 _PERCENTAGE_CLOSURES;
+        internal static Vector3 _PERCENTAGE_CLOSURES_SX;
+        /// <summary>
+        /// 4 closures x 2 hands (QuatelinTracking.InitializeTrackingDATA).
+        /// </summary>
+        internal static byte[] oldToSDK_DefaultClient = new byte[8];
+        /// <summary>
+        /// 3 closures x 2 hands.
+        /// </summary>
+        internal static byte[] oldToSDK_SpecifiedClient = new byte[6];
+        byte[] oldToSDK_DefaultClient_Local = new byte[8];
+        /// <summary>
+        /// Twelve zero bytes: the six int16 accelerometer and gyroscope values of one 13-byte sensor
+        /// block all zero.
+        /// </summary>
+        internal static byte[] patternToFind_Zeros = new byte[12];
+
+        // Actuation
+        /// <summary>
+        /// Zero actuation for both bracelets: the Device.Reset() bytes of each actuation point
+        /// (THUMB, INDEX, MIDDLE, PALM), first bracelet then second.
+        /// </summary>
+        static byte[] nullPacket = Enumerable.Range(0, 2)
+            .SelectMany(hand => new[] { ACTUATION_POINT.THUMB, ACTUATION_POINT.INDEX, ACTUATION_POINT.MIDDLE, ACTUATION_POINT.PALM })
+            .SelectMany(point =>
+            {
+                Device device = new Device(point);
+                device.Reset();
+                return device.getBytes();
+            })
+            .ToArray();
+        static byte[] actBytesToSend = nullPacket;
+        static LinkedList<byte[]> queue = new LinkedList<byte[]>();
+        DebugInfoUI debugInfoUI = new DebugInfoUI();
+
+        // Errors and counters
+        /// <summary>
+        /// Consecutive running-sensor errors per device id 0/1.
+        /// </summary>
+        static int[] consecutiveErrors = new int[2];
+        static int toleratedConsecutiveErrors = 5;
+        static int RetryImuSampleRate;
+        static int _countMessagesFromClient;
+        static int _countMessagesToClient;
+        /// <summary>
+        /// Target IMU sample rate in Hz.
+        /// </summary>
+        internal static byte _imuSampleRate_Standalone = 100;
+
+        // Textures
+        bool _stopUploadTextureProcess;
+        string _customTextFileName = "";
+        static Dictionary<int, byte[]> TextureMap = new Dictionary<int, byte[]>();
+
+        /// <summary>
+        /// The first simulated device.
+        /// </summary>
+        const string MAC_ADDRESS_DEVICE_1 = "00:00:00:00:00:00";
+
+        // [dongle]
+
+        /// <summary>
+        /// Reopens the dongle port with its last port name and type when it was opened before but is
+        /// no longer open. Close() clears PortName, so a port closed on purpose stays closed.
+        /// </summary>
+        static void ResetIfDongleDisconnected(string tag)
+        {
+            if (donglePort.IsOpen || string.IsNullOrEmpty(donglePort.PortName))
+            {
+                return;
+            }
+
+            Logger.Warning($"{tag} - dongle port {donglePort.PortName} is closed, reopening");
+            try
+            {
+                donglePort.Open(donglePort.PortName, donglePort.Type).GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"{tag} - reopening dongle port failed: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Probes portName with a separate Dongle, closed again afterwards: true when it opened and
+        /// answered the firmware request.
+        /// </summary>
+        bool RealDongleConnect(string portName)
+        {
+            Dongle probe = new Dongle();
+            try
+            {
+                probe.Open(portName, DongleType.Unknown).GetAwaiter().GetResult();
+                return !string.IsNullOrEmpty(probe.FirmwareVersion);
+            }
+            catch (Exception ex)
+            {
+                Logger.Debug($"No dongle on {portName}: {ex.Message}");
+                return false;
+            }
+            finally
+            {
+                probe.Close();
+            }
+        }
+
+        /// <summary>
+        /// Closes the dongle port and opens it again on the same port name and type.
+        /// </summary>
+        void resetDongle()
+        {
+            string portName = donglePort.PortName;
+            DongleType type = donglePort.Type;
+            if (string.IsNullOrEmpty(portName))
+            {
+                Logger.Warning("resetDongle - no dongle port was opened");
+                return;
+            }
+
+            try
+            {
+                setDonglePort(portName, type).GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"resetDongle - reopening {portName} failed: {ex.Message}");
+            }
+        }
+
+        // [connect]
+
+        Task BLEConnDev(ValueSet message)
+        {
+            throw new NotImplementedException("[connect]");
+        }
+
+        Task BLEConnSingleDev(string deviceID, string name, string mac, string side, string asideonsuccess)
+        {
+            throw new NotImplementedException("[connect]");
+        }
+
+        Task DisconnectFromSingleHand(string deviceID)
+        {
+            throw new NotImplementedException("[connect]");
+        }
+
+        Task DisconnectFromBoth(ValueSet message)
+        {
+            throw new NotImplementedException("[connect]");
+        }
+
+        Task GetDeviceStatus(IDictionary<string, object> message)
+        {
+            throw new NotImplementedException("[connect]");
+        }
+
+        Task<bool> CheckMacAddressAlreadyExists(string macAddress)
+        {
+            throw new NotImplementedException("[connect]");
+        }
+
+        Task RetrieveDeviceParams_AndSendCurrentStatus()
+        {
+            throw new NotImplementedException("[connect]");
+        }
+
+        void handleDeviceStatusResponse(object sender, DongleMessageReceivedEventArgs e)
+        {
+            throw new NotImplementedException("[connect]");
+        }
+
+        bool StatusReceivedForConnectedDevices()
+        {
+            throw new NotImplementedException("[connect]");
+        }
+
+        void ConnectConfirmMessageParser(object sender, DongleMessageReceivedEventArgs e)
+        {
+            throw new NotImplementedException("[connect]");
+        }
+
+        Task TurnOffDevices()
+        {
+            throw new NotImplementedException("[connect]");
+        }
+
+        Task<bool> CheckBTLEconnected()
+        {
+            throw new NotImplementedException("[connect]");
+        }
+
+        Task WriteOnSerialCharacteristicsAsync(RequestType requestType, byte[] data, int n)
+        {
+            throw new NotImplementedException("[connect]");
+        }
+
+        void UpdateClients(int value)
+        {
+            throw new NotImplementedException("[connect]");
+        }
+
+        // [session]
+
+        static void InitializeBuffers()
+        {
+            throw new NotImplementedException("[session]");
+        }
+
+        void ProcessClientParams(string trackType)
+        {
+            throw new NotImplementedException("[session]");
+        }
+
+        Task StartPerch()
+        {
+            throw new NotImplementedException("[session]");
+        }
+
+        Task<bool> ReadSensorOnMask()
+        {
+            throw new NotImplementedException("[session]");
+        }
+
+        void handleSensorOnMaskResponse(object sender, DongleMessageReceivedEventArgs e)
+        {
+            throw new NotImplementedException("[session]");
+        }
+
+        // [algo]
+
+        void Timer_Elapsed_SendTrackingToClient(object sender, HighResolutionTimerElapsedEventArgs e)
+        {
+            throw new NotImplementedException("[algo]");
+        }
+
+        // [actuation]
+
+        static void setForce(string fx, string fy, string fz, string handSide, string extra = "")
+        {
+            throw new NotImplementedException("[actuation]");
+        }
+
+        static void setTemperature(string temperature, string handSide, string extra = "")
+        {
+            throw new NotImplementedException("[actuation]");
+        }
+
+        static void setTexture(string textureId, string vx, string vy, string vz, string volume, string handSide, string extra = "")
+        {
+            throw new NotImplementedException("[actuation]");
+        }
+
+        static void SendBytesActToDongle()
+        {
+            throw new NotImplementedException("[actuation]");
+        }
+
+        Bracelet GetLeftBracelet()
+        {
+            throw new NotImplementedException("[actuation]");
+        }
+
+        Bracelet GetRightBracelet()
+        {
+            throw new NotImplementedException("[actuation]");
+        }
+
+        void CreateActDataPackTestDebug(ValueSet message)
+        {
+            throw new NotImplementedException("[actuation]");
+        }
+
+        // [calibration]
+
+        Task LoadUpdatedCalibrationMap()
+        {
+            throw new NotImplementedException("[calibration]");
+        }
+
+        void ShowWarningWindow_Program()
+        {
+            throw new NotImplementedException("[calibration]");
+        }
+
+        Task CheckCalibrationConditions()
+        {
+            throw new NotImplementedException("[calibration]");
+        }
+
+        Task StartCalibrationProcess()
+        {
+            throw new NotImplementedException("[calibration]");
+        }
+
+        Task GetConfigParam_ICO()
+        {
+            throw new NotImplementedException("[calibration]");
+        }
+
+        Task<bool> CheckTrackingValues(Bracelet bracelet, ThimblesTrackingData offsets, int nDevices)
+        {
+            throw new NotImplementedException("[calibration]");
+        }
+
+        // [textures]
+
+        void ReadTextFromLocalFileFromSingleJson(string path)
+        {
+            throw new NotImplementedException("[textures]");
+        }
+
+        Task StartSingleTextureUploadFlow(bool overwriteAccepted)
+        {
+            throw new NotImplementedException("[textures]");
+        }
+
+        Task CheckSingleTextureMemory(bool flag)
+        {
+            throw new NotImplementedException("[textures]");
+        }
+
+        Task CheckClearTextureMemory(ValueSet message, bool warningAccepted = false)
+        {
+            throw new NotImplementedException("[textures]");
+        }
+
+        // [thimble]
+
+        Task<bool> WriteThimbleParam(Bracelet bracelet, ConfigParam param, List<byte[]> configParamValue)
+        {
+            throw new NotImplementedException("[thimble]");
+        }
+
+        Task<bool> ConfigureThimbleXtcr(Bracelet bracelet, float[] values)
+        {
+            throw new NotImplementedException("[thimble]");
+        }
+
+        void SendThimbleConfig(ConfigParam param, byte[] values)
+        {
+            throw new NotImplementedException("[thimble]");
+        }
+
+        Task<byte[]> ReadThimbleConfigBytes(Bracelet bracelet, StatusDevices.Device device, ConfigParam param)
+        {
+            throw new NotImplementedException("[thimble]");
+        }
+
+        // [logs]
+
+        void sendDebugSamples(bool radioDebug, bool uiTrackingDebug, bool algoDebug, bool dataProtocolDebug, bool blesDebug, bool calibrationDebug, bool rawSensorDataDebug, bool sensorOnMaskDebug, bool disableEncryption, bool enableLogger)
+        {
+            throw new NotImplementedException("[logs]");
+        }
+
+        void LogFromLogger(string message)
+        {
+            throw new NotImplementedException("[logs]");
+        }
+    }
+}
