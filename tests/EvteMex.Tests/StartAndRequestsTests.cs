@@ -36,6 +36,20 @@ namespace EvteMex.Tests
         }
 
         [Fact]
+        public void StatusIsPushedToTheGuiOnlyWhenItChanges()
+        {
+            using var run = new ProgramRun();
+            run.Send("{\"Command\":\"AppVersion\",\"Value\":\"2.0.1\"}");
+            run.Message("Status");
+            run.Send("{\"Command\":\"AppVersion\",\"Value\":\"2.0.1\"}");
+            int before = run.Seen.Count;
+            run.Reply("{\"Command\":\"GetError\"}");
+            Assert.DoesNotContain(run.Seen.Skip(before), l => l.StartsWith("@GUI message"));
+            run.Send("{\"Command\":\"AppVersion\",\"Value\":\"2.0.2\"}");
+            run.Message("Status");
+        }
+
+        [Fact]
         public void GuiRequestsWithoutDeviceAnswerAsTheCodeSays()
         {
             using var run = new ProgramRun();
