@@ -229,9 +229,28 @@ namespace EvteMex
             throw new NotImplementedException("[connect]");
         }
 
+        /// <summary>
+        /// A device-status reply (pack id 4) updates the bracelet with its device id and counts as
+        /// that device's acknowledgement; every other message is left alone.
+        /// </summary>
         void handleDeviceStatusResponse(object sender, DongleMessageReceivedEventArgs e)
         {
-            throw new NotImplementedException("[connect]");
+            if (e.Message.RawPackId != (byte)ProtocolPackIDs.GET_DEVICE_STATUS || e.Message.InteralError)
+            {
+                return;
+            }
+
+            e.Processed();
+            DeviceStatusResponse status = new DeviceStatusResponse(e.Message.DataPack);
+            Bracelet bracelet = firstBracelet.DeviceID == status.DeviceID ? firstBracelet : secondBracelet.DeviceID == status.DeviceID ? secondBracelet : null;
+            if (bracelet != null)
+            {
+                bracelet.sensorMaster = status.Master;
+                bracelet.sensorSlave1 = status.Slave1;
+                bracelet.sensorSlave2 = status.Slave2;
+                bracelet.ChargeDetected = status.ChargeDetected;
+            }
+            infoAckReceived.Add(status.DeviceID);
         }
 
         bool StatusReceivedForConnectedDevices()
@@ -286,9 +305,25 @@ namespace EvteMex
             throw new NotImplementedException("[session]");
         }
 
+        /// <summary>
+        /// A config-param reply (pack id 2) for SENSOR_ON_MASK stores whether sensor-on-mask is
+        /// active and flags a change; every other message is left alone.
+        /// </summary>
         void handleSensorOnMaskResponse(object sender, DongleMessageReceivedEventArgs e)
         {
-            throw new NotImplementedException("[session]");
+            byte[] data = e.Message.DataPack;
+            if (e.Message.RawPackId != (byte)ProtocolPackIDs.GET_CONFIG_PARAM || e.Message.InteralError || data.Length < 3 || data[1] != (byte)ConfigParam.SENSOR_ON_MASK)
+            {
+                return;
+            }
+
+            e.Processed();
+            bool active = data[2] != 0;
+            if (active != rawSensorOnMaskActive)
+            {
+                switchSensorOnMaskOccured = true;
+            }
+            rawSensorOnMaskActive = active;
         }
 
         // [algo]
