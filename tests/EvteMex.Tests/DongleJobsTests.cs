@@ -1,0 +1,63 @@
+using Xunit;
+
+namespace EvteMex.Tests
+{
+    /// <summary>The dongle jobs, through the program on the simulated dongle (port COM3).</summary>
+    public class DongleJobsTests
+    {
+        const string Open = "{\"Command\":\"SetDonglePort\",\"PortName\":\"COM3\",\"Type\":1}";
+
+        static string Test(string command) => "{\"Command\":\"TEST_MODE\",\"TestCommand\":\"" + command + "\"}";
+
+        [Fact]
+        public void FindsAndOpensTheDongle()
+        {
+            using var run = new ProgramRun();
+            Assert.Equal("{\"PortNames\":[\"COM3\"],\"Status\":\"OK\"}", run.Reply("{\"Command\":\"GetPortNames\"}"));
+
+            run.Send("{\"password\":\"" + ProgramRun.Password + "\",\"command\":\"OpenDongle\",\"DonglePort\":\"3\",\"VersionNr\":\"1\",\"SdkType\":\"sdk\",\"TrackType\":\"t\"}");
+            run.WaitFor(l => l.Contains("[RES]     GetConnectedDevices"));
+            Assert.Equal("{\"Status\":\"OK\",\"FirmwareVersion\":\"2.15\",\"Type\":\"UI\",\"PortName\":\"COM3\"}", run.Reply(Open));
+
+            Assert.Equal("{\"Status\":\"Fail: Exception while setting port\"}", run.Reply("{\"Command\":\"SetDonglePort\",\"PortName\":\"COM9\",\"Type\":1}"));
+
+            // Without PortName and Type every port is probed; the reply is FAIL as the code says.
+            Assert.Equal("{\"Status\":\"FAIL\"}", run.Reply("{\"Command\":\"SetDonglePort\"}"));
+            run.WaitFor(l => l.Contains("[RES]     FirmwareRev"));
+        }
+
+        [Fact]
+        public void ResetsTheDongleAndEmptiesItsBuffers()
+        {
+            using var run = new ProgramRun();
+            Assert.Contains("\"Type\":\"USB\"", run.Reply(Open));
+
+            // The reset closes the port and opens it again: the firmware version is asked anew.
+            run.Send("{\"password\":\"" + ProgramRun.Password + "\",\"command\":\"resetDongle\"}");
+            run.WaitFor(l => l.Contains("[RES]     FirmwareRev"));
+
+            run.Send("{\"Command\":\"emptyDonglePortBuffers\"}");
+            run.WaitFor(l => l.Contains("[RES]     EmptyCommunication"));
+        }
+
+        [Fact]
+        public void TestCommandsReachTheDongleOrSayItIsNotOpen()
+        {
+            using var run = new ProgramRun();
+            const string Ok = "{\"Status\":\"OK\"}";
+            Assert.Equal("{\"Status\":\"[ERROR]    Fail: Exception while asking for TestSelectDeviceToConnect\"}", run.Reply(Test("TestPingDevice1")));
+
+            run.Reply(Open);
+            Assert.Equal(Ok, run.Reply(Test("TestBleScanEnableOn")));
+            run.WaitFor(l => l.Contains("[RES]     BleScanEnable"));
+            Assert.Equal(Ok, run.Reply(Test("TestBleScanEnableOff")));
+            Assert.Equal(Ok, run.Reply(Test("TestSelectDeviceToConnect")));
+            Assert.Equal(Ok, run.Reply(Test("TestGetConnectedDevice")));
+            Assert.Equal(Ok, run.Reply(Test("TestPingDevice1")));
+            run.WaitFor(l => l.Contains("[RES]     PingDevice"));
+            Assert.Equal(Ok, run.Reply(Test("TestReleaseAllDevices")));
+            run.WaitFor(l => l.Contains("[RES]     GetConnectedDevices"));
+            Assert.Equal(Ok, run.Reply(Test("TestStopScanAndReleaseDevice")));
+        }
+    }
+}
