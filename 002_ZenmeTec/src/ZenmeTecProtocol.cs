@@ -37,7 +37,7 @@ namespace ZenmeTec
         private const int IMU_RATES = 4;
         private const int SERIAL_NUMBER_LENGTH = 19;
         private const int TEXTURE_VALUES_PER_PACK = 181;
-        // A partial frame left waiting longer than this is taken for garbage.
+        // A partial frame with no new chunk for longer than this is taken for garbage.
         private const long STALE_TAIL_MS = 100;
 
         private readonly List<byte> pending = new List<byte>();
@@ -329,7 +329,7 @@ namespace ZenmeTec
         /// </summary>
         public static string computeConnectionProtocol()
         {
-            return Convert.ToHexString(Frame(ConnectionConfirm));
+            return Utils.hextToString(Frame(ConnectionConfirm));
         }
 
         /// <summary>

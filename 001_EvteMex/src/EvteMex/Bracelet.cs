@@ -41,7 +41,7 @@ namespace EvteMex
         public string SerialNumber { get; set; } = "";
         /// <summary>Master firmware version from the firmware integrity check.</summary>
         public string FirmwareVersion { get; set; } = "";
-        /// <summary>Firmware version "major.minor.revision" from the firmware read of GetDeviceConfigParams.</summary>
+        /// <summary>Firmware version "major.minor.revision" from ReadConfigParamsFirmwareVersion.</summary>
         public string fwVersion { get; set; } = "";
         public bool firmwareIntegrity { get; set; }
         public bool AskForImuSampleRate_SensorOnMask { get; set; }

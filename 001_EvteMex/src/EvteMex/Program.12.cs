@@ -172,7 +172,7 @@ namespace EvteMex
         /// <summary>
         /// Closes the dongle port and opens it again on the same port name and type.
         /// </summary>
-        void resetDongle()
+        async void resetDongle()
         {
             string portName = donglePort.PortName;
             DongleType type = donglePort.Type;
@@ -184,7 +184,7 @@ namespace EvteMex
 
             try
             {
-                setDonglePort(portName, type).GetAwaiter().GetResult();
+                await setDonglePort(portName, type);
             }
             catch (Exception ex)
             {

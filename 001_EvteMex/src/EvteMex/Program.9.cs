@@ -158,9 +158,9 @@ namespace EvteMex
                 CommandServer.Run();
                 Logger.StartLogThread();
 
-                _sendActuationsTimer = new HighResolutionTimer();
+                _sendActuationsTimer = new HighResolutionTimer(_timer_Interval);
                 _sendActuationsTimer.Elapsed += Timer_Elapsed_SendActuationsToDongle;
-                _sendTrackingTimer = new HighResolutionTimer();
+                _sendTrackingTimer = new HighResolutionTimer(_timer_Interval_Wired);
                 _sendTrackingTimer.Elapsed += Timer_Elapsed_SendTrackingToClient;
 
                 Logger.Verbose("Launching service...");

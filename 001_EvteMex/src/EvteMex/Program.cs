@@ -530,8 +530,8 @@ namespace EvteMex
             Logger._isOfflineAlgoActive = _trackingAlgoMode == TRACKING_ALGO_MODE.local_pc_algo;
             _trackingAlgoMode = TRACKING_ALGO_MODE.local_pc_algo;
 
-            // Run() starts the command server, the log thread, both timers and the App Service
-            // connection, and returns when Finished completes.
+            // Run() starts the command server, the log thread and the App Service connection,
+            // creates both timers, and returns when Finished completes.
             await Run();
         }
 
@@ -581,7 +581,7 @@ namespace EvteMex
                                     if (donglePort.IsOpen)
                                     {
                                         donglePort.Close();
-                                        Finished.SetResult(null);
+                                        donglePort.Finished.SetResult(null);
                                     }
                                 }
                                 break;

@@ -24,6 +24,7 @@ namespace ZenmeTec
 
         private SerialPort donglePort;
         public bool IsOpen { get { return donglePort != null && donglePort.IsOpen; } }
+        public TaskCompletionSource<object> Finished { get; } = new TaskCompletionSource<object>();
 
         public delegate void dDongleDataReceived(object sender, DongleDataReceivedEventArgs args);
         public event dDongleDataReceived DataReceived;

@@ -24,7 +24,6 @@ namespace EvteMex.Mock
         /// Dongle slot, which is the device id; -1 while not linked.
         /// </summary>
         internal int Slot { get; set; } = -1;
-        internal bool Linked { get { return Slot >= 0; } }
         internal bool Streaming { get; set; }
         internal TRACKING_ALGO_MODE TrackingAlgo { get; set; }
         /// <summary>
