@@ -120,7 +120,7 @@ namespace EvteMex
         public static event Action<string> SendLog;
 
         /// <summary>
-        /// True while the tracking algorithm runs on the PC (local_pc_algo).
+        /// True when the tracking algorithm mode is local_pc_algo.
         /// </summary>
         public static bool _isOfflineAlgoActive;
 
