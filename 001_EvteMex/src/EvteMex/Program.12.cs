@@ -194,39 +194,91 @@ namespace EvteMex
 
         // [connect]
 
-        Task BLEConnDev(ValueSet message)
+        /// <summary>
+        /// Connects the devices the GUI picked from the scan list ("Devices": their MAC
+        /// addresses), one after the other as ConnectDevice does, each in the connected status.
+        /// </summary>
+        async Task BLEConnDev(ValueSet message)
         {
-            throw new NotImplementedException("[connect]");
+            foreach (string mac in (string[])message["Devices"])
+            {
+                _statusDevices.status = STATUS.connected;
+                await CheckIfNeedToConnectDevice(new MacAddress(mac).Bytes);
+            }
         }
 
-        Task BLEConnSingleDev(string deviceID, string name, string mac, string side, string asideonsuccess)
+        /// <summary>
+        /// Connects one device into the bracelet slot deviceID ("0" first, "1" second) on the hand
+        /// side given by name (RIGHT, LEFT); a side that does not parse keeps the slot's side.
+        /// </summary>
+        async Task BLEConnSingleDev(string deviceID, string name, string mac, string side, string asideonsuccess)
         {
-            throw new NotImplementedException("[connect]");
+            Logger.Debug($"BLEConnSingleDev {deviceID} {name} {mac} {side} {asideonsuccess}");
+            Bracelet bracelet = int.Parse(deviceID) == firstBracelet.DeviceID ? firstBracelet : secondBracelet;
+            bracelet.MacAddress = new MacAddress(mac);
+            bracelet.MacAddressByte = bracelet.MacAddress.Bytes;
+            bracelet.MacAddressString = bracelet.MacAddress.ToString();
+            if (Enum.TryParse(side, out HAND_SIDE handSide))
+            {
+                bracelet.handSide = handSide;
+            }
+            await SelectDeviceToConnect(new List<MacAddress> { bracelet.MacAddress });
         }
 
-        Task DisconnectFromSingleHand(string deviceID)
+        /// <summary>
+        /// Releases the device of the bracelet slot deviceID ("0" first, "1" second), if it has one.
+        /// </summary>
+        async Task DisconnectFromSingleHand(string deviceID)
         {
-            throw new NotImplementedException("[connect]");
+            Bracelet bracelet = int.Parse(deviceID) == firstBracelet.DeviceID ? firstBracelet : secondBracelet;
+            if (bracelet.MacAddress != null)
+            {
+                await ReleaseDevice(bracelet.MacAddress);
+            }
         }
 
-        Task DisconnectFromBoth(ValueSet message)
+        async Task DisconnectFromBoth(ValueSet message)
         {
-            throw new NotImplementedException("[connect]");
+            await ReleaseAllDevicesBTLEConnected_CloseReq();
         }
 
-        Task GetDeviceStatus(IDictionary<string, object> message)
+        /// <summary>
+        /// Asks each connected bracelet for its status (the replies update the bracelets through
+        /// handleDeviceStatusResponse) and sends the resulting status.
+        /// </summary>
+        async Task GetDeviceStatus(IDictionary<string, object> message)
         {
-            throw new NotImplementedException("[connect]");
+            int nDevices = _statusDevices.GetNumberDeviceConnected();
+            foreach (Bracelet bracelet in new[] { firstBracelet, secondBracelet }.Where(b => b.isConnected))
+            {
+                await GetDeviceStatus(bracelet, nDevices);
+            }
+            _statusDevices.UpdateStatusDevices(firstBracelet, secondBracelet);
+            NotifyStatus();
         }
 
-        Task<bool> CheckMacAddressAlreadyExists(string macAddress)
+        /// <summary>
+        /// Whether the favourites hold this MAC address, in either case.
+        /// </summary>
+        internal static async Task<bool> CheckMacAddressAlreadyExists(string macAddress)
         {
-            throw new NotImplementedException("[connect]");
+            return (await FavoriteDevicesUtils.Load()).Any(d => string.Equals(d.MacAddress, macAddress, StringComparison.OrdinalIgnoreCase));
         }
 
-        Task RetrieveDeviceParams_AndSendCurrentStatus()
+        /// <summary>
+        /// After a connection: the connection check reads the parameters of each linked device
+        /// (firmware integrity, serial number, texture map, IMU sample rate) and sends the status;
+        /// then the IMU sample rate of each bracelet that asks for it is checked, and set again
+        /// when it is wrong.
+        /// </summary>
+        async Task RetrieveDeviceParams_AndSendCurrentStatus()
         {
-            throw new NotImplementedException("[connect]");
+            await CheckConnectionResults();
+            int nDevices = _statusDevices.GetNumberDeviceConnected();
+            foreach (Bracelet bracelet in new[] { firstBracelet, secondBracelet }.Where(b => b.isConnected && b.AskForImuSampleRate_SensorOnMask))
+            {
+                await RetrySetImuSampleRate(bracelet, nDevices);
+            }
         }
 
         /// <summary>
@@ -253,34 +305,77 @@ namespace EvteMex
             infoAckReceived.Add(status.DeviceID);
         }
 
+        /// <summary>
+        /// Every connected bracelet has answered the last status request.
+        /// </summary>
         bool StatusReceivedForConnectedDevices()
         {
-            throw new NotImplementedException("[connect]");
+            return new[] { firstBracelet, secondBracelet }.All(b => !b.isConnected || infoAckReceived.Contains(b.DeviceID));
         }
 
-        void ConnectConfirmMessageParser(object sender, DongleMessageReceivedEventArgs e)
+        /// <summary>
+        /// A connection confirm (pack id 0) while connecting: a failed one (status 255) ends the
+        /// attempt as CheckErrorOnConnectionConfirm says, a good one moves the status to
+        /// DEVICE_CONNECTED, which the connection check after the wait acts on.
+        /// </summary>
+        async void ConnectConfirmMessageParser(object sender, DongleMessageReceivedEventArgs e)
         {
-            throw new NotImplementedException("[connect]");
+            if (e.Message.RawPackId != 0 || _statusDevices.status != STATUS.CONNECTING)
+            {
+                return;
+            }
+
+            e.Processed();
+            Logger.LogResponse("ConnectionConfirm", e.Message.RawPacket);
+            if (e.Message.RawPacket[4] == 255)
+            {
+                await CheckErrorOnConnectionConfirm(e.Message);
+                return;
+            }
+            _statusDevices.status = STATUS.DEVICE_CONNECTED;
         }
 
-        Task TurnOffDevices()
+        async Task TurnOffDevices()
         {
-            throw new NotImplementedException("[connect]");
+            await ReleaseAllDevicesBTLEConnected_CloseReq();
         }
 
-        Task<bool> CheckBTLEconnected()
+        /// <summary>
+        /// True when the dongle port is open and every connected bracelet answers a ping.
+        /// </summary>
+        async Task<bool> CheckBTLEconnected()
         {
-            throw new NotImplementedException("[connect]");
+            ResetIfDongleDisconnected("CheckBTLEconnected");
+            if (!donglePort.IsOpen)
+            {
+                return false;
+            }
+            foreach (Bracelet bracelet in new[] { firstBracelet, secondBracelet }.Where(b => b.isConnected))
+            {
+                if (!await donglePort.IsConnectedTo(bracelet.MacAddress, 500))
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
-        Task WriteOnSerialCharacteristicsAsync(RequestType requestType, byte[] data, int n)
+        /// <summary>
+        /// The wireless write path: the data goes out on the dongle port, then n ms pass.
+        /// </summary>
+        async Task WriteOnSerialCharacteristicsAsync(RequestType requestType, byte[] data, int n)
         {
-            throw new NotImplementedException("[connect]");
+            donglePort.Write(requestType.ToString(), data);
+            await Task.Delay(n);
         }
 
+        /// <summary>
+        /// Sends the middleware and devices status to the SDK clients even when unchanged.
+        /// </summary>
         void UpdateClients(int value)
         {
-            throw new NotImplementedException("[connect]");
+            NotifyMiddlewareStatusToClient(true);
+            NotifyDevicesStatusToClient(true);
         }
 
         // [session]

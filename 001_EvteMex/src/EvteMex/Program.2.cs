@@ -136,6 +136,8 @@ namespace EvteMex
 
         public async Task BLEScan(bool enable = false, bool forceScan = false)
         {
+            // forceScan turns scanning on whatever enable says.
+            enable = enable || forceScan;
 
             // The dongle port is reopened or reset first when needed. If it is still closed, the
             // scan flag is cleared so the polling loop below cannot run against a closed port.
@@ -146,12 +148,11 @@ namespace EvteMex
                 return;
             }
 
-            // The scan list is polled only when scanning was already on and no device is linked.
-            // The loop runs until isScanEnabled is cleared, so this await holds the caller until
-            // scanning is turned off.
+            // The scan list is polled once per call, and only when scanning was already on and no
+            // device is linked: it goes to the GUI, or to the automatic connection.
             if (enable && isScanEnabled && _statusDevices.status == STATUS.DISCONNECTED)
             {
-                await retrieveScanListDevice();
+                await DonglScan();
             }
 
             // The flag follows the dongle only when the enable or disable command succeeds. On
@@ -225,10 +226,9 @@ namespace EvteMex
                     }
                 } else
                 {
-                    // Equals here compares the two byte arrays by reference, not by content. The
-                    // loop stops once one device has been queued in this pass, so at most one
+                    // The loop stops once one device has been queued in this pass, so at most one
                     // second bracelet is added per scan.
-                    if (secondBracelet.isConnected || firstBracelet.MacAddressByte.Equals(devicePack) || devicesToConnect.Count >= 1)
+                    if (secondBracelet.isConnected || firstBracelet.MacAddress.Equals(new MacAddress(devicePack)) || devicesToConnect.Count >= 1)
                     {
                         break;
                     }
@@ -251,7 +251,7 @@ namespace EvteMex
                 // The CONNECTING status is published and given 2.5 s before connecting begins. The
                 // sleep blocks the calling thread.
                 Thread.Sleep(2500);
-                await ConnectDevices(devicesToConnect);
+                await SelectDeviceToConnect(devicesToConnect);
             }
         }
 
@@ -281,7 +281,7 @@ namespace EvteMex
                 secondBracelet.DeviceID = ComputeDeviceId(secondBracelet);
             }
 
-            await ConnectDevices(new List<MacAddress> {macAddress});
+            await SelectDeviceToConnect(new List<MacAddress> {macAddress});
         }
 
         int ComputeDeviceId(Bracelet bracelet)
@@ -449,9 +449,11 @@ namespace EvteMex
             if (Utils.isAddressEqual(firstBracelet.MacAddress, address))
                 deviceId = firstBracelet.DeviceID;
 
-            connectedDevices.Add(address);
+            // The connection check passes the dongle's list, which already holds the address.
+            if (!connectedDevices.Contains(address))
+                connectedDevices.Add(address);
 
-            await CheckDeviceConnected();
+            await ConfirmDevice(address, favoriteDevices, deviceId, connectedDevices);
 
         }
 
@@ -513,6 +515,7 @@ namespace EvteMex
             }
 
             await donglePort.IsConnectedTo(bracelet.MacAddress, 500);
+            await OnBraceletConnectionLost(bracelet);
         }
 
         private async Task CheckIfDevicesDisconnected()
@@ -768,12 +771,11 @@ namespace EvteMex
                 return;
             }
 
-            // Equals compares a MacAddress with a byte array. A release for a MAC that matches
-            // neither slot leaves both bracelets unchanged.
-            if(macAddress.Equals(firstBracelet.MacAddressByte))
+            // A release for a MAC that matches neither slot leaves both bracelets unchanged.
+            if(macAddress.Equals(firstBracelet.MacAddress))
             {
                 firstBracelet.Release();
-            } else if (macAddress.Equals(secondBracelet.MacAddressByte)) {
+            } else if (macAddress.Equals(secondBracelet.MacAddress)) {
                 secondBracelet.Release();
             }
 

@@ -1308,10 +1308,10 @@ namespace EvteMex
 
                                 try
                                 {
-                                    // The bracelet fields are filled in only after ConnectDevices
+                                    // The bracelet fields are filled in only after SelectDeviceToConnect
                                     // returns. If it throws, firstBracelet keeps its previous
                                     // address and connection flag.
-                                    await ConnectDevices(new List<MacAddress> { new MacAddress(MAC_ADDRESS_DEVICE_1) });
+                                    await SelectDeviceToConnect(new List<MacAddress> { new MacAddress(MAC_ADDRESS_DEVICE_1) });
                                     firstBracelet.MacAddress = new MacAddress(MAC_ADDRESS_DEVICE_1);
                                     firstBracelet.MacAddressByte = firstBracelet.MacAddress.Bytes;
                                     firstBracelet.MacAddressString = firstBracelet.MacAddress.ToString();

@@ -122,7 +122,7 @@ namespace EvteMex
             }
         }
 
-        private async static Task DeleteFromFavoritesV2(string MAC_address)
+        internal async static Task DeleteFromFavoritesV2(string MAC_address)
         {
             Logger.Debug("Should remove " + MAC_address);
             var devices = await FavoriteDevicesUtils.Load();
@@ -190,7 +190,7 @@ namespace EvteMex
             }
         }
 
-        private static async Task SetDeviceNameV2(string macAddress, string name, bool autoconnect, ZenmeTec.HAND_SIDE handSide)
+        internal static async Task SetDeviceNameV2(string macAddress, string name, bool autoconnect, ZenmeTec.HAND_SIDE handSide)
         {
             // 1- SAVE PROP IN JSON FILE
             var devices = await FavoriteDevicesUtils.Load();

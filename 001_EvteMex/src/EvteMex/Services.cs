@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using ZenmeTec;
 
@@ -21,14 +22,32 @@ namespace EvteMex
     /// </summary>
     public static class FavoriteDevices
     {
-        public static Task<bool> RemoveFavoriteDevice(string macAddress)
+        /// <summary>
+        /// Removes the favourite through Program.DeleteFromFavoritesV2; false when the file held
+        /// no entry for this MAC address.
+        /// </summary>
+        public static async Task<bool> RemoveFavoriteDevice(string macAddress)
         {
-            throw new NotImplementedException("[connect]");
+            bool found = (await FavoriteDevicesUtils.Load()).Any(d => d.MacAddress == macAddress);
+            await Program.DeleteFromFavoritesV2(macAddress);
+            return found;
         }
 
-        public static Task<bool> SaveNewFavoriteDevice(string macAddress, string name, bool autoconnect, HAND_SIDE handSide)
+        /// <summary>
+        /// Adds a favourite for a MAC address not yet in the file, its name, autoconnection and
+        /// side set by Program.SetDeviceNameV2; false for a MAC address already there.
+        /// </summary>
+        public static async Task<bool> SaveNewFavoriteDevice(string macAddress, string name, bool autoconnect, HAND_SIDE handSide)
         {
-            throw new NotImplementedException("[connect]");
+            if (await Program.CheckMacAddressAlreadyExists(macAddress))
+            {
+                return false;
+            }
+            List<DeviceData> devices = await FavoriteDevicesUtils.Load();
+            devices.Add(new DeviceData { MacAddress = macAddress });
+            await FavoriteDevicesUtils.Save(devices);
+            await Program.SetDeviceNameV2(macAddress, name, autoconnect, handSide);
+            return true;
         }
     }
 
