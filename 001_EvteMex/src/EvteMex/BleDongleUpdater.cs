@@ -23,6 +23,8 @@ namespace EvteMex
 
         public class UpdateAlreadyRunning : Exception { }
 
+        private const string FirmwarePackage = "QUATELIN_Dongle_2_15.zip";
+
         public void StartDongleUpdate(Dongle currentDonglePort)
         {
             // Only one update may run at a time; a live previous thread makes this throw.
@@ -40,9 +42,20 @@ namespace EvteMex
             return updateThread != null && updateThread.IsAlive;
         }
 
+        /// <summary>
+        /// Updates the open dongle when its firmware is older than the packaged one, whose version
+        /// is in its file name (QUATELIN_Dongle_2_15.zip holds 2.15).
+        /// </summary>
         public void CheckForDongleUpdates()
         {
-            throw new NotImplementedException("[update]");
+            Dongle dongle = Program.donglePort;
+            string[] nameParts = System.IO.Path.GetFileNameWithoutExtension(FirmwarePackage).Split('_');
+            Version packaged = Version.Parse(string.Join(".", nameParts.Skip(2)));
+            Logger.Debug("Dongle firmware " + dongle.FirmwareVersion + ", packaged firmware " + packaged);
+            if (Version.TryParse(dongle.FirmwareVersion, out Version current) && current < packaged)
+            {
+                StartDongleUpdate(dongle);
+            }
         }
 
         /// <summary>
@@ -56,7 +69,7 @@ namespace EvteMex
             string donglePort = WaitDongleBootloader();
 
             UpdateStarted?.Invoke();
-            bool result = UpdateDongle("DongleFwVersion\\QUATELIN_Dongle_2_15.zip", donglePort);
+            bool result = UpdateDongle(System.IO.Path.Combine("DongleFwVersion", FirmwarePackage), donglePort);
 
             Logger.Debug("Dongle update procedure finished (result " + (result ? "OK" : "KO") + ")");
 

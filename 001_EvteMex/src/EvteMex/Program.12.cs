@@ -18,7 +18,7 @@ namespace EvteMex
     partial class Program
     {
         // Dongle and status
-        static Dongle donglePort = new Dongle();
+        internal static Dongle donglePort = new Dongle();
         static StatusDevices _statusDevices = new StatusDevices();
         /// <summary>
         /// Last status sent to the GUI; non-null so that the first compare in

@@ -168,8 +168,7 @@ internal partial class Program
 
     private void StartDongleUpdate()
     {
-        // A conflict message is sent when an update is already running, but execution continues
-        // past it.
+        // A conflict message is sent when an update is already running, and nothing else is done.
         if (bleDongleUpdater.UpdateInProgress())
         {
             var cc = new ValueSet
@@ -178,6 +177,7 @@ internal partial class Program
                 { "Description", "Dongle update already running" }
             };
             _ = conn.SendMessageAsync(cc);
+            return;
         }
 
         // A new handler is added on every call and never removed, so repeated calls send duplicate

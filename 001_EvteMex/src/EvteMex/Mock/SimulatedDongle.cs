@@ -13,7 +13,7 @@ namespace EvteMex.Mock
     /// frames written to the port and answers from its own state, on its own thread, through the
     /// two simulated devices it can link. State lives as long as the program, across port reopens.
     /// </summary>
-    internal class SimulatedDongle
+    internal partial class SimulatedDongle
     {
         internal const string PortName = "COM3";
         internal static SimulatedDongle Instance { get; } = new SimulatedDongle();
@@ -51,7 +51,7 @@ namespace EvteMex.Mock
         };
         internal bool ScanEnabled { get; private set; }
 
-        private readonly byte[] firmwareVersion = { 2, 15 };
+        internal byte[] FirmwareVersion { get; set; } = { 2, 15 };
         private string scanName = "";
         // Slot k holds the device linked with id k.
         private readonly SimulatedDevice[] slots = new SimulatedDevice[2];
@@ -82,6 +82,7 @@ namespace EvteMex.Mock
                     throw new UnauthorizedAccessException($"Access to the port '{PortName}' is denied.");
                 }
                 port = p;
+                LeaveBootloader();
                 int gen = ++generation;
                 new Thread(() => Run(gen)) { IsBackground = true, Name = "Simulated dongle" }.Start();
             }
@@ -101,6 +102,7 @@ namespace EvteMex.Mock
                 port = null;
                 request.Clear();
                 output.Clear();
+                EnterBootloader();
             }
         }
 
@@ -211,7 +213,7 @@ namespace EvteMex.Mock
             switch (id)
             {
                 case ProtocolTag.FWREV_TAG:
-                    Send(0, id, STATUS_CODE.SUCCESS, firmwareVersion);
+                    Send(0, id, STATUS_CODE.SUCCESS, FirmwareVersion);
                     break;
                 case ProtocolTag.BleScan: // [enable, name filter]
                     ScanEnabled = d[0] != 0;
