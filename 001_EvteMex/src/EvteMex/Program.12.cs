@@ -208,21 +208,19 @@ namespace EvteMex
         }
 
         /// <summary>
-        /// Connects one device into the bracelet slot deviceID ("0" first, "1" second) on the hand
-        /// side given by name (RIGHT, LEFT); a side that does not parse keeps the slot's side.
+        /// Connects one device as ConnectDevice does, then puts its bracelet on the hand side
+        /// given by name (RIGHT, LEFT); a side that does not parse keeps the bracelet's side.
         /// </summary>
         async Task BLEConnSingleDev(string deviceID, string name, string mac, string side, string asideonsuccess)
         {
             Logger.Debug($"BLEConnSingleDev {deviceID} {name} {mac} {side} {asideonsuccess}");
-            Bracelet bracelet = int.Parse(deviceID) == firstBracelet.DeviceID ? firstBracelet : secondBracelet;
-            bracelet.MacAddress = new MacAddress(mac);
-            bracelet.MacAddressByte = bracelet.MacAddress.Bytes;
-            bracelet.MacAddressString = bracelet.MacAddress.ToString();
-            if (Enum.TryParse(side, out HAND_SIDE handSide))
+            MacAddress address = new MacAddress(mac);
+            await CheckIfNeedToConnectDevice(address.Bytes);
+            Bracelet bracelet = address.Equals(firstBracelet.MacAddress) ? firstBracelet : address.Equals(secondBracelet.MacAddress) ? secondBracelet : null;
+            if (bracelet != null && Enum.TryParse(side, out HAND_SIDE handSide))
             {
                 bracelet.handSide = handSide;
             }
-            await SelectDeviceToConnect(new List<MacAddress> { bracelet.MacAddress });
         }
 
         /// <summary>
