@@ -521,24 +521,36 @@ namespace EvteMex
 
         // [thimble]
 
-        Task<bool> WriteThimbleParam(Bracelet bracelet, ConfigParam param, List<byte[]> configParamValue)
+        /// <summary>
+        /// Writes one value per thimble, master, slave 1 and slave 2 one after the other, as the
+        /// bracelet's parameter; true once the bracelet confirms it. Every connected device
+        /// answers the request, so the write waits for as many replies.
+        /// </summary>
+        async Task<bool> WriteThimbleParam(Bracelet bracelet, ConfigParam param, List<byte[]> configParamValue)
         {
-            throw new NotImplementedException("[thimble]");
+            byte[] value = configParamValue.SelectMany(thimbleValue => thimbleValue).ToArray();
+            return await donglePort.WriteParam(bracelet.deviceNr, param, value, _statusDevices.GetNumberDeviceConnected());
         }
 
-        Task<bool> ConfigureThimbleXtcr(Bracelet bracelet, float[] values)
+        /// <summary>
+        /// Each crosstalk compensation rate is truncated to UInt16 and sent as 2 bytes in host
+        /// byte order, as the servo positions are.
+        /// </summary>
+        async Task<bool> ConfigureThimbleXtcr(Bracelet bracelet, float[] values)
         {
-            throw new NotImplementedException("[thimble]");
+            var xtcrValues = values.Select(value => BitConverter.GetBytes((UInt16)value)).ToList();
+            return await WriteThimbleParam(bracelet: bracelet, param: ConfigParam.XTCR,
+                configParamValue: xtcrValues);
         }
 
-        void SendThimbleConfig(ConfigParam param, byte[] values)
+        /// <summary>
+        /// The parameter's value as the bracelet holds it. A bracelet that is not connected is not
+        /// asked; it, and one that does not answer, give zeros of the parameter's length.
+        /// </summary>
+        async Task<byte[]> ReadThimbleConfigBytes(Bracelet bracelet, StatusDevices.Device device, ConfigParam param)
         {
-            throw new NotImplementedException("[thimble]");
-        }
-
-        Task<byte[]> ReadThimbleConfigBytes(Bracelet bracelet, StatusDevices.Device device, ConfigParam param)
-        {
-            throw new NotImplementedException("[thimble]");
+            byte[] value = device.isConnected ? await donglePort.ReadParam(bracelet.deviceNr, param, _statusDevices.GetNumberDeviceConnected()) : null;
+            return value ?? new byte[HwConfigParams.ConfigParamLength(param)];
         }
 
         // [logs]

@@ -157,7 +157,7 @@ namespace EvteMex
                 // Waits two seconds before reading the configuration back. This blocks the calling
                 // thread rather than yielding.
                 Thread.Sleep(2000);
-                await ReadThimbleConfig(param);
+                await ReadThimbleConfigV2(param);
             }
             else
             {

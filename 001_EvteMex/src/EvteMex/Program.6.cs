@@ -1136,7 +1136,7 @@ namespace EvteMex
                         {
                             { "Status", "OK" }
                         });
-                        await SetSerial((string)value_serial);
+                        await UpdateSerial((string)value_serial);
 
                         break;
 
@@ -1153,7 +1153,7 @@ namespace EvteMex
                         {
                             break;
                         }
-                        await ReadThimbleConfig(configParam);
+                        await ReadThimbleConfigV2(configParam);
                         break;
 
                     case "ConfigureThimble":

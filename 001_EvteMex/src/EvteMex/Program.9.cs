@@ -21,7 +21,16 @@ namespace EvteMex
             var device = firstBracelet.isConnected ? _statusDevices.firstDevice : _statusDevices.secondDevice;
 
             var bytes = await ReadThimbleConfigBytes(bracelet, device, param);
+            await SendThimbleConfig(param, bytes);
+        }
 
+        /// <summary>
+        /// Sends a parameter's value, one float per thimble, to the GUI as "ThimbleConfigRead".
+        /// The status device is chosen by the same test as the bracelet that was read.
+        /// </summary>
+        private async Task SendThimbleConfig(ConfigParam param, byte[] bytes)
+        {
+            var device = firstBracelet.isConnected ? _statusDevices.firstDevice : _statusDevices.secondDevice;
             var values = new float[3];
 
             switch (param)
@@ -53,6 +62,28 @@ namespace EvteMex
                     values[0] = BitConverter.ToUInt16(bytes, 0) / 128.0f;
                     values[1] = BitConverter.ToUInt16(bytes, 2) / 128.0f;
                     values[2] = BitConverter.ToUInt16(bytes, 4) / 128.0f;
+                    break;
+                // The parameters that ConfigureThimble writes, read back in the encodings it
+                // writes: a byte, an Int16, a signed byte and a UInt16 per thimble.
+                case ConfigParam.HW_REV:
+                    values[0] = bytes[0];
+                    values[1] = bytes[1];
+                    values[2] = bytes[2];
+                    break;
+                case ConfigParam.SERVO_POSITION:
+                    values[0] = BitConverter.ToInt16(bytes, 0);
+                    values[1] = BitConverter.ToInt16(bytes, 2);
+                    values[2] = BitConverter.ToInt16(bytes, 4);
+                    break;
+                case ConfigParam.PTP:
+                    values[0] = (sbyte)bytes[0];
+                    values[1] = (sbyte)bytes[1];
+                    values[2] = (sbyte)bytes[2];
+                    break;
+                case ConfigParam.XTCR:
+                    values[0] = BitConverter.ToUInt16(bytes, 0);
+                    values[1] = BitConverter.ToUInt16(bytes, 2);
+                    values[2] = BitConverter.ToUInt16(bytes, 4);
                     break;
             }
 

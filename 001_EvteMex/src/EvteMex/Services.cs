@@ -66,20 +66,4 @@ namespace EvteMex
             throw new NotImplementedException("[textures]");
         }
     }
-
-    /// <summary>
-    /// Nine-axis functionality of a device.
-    /// </summary>
-    public static class NineAxisAcquisition
-    {
-        public static Task getNineEulerOnlyProductID()
-        {
-            throw new NotImplementedException("[thimble]");
-        }
-
-        public static Task getNineEulerAngleOnly()
-        {
-            throw new NotImplementedException("[thimble]");
-        }
-    }
 }

@@ -62,8 +62,8 @@ namespace EvteMex.Mock
                 [ConfigParam.SERVO_POSITION] = new byte[] { 90, 0, 90, 0, 90, 0 },
                 [ConfigParam.PTP] = new byte[] { 5, 5, 5 },
                 [ConfigParam.XTCR] = new byte[] { 100, 0, 100, 0, 100, 0 },
-                [ConfigParam.GYRO_X] = new byte[] { 0xD0, 0x07, 0xD0, 0x07, 0xD0, 0x07 },
-                [ConfigParam.ACC_X] = new byte[] { 0x00, 0x08, 0x00, 0x08, 0x00, 0x08 },
+                [ConfigParam.GYRO_X] = new byte[] { 0xD0, 0x07, 0xD1, 0x07, 0xD2, 0x07 },
+                [ConfigParam.ACC_X] = new byte[] { 0x00, 0x08, 0x80, 0x08, 0x00, 0x09 },
                 [ConfigParam.CPU_TEMPERATURE] = new byte[] { 30, 30, 30 },
             };
         }
