@@ -210,7 +210,13 @@ namespace ZenmeTec
         [TDConfigParam("ACC")]
         ACC_X = 0x0E,
         [TDConfigParam("CPUT")]
-        CPU_TEMPERATURE = 0x0F
+        CPU_TEMPERATURE = 0x0F,
+        /// <summary>
+        /// IMU calibration offsets: 24 float32, master then slaves 1-3, each accel X/Y/Z then gyro
+        /// X/Y/Z (the DeviceOffsetsJSON order).
+        /// </summary>
+        [TDConfigParam("ICO")]
+        ICO = 0x10
     }
 
     /// <summary>

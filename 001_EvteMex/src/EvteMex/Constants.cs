@@ -106,7 +106,8 @@ namespace EvteMex
             [ConfigParam.CROSSTALK_COMPENSATION_RATE] = 6,
             [ConfigParam.GYRO_X] = 6,
             [ConfigParam.ACC_X] = 6,
-            [ConfigParam.CPU_TEMPERATURE] = 3
+            [ConfigParam.CPU_TEMPERATURE] = 3,
+            [ConfigParam.ICO] = 96
         };
 
         /// <summary>

@@ -31,11 +31,15 @@ namespace EvteMex
         READY = IDLE,
         DEVICE_NOT_CONNECTED = IDLE,
         scanning = IDLE,
+        /// <summary>
+        /// Devices connected and idle: the status in which StartIMUCalibration starts a
+        /// calibration and handleImuCalibrationResult takes its result.
+        /// </summary>
+        Connected = IDLE,
 
         /// <summary>A device is being connected from the GUI (set while BLEConnDev / BLEConnSingleDev run).</summary>
         CONNECTED = 1,
         connected = CONNECTED,
-        Connected = CONNECTED,
         DEVICE_CONNECTED = CONNECTED,
 
         CONNECTING = 2,

@@ -467,34 +467,48 @@ namespace EvteMex
 
         // [calibration]
 
-        Task LoadUpdatedCalibrationMap()
-        {
-            throw new NotImplementedException("[calibration]");
-        }
+        /// <summary>
+        /// IMU calibration offsets (ConfigParam.ICO) by device id, as GetConfigParam_ICO last read
+        /// them.
+        /// </summary>
+        Dictionary<int, byte[]> deviceOffsets = new Dictionary<int, byte[]>();
 
+        /// <summary>
+        /// Asks the GUI for its warning window, shown instead of starting the calibration when
+        /// both wireless devices are connected.
+        /// </summary>
         void ShowWarningWindow_Program()
         {
-            throw new NotImplementedException("[calibration]");
+            _ = conn.SendMessageAsync(new ValueSet { { "Command", "ShowWarningWindow" } });
         }
 
-        Task CheckCalibrationConditions()
+        /// <summary>
+        /// Reads the IMU calibration offsets of the connected devices; a device that does not
+        /// answer has none.
+        /// </summary>
+        async Task GetConfigParam_ICO()
         {
-            throw new NotImplementedException("[calibration]");
+            deviceOffsets = await donglePort.ReadParam(ConfigParam.ICO, _statusDevices.GetNumberDeviceConnected());
         }
 
-        Task StartCalibrationProcess()
-        {
-            throw new NotImplementedException("[calibration]");
-        }
-
-        Task GetConfigParam_ICO()
-        {
-            throw new NotImplementedException("[calibration]");
-        }
-
+        /// <summary>
+        /// True when the bracelet's offsets, as last read, equal the tracking offsets given for
+        /// its hand: 24 floats, master then slaves 1-3, each accel X/Y/Z then gyro X/Y/Z (the
+        /// DeviceOffsetsJSON order), compared at the 6 decimals ConvertOffsetsFromBytesToFloat
+        /// keeps. A bracelet whose offsets were not read is not calibrated.
+        /// </summary>
         Task<bool> CheckTrackingValues(Bracelet bracelet, ThimblesTrackingData offsets, int nDevices)
         {
-            throw new NotImplementedException("[calibration]");
+            float[] expected = new[] { offsets.master, offsets.slave1, offsets.slave2, offsets.slave3 }
+                .SelectMany(t => new[] { t.accelX, t.accelY, t.accelZ, t.gyroX, t.gyroY, t.gyroZ })
+                .ToArray();
+            if (!deviceOffsets.TryGetValue(bracelet.DeviceID, out byte[] read) || read.Length < 4 * expected.Length)
+            {
+                return Task.FromResult(false);
+            }
+            return Task.FromResult(expected.Select((value, i) =>
+                ConvertOffsetsFromBytesToFloat(read[4 * i], read[4 * i + 1], read[4 * i + 2], read[4 * i + 3]) == (float)Math.Round(value, 6))
+                .All(equal => equal));
         }
 
         // [textures]

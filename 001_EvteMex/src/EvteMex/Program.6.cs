@@ -1041,7 +1041,7 @@ namespace EvteMex
                         break;
 
                     case "CheckCalibrationConditions":
-                        await CheckCalibrationConditions();
+                        await StartCalibrationProcedure_Offsets();
                         await args.Request.SendResponseAsync(new ValueSet
                         {
                             { "Status", "OK" }
@@ -1049,7 +1049,7 @@ namespace EvteMex
                         break;
 
                     case "StartCalibrationProcess":
-                        await StartCalibrationProcess();
+                        await StartCalibrationProcedure_ICO();
                         await args.Request.SendResponseAsync(new ValueSet
                         {
                             { "Status", "OK" }

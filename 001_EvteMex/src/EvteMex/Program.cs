@@ -784,7 +784,7 @@ namespace EvteMex
                                     }
                                     else
                                     {
-                                        await LoadUpdatedCalibrationMap();
+                                        await StartCalibrationProcedure_ICO();
                                     }
                                 }
                                 else
@@ -1125,7 +1125,7 @@ namespace EvteMex
                                     // exception is caught by the outer handler.
                                     if (Boolean.Parse(booleanCalib) == true)
                                     {
-                                        await LoadUpdatedCalibrationMap();
+                                        await StartCalibrationProcedure_ICO();
                                     }
 
                                     Logger.Verbose(

@@ -65,6 +65,8 @@ namespace EvteMex.Mock
                 [ConfigParam.GYRO_X] = new byte[] { 0xD0, 0x07, 0xD0, 0x07, 0xD0, 0x07 },
                 [ConfigParam.ACC_X] = new byte[] { 0x00, 0x08, 0x00, 0x08, 0x00, 0x08 },
                 [ConfigParam.CPU_TEMPERATURE] = new byte[] { 30, 30, 30 },
+                // IMU offsets, 24 floats: (MAC byte + 1) * k / 100 for k = 1..24.
+                [ConfigParam.ICO] = Enumerable.Range(1, 24).SelectMany(k => BitConverter.GetBytes((macByte + 1) * k / 100f)).ToArray(),
             };
         }
 

@@ -277,6 +277,7 @@ namespace EvteMex.Mock
                     else
                     {
                         Send(0, id, STATUS_CODE.SUCCESS, pinged.Id);
+                        Buzz(pinged);
                     }
                     break;
                 case DeviceStatus:
