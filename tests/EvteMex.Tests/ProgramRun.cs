@@ -20,8 +20,10 @@ namespace EvteMex.Tests
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();
         public readonly List<string> Seen = new List<string>();
 
-        public ProgramRun()
+        /// <param name="prepare">Fills the data folder before the program starts.</param>
+        public ProgramRun(Action<string> prepare = null)
         {
+            prepare?.Invoke(DataFolder);
             var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "EvteMex.dll"))
             {
                 RedirectStandardInput = true,

@@ -29,6 +29,12 @@ namespace EvteMex
 
         private static string logFile;
         public static bool CreateZipFile = false;
+        /// <summary>
+        /// The GUI's debug switches (Program.sendDebugSamples): the log is written in plain text to
+        /// its own file beside the encrypted one, and the flushed lines are handed on to SendLog.
+        /// </summary>
+        public static bool DisableEncryption;
+        public static bool EnableLogger;
         public static void StartLogThread()
         {
             stop = false;
@@ -52,7 +58,7 @@ namespace EvteMex
 
         public static async Task Initialize()
         {
-            FileManagment.DeleteDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\QUATELIN\");
+            FileManagment.DeleteDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "QUATELIN"));
 
 
             storageFolder = ApplicationData.Current.LocalCacheFolder;
@@ -280,7 +286,7 @@ namespace EvteMex
             }
             // Each call starts a new file named with the current second, for example
             // Tracking_20240101T120000_RawData.log.
-            _pathFileTDLog = rawDataFolder.Path + "\\Tracking_" + DateTime.Now.ToString("yyyyMMddTHHmmss") + "_" + addLog_name;
+            _pathFileTDLog = Path.Combine(rawDataFolder.Path, "Tracking_" + DateTime.Now.ToString("yyyyMMddTHHmmss") + "_" + addLog_name);
             if (trackingAlgoMode == TRACKING_ALGO_MODE.GLOVE_BASED)
             {
                 File.AppendAllText(_pathFileTDLog, ("HandSide:Timestamp:IndexClosure:Index" + trackingMeasureName + ":ThumbClosure:Thumb" + trackingMeasureName + ":MiddleClosure:Middle" + trackingMeasureName + ":WristClosure:Wrist" + "ImuTemperature" + "\n").ToString());
@@ -300,7 +306,7 @@ namespace EvteMex
             string addLog_name = "";
             addLog_name = "RawData.log";
 
-            _pathFileTDLog_AnalogSensors = rawSensorOnMaskData.Path + "\\AnalogSensors_" + DateTime.Now.ToString("yyyyMMddTHHmmss") + "_" + addLog_name;
+            _pathFileTDLog_AnalogSensors = Path.Combine(rawSensorOnMaskData.Path, "AnalogSensors_" + DateTime.Now.ToString("yyyyMMddTHHmmss") + "_" + addLog_name);
 
             File.AppendAllText(_pathFileTDLog_AnalogSensors,
                         "HandSide:Timestamp:BscNr:IndexNTCTemperatureRaw:IndexNTCTemperatureConverted:IndexForceSensingRaw:IndexForceSensingConverted:ThumbNTCTemperatureRaw:ThumbNTCTemperatureConverted:ThumbForceSensingRaw:ThumbForceSensingConverted:MiddleNTCTemperatureRaw:MiddleNTCTemperatureConverted:MiddleForceSensingRaw:MiddleForceSensingConverted\n".ToString());
@@ -432,7 +438,13 @@ namespace EvteMex
                 }
                 if (msg.Length > 0)
                 {
-                    Cypher.AppendStringToFile(logFile, msg);
+                    // A separate plain file, so neither file mixes encrypted and plain text.
+                    if (DisableEncryption)
+                        File.AppendAllText(Path.ChangeExtension(logFile, "plain.log"), msg);
+                    else
+                        Cypher.AppendStringToFile(logFile, msg);
+                    if (EnableLogger)
+                        SendLog?.Invoke(msg);
                 }
 
                 // The flag is cleared only after ArchiveLogs succeeds; if archiving throws, the

@@ -541,14 +541,24 @@ namespace EvteMex
 
         // [logs]
 
+        /// <summary>
+        /// The GUI's debug switches, sent with a password-checked request while radioDebug is on.
+        /// They are logged; disableEncryption and enableLogger go to the Logger. Nothing in the
+        /// program reads the other eight.
+        /// </summary>
         void sendDebugSamples(bool radioDebug, bool uiTrackingDebug, bool algoDebug, bool dataProtocolDebug, bool blesDebug, bool calibrationDebug, bool rawSensorDataDebug, bool sensorOnMaskDebug, bool disableEncryption, bool enableLogger)
         {
-            throw new NotImplementedException("[logs]");
+            Logger.DisableEncryption = disableEncryption;
+            Logger.EnableLogger = enableLogger;
+            Logger.Debug($"Debug switches: radio {radioDebug}, UI tracking {uiTrackingDebug}, algorithm {algoDebug}, data protocol {dataProtocolDebug}, BLE {blesDebug}, calibration {calibrationDebug}, raw sensor data {rawSensorDataDebug}, sensor-on-mask {sensorOnMaskDebug}, encryption off {disableEncryption}, logger on {enableLogger}");
         }
 
+        /// <summary>
+        /// The log lines of each flush, while the GUI's enableLogger switch is on, go to the GUI.
+        /// </summary>
         void LogFromLogger(string message)
         {
-            throw new NotImplementedException("[logs]");
+            conn.SendMessageAsync(new ValueSet { { "Command", "Log" }, { "Description", message } });
         }
     }
 }
