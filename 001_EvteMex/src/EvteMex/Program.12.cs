@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Numerics;
 using System.Threading.Tasks;
 using Windows.Foundation.Collections;
 using HighResTimer;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using ZenmeTec;
 using ZenmeTec.Client;
 
@@ -114,7 +117,7 @@ namespace EvteMex
 
         // Textures
         bool _stopUploadTextureProcess;
-        string _customTextFileName = "";
+        internal static string _customTextFileName = "";
         static Dictionary<int, byte[]> TextureMap = new Dictionary<int, byte[]>();
 
         /// <summary>
@@ -499,24 +502,110 @@ namespace EvteMex
 
         // [textures]
 
+        /// <summary>
+        /// Reads one tactile-library file into jsonInfo and textureInfos: a JSON list of
+        /// TextureJSON entries, each with its values in "text" (comma-separated, as SendTexture
+        /// takes them). The entries must pass TextureUtils.CheckJson, the check of the Assets reader
+        /// LoadTextures(), an entry with a "text" counting as its file. Otherwise, or when the file
+        /// cannot be read, the GUI gets ErrorReadingFiles as from that reader, and the exception
+        /// goes on to the caller.
+        /// </summary>
         void ReadTextFromLocalFileFromSingleJson(string path)
         {
-            throw new NotImplementedException("[textures]");
+            try
+            {
+                List<JObject> entries = JsonConvert.DeserializeObject<List<JObject>>(File.ReadAllText(path));
+                List<TextureJSON> textures = entries.Select(entry => entry.ToObject<TextureJSON>()).ToList();
+                string[] fileNames = entries.Where(entry => entry["text"] != null).Select(entry => (string)entry["fileName"]).ToArray();
+                if (!TextureUtils.CheckJson(textures, fileNames))
+                {
+                    throw new InvalidDataException(path + " is not a valid texture list");
+                }
+                for (int i = 0; i < textures.Count; i++)
+                {
+                    jsonInfo.Add(textures[i]);
+                    textureInfos.Add(textures[i], (string)entries[i]["text"]);
+                }
+            }
+            catch (Exception)
+            {
+                InformGUI("ErrorReadingFiles");
+                throw;
+            }
         }
 
-        Task StartSingleTextureUploadFlow(bool overwriteAccepted)
+        /// <summary>
+        /// The upload after the single-texture memory check: the custom textures that the GUI
+        /// named (PropagateFileNameToProgram) are read again, as an upload takes the stored ones
+        /// out, and uploaded as OverwritingAccepted does. The check starts it only when nothing
+        /// would be overwritten or once the GUI accepted overwriting
+        /// (ClearTexturesWarningContinueSingle), so both upload.
+        /// </summary>
+        async Task StartSingleTextureUploadFlow(bool overwriteAccepted)
         {
-            throw new NotImplementedException("[textures]");
+            if (!await LoadCustomTextures())
+            {
+                Logger.Error("[TEXTURE UPLOAD]Error reading files");
+                _statusDevices.status = STATUS.initialized;
+                NotifyStatus();
+                return;
+            }
+            await LoadTextures(false);
         }
 
-        Task CheckSingleTextureMemory(bool flag)
+        /// <summary>
+        /// The memory check of the CheckSingleTextureMemory request: the custom textures that the
+        /// GUI named are read, then the device's texture map. When they would overwrite textures
+        /// there the GUI is warned (ShowTextUploadWarningWindow, answered by
+        /// ClearTexturesWarningContinueSingle or ClearTexturesWarningCancelSingle); otherwise the
+        /// upload starts.
+        /// </summary>
+        async Task CheckSingleTextureMemory(bool overwriteAccepted)
         {
-            throw new NotImplementedException("[textures]");
+            if (!await LoadCustomTextures())
+            {
+                Logger.Error("[TEXTURE UPLOAD]Error reading files");
+                _statusDevices.status = STATUS.initialized;
+                NotifyStatus();
+                return;
+            }
+            List<byte[]> responses = await donglePort.WritePackAndWaitResponseAsync("GetSingleTextureCleanMem", zenmeTecProtocol.RequestConfigParams(ConfigParam.sync), 1, 1000, 2000);
+            ZenmeTecResponse response = zenmeTecProtocol.ProcessResponseDataProtocol(responses[0], Constant.RESPONSE_CONFIG_PARAMS);
+            if (response.InteralError)
+            {
+                Logger.Error("[TEXTURE UPLOAD]Error on GetConfigParamsText Response!");
+                _statusDevices.status = STATUS.initialized;
+                NotifyStatus();
+            }
+            else if (CheckIfOverwritingTextures(response))
+            {
+                ShowTextUploadWarningWindow_Program();
+            }
+            else
+            {
+                await StartSingleTextureUploadFlow(overwriteAccepted);
+            }
         }
 
-        Task CheckClearTextureMemory(ValueSet message, bool warningAccepted = false)
+        /// <summary>
+        /// ClearTexture: the texture maps of the connected devices are read. While they hold
+        /// textures the GUI is warned first (ShowTextUploadWarningWindow, answered by
+        /// ClearTexturesWarningContinue, which comes back here with warningAccepted, or
+        /// ClearTexturesWarningCancel). Then the whole texture memory is erased and the maps are
+        /// read again.
+        /// </summary>
+        async Task CheckClearTextureMemory(ValueSet message, bool warningAccepted = false)
         {
-            throw new NotImplementedException("[textures]");
+            int nDevices = _statusDevices.GetNumberDeviceConnected();
+            await ReadConfigParamsTexture(nDevices);
+            if (!warningAccepted && TextureMap.Values.Any(map => map.Any(b => b != 0)))
+            {
+                ShowTextUploadWarningWindow_Program();
+                return;
+            }
+            byte[] erasedMap = new byte[HwConfigParams.ConfigParamLength(ConfigParam.sync)];
+            await donglePort.WritePackAndWaitResponseAsync("SetConfigParamText", zenmeTecProtocol.RequestSetParam(ConfigParam.sync, erasedMap), nDevices, 1000, 2000);
+            await ReadConfigParamsTexture(nDevices);
         }
 
         // [thimble]

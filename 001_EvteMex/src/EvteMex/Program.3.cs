@@ -656,7 +656,7 @@ internal partial class Program
 
         await ReadFromLocalFileAsync();
 
-        var customTextureItemsFromJson = await ReadCustomTextureItems();
+        var customTextureItemsFromJson = await LoadCustomTextureItems();
 
         var responsePacks = new List<byte[]>();
 
@@ -688,7 +688,8 @@ internal partial class Program
                 }
             }
 
-            // ReadCustomTextureItems always returns null, so this branch is skipped.
+            // LoadCustomTextureItems returns null while the file is empty, and this branch is then
+            // skipped.
             if (customTextureItemsFromJson != null && customTextureItemsFromJson.ContainsKey(macAddress))
             {
                 var item = customTextureItemsFromJson[macAddress].Find(item => item.Id == presentation);
@@ -752,7 +753,7 @@ internal partial class Program
             textureItemsByMacAddress.Add(macAddress, test2);
         }
 
-        await SaveTextureItems();
+        await SaveTextureItemsConfigurationToFile();
     }
 
     private async Task SaveTextureItems()

@@ -134,6 +134,8 @@ namespace EvteMex
             try
             {
                 Logger.Warning("[TEXTURE UPLOAD]Reading tactile library files - overwrite previous loaded texture map");
+                jsonInfo = new List<TextureJSON>();
+                textureInfos = new Dictionary<TextureJSON, string>();
                 string localFolder = System.AppDomain.CurrentDomain.BaseDirectory;
                 string jsonPath = Path.Combine(localFolder, "output.json");
                 if (File.Exists(jsonPath))
@@ -233,7 +235,7 @@ namespace EvteMex
             }
             else
             {
-                if (!await ReadCustomTextFromLocalFileAsync())
+                if (!await LoadCustomTextures())
                 {
                     Logger.Error("[TEXTURE UPLOAD]Error reading files");
                     _statusDevices.status = STATUS.initialized;

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Windows.Storage;
 using ZenmeTec;
 
 namespace EvteMex
@@ -52,18 +56,45 @@ namespace EvteMex
     }
 
     /// <summary>
-    /// Files of the custom textures.
+    /// Files of the custom textures in the local folder: the custom ZIP that the GUI named
+    /// (Program.LoadCustomTextures reads it whole) and custom_texture_items.json
+    /// (Program.SaveTextureItemsConfigurationToFile writes it too).
     /// </summary>
     public static class QuatelinFileManager
     {
+        /// <summary>
+        /// The texture list of the custom ZIP, its first .json entry as LoadCustomTextures takes
+        /// it; null when it cannot be read.
+        /// </summary>
         public static List<TextureJSON> DecodeCustomTextureJSON()
         {
-            throw new NotImplementedException("[textures]");
+            try
+            {
+                using ZipArchive archive = ZipFile.OpenRead(Path.Combine(ApplicationData.Current.LocalFolder.Path, Program._customTextFileName));
+                ZipArchiveEntry entry = archive.Entries.First(e => e.FullName.EndsWith(".json", StringComparison.OrdinalIgnoreCase));
+                using StreamReader reader = new StreamReader(entry.Open());
+                return JsonConvert.DeserializeObject<List<TextureJSON>>(reader.ReadToEnd());
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
+        /// <summary>
+        /// Writes custom_texture_items.json in the local folder; false when it cannot.
+        /// </summary>
         public static bool SaveCustomTextureItemsJSON(string serialized)
         {
-            throw new NotImplementedException("[textures]");
+            try
+            {
+                File.WriteAllText(Path.Combine(ApplicationData.Current.LocalFolder.Path, "custom_texture_items.json"), serialized);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
     }
 
