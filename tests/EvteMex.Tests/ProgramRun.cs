@@ -10,7 +10,8 @@ namespace EvteMex.Tests
     /// <summary>
     /// Runs the built program (Mock configuration) as its own process, the way the README starts
     /// it: GUI requests go in as JSON lines on standard input, "@GUI" lines come back on standard
-    /// output. Each run gets a fresh data folder.
+    /// output. Each run gets a fresh data folder; like the README's start command it runs in the
+    /// checkout, with the checkout's stubs/ first on its PATH.
     /// </summary>
     sealed class ProgramRun : IDisposable
     {
@@ -22,14 +23,17 @@ namespace EvteMex.Tests
 
         public ProgramRun()
         {
+            string checkout = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
             var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "EvteMex.dll"))
             {
+                WorkingDirectory = checkout,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
             };
             start.Environment["EVTEMEX_DATA"] = DataFolder;
+            start.Environment["PATH"] = Path.Combine(checkout, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             process = Process.Start(start);
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
             process.ErrorDataReceived += (s, e) => { if (e.Data != null) lines.Add("stderr: " + e.Data); };
