@@ -1,16 +1,19 @@
 namespace EvteMex
 {
     /// <summary>
-    /// Running mode. Both "ChangeRunningMode" handlers set it from the same GUI int (0 or 1):
-    /// Program.cs casts it (wireless/wired), Program.6.cs maps it (TRACKED/UNTRACKED). The
-    /// names are aliases so one int gives one value in both handlers.
+    /// Running mode, set by the two "ChangeRunningMode" handlers. Program.cs casts the GUI's int:
+    /// 0 wireless, 1 wired, which the dongle requests of Program.cs read. Program.6.cs maps its
+    /// int by name (0 TRACKED, any other UNTRACKED), which a session Start reads: it sets tracking
+    /// up again only in UNTRACKED. The four values differ, so that the wired dongle does not read
+    /// as UNTRACKED at a session start; both handlers write one field, so after Program.6.cs's
+    /// the mode is neither wireless nor wired.
     /// </summary>
     public enum RUNNING_MODE
     {
         wireless = 0,
-        TRACKED = wireless,
         wired = 1,
-        UNTRACKED = wired
+        TRACKED = 2,
+        UNTRACKED = 3
     }
 
     /// <summary>

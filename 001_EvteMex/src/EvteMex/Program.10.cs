@@ -66,7 +66,7 @@ namespace EvteMex
       return false;
     }
 
-    private async static Task<bool> SendDevicesStatusAsync()
+    internal async static Task<bool> SendDevicesStatusAsync()
     {
       // The status is serialized before sending, so the message carries the status as it was at
       // this moment.

@@ -2,6 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+#if MOCK
+using EvteMex.Mock;
+#else
+using System.IO.Ports;
+#endif
 using ZenmeTec;
 
 namespace EvteMex
@@ -11,9 +16,31 @@ namespace EvteMex
     /// </summary>
     public static class ClientBlePlugin
     {
+        /// <summary>
+        /// True when Program's dongle is open and answered the firmware request. A dongle that is
+        /// not open is looked for first: it is opened, as a BLE dongle, on the first serial port
+        /// that answers; a port that opens but does not answer is closed again.
+        /// </summary>
         public static bool Initializez()
         {
-            throw new NotImplementedException("[wired]");
+            Dongle dongle = Program.donglePort;
+            foreach (string portName in SerialPort.GetPortNames())
+            {
+                if (dongle.IsOpen)
+                {
+                    break;
+                }
+                try
+                {
+                    dongle.Open(portName, DongleType.Ble).GetAwaiter().GetResult();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Debug($"No dongle on {portName}: {ex.Message}");
+                    dongle.Close();
+                }
+            }
+            return dongle.IsOpen && !string.IsNullOrEmpty(dongle.FirmwareVersion);
         }
     }
 

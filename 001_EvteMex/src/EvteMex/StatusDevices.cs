@@ -55,9 +55,14 @@ namespace EvteMex
             throw new NotImplementedException("[session]");
         }
 
+        /// <summary>
+        /// Sends the status with its devices (connection flags, pairing mode) to the GUI as
+        /// StatusInfo, through Program.SendDevicesStatusAsync, which sends Program's status: the
+        /// one this is called on.
+        /// </summary>
         public void NotifyDevicesFound()
         {
-            throw new NotImplementedException("[wired]");
+            _ = Program.SendDevicesStatusAsync();
         }
 
         /// <summary>
@@ -155,10 +160,12 @@ namespace EvteMex
             public bool isMasterEepromPresent { get; set; }
             public bool isSlave1EepromPresent { get; set; }
             public bool isSlave2EepromPresent { get; set; }
+            /// <summary>The dongle is in pairing mode for this device (set by the wired start).</summary>
+            public bool donglePairingMode { get; set; }
 
             public void UpdateDonglePairingMode(bool pairingMode)
             {
-                throw new NotImplementedException("[wired]");
+                donglePairingMode = pairingMode;
             }
 
             /// <summary>
@@ -218,7 +225,8 @@ namespace EvteMex
                     && isSlave2ThimbleWrong == other.isSlave2ThimbleWrong
                     && isMasterEepromPresent == other.isMasterEepromPresent
                     && isSlave1EepromPresent == other.isSlave1EepromPresent
-                    && isSlave2EepromPresent == other.isSlave2EepromPresent;
+                    && isSlave2EepromPresent == other.isSlave2EepromPresent
+                    && donglePairingMode == other.donglePairingMode;
             }
 
             public override int GetHashCode()
@@ -238,6 +246,7 @@ namespace EvteMex
                 hash.Add(isMasterEepromPresent);
                 hash.Add(isSlave1EepromPresent);
                 hash.Add(isSlave2EepromPresent);
+                hash.Add(donglePairingMode);
                 return hash.ToHashCode();
             }
 

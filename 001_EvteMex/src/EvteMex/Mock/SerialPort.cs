@@ -7,9 +7,10 @@ namespace EvteMex.Mock
 {
     /// <summary>
     /// The project's simulated dongle for the Mock build configuration (define MOCK): it stands in
-    /// for System.IO.Ports.SerialPort in ZenmeTec.Dongle and Program.6.cs. Port "COM3" reaches
-    /// SimulatedDongle.Instance and its two devices; written bytes go to that firmware, its
-    /// replies are queued here and announced with DataReceived from the port's own thread.
+    /// for System.IO.Ports.SerialPort in ZenmeTec.Dongle and Program.6.cs. Port "COM3", and the
+    /// wired gateway's port Constant.UI_COM_PORT, reach SimulatedDongle.Instance and its two
+    /// devices (one port at a time); written bytes go to that firmware, its replies are queued
+    /// here and announced with DataReceived from the port's own thread.
     /// </summary>
     internal class SerialPort
     {
@@ -54,7 +55,7 @@ namespace EvteMex.Mock
                 throw new InvalidOperationException("The port is already open.");
             }
             // What System.IO.Ports throws on Windows for a port name that does not exist.
-            if (PortName != SimulatedDongle.PortName)
+            if (PortName != SimulatedDongle.PortName && PortName != Constant.UI_COM_PORT)
             {
                 throw new IOException($"The port '{PortName}' does not exist.");
             }

@@ -1,0 +1,91 @@
+using EvteMex.Mock;
+using Xunit;
+using ZenmeTec;
+
+namespace EvteMex.Tests
+{
+    /// <summary>
+    /// The running modes and the BLE start, through the program on the simulated dongle, which
+    /// also answers as the wired gateway on port COM_UI.
+    /// </summary>
+    public class WiredJobsTests
+    {
+        const string Open = "{\"Command\":\"SetDonglePort\",\"PortName\":\"COM3\",\"Type\":1}";
+        const string Devices = "\"Devices\":[\"00:00:00:00:00:00\",\"01:01:01:01:01:01\"]";
+
+        static string Gui(string command, string keys = "") =>
+            "{\"password\":\"" + ProgramRun.Password + "\",\"command\":\"" + command + "\"" + (keys == "" ? "" : "," + keys) + "}";
+
+        static int Count(string text, string part) => text.Split(part).Length - 1;
+
+        /// <summary>
+        /// The wired start reports the devices before it opens the gateway: a first start finds none
+        /// linked, a start after the GUI connected them finds both.
+        /// </summary>
+        [Fact(Skip = "ChangeRunningMode stops the device first: StopDevice throws in Bracelet.ResetActuation and SendBytesActToDongle ([actuation]) and InitializeBuffers ([session])")]
+        public void TheWiredStartOpensTheGatewayAndReportsItsDevices()
+        {
+            using var run = new ProgramRun();
+            // A dongle is open, as the stop of the mode change needs one.
+            run.Reply(Open);
+            run.Send(Gui("ChangeRunningMode", "\"runningMode\":1"));
+            run.WaitFor(l => l.Contains("New runningMode: wired"));
+
+            run.Send(Gui("BLEAppStart"));
+            string found = run.Message("StatusInfo");
+            Assert.Equal(2, Count(found, "\\\"donglePairingMode\\\":true"));
+            Assert.Equal(2, Count(found, "\\\"wiredConnected\\\":false"));
+            // The gateway's port opens twice, then its two devices are linked.
+            int linked = 0;
+            run.WaitFor(l => l.Contains("[RES]     SelectDeviceToConnect") && ++linked == 2);
+            Assert.Contains("\"Type\":\"UI\",\"PortName\":\"COM_UI\"", run.Reply("{\"Command\":\"SetDonglePort\",\"PortName\":\"COM_UI\",\"Type\":1}"));
+
+            run.Send(Gui("BLEConnDev", Devices));
+            run.WaitFor(l => l.Contains("second device: connected 01:01:01:01:01:01"));
+            run.WaitFor(l => l.Contains("[RES]     BleScanEnable_OFF"));
+            run.Send(Gui("UI_CHECK_AGAIN"));
+            run.WaitFor(l => l.Contains("[RES]     [GET DEVICE STATUS]"));
+
+            run.Send(Gui("BLEAppStart"));
+            Assert.Equal(2, Count(run.Message("StatusInfo"), "\\\"wiredConnected\\\":true"));
+        }
+
+        /// <summary>
+        /// The BLE start finds the dongle and opens it; its firmware is the packaged one, so no
+        /// update starts (an older one does: UpdateJobsTests).
+        /// </summary>
+        [Fact]
+        public void TheWirelessStartOpensTheDongleAndChecksItsFirmware()
+        {
+            using var run = new ProgramRun();
+            run.Send(Gui("BLEAppStart"));
+            run.WaitFor(l => l.Contains("Dongle firmware 2.15, packaged firmware 2.15"));
+            run.Send(Gui("ChangeRunningMode", "\"runningMode\":0"));
+            run.Send(Gui("BLEAppStart"));
+            run.WaitFor(l => l.Contains("Dongle firmware 2.15, packaged firmware 2.15"));
+
+            // Opened by the BLE start, as a BLE dongle: the request finds it open.
+            Assert.Contains("\"Type\":\"Ble\",\"PortName\":\"COM3\"", run.Reply(Open));
+        }
+
+        /// <summary>
+        /// While the simulated dongle's port is held elsewhere no port answers: the BLE start
+        /// fails (BLEAppStart then resets the dongle) and leaves the program's dongle closed.
+        /// </summary>
+        [Fact]
+        public async Task TheWirelessStartFailsWithoutADongle()
+        {
+            var holder = new Dongle();
+            await holder.Open(SimulatedDongle.PortName, DongleType.USB);
+            try
+            {
+                Assert.False(ClientBlePlugin.Initializez());
+                Assert.False(Program.donglePort.IsOpen);
+            }
+            finally
+            {
+                holder.Close();
+            }
+        }
+    }
+}
