@@ -6,6 +6,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Windows.Storage;
+#if MOCK
+using EvteMex.Mock;
+#else
+using System.IO.Ports;
+#endif
 using ZenmeTec;
 
 namespace EvteMex
@@ -15,9 +20,31 @@ namespace EvteMex
     /// </summary>
     public static class ClientBlePlugin
     {
+        /// <summary>
+        /// True when Program's dongle is open and answered the firmware request. A dongle that is
+        /// not open is looked for first: it is opened, as a BLE dongle, on the first serial port
+        /// that answers; a port that opens but does not answer is closed again.
+        /// </summary>
         public static bool Initializez()
         {
-            throw new NotImplementedException("[wired]");
+            Dongle dongle = Program.donglePort;
+            foreach (string portName in SerialPort.GetPortNames())
+            {
+                if (dongle.IsOpen)
+                {
+                    break;
+                }
+                try
+                {
+                    dongle.Open(portName, DongleType.Ble).GetAwaiter().GetResult();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Debug($"No dongle on {portName}: {ex.Message}");
+                    dongle.Close();
+                }
+            }
+            return dongle.IsOpen && !string.IsNullOrEmpty(dongle.FirmwareVersion);
         }
     }
 
