@@ -304,9 +304,13 @@ namespace ZenmeTec
             return toMin + (value - fromMin) * (toMax - toMin) / (fromMax - fromMin);
         }
 
+        /// <summary>
+        /// The tracking text for the client SDK (QuatelinTracking.LogTrackingString: type prefix,
+        /// data, "~") in ASCII.
+        /// </summary>
         public static byte[] ComposeTrackingMessage(string trackingData, TRACKING_ALGO_MODE algoMode, EvteMex.TRACKING_CLIENT_VERSION client)
         {
-            throw new NotImplementedException("[session]");
+            return Encoding.ASCII.GetBytes(EvteMex.QuatelinTracking.LogTrackingString(trackingData, algoMode, client));
         }
 
         public static byte[] ComposeCalibrationMessage(HAND_SIDE handSide, string messageType, int value)

@@ -20,7 +20,8 @@ namespace EvteMex.Tests
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();
         public readonly List<string> Seen = new List<string>();
 
-        public ProgramRun()
+        /// <param name="environment">"NAME=value" settings of the program's environment.</param>
+        public ProgramRun(params string[] environment)
         {
             var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "EvteMex.dll"))
             {
@@ -30,6 +31,8 @@ namespace EvteMex.Tests
                 UseShellExecute = false,
             };
             start.Environment["EVTEMEX_DATA"] = DataFolder;
+            foreach (string[] setting in environment.Select(e => e.Split('=', 2)))
+                start.Environment[setting[0]] = setting[1];
             process = Process.Start(start);
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
             process.ErrorDataReceived += (s, e) => { if (e.Data != null) lines.Add("stderr: " + e.Data); };

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using ZenmeTec;
 
 namespace EvteMex
@@ -89,9 +90,20 @@ namespace EvteMex
             sensorSlave2 = new ThimbleStatusResponse();
         }
 
+        /// <summary>
+        /// One Device per actuation point: thumb, index, middle, palm.
+        /// </summary>
+        public Device[] Devices { get; } = Enum.GetValues<ACTUATION_POINT>().Select(point => new Device(point)).ToArray();
+
+        /// <summary>
+        /// Every actuation point back to its zero actuation (Device.Reset).
+        /// </summary>
         public void ResetActuation()
         {
-            throw new NotImplementedException("[actuation]");
+            foreach (Device device in Devices)
+            {
+                device.Reset();
+            }
         }
 
         public void UpdateForceModelLoop(MODE_LOOP modeLoop)

@@ -380,24 +380,53 @@ namespace EvteMex
 
         // [session]
 
+        /// <summary>
+        /// Empties the algorithm output queues (right then left, the order StopDevice locks them
+        /// in) and sizes the packs sent to the client for the desired client.
+        /// </summary>
         static void InitializeBuffers()
         {
-            throw new NotImplementedException("[session]");
+            lock (algo_outputs_dx)
+            {
+                lock (algo_outputs_sx)
+                {
+                    algo_outputs_dx.Clear();
+                    algo_outputs_sx.Clear();
+                }
+            }
+            QuatelinTracking.InitializeTrackingDATA(_desiredClient);
         }
 
+        /// <summary>
+        /// The client's track type names the tracking client, by name or number as
+        /// ChangeTrackingClient takes it (e.g. "1" or "TYPE1"); any other text leaves it.
+        /// </summary>
         void ProcessClientParams(string trackType)
         {
-            throw new NotImplementedException("[session]");
+            if (Enum.TryParse(trackType, out TRACKING_CLIENT_VERSION client))
+            {
+                _desiredClient = client;
+            }
         }
 
+        /// <summary>
+        /// The activation starts the session on the connected devices.
+        /// </summary>
         Task StartPerch()
         {
-            throw new NotImplementedException("[session]");
+            InitializeBuffers();
+            StartDevice();
+            return Task.CompletedTask;
         }
 
-        Task<bool> ReadSensorOnMask()
+        /// <summary>
+        /// Reads the sensor-on-mask param of the connected devices; handleSensorOnMaskResponse
+        /// takes each reply into rawSensorOnMaskActive, which is returned.
+        /// </summary>
+        async Task<bool> ReadSensorOnMask()
         {
-            throw new NotImplementedException("[session]");
+            await donglePort.ReadParam(ConfigParam.SENSOR_ON_MASK, _statusDevices.GetNumberDeviceConnected());
+            return rawSensorOnMaskActive;
         }
 
         /// <summary>
@@ -425,6 +454,11 @@ namespace EvteMex
 
         void Timer_Elapsed_SendTrackingToClient(object sender, HighResolutionTimerElapsedEventArgs e)
         {
+            // Only the remote algorithm queues outputs: with none queued there is nothing to send.
+            if (algo_outputs_dx.Count == 0 && algo_outputs_sx.Count == 0)
+            {
+                return;
+            }
             throw new NotImplementedException("[algo]");
         }
 
@@ -445,9 +479,16 @@ namespace EvteMex
             throw new NotImplementedException("[actuation]");
         }
 
+        /// <summary>
+        /// Queues the current actuation bytes for the actuation timer
+        /// (Timer_Elapsed_SendActuationsToDongle), which writes them while a session runs.
+        /// </summary>
         static void SendBytesActToDongle()
         {
-            throw new NotImplementedException("[actuation]");
+            lock (queue)
+            {
+                queue.AddLast(actBytesToSend);
+            }
         }
 
         Bracelet GetLeftBracelet()

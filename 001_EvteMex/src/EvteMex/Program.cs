@@ -1560,7 +1560,7 @@ namespace EvteMex
         private void handleTrackingMessage(System.Object sender, DongleMessageReceivedEventArgs e)
         {
             // it's a tracking pack
-            if (_trackingAlgoMode != TRACKING_ALGO_MODE.remote || _statusDevices.status != STATUS.activated)
+            if (_statusDevices.status != STATUS.activated)
             {
                 return;
             }
@@ -1635,15 +1635,15 @@ namespace EvteMex
             if (device == 0 || device == 1)
             {
 
-                // condition is true when the pack comes from the bracelet assigned to the left
-                // hand. It is passed on as the side flag.
+                // condition is true when the pack comes from the bracelet assigned to the right
+                // hand. It is passed on as the isRight side flag.
                 if (device == firstBracelet.DeviceID)
                 {
-                    condition = (firstBracelet.handSide == HAND_SIDE.left);
+                    condition = (firstBracelet.handSide == HAND_SIDE.right);
                 }
                 else if (device == secondBracelet.DeviceID)
                 {
-                    condition = (secondBracelet.handSide == HAND_SIDE.left);
+                    condition = (secondBracelet.handSide == HAND_SIDE.right);
                 }
 
 

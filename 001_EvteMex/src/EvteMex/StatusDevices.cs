@@ -45,14 +45,27 @@ namespace EvteMex
             nrOfDevicesConnected = GetNumberDeviceConnected();
         }
 
-        public bool BraceletHasDevices(bool isLeftHand)
+        /// <summary>
+        /// Whether the bracelet worn on that hand is connected with at least one thimble; the
+        /// first device is the first bracelet's, on the side Program gave it.
+        /// </summary>
+        public bool BraceletHasDevices(bool isRightHand)
         {
-            throw new NotImplementedException("[session]");
+            Device device = (Program.firstBracelet.handSide == HAND_SIDE.right) == isRightHand ? firstDevice : secondDevice;
+            return device.isConnected && (device.isMasterConnected || device.isSlave1Connected || device.isSlave2Connected);
         }
 
+        /// <summary>
+        /// Which devices the activation found connected, as the end of "CheckPairedDevices...":
+        /// "Both", "First", "Second" or "None".
+        /// </summary>
         public string SetActivationStatus()
         {
-            throw new NotImplementedException("[session]");
+            if (firstDevice.isConnected && secondDevice.isConnected)
+                return "Both";
+            if (firstDevice.isConnected)
+                return "First";
+            return secondDevice.isConnected ? "Second" : "None";
         }
 
         public void NotifyDevicesFound()

@@ -10,7 +10,7 @@ namespace EvteMex.Mock
     /// One device of the simulated dongle: master, slave 1 and slave 2 thimbles and the control
     /// unit, with their config parameters, status flags, tracking stream and texture upload.
     /// </summary>
-    internal class SimulatedDevice
+    internal partial class SimulatedDevice
     {
         private const int SAMPLE_SIZE = 53;
         private const int SAMPLES_PER_PACK = 2;
@@ -36,8 +36,8 @@ namespace EvteMex.Mock
 
         private readonly Dictionary<ConfigParam, byte[]> parameters;
         // Battery %, F1, F2 of master, slave 1, slave 2: charge detected on the master, sensor
-        // id = thimble, EEPROM found and calibrated.
-        private readonly byte[] status = { 80, 0x01, 0x50, 80, 0x40, 0x50, 80, 0x80, 0x50 };
+        // id = thimble, EEPROM found and calibrated; EVTEMEX_SIM_THIMBLES gives others.
+        private readonly byte[] status = FromEnvironment("EVTEMEX_SIM_THIMBLES") ?? new byte[] { 80, 0x01, 0x50, 80, 0x40, 0x50, 80, 0x80, 0x50 };
         private byte bsc;
         private int textureId = -1;
         private int texturePacksExpected;
@@ -151,11 +151,11 @@ namespace EvteMex.Mock
         }
 
         /// <summary>
-        /// Tracking DATA: [id, samples, diagnostic mask 0, samples × 53 bytes].
+        /// Tracking DATA: [id, samples, diagnostic mask, samples × 53 bytes].
         /// </summary>
         internal byte[] TrackingPack()
         {
-            var pack = new List<byte> { Id, SAMPLES_PER_PACK, 0 };
+            var pack = new List<byte> { Id, SAMPLES_PER_PACK, diagnostic };
             for (int i = 0; i < SAMPLES_PER_PACK; i++)
             {
                 pack.AddRange(Sample());
@@ -185,10 +185,11 @@ namespace EvteMex.Mock
                     fingerValue = 255;
                     incr = -incr;
                 }
-                // [closure, sensing lo, hi] for master, slave 1, slave 2, control unit, then 0xFF.
+                // [closure, sensing lo, hi] for master, slave 1, slave 2, control unit, then 0xFF;
+                // the closures are the ramp value divided by 1, 2, 3 and 4.
                 for (int b = 0; b < 4; b++)
                 {
-                    s[3 * b] = (byte)fingerValue;
+                    s[3 * b] = (byte)(fingerValue / (b + 1));
                     Put16(s, 3 * b + 1, 2000);
                 }
                 for (int i = 12; i < SAMPLE_SIZE; i++)
