@@ -21,8 +21,11 @@ namespace EvteMex.Tests
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();
         public readonly List<string> Seen = new List<string>();
 
+        /// <param name="environment">"NAME=value" settings of the program's environment.</param>
+        public ProgramRun(params string[] environment) : this(null, environment) { }
+
         /// <param name="prepare">Fills the data folder before the program starts.</param>
-        public ProgramRun(Action<string> prepare = null)
+        public ProgramRun(Action<string> prepare, params string[] environment)
         {
             prepare?.Invoke(DataFolder);
             string checkout = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
@@ -36,6 +39,8 @@ namespace EvteMex.Tests
             };
             start.Environment["EVTEMEX_DATA"] = DataFolder;
             start.Environment["PATH"] = Path.Combine(checkout, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+            foreach (string[] setting in environment.Select(e => e.Split('=', 2)))
+                start.Environment[setting[0]] = setting[1];
             process = Process.Start(start);
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
             process.ErrorDataReceived += (s, e) => { if (e.Data != null) lines.Add("stderr: " + e.Data); };
