@@ -139,8 +139,7 @@ namespace EvteMex.Tests
             // A serial number "TK…" makes a device a TouchKey, as read when it connects; the
             // remote mode forwards its blocks.
             Assert.Equal(Ok, run.Reply("{\"Command\":\"SetSerialNumber\",\"Value\":\"TK-SIM-0000-0000-0A\"}"));
-            // The write goes to every device; the second bracelet's outcome ends it.
-            run.WaitFor(l => l.Contains("Serial Number second bracelet"));
+            Assert.Contains("\"Value\":\"Success\"", run.Message("SetSerialOutcome"));
             Assert.Equal(Ok, run.Reply("{\"Command\":\"ReleaseAllDevices\"}"));
             Connect(run, First);
             Assert.Equal(Ok, run.Reply("{\"Command\":\"SetTrackingAlgoMode\",\"AlgoMode\":1}"));
