@@ -22,7 +22,7 @@ namespace EvteMex.Tests
         /// The wired start reports the devices before it opens the gateway: a first start finds none
         /// linked, a start after the GUI connected them finds both.
         /// </summary>
-        [Fact(Skip = "ChangeRunningMode stops the device first: StopDevice throws in Bracelet.ResetActuation and SendBytesActToDongle ([actuation]) and InitializeBuffers ([session])")]
+        [Fact]
         public void TheWiredStartOpensTheGatewayAndReportsItsDevices()
         {
             using var run = new ProgramRun();
