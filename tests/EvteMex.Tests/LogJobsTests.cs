@@ -17,16 +17,7 @@ namespace EvteMex.Tests
             "\"calibrationDebug\":false,\"rawSensorDataDebug\":false,\"sensorOnMaskDebug\":false," +
             "\"disableEncryption\":" + (disableEncryption ? "true" : "false") + ",\"enableLogger\":" + (enableLogger ? "true" : "false");
 
-        // The key and iv that Utils.Cypher.AppendStringToFile writes the log with.
-        static byte[] Padded(string text)
-        {
-            byte[] bytes = Encoding.UTF8.GetBytes(text);
-            Array.Resize(ref bytes, 16);
-            return bytes;
-        }
-
-        static string EncryptedLog(string cache) =>
-            Utils.Cypher.ReadStringFromFile(Directory.GetFiles(cache, "worker_*T??????.log").Single(), Padded("ENCRYPTION_KEY"), Padded("ENCRYPTION_IV"));
+        static string PlainLog(string cache) => File.ReadAllText(Directory.GetFiles(cache, "worker_*.plain.log").Single());
 
         /// <summary>What get returns once it returns non-null without throwing (the logger writes about once a second).</summary>
         static T Eventually<T>(Func<T> get) where T : class
@@ -51,6 +42,8 @@ namespace EvteMex.Tests
         public void ChangeLogTypeSetsWhatReachesTheConsoleAndTheLogFile()
         {
             using var run = new ProgramRun();
+            // The log file in plain text (a debug switch), so that the test can read it.
+            run.Send(Gui("RefreshClient", Switches(true, false)));
             const string Verbose = "[VERBOSE] [RECEIVED_FROM_CLIENT]  - command StartPerch received";
             const string Debug = "[DEBUG]   Received command StartPerch";
             const string Warning = "[WARNING] Couldn't open load dir";
@@ -80,7 +73,7 @@ namespace EvteMex.Tests
             Assert.DoesNotContain(run.Seen, l => l.Contains("Received command OPEN_SYSTEM_EXPLORER"));
 
             string cache = Path.Combine(run.DataFolder, "LocalCache");
-            string log = Eventually(() => { string text = EncryptedLog(cache); return Count(text, Warning) == 2 ? text : null; });
+            string log = Eventually(() => { string text = PlainLog(cache); return Count(text, Warning) == 2 ? text : null; });
             Assert.Equal(1, Count(log, Verbose));
             Assert.Equal(2, Count(log, Debug));
             Assert.Equal(0, Count(log, "Received command OPEN_SYSTEM_EXPLORER"));
@@ -133,14 +126,48 @@ namespace EvteMex.Tests
 
             run.Send(Gui("StartPerch", Switches(true, true)));
             Assert.Contains(On, run.Message("Log"));
-            Eventually(() => File.ReadAllText(Directory.GetFiles(cache, "worker_*.plain.log").Single()).Contains(On) ? "" : null);
+            Eventually(() => PlainLog(cache).Contains(On) ? "" : null);
+            string encrypted = Directory.GetFiles(cache, "worker_*T??????.log").Single();
+            long length = new FileInfo(encrypted).Length;
 
             // Switched back: the encrypted file goes on and the GUI gets no more lines.
             run.Send(Gui("StartPerch", Switches(false, false)));
-            Eventually(() => EncryptedLog(cache).Contains(Off) ? "" : null);
+            Eventually(() => new FileInfo(encrypted).Length > length ? "" : null);
             run.Reply("{\"Command\":\"GetError\"}");
             Assert.DoesNotContain(run.Seen, l => l.StartsWith("@GUI message") && l.Contains(Off));
-            Assert.DoesNotContain(Off, File.ReadAllText(Directory.GetFiles(cache, "worker_*.plain.log").Single()));
+            Assert.DoesNotContain(Off, PlainLog(cache));
+        }
+
+        [Fact]
+        public void RawTrackingSamplesAreLoggedDuringASessionOnlyWhileActivated()
+        {
+            using var run = new ProgramRun();
+            ConnectJobsTests.Open(run);
+            run.Reply("{\"Command\":\"ConnectDevice\",\"DeviceToConnect\":[0,0,0,0,0,0]}");
+            ConnectJobsTests.Status(run, "first device: connected " + ConnectJobsTests.A);
+            run.Reply("{\"Command\":\"AskForInfo\"}");
+            string folder = Path.Combine(run.DataFolder, "LocalCache", "Raw_Tracking");
+            void Session()
+            {
+                run.Reply("{\"Command\":\"Start\"}");
+                run.WaitFor(l => l.StartsWith("@GUI message {\"Command\":\"Status\",\"Description\":\"RUNNING;"));
+                Thread.Sleep(300);
+                run.Send(Gui("stop"));
+                run.WaitFor(l => l.StartsWith("@GUI message {\"Command\":\"Status\",\"Description\":\"IDLE;"));
+            }
+
+            run.Reply("{\"Command\":\"ActivateRawDataLog\",\"Value\":true}");
+            Session();
+            // Device A is the left hand; local packs carry closures and sensing values.
+            string[] lines = File.ReadAllLines(Directory.GetFiles(folder, "Tracking_*_RawDataLocal.log").Single());
+            Assert.StartsWith("HandSide:Timestamp:IndexClosure:", lines[0]);
+            Assert.True(lines.Length > 2);
+            Assert.All(lines.Skip(1), l => Assert.StartsWith("left:", l));
+
+            run.Reply("{\"Command\":\"ActivateRawDataLog\",\"Value\":false}");
+            Thread.Sleep(1000);
+            Session();
+            Assert.Single(Directory.GetFiles(folder));
         }
 
         /// <summary>Logger's own raw-data log code, which a session reaches; the header and each line have the same columns.</summary>

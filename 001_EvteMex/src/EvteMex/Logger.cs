@@ -58,7 +58,7 @@ namespace EvteMex
 
         public static async Task Initialize()
         {
-            FileManagment.DeleteDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "QUATELIN"));
+            FileManagment.DeleteDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\QUATELIN\");
 
 
             storageFolder = ApplicationData.Current.LocalCacheFolder;
