@@ -106,24 +106,40 @@ namespace EvteMex
             }
         }
 
+        /// <summary>
+        /// Force range of every actuation point (Device.UpdateForceModeLoop); it applies from the
+        /// next force set.
+        /// </summary>
         public void UpdateForceModelLoop(MODE_LOOP modeLoop)
         {
-            throw new NotImplementedException("[actuation]");
+            foreach (Device device in Devices)
+            {
+                device.UpdateForceModeLoop(modeLoop);
+            }
         }
 
+        /// <summary>
+        /// Temperature range of every actuation point (Device.UpdateTemperatureModeLoop); it
+        /// applies from the next temperature set.
+        /// </summary>
         public void UpdateTemperatureLoop(MODE_LOOP modeLoop)
         {
-            throw new NotImplementedException("[actuation]");
+            foreach (Device device in Devices)
+            {
+                device.UpdateTemperatureModeLoop(modeLoop);
+            }
         }
 
+        /// <summary>The actuation points' Device.dataToString, thumb to palm, one after another.</summary>
         public string dataToString()
         {
-            throw new NotImplementedException("[actuation]");
+            return string.Concat(Devices.Select(device => device.dataToString()));
         }
 
+        /// <summary>The actuation points' Device.dataToBin, thumb to palm: 8 bytes each.</summary>
         public byte[] dataToBin()
         {
-            throw new NotImplementedException("[actuation]");
+            return Devices.SelectMany(device => device.dataToBin()).ToArray();
         }
     }
 }

@@ -162,14 +162,14 @@ namespace EvteMex
                         return;
                     if (splitMsg.Length == 11)
                     {
-                        setForce(splitMsg[1], splitMsg[2], splitMsg[3], splitMsg[9], "");
-                        setTemperature(splitMsg[4], splitMsg[9], "");
+                        setForce(splitMsg[1], splitMsg[2], splitMsg[3], splitMsg[10], "");
+                        setTemperature(splitMsg[4], splitMsg[10], "");
                         setTexture(splitMsg[5], splitMsg[6], splitMsg[7], splitMsg[8], splitMsg[9], splitMsg[10], "");
                     }
                     else
                     {
-                        setForce(splitMsg[1], splitMsg[2], splitMsg[3], splitMsg[9], splitMsg[10]);
-                        setTemperature(splitMsg[4], splitMsg[9], splitMsg[10]);
+                        setForce(splitMsg[1], splitMsg[2], splitMsg[3], splitMsg[10], splitMsg[11]);
+                        setTemperature(splitMsg[4], splitMsg[10], splitMsg[11]);
                         setTexture(splitMsg[5], splitMsg[6], splitMsg[7], splitMsg[8], splitMsg[9], splitMsg[10], splitMsg[11]);
                     }
                     break;

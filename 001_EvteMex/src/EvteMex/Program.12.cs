@@ -99,7 +99,7 @@ namespace EvteMex
             .ToArray();
         static byte[] actBytesToSend = nullPacket;
         static LinkedList<byte[]> queue = new LinkedList<byte[]>();
-        DebugInfoUI debugInfoUI = new DebugInfoUI();
+        static DebugInfoUI debugInfoUI = new DebugInfoUI();
 
         // Errors and counters
         /// <summary>
@@ -465,46 +465,125 @@ namespace EvteMex
 
         // [actuation]
 
+        /// <summary>
+        /// Force of the hand's actuation points (fx, fy, fz, each 0..1 of the loop's force range).
+        /// </summary>
         static void setForce(string fx, string fy, string fz, string handSide, string extra = "")
         {
-            throw new NotImplementedException("[actuation]");
-        }
-
-        static void setTemperature(string temperature, string handSide, string extra = "")
-        {
-            throw new NotImplementedException("[actuation]");
-        }
-
-        static void setTexture(string textureId, string vx, string vy, string vz, string volume, string handSide, string extra = "")
-        {
-            throw new NotImplementedException("[actuation]");
+            Actuate(handSide, extra, (device, finger) =>
+            {
+                device.force = new[] { Utils.ParseFloat(fx), Utils.ParseFloat(fy), Utils.ParseFloat(fz) };
+                finger.force = new DebugInfoUI.DebugForce(device.force[0], device.force[1], device.force[2]);
+            });
         }
 
         /// <summary>
-        /// Queues the current actuation bytes for the actuation timer
+        /// Temperature of the hand's actuation points: 0..1 of the loop's temperature range, 255 off.
+        /// </summary>
+        static void setTemperature(string temperature, string handSide, string extra = "")
+        {
+            Actuate(handSide, extra, (device, finger) =>
+            {
+                device.temperature = Utils.ParseFloat(temperature);
+                finger.temperature = new DebugInfoUI.DebugTemperature(device.temperature);
+            });
+        }
+
+        /// <summary>
+        /// Texture of the hand's actuation points: texture id (255 none), its velocity (0..1 each)
+        /// and volume (0..100).
+        /// </summary>
+        static void setTexture(string textureId, string vx, string vy, string vz, string volume, string handSide, string extra = "")
+        {
+            Actuate(handSide, extra, (device, finger) =>
+            {
+                device.textureId = (int)Utils.ParseFloat(textureId);
+                device.velocity = new[] { Utils.ParseFloat(vx), Utils.ParseFloat(vy), Utils.ParseFloat(vz) };
+                device.volume = Utils.ParseFloat(volume);
+                finger.texture = new DebugInfoUI.DebugTexture(device.textureId, device.velocity[0], device.velocity[1], device.velocity[2], (int)device.volume);
+            });
+        }
+
+        /// <summary>
+        /// Applies a change to the devices of the bracelet on the named side (a HAND_SIDE name such
+        /// as "right" or "RIGHT") and to their fingers in debugInfoUI, then sends the packet. The
+        /// last field of a client message names one actuation point (e.g. "INDEX"); without it
+        /// every point of the hand changes.
+        /// </summary>
+        static void Actuate(string handSide, string point, Action<Device, DebugInfoUI.DebugFinger> change)
+        {
+            if (!Enum.TryParse(handSide, out HAND_SIDE side) || (side != HAND_SIDE.RIGHT && side != HAND_SIDE.LEFT))
+            {
+                return;
+            }
+            Bracelet bracelet = side == HAND_SIDE.RIGHT ? GetRightBracelet() : GetLeftBracelet();
+            DebugInfoUI.DebugHand hand = side == HAND_SIDE.RIGHT ? debugInfoUI.rightHand : debugInfoUI.leftHand;
+            bool onePoint = Enum.TryParse(point, out ACTUATION_POINT only);
+            lock (queue)
+            {
+                foreach (Device device in bracelet.Devices.Where(d => !onePoint || d.actuationPoint == only))
+                {
+                    change(device, hand.getFinger(device.actuationPoint));
+                }
+                SendBytesActToDongle();
+            }
+        }
+
+        /// <summary>
+        /// Takes the packets of both bracelets' devices into actBytesToSend (first bracelet then
+        /// second, as nullPacket) and queues them for the actuation timer
         /// (Timer_Elapsed_SendActuationsToDongle), which writes them while a session runs.
         /// </summary>
         static void SendBytesActToDongle()
         {
             lock (queue)
             {
+                actBytesToSend = firstBracelet.Devices.Concat(secondBracelet.Devices).SelectMany(device => device.getBytes()).ToArray();
                 queue.AddLast(actBytesToSend);
             }
         }
 
-        Bracelet GetLeftBracelet()
+        /// <summary>The bracelet whose side is left (SetDevicesSide may swap the slots' sides).</summary>
+        static Bracelet GetLeftBracelet()
         {
-            throw new NotImplementedException("[actuation]");
+            return firstBracelet.handSide == HAND_SIDE.LEFT ? firstBracelet : secondBracelet;
         }
 
-        Bracelet GetRightBracelet()
+        /// <summary>The bracelet whose side is right.</summary>
+        static Bracelet GetRightBracelet()
         {
-            throw new NotImplementedException("[actuation]");
+            return firstBracelet.handSide == HAND_SIDE.RIGHT ? firstBracelet : secondBracelet;
         }
 
+        /// <summary>
+        /// The GUI's actuation test: "DebugInfo" holds a DebugInfoUI as JSON, in the form that the
+        /// DebugInfo message sends; every finger of both hands is actuated with its values, which
+        /// become the debug info.
+        /// </summary>
         void CreateActDataPackTestDebug(ValueSet message)
         {
-            throw new NotImplementedException("[actuation]");
+            if (!message.TryGetValue("DebugInfo", out object json))
+            {
+                return;
+            }
+            DebugInfoUI test = JsonConvert.DeserializeObject<DebugInfoUI>((string)json);
+            lock (queue)
+            {
+                foreach ((Bracelet bracelet, DebugInfoUI.DebugHand hand) in new[] { (GetRightBracelet(), (DebugInfoUI.DebugHand)test.rightHand), (GetLeftBracelet(), test.leftHand) })
+                {
+                    foreach (Device device in bracelet.Devices)
+                    {
+                        DebugInfoUI.DebugFinger values = hand.getFinger(device.actuationPoint);
+                        device.force = new[] { values.force.fx, values.force.fy, values.force.fz };
+                        device.temperature = values.temperature.value;
+                        device.textureId = values.texture.id;
+                        device.velocity = new[] { values.texture.vx, values.texture.vy, values.texture.vz };
+                        device.volume = values.texture.volume;
+                    }
+                }
+                debugInfoUI = test;
+                SendBytesActToDongle();
+            }
         }
 
         // [calibration]

@@ -723,7 +723,7 @@ namespace EvteMex
                                     _sendActuationsTimer.Start();
 
                                     _sendTrackingTimer = new HighResolutionTimer(_timer_Interval_Wired);
-                                    _sendTrackingTimer.Elapsed += Timer_Elapsed_SendActuationsToDongle;
+                                    _sendTrackingTimer.Elapsed += Timer_Elapsed_SendTrackingToClient;
                                     _sendTrackingTimer.Start();
                                     Logger.LogRawCommand("New timing: " + _timer_Interval);
                                 }

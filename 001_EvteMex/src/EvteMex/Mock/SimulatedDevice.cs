@@ -27,7 +27,9 @@ namespace EvteMex.Mock
         internal bool Streaming { get; set; }
         internal TRACKING_ALGO_MODE TrackingAlgo { get; set; }
         /// <summary>
-        /// DATA of the last actuation packet (0x0F) that reached the device; null before any.
+        /// This device's part of the last actuation packet (0x0F) that reached it: the 8 bytes of
+        /// each actuation point, thumb to palm (32); the packet holds slot 0's part, then slot 1's.
+        /// Null before any.
         /// </summary>
         internal byte[] LastActuation { get; set; }
         internal bool[] SlaveBle { get; set; } = { false, false };

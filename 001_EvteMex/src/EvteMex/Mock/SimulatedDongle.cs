@@ -344,7 +344,7 @@ namespace EvteMex.Mock
                 case ActAndTrackData: // actuation block, no reply
                     foreach (SimulatedDevice v in linked)
                     {
-                        v.LastActuation = d;
+                        v.LastActuation = d.Skip(v.Id * 32).Take(32).ToArray();
                     }
                     break;
                 case TextureUpload: // [texture id, loop, length u16]
