@@ -313,19 +313,50 @@ namespace ZenmeTec
             return Encoding.ASCII.GetBytes(EvteMex.QuatelinTracking.LogTrackingString(trackingData, algoMode, client));
         }
 
+        /// <summary>
+        /// A calibration message for the client SDK in the text form of the tracking messages, in
+        /// ASCII: type, hand and value, e.g. "CalibrationStatus:RIGHT:1~".
+        /// </summary>
         public static byte[] ComposeCalibrationMessage(HAND_SIDE handSide, string messageType, int value)
         {
-            throw new NotImplementedException("[algo]");
+            return Encoding.ASCII.GetBytes(messageType + ":" + handSide + ":" + value + "~");
         }
 
+        /// <summary>
+        /// One decoded IMU sample of a hand (accelerometer in g, gyroscope in deg/s, distance as
+        /// sent) for the client SDK.
+        /// </summary>
         public static IQuateLinMessage GenerateRawSensorData(HAND_SIDE handSide, DateTime timestamp, TrackingData thumb, TrackingData index, TrackingData middle, TrackingData palm)
         {
-            throw new NotImplementedException("[algo]");
+            SensorsData Sensors(TrackingData data) => new SensorsData
+            {
+                Accelerometer = new Accelerometer { X = data.accelX, Y = data.accelY, Z = data.accelZ },
+                Gyroscope = new Gyroscope { X = data.gyroX, Y = data.gyroY, Z = data.gyroZ },
+                TimeOfFlight = new TimeOfFlight { Distance = data.TOF }
+            };
+            return new RawSensorDataMessage
+            {
+                HandSide = handSide,
+                Timestamp = timestamp,
+                Thumb = Sensors(thumb),
+                Index = Sensors(index),
+                Middle = Sensors(middle),
+                Palm = Sensors(palm)
+            };
         }
 
+        /// <summary>
+        /// One decoded sensor-on-mask sample of a hand (temperature and force sensing of the
+        /// master, slave 1 and slave 2 thimbles, raw and converted) for the client SDK.
+        /// </summary>
         public static IQuateLinMessage GenerateAnalogSensorsRawData(HAND_SIDE handSide, DateTime timestamp, AnalogicSensorsData reflexConfig0, AnalogicSensorsData reflexConfig1, AnalogicSensorsData sma)
         {
-            throw new NotImplementedException("[algo]");
+            return new AnalogSensorsRawDataMessage
+            {
+                HandSide = handSide,
+                Timestamp = timestamp,
+                Thimbles = new ThimblesAnalogSensorsData { master = reflexConfig0, slave1 = reflexConfig1, slave2 = sma }
+            };
         }
 
         /// <summary>

@@ -16,11 +16,11 @@ namespace EvteMex.Tests
         const string Ok = "{\"Status\":\"OK\"}";
         const string Start = "{\"Command\":\"Start\"}";
 
-        static string P(string command, string keys = "") =>
+        internal static string P(string command, string keys = "") =>
             "{\"password\":\"" + ProgramRun.Password + "\",\"command\":\"" + command + "\"" + keys + "}";
 
         /// <summary>Opens the dongle and connects the devices.</summary>
-        static ProgramRun Connected(string macs, params string[] environment)
+        internal static ProgramRun Connected(string macs, params string[] environment)
         {
             var run = new ProgramRun(environment);
             run.Reply("{\"Command\":\"SetDonglePort\",\"PortName\":\"COM3\",\"Type\":1}");
@@ -37,7 +37,7 @@ namespace EvteMex.Tests
             run.Reply("{\"Command\":\"AskForInfo\"}");
         }
 
-        static void Status(ProgramRun run, string status) =>
+        internal static void Status(ProgramRun run, string status) =>
             run.WaitFor(l => l.StartsWith("@GUI message {\"Command\":\"Status\",\"Description\":\"" + status + ";"));
 
         static string StartError(string code) => "{\"Command\":\"StartError\",\"Value\":\"" + code + "\"}";

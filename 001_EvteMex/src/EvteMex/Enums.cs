@@ -92,16 +92,16 @@ namespace EvteMex
     }
 
     /// <summary>
-    /// Client version set by the GUI (0 to 3); MANUAL selects the layouts driven by the desired
-    /// tracking client.
+    /// Client version set by the GUI (0 to 3). While none is set (UNDEFINED, or 0 from the GUI)
+    /// the layout is MANUAL: driven by the desired tracking client that the client SDK asks for.
     /// </summary>
     public enum CLIENT_VERSION
     {
         UNDEFINED = 0,
+        MANUAL = UNDEFINED,
         VERSION_1 = 1,
         VERSION_2 = 2,
-        VERSION_3 = 3,
-        MANUAL = 4
+        VERSION_3 = 3
     }
 
     /// <summary>

@@ -383,7 +383,8 @@ namespace EvteMex
 
         /// <summary>
         /// Empties the algorithm output queues (right then left, the order StopDevice locks them
-        /// in) and sizes the packs sent to the client for the desired client.
+        /// in), forgets the last outputs sent, and sizes the packs sent to the client for the
+        /// desired client.
         /// </summary>
         static void InitializeBuffers()
         {
@@ -393,6 +394,8 @@ namespace EvteMex
                 {
                     algo_outputs_dx.Clear();
                     algo_outputs_sx.Clear();
+                    lastTracking_dx = null;
+                    lastTracking_sx = null;
                 }
             }
             QuatelinTracking.InitializeTrackingDATA(_desiredClient);
@@ -453,6 +456,18 @@ namespace EvteMex
 
         // [algo]
 
+        /// <summary>
+        /// Last algorithm output of each hand that went to the client; null before the first.
+        /// </summary>
+        static string lastTracking_dx;
+        static string lastTracking_sx;
+
+        /// <summary>
+        /// The tracking timer's tick: the oldest queued output of each hand (a hand with nothing
+        /// new queued gives its last one again) is added field by field to the other hand's, as
+        /// each holds zeros in the other hand's fields, and goes to the client as one tracking
+        /// message.
+        /// </summary>
         void Timer_Elapsed_SendTrackingToClient(object sender, HighResolutionTimerElapsedEventArgs e)
         {
             // Only the remote algorithm queues outputs: with none queued there is nothing to send.
@@ -460,7 +475,31 @@ namespace EvteMex
             {
                 return;
             }
-            throw new NotImplementedException("[algo]");
+            lock (algo_outputs_dx)
+            {
+                if (algo_outputs_dx.Count > 0)
+                    lastTracking_dx = algo_outputs_dx.Dequeue();
+            }
+            lock (algo_outputs_sx)
+            {
+                if (algo_outputs_sx.Count > 0)
+                    lastTracking_sx = algo_outputs_sx.Dequeue();
+            }
+            try
+            {
+                string trackingData = lastTracking_dx == null ? lastTracking_sx
+                    : lastTracking_sx == null ? lastTracking_dx
+                    : QuatelinTracking.CombineTrackingPack(lastTracking_dx, lastTracking_sx);
+                if (CommandServer.Send(ZenmeTecProtocol.ComposeTrackingMessage(trackingData, _trackingAlgoMode, _desiredClient)))
+                {
+                    _countMessagesToClient++;
+                    Logger.Verbose("[SENT_TO_SDK_CLIENT]  - Tracking : " + trackingData);
+                }
+            }
+            catch (Exception exception)
+            {
+                Logger.Error(" " + exception.Message + "\n" + exception.StackTrace);
+            }
         }
 
         // [actuation]

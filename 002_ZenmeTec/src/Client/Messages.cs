@@ -102,6 +102,27 @@ namespace ZenmeTec.Client
         public string Type => nameof(RawSensorOnMaskOffMessage);
     }
 
+    /// <summary>One IMU sample of a hand, sent while the client asked for raw data.</summary>
+    public class RawSensorDataMessage : IQuateLinMessage
+    {
+        public string Type => nameof(RawSensorDataMessage);
+        public HAND_SIDE HandSide { get; set; }
+        public DateTime Timestamp { get; set; }
+        public SensorsData Thumb { get; set; }
+        public SensorsData Index { get; set; }
+        public SensorsData Middle { get; set; }
+        public SensorsData Palm { get; set; }
+    }
+
+    /// <summary>One sensor-on-mask sample of a hand, sent while sensor-on-mask is on.</summary>
+    public class AnalogSensorsRawDataMessage : IQuateLinMessage
+    {
+        public string Type => nameof(AnalogSensorsRawDataMessage);
+        public HAND_SIDE HandSide { get; set; }
+        public DateTime Timestamp { get; set; }
+        public ThimblesAnalogSensorsData Thimbles { get; set; }
+    }
+
     /// <summary>
     /// Middleware-level state sent to the clients.
     /// </summary>

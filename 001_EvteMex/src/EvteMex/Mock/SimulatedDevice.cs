@@ -53,7 +53,7 @@ namespace EvteMex.Mock
                 [ConfigParam.FIRMWARE_REVISION] = new byte[] { 2, 54, 2, 54, 2, 54 },
                 [ConfigParam.SERIAL_NUMBER] = Encoding.ASCII.GetBytes(serial),
                 [ConfigParam.IMU_SAMPLING_RATE] = new byte[] { 100, 100, 100, 100 },
-                [ConfigParam.SENSOR_ON_MASK] = new byte[1],
+                [ConfigParam.SENSOR_ON_MASK] = FromEnvironment("EVTEMEX_SIM_SENSOR_ON_MASK") ?? new byte[1],
                 [ConfigParam.TEXTURE] = new byte[TEXTURE_SLOTS / 8],
                 [ConfigParam.timeout] = new byte[] { 10, 0 },
                 [ConfigParam.algo] = new byte[1],
@@ -216,6 +216,7 @@ namespace EvteMex.Mock
                 Put16(s, o + 10, 2);
                 s[o + 12] = 50;
             }
+            Move(s, counter);
             if (parameters[ConfigParam.SENSOR_ON_MASK][0] != 0)
             {
                 // NTC and FSR raw of master, slave 1, slave 2.

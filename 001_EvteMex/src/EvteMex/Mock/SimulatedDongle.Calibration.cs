@@ -5,8 +5,8 @@ namespace EvteMex.Mock
     /// <summary>
     /// The simulated devices' IMU calibration: a device acknowledges the request at once and
     /// reports its units 2 s later (Dispatch), OK while it lies still. A ping makes a device buzz
-    /// (it is how the GUI tells the devices apart); a calibration still running on it then finds
-    /// all its modules moved.
+    /// (it is how the GUI tells the devices apart) and shake (SimulatedDevice.Algo.cs); a
+    /// calibration still running on it then finds all its modules moved.
     /// </summary>
     internal partial class SimulatedDongle
     {
@@ -19,6 +19,7 @@ namespace EvteMex.Mock
         /// </summary>
         private void Buzz(SimulatedDevice v)
         {
+            v.Buzz();
             int i = output.FindIndex(o => (o.Frame[1] & 0x1F) == (byte)CalibrateImu && o.Frame[4] == (byte)STATUS_CODE.SUCCESS && o.Frame[5] == v.Id);
             if (i >= 0)
             {
