@@ -139,35 +139,47 @@ namespace EvteMex.Tests
         }
 
         [Fact]
-        public void RawTrackingSamplesAreLoggedDuringASessionOnlyWhileActivated()
+        public void RawSamplesAreLoggedDuringASessionOnlyWhileActivated()
         {
-            using var run = new ProgramRun();
-            ConnectJobsTests.Open(run);
-            run.Reply("{\"Command\":\"ConnectDevice\",\"DeviceToConnect\":[0,0,0,0,0,0]}");
-            ConnectJobsTests.Status(run, "first device: connected " + ConnectJobsTests.A);
-            run.Reply("{\"Command\":\"AskForInfo\"}");
-            string folder = Path.Combine(run.DataFolder, "LocalCache", "Raw_Tracking");
-            void Session()
+            string[] lines;
+            string device = "\"" + ConnectJobsTests.A + "\"";
+            using (var run = SessionJobsTests.Connected(device))
             {
-                run.Reply("{\"Command\":\"Start\"}");
-                run.WaitFor(l => l.StartsWith("@GUI message {\"Command\":\"Status\",\"Description\":\"RUNNING;"));
-                Thread.Sleep(300);
-                run.Send(Gui("stop"));
-                run.WaitFor(l => l.StartsWith("@GUI message {\"Command\":\"Status\",\"Description\":\"IDLE;"));
+                string folder = Path.Combine(run.DataFolder, "LocalCache", "Raw_Tracking");
+                void Session()
+                {
+                    run.Reply("{\"Command\":\"Start\"}");
+                    SessionJobsTests.Status(run, "RUNNING");
+                    Thread.Sleep(300);
+                    run.Send(Gui("stop"));
+                    SessionJobsTests.Status(run, "IDLE");
+                }
+
+                run.Reply("{\"Command\":\"ActivateRawDataLog\",\"Value\":true}");
+                Session();
+                // Device A is the left hand; local packs carry closures and sensing values.
+                lines = File.ReadAllLines(Directory.GetFiles(folder, "Tracking_*_RawDataLocal.log").Single());
+                Assert.StartsWith("HandSide:Timestamp:IndexClosure:", lines[0]);
+                Assert.True(lines.Length > 2);
+                Assert.All(lines.Skip(1), l => Assert.StartsWith("left:", l));
+
+                run.Reply("{\"Command\":\"ActivateRawDataLog\",\"Value\":false}");
+                Thread.Sleep(1000);
+                Session();
+                Assert.Single(Directory.GetFiles(folder));
             }
 
-            run.Reply("{\"Command\":\"ActivateRawDataLog\",\"Value\":true}");
-            Session();
-            // Device A is the left hand; local packs carry closures and sensing values.
-            string[] lines = File.ReadAllLines(Directory.GetFiles(folder, "Tracking_*_RawDataLocal.log").Single());
-            Assert.StartsWith("HandSide:Timestamp:IndexClosure:", lines[0]);
-            Assert.True(lines.Length > 2);
-            Assert.All(lines.Skip(1), l => Assert.StartsWith("left:", l));
-
-            run.Reply("{\"Command\":\"ActivateRawDataLog\",\"Value\":false}");
-            Thread.Sleep(1000);
-            Session();
-            Assert.Single(Directory.GetFiles(folder));
+            // With sensor-on-mask in the remote mode the analog samples go to their own log.
+            using var mask = SessionJobsTests.Connected(device, "EVTEMEX_SIM_SENSOR_ON_MASK=01");
+            mask.Reply("{\"Command\":\"SetTrackingAlgoMode\",\"AlgoMode\":1}");
+            mask.Reply("{\"Command\":\"ActivateSensorOnMask\",\"Value\":true}");
+            mask.Reply("{\"Command\":\"ActivateRawDataLog\",\"Value\":true}");
+            mask.Reply("{\"Command\":\"Start\"}");
+            SessionJobsTests.Status(mask, "RUNNING");
+            string analog = Path.Combine(mask.DataFolder, "LocalCache", "Raw_Analog");
+            lines = Eventually(() => Directory.GetFiles(analog, "AnalogSensors_*_RawData.log").Select(File.ReadAllLines).SingleOrDefault(l => l.Length > 2));
+            Assert.StartsWith("HandSide:Timestamp:BscNr:IndexNTCTemperatureRaw:", lines[0]);
+            Assert.StartsWith("left:", lines[1]);
         }
 
         /// <summary>Logger's own raw-data log code, which a session reaches; the header and each line have the same columns.</summary>

@@ -69,6 +69,33 @@ namespace EvteMex.Tests
         }
 
         /// <summary>
+        /// Program.6.cs's running mode: an UNTRACKED start turns the PC's tracking algorithm on at
+        /// once (its calibration reaches the client), a TRACKED start leaves it off.
+        /// </summary>
+        [Fact]
+        public void AnUntrackedStartRunsThePcTrackingAndATrackedOneDoesNot()
+        {
+            using var run = SessionJobsTests.Connected("\"00:00:00:00:00:00\"");
+            using var client = new SdkClient();
+            run.Reply("{\"Command\":\"SetTrackingAlgoMode\",\"AlgoMode\":1}");
+            bool Algo(string m) => m.StartsWith("CalibrationStatus:") || m.StartsWith("TrackType");
+            void Start(int mode)
+            {
+                run.Reply("{\"Command\":\"ChangeRunningMode\",\"Value\":" + mode + "}");
+                run.Reply("{\"Command\":\"Start\"}");
+                SessionJobsTests.Status(run, "RUNNING");
+            }
+
+            Start(0);
+            Assert.ThrowsAny<IOException>(() => client.Receive(Algo, 1500));
+            run.Send(SessionJobsTests.P("stop"));
+            SessionJobsTests.Status(run, "IDLE");
+
+            Start(1);
+            Assert.Equal("CalibrationStatus:LEFT:1", client.Receive(Algo));
+        }
+
+        /// <summary>
         /// While the simulated dongle's port is held elsewhere no port answers: the BLE start
         /// fails (BLEAppStart then resets the dongle) and leaves the program's dongle closed.
         /// </summary>
