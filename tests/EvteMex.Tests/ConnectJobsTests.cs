@@ -68,6 +68,11 @@ namespace EvteMex.Tests
             Open(run);
             ConnectBoth(run);
 
+            // Status requests are skipped while scanning is on, which the connection check left on.
+            run.Reply("{\"Command\":\"TEST_MODE\",\"TestCommand\":\"TestBleScanEnableOff\"}");
+            run.Send(Gui("GetDeviceStatus"));
+            Status(run, "second device: connected " + B + ", battery 80");
+
             string info = run.Reply("{\"Command\":\"AskForInfo\"}");
             Assert.Contains("\"Command\":\"StatusInfo\"", info);
             Assert.Contains("\\\"macAddress\\\":\\\"" + B + "\\\",\\\"batteryLevel\\\":\\\"80\\\",\\\"isConnected\\\":true", info);
