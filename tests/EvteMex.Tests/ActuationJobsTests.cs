@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZenmeTec;
+using static EvteMex.Tests.ProgramRun;
 
 namespace EvteMex.Tests
 {
@@ -11,7 +12,6 @@ namespace EvteMex.Tests
     /// </summary>
     public class ActuationJobsTests
     {
-        const string Ok = "{\"Status\":\"OK\"}";
         const string Both = "\"00:00:00:00:00:00\",\"01:01:01:01:01:01\"";
 
         /// <summary>One actuation point after Device.Reset: force off, volume 100, velocity 125/0/125, no temperature, no texture.</summary>
@@ -83,7 +83,7 @@ namespace EvteMex.Tests
 
             // With actuation disabled (the GUI's ChangeDisableActuation stores its value as the
             // enabling flag), only the stops act.
-            run.Send(SessionJobsTests.P("ChangeDisableActuation", ",\"disableActuation\":false"));
+            run.Send(Gui("ChangeDisableActuation", ",\"disableActuation\":false"));
             run.WaitFor(l => l.EndsWith("New Disable Actuation: False"));
             client.Send("force:1:1:1:right");
             client.Send("stopForce:left:THUMB");
@@ -114,7 +114,7 @@ namespace EvteMex.Tests
             Arrives(run, RightThumb, Reset);
 
             // New timers: actuation still reaches the dongle.
-            run.Send(SessionJobsTests.P("ChangeAlgoTiming", ",\"timing\":20.0"));
+            run.Send(Gui("ChangeAlgoTiming", ",\"timing\":20.0"));
             run.WaitFor(l => l.EndsWith("New timing: 20"));
             client.Send("temperature:1:right:THUMB");
             Arrives(run, RightThumb, "FFFF647D007DFAFF");
@@ -167,7 +167,7 @@ namespace EvteMex.Tests
                 return device.getBytes();
             }
 
-            // Open loop: force 0..1 → 126..250, clamped; temperature 0..1 → 0..125, 255 off.
+            // OpenDongle loop: force 0..1 → 126..250, clamped; temperature 0..1 → 0..125, 255 off.
             Assert.Equal(new byte[] { 126, 250 }, Set(d => d.force = new[] { -1f, 2f, 0f }).Take(2));
             Assert.Equal(62, Set(d => d.temperature = 0.5f)[6]);
             Assert.Equal(255, Set(d => d.temperature = 255f)[6]);

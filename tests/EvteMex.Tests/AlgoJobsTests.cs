@@ -3,6 +3,8 @@ using Xunit;
 using ZenmeTec;
 using static EvteMex.Tests.SessionJobsTests;
 
+using static EvteMex.Tests.ProgramRun;
+
 namespace EvteMex.Tests
 {
     /// <summary>
@@ -14,7 +16,6 @@ namespace EvteMex.Tests
     {
         const string Both = "\"00:00:00:00:00:00\",\"01:01:01:01:01:01\"";
         const string First = "\"00:00:00:00:00:00\"";
-        const string Ok = "{\"Status\":\"OK\"}";
 
         /// <summary>Connects the devices and selects the remote mode.</summary>
         static ProgramRun Remote(string macs, params string[] environment)
@@ -84,10 +85,10 @@ namespace EvteMex.Tests
             Assert.InRange(f[11], 60, 195);
             Tracking(client, "TrackType0:", 16, 0, 8);
             // TYPE1: the closures and the thumb's X angle.
-            run.Send(P("ChangeTrackingClient", ",\"desiredClient\":\"TYPE1\""));
+            run.Send(Gui("ChangeTrackingClient", ",\"desiredClient\":\"TYPE1\""));
             Tracking(client, "TrackType1:", 8, 2, 6);
             // STANDARD: thumb, index, middle and palm closures of each hand, no angle.
-            run.Send(P("ChangeTrackingClient", ",\"desiredClient\":\"STANDARD\""));
+            run.Send(Gui("ChangeTrackingClient", ",\"desiredClient\":\"STANDARD\""));
             f = Tracking(client, "Tracking:", 8, 1, 5);
             Assert.Equal(0, f[3] + f[7]);
             // Client version 1: the four closures, then the abductions and thumb angles, per hand.
@@ -166,7 +167,7 @@ namespace EvteMex.Tests
             using var client = new SdkClient();
             Assert.Equal(Ok, run.Reply("{\"Command\":\"ActivateSensorOnMask\",\"Value\":true}"));
             Start(run);
-            run.Send(P("ChangeRemoteActive", ",\"active\":true"));
+            run.Send(Gui("ChangeRemoteActive", ",\"active\":true"));
 
             bool Analog(string m) => m.Contains("\"Type\":\"AnalogSensorsRawDataMessage\"");
             var analog = JObject.Parse(client.Receive(Analog));
@@ -185,9 +186,9 @@ namespace EvteMex.Tests
             Assert.DoesNotContain(After(client, m => m.StartsWith("TrackType0:"), 10), Analog);
             client.Send("{\"Type\":\"RawSensorOnMaskOnMessage\"}");
             client.Receive(Analog);
-            run.Send(P("CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST", ",\"CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST\":false"));
+            run.Send(Gui("CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST", ",\"CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST\":false"));
             Assert.DoesNotContain(After(client, m => m.StartsWith("TrackType0:"), 10), Analog);
-            run.Send(P("CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST", ",\"CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST\":true"));
+            run.Send(Gui("CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST", ",\"CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST\":true"));
             client.Receive(Analog);
             Assert.Equal(Ok, run.Reply("{\"Command\":\"ActivateSensorOnMask\",\"Value\":false}"));
             Assert.DoesNotContain(After(client, m => m.StartsWith("TrackType0:"), 10), Analog);

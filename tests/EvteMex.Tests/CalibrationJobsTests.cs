@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using Xunit;
+using static EvteMex.Tests.ProgramRun;
 
 namespace EvteMex.Tests
 {
@@ -10,11 +11,6 @@ namespace EvteMex.Tests
     /// </summary>
     public class CalibrationJobsTests
     {
-        const string Open = "{\"Command\":\"SetDonglePort\",\"PortName\":\"COM3\",\"Type\":1}";
-        const string Ok = "{\"Status\":\"OK\"}";
-
-        static string Gui(string command, string keys = "") => "{\"password\":\"" + ProgramRun.Password + "\",\"command\":\"" + command + "\"" + keys + "}";
-
         static string Result(string unit, string value) => "\"APoint\":\"" + unit + "\",\"Value\":\"" + value + "\"";
 
         /// <summary>
@@ -24,7 +20,7 @@ namespace EvteMex.Tests
         static ProgramRun Opened()
         {
             var run = new ProgramRun();
-            run.Reply(Open);
+            run.Reply(OpenDongle);
             Assert.Equal(Ok, run.Reply("{\"Command\":\"SetTrackingAlgoMode\",\"AlgoMode\":1}"));
             return run;
         }
@@ -129,7 +125,7 @@ namespace EvteMex.Tests
         public void OffsetsReadOnConnectionAreComparedWithTheTrackingOffsetsOfEachHand()
         {
             using var run = new ProgramRun();
-            run.Reply(Open);
+            run.Reply(OpenDongle);
             // Left hand (device A): A's own offsets; right hand (device B): B's but the last value.
             run.Send(Gui("ChangeOfflineTrackingTOffsets", ",\"offsets\":" + JsonSerializer.Serialize(Hand("sx", 0, 0) + "," + Hand("dx", 1, 0.001))));
             run.WaitFor(l => l.Contains("New sx T_offsets"));

@@ -1,4 +1,5 @@
 using Xunit;
+using static EvteMex.Tests.ProgramRun;
 
 namespace EvteMex.Tests
 {
@@ -7,11 +8,8 @@ namespace EvteMex.Tests
     {
         internal const string A = "00:00:00:00:00:00", B = "01:01:01:01:01:01";
 
-        internal static string Gui(string command, string more = "") =>
-            "{\"password\":\"" + ProgramRun.Password + "\",\"command\":\"" + command + "\"" + more + "}";
-
         internal static void Open(ProgramRun run) =>
-            Assert.Contains("\"Status\":\"OK\"", run.Reply("{\"Command\":\"SetDonglePort\",\"PortName\":\"COM3\",\"Type\":1}"));
+            Assert.Contains("\"Status\":\"OK\"", run.Reply(OpenDongle));
 
         /// <summary>Waits for the status that the connection check ends with.</summary>
         internal static string Status(ProgramRun run, string text) =>

@@ -1,12 +1,11 @@
 using Xunit;
+using static EvteMex.Tests.ProgramRun;
 
 namespace EvteMex.Tests
 {
     /// <summary>The dongle jobs, through the program on the simulated dongle (port COM3).</summary>
     public class DongleJobsTests
     {
-        const string Open = "{\"Command\":\"SetDonglePort\",\"PortName\":\"COM3\",\"Type\":1}";
-
         static string Test(string command) => "{\"Command\":\"TEST_MODE\",\"TestCommand\":\"" + command + "\"}";
 
         [Fact]
@@ -17,7 +16,7 @@ namespace EvteMex.Tests
 
             run.Send("{\"password\":\"" + ProgramRun.Password + "\",\"command\":\"OpenDongle\",\"DonglePort\":\"3\",\"VersionNr\":\"1\",\"SdkType\":\"sdk\",\"TrackType\":\"t\"}");
             run.WaitFor(l => l.Contains("[RES]     GetConnectedDevices"));
-            Assert.Equal("{\"Status\":\"OK\",\"FirmwareVersion\":\"2.15\",\"Type\":\"UI\",\"PortName\":\"COM3\"}", run.Reply(Open));
+            Assert.Equal("{\"Status\":\"OK\",\"FirmwareVersion\":\"2.15\",\"Type\":\"UI\",\"PortName\":\"COM3\"}", run.Reply(OpenDongle));
 
             Assert.Equal("{\"Status\":\"Fail: Exception while setting port\"}", run.Reply("{\"Command\":\"SetDonglePort\",\"PortName\":\"COM9\",\"Type\":1}"));
 
@@ -30,7 +29,7 @@ namespace EvteMex.Tests
         public void ResetsTheDongleAndEmptiesItsBuffers()
         {
             using var run = new ProgramRun();
-            Assert.Contains("\"Type\":\"USB\"", run.Reply(Open));
+            Assert.Contains("\"Type\":\"USB\"", run.Reply(OpenDongle));
 
             // The reset closes the port and opens it again: the firmware version is asked anew.
             run.Send("{\"password\":\"" + ProgramRun.Password + "\",\"command\":\"resetDongle\"}");
@@ -44,10 +43,10 @@ namespace EvteMex.Tests
         public void TestCommandsReachTheDongleOrSayItIsNotOpen()
         {
             using var run = new ProgramRun();
-            const string Ok = "{\"Status\":\"OK\"}";
+
             Assert.Equal("{\"Status\":\"[ERROR]    Fail: Exception while asking for TestSelectDeviceToConnect\"}", run.Reply(Test("TestPingDevice1")));
 
-            run.Reply(Open);
+            run.Reply(OpenDongle);
             Assert.Equal(Ok, run.Reply(Test("TestBleScanEnableOn")));
             run.WaitFor(l => l.Contains("[RES]     BleScanEnable"));
             Assert.Equal(Ok, run.Reply(Test("TestBleScanEnableOff")));

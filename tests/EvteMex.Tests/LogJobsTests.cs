@@ -3,15 +3,13 @@ using System.Text;
 using Windows.Storage;
 using Xunit;
 using ZenmeTec;
+using static EvteMex.Tests.ProgramRun;
 
 namespace EvteMex.Tests
 {
     /// <summary>The log jobs through the program, and the log rules they rest on.</summary>
     public class LogJobsTests
     {
-        static string Gui(string command, string keys = "") =>
-            "{\"password\":\"" + ProgramRun.Password + "\",\"command\":\"" + command + "\"" + keys + "}";
-
         static string Switches(bool disableEncryption, bool enableLogger) =>
             ",\"radioDebug\":true,\"uiTrackingDebug\":false,\"algoDebug\":true,\"dataProtocolDebug\":false,\"blesDebug\":false," +
             "\"calibrationDebug\":false,\"rawSensorDataDebug\":false,\"sensorOnMaskDebug\":false," +

@@ -16,6 +16,14 @@ namespace EvteMex.Tests
     sealed class ProgramRun : IDisposable
     {
         public const string Password = "EvteMexGui";
+        public const string Ok = "{\"Status\":\"OK\"}";
+        /// <summary>Opens the simulated dongle on COM3.</summary>
+        public const string OpenDongle = "{\"Command\":\"SetDonglePort\",\"PortName\":\"COM3\",\"Type\":1}";
+
+        /// <summary>A password-checked request (the command switch of Program.cs); keys start with a comma.</summary>
+        public static string Gui(string command, string keys = "") =>
+            "{\"password\":\"" + Password + "\",\"command\":\"" + command + "\"" + keys + "}";
+
         public readonly string DataFolder = Directory.CreateTempSubdirectory("evtemex-").FullName;
         readonly Process process;
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();

@@ -2,6 +2,7 @@ using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZenmeTec;
+using static EvteMex.Tests.ProgramRun;
 
 namespace EvteMex.Tests
 {
@@ -13,17 +14,14 @@ namespace EvteMex.Tests
     {
         const string Both = "\"00:00:00:00:00:00\",\"01:01:01:01:01:01\"";
         const string First = "\"00:00:00:00:00:00\"";
-        const string Ok = "{\"Status\":\"OK\"}";
-        const string Start = "{\"Command\":\"Start\"}";
 
-        internal static string P(string command, string keys = "") =>
-            "{\"password\":\"" + ProgramRun.Password + "\",\"command\":\"" + command + "\"" + keys + "}";
+        const string Start = "{\"Command\":\"Start\"}";
 
         /// <summary>Opens the dongle and connects the devices.</summary>
         internal static ProgramRun Connected(string macs, params string[] environment)
         {
             var run = new ProgramRun(environment);
-            run.Reply("{\"Command\":\"SetDonglePort\",\"PortName\":\"COM3\",\"Type\":1}");
+            run.Reply(OpenDongle);
             Connect(run, macs);
             return run;
         }
@@ -31,7 +29,7 @@ namespace EvteMex.Tests
         /// <summary>Connects the devices, then reads their status as the GUI polls it.</summary>
         static void Connect(ProgramRun run, string macs)
         {
-            run.Send(P("BLEConnDev", ",\"Devices\":[" + macs + "]"));
+            run.Send(Gui("BLEConnDev", ",\"Devices\":[" + macs + "]"));
             string last = macs == First ? "first device: connected" : "second device: connected";
             run.WaitFor(l => l.StartsWith("@GUI message {\"Command\":\"Status\",\"Description\":\"IDLE;") && l.Contains(last));
             run.Reply("{\"Command\":\"AskForInfo\"}");
@@ -50,28 +48,28 @@ namespace EvteMex.Tests
         public void GuiStartsAndStopsTheSession()
         {
             using var run = Connected(Both);
-            run.Send(P("UI_PERCH"));
+            run.Send(Gui("UI_PERCH"));
             Assert.Contains("DisableLoadingScreenErrorActivation", run.Message("TextureError"));
 
             Assert.Equal(Ok, run.Reply(Start));
             Status(run, "START_CHECKS");
             Status(run, "RUNNING");
-            run.Send(P("UI_PERCH"));
+            run.Send(Gui("UI_PERCH"));
             Assert.Contains("\"CheckPairedDevicesBoth\"", run.Message("TextureError"));
-            run.Send(P("stop"));
+            run.Send(Gui("stop"));
             Status(run, "STOPPING");
             Status(run, "IDLE");
 
             Assert.Equal(Ok, run.Reply(Start));
             Status(run, "RUNNING");
-            run.Send(P("SHUTDOWN_APP_REQUESTED"));
+            run.Send(Gui("SHUTDOWN_APP_REQUESTED"));
             Status(run, "IDLE");
 
             // Wired, the activation starts the session; changing the mode stops first.
-            run.Send(P("ChangeRunningMode", ",\"runningMode\":1"));
+            run.Send(Gui("ChangeRunningMode", ",\"runningMode\":1"));
             Status(run, "STOPPING");
             Status(run, "IDLE");
-            run.Send(P("ACTIVATE_ALGO"));
+            run.Send(Gui("ACTIVATE_ALGO"));
             Status(run, "RUNNING");
             Assert.Equal(Ok, run.Reply("{\"Command\":\"Stop\"}"));
             Status(run, "IDLE");
@@ -113,7 +111,7 @@ namespace EvteMex.Tests
             client.Receive(m => m.Contains("\"Status\":\"RUNNING\""));
             client.Send("StopFromClient");
             run.Message("StopFromClient");
-            run.Send(P("stop"));
+            run.Send(Gui("stop"));
             client.Receive(m => m.Contains("\"Status\":\"IDLE\""));
 
             client.Send("StartFromClient");
@@ -126,7 +124,7 @@ namespace EvteMex.Tests
             using var run = Connected(Both);
             using var client = new SdkClient();
             Assert.Equal(Ok, run.Reply("{\"Command\":\"SetClientVersion\",\"ClientVersion\":1}"));
-            run.Send(P("ChangeTrackingClient", ",\"desiredClient\":\"TYPE1\""));
+            run.Send(Gui("ChangeTrackingClient", ",\"desiredClient\":\"TYPE1\""));
             run.Reply(Start);
 
             // Local algorithm: thumb, index, middle and palm closures of the right hand, then of
@@ -135,7 +133,7 @@ namespace EvteMex.Tests
             int[] Closures(string m) => m.Substring("Tracking:".Length).Split(':').Select(int.Parse).ToArray();
             int[] v = Closures(client.Receive(m => m.StartsWith("Tracking:") && Closures(m) is int[] c && c[1] > 8 && c[5] > 8));
             Assert.Equal(new[] { v[1] / 2, v[1], v[1] / 3, v[1] / 4, v[5] / 2, v[5], v[5] / 3, v[5] / 4 }, v);
-            run.Send(P("stop"));
+            run.Send(Gui("stop"));
             Status(run, "IDLE");
 
             // A serial number "TK…" makes a device a TouchKey, as read when it connects; the
@@ -161,14 +159,14 @@ namespace EvteMex.Tests
             Status(run, "RUNNING");
 
             // TrackingAlgo to the right hand's device (id 1): local algorithm, selection LEFT.
-            run.Send(P("ChangeTrackingAlgo", ",\"curSelection\":\"RIGHT\""));
+            run.Send(Gui("ChangeTrackingAlgo", ",\"curSelection\":\"RIGHT\""));
             Written(run, "554EB10300" + "010007");
-            run.Send(P("ChangeTrackDataNormalisation", ",\"NormSelection\":\"true\""));
+            run.Send(Gui("ChangeTrackDataNormalisation", ",\"NormSelection\":\"true\""));
             Written(run, "554EB10300" + "000005");
             // The algo param (7) of every device.
-            run.Send(P("ChangeAlgoSensitivity", ",\"sensitivity123\":\"3\""));
+            run.Send(Gui("ChangeAlgoSensitivity", ",\"sensitivity123\":\"3\""));
             Written(run, "5543BC0300" + "FF0703");
-            run.Send(P("ChangeRemoteActive", ",\"active\":true"));
+            run.Send(Gui("ChangeRemoteActive", ",\"active\":true"));
             run.WaitFor(l => l.EndsWith("Remote Active: True"));
         }
 

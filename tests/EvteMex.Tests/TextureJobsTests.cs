@@ -2,6 +2,7 @@ using System.IO.Compression;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static EvteMex.Tests.ProgramRun;
 
 namespace EvteMex.Tests
 {
@@ -12,12 +13,8 @@ namespace EvteMex.Tests
     /// </summary>
     public class TextureJobsTests
     {
-        const string Open = "{\"Command\":\"SetDonglePort\",\"PortName\":\"COM3\",\"Type\":1}";
-        const string Ok = "{\"Status\":\"OK\"}";
         const string AskForTextureUpdate = "{\"Command\":\"AskForTextureUpdate\"}";
         const string UploadedItems = "{\"Command\":\"AskForUploadedTextureItems\",\"Value\":\"00:00:00:00:00:00\"}";
-
-        static string Gui(string command) => "{\"password\":\"" + ProgramRun.Password + "\",\"command\":\"" + command + "\"}";
 
         static void WaitForStatus(ProgramRun run, string status) =>
             run.WaitFor(l => l.StartsWith("@GUI message {\"Command\":\"Status\",\"Description\":\"" + status), 30000);
@@ -36,7 +33,7 @@ namespace EvteMex.Tests
         static ProgramRun Connected()
         {
             var run = new ProgramRun();
-            run.Reply(Open);
+            run.Reply(OpenDongle);
             run.Reply("{\"Command\":\"ConnectDevice\",\"DeviceToConnect\":[0,0,0,0,0,0]}");
             run.Message("ImuSampleRateSelection");
             return run;

@@ -1,4 +1,5 @@
 using Xunit;
+using static EvteMex.Tests.ProgramRun;
 
 namespace EvteMex.Tests
 {
@@ -8,12 +9,9 @@ namespace EvteMex.Tests
     /// </summary>
     public class ThimbleJobsTests
     {
-        const string Open = "{\"Command\":\"SetDonglePort\",\"PortName\":\"COM3\",\"Type\":1}";
-        const string Ok = "{\"Status\":\"OK\"}";
-
         static void ConnectDeviceA(ProgramRun run)
         {
-            run.Reply(Open);
+            run.Reply(OpenDongle);
             run.Reply("{\"Command\":\"ConnectDevice\",\"DeviceToConnect\":[0,0,0,0,0,0]}");
             run.WaitFor(l => l.StartsWith("@GUI message {\"Command\":\"Status\"") && l.Contains("\"Description\":\"IDLE")
                 && l.Contains("first device: connected 00:00:00:00:00:00"), 15000);
@@ -42,7 +40,7 @@ namespace EvteMex.Tests
         public void WritesTheSerialNumberAndReportsTheOutcome()
         {
             using var run = new ProgramRun();
-            run.Reply(Open);
+            run.Reply(OpenDongle);
             // No device answers the write.
             Assert.Equal(Ok, run.Reply("{\"Command\":\"SetSerialNumber\",\"Value\":\"TD-NEW-0000-0000-0C\"}"));
             Assert.Contains("\"Value\":\"Fail\"", run.Message("SetSerialOutcome"));

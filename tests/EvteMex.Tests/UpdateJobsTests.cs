@@ -1,6 +1,7 @@
 using EvteMex.Mock;
 using Xunit;
 using ZenmeTec;
+using static EvteMex.Tests.ProgramRun;
 
 namespace EvteMex.Tests
 {
@@ -10,15 +11,13 @@ namespace EvteMex.Tests
     /// </summary>
     public class UpdateJobsTests
     {
-        const string Open = "{\"Command\":\"SetDonglePort\",\"PortName\":\"COM3\",\"Type\":1}";
         const string Update = "{\"Command\":\"StartDongleUpdate\"}";
-        const string Ok = "{\"Status\":\"OK\"}";
 
         [Fact]
         public void UpdatesTheDongleAndRefusesASecondUpdateMeanwhile()
         {
             using var run = new ProgramRun();
-            run.Reply(Open);
+            run.Reply(OpenDongle);
             Assert.Equal(Ok, run.Reply(Update));
 
             Assert.Equal(Ok, run.Reply(Update));
@@ -26,19 +25,19 @@ namespace EvteMex.Tests
 
             run.Message("Dongle_Update_Updating");
             Assert.Contains("\"Value\":\"OK\"", run.Message("Dongle_Update_Result"));
-            Assert.Contains("\"FirmwareVersion\":\"2.15\"", run.Reply(Open));
+            Assert.Contains("\"FirmwareVersion\":\"2.15\"", run.Reply(OpenDongle));
         }
 
         [Fact]
         public void ADongleThatLeavesItsBootloaderDuringTheTransferEndsInKO()
         {
             using var run = new ProgramRun();
-            run.Reply(Open);
+            run.Reply(OpenDongle);
             run.Reply(Update);
             run.Message("Dongle_Update_Updating");
 
             // Opening its port starts the dongle's application: the bootloader port goes away.
-            Assert.Contains("\"Status\":\"OK\"", run.Reply(Open));
+            Assert.Contains("\"Status\":\"OK\"", run.Reply(OpenDongle));
             Assert.Contains("\"Value\":\"KO\"", run.Message("Dongle_Update_Result"));
         }
 

@@ -1,6 +1,7 @@
 using EvteMex.Mock;
 using Xunit;
 using ZenmeTec;
+using static EvteMex.Tests.ProgramRun;
 
 namespace EvteMex.Tests
 {
@@ -10,11 +11,7 @@ namespace EvteMex.Tests
     /// </summary>
     public class WiredJobsTests
     {
-        const string Open = "{\"Command\":\"SetDonglePort\",\"PortName\":\"COM3\",\"Type\":1}";
-        const string Devices = "\"Devices\":[\"00:00:00:00:00:00\",\"01:01:01:01:01:01\"]";
-
-        static string Gui(string command, string keys = "") =>
-            "{\"password\":\"" + ProgramRun.Password + "\",\"command\":\"" + command + "\"" + (keys == "" ? "" : "," + keys) + "}";
+        const string Devices = ",\"Devices\":[\"00:00:00:00:00:00\",\"01:01:01:01:01:01\"]";
 
         static int Count(string text, string part) => text.Split(part).Length - 1;
 
@@ -27,8 +24,8 @@ namespace EvteMex.Tests
         {
             using var run = new ProgramRun();
             // A dongle is open, as the stop of the mode change needs one.
-            run.Reply(Open);
-            run.Send(Gui("ChangeRunningMode", "\"runningMode\":1"));
+            run.Reply(OpenDongle);
+            run.Send(Gui("ChangeRunningMode", ",\"runningMode\":1"));
             run.WaitFor(l => l.Contains("New runningMode: wired"));
 
             run.Send(Gui("BLEAppStart"));
@@ -60,12 +57,12 @@ namespace EvteMex.Tests
             using var run = new ProgramRun();
             run.Send(Gui("BLEAppStart"));
             run.WaitFor(l => l.Contains("Dongle firmware 2.15, packaged firmware 2.15"));
-            run.Send(Gui("ChangeRunningMode", "\"runningMode\":0"));
+            run.Send(Gui("ChangeRunningMode", ",\"runningMode\":0"));
             run.Send(Gui("BLEAppStart"));
             run.WaitFor(l => l.Contains("Dongle firmware 2.15, packaged firmware 2.15"));
 
             // Opened by the BLE start, as a BLE dongle: the request finds it open.
-            Assert.Contains("\"Type\":\"Ble\",\"PortName\":\"COM3\"", run.Reply(Open));
+            Assert.Contains("\"Type\":\"Ble\",\"PortName\":\"COM3\"", run.Reply(OpenDongle));
         }
 
         /// <summary>
@@ -88,7 +85,7 @@ namespace EvteMex.Tests
 
             Start(0);
             Assert.ThrowsAny<IOException>(() => client.Receive(Algo, 1500));
-            run.Send(SessionJobsTests.P("stop"));
+            run.Send(Gui("stop"));
             SessionJobsTests.Status(run, "IDLE");
 
             Start(1);
