@@ -121,6 +121,14 @@ namespace EvteMex.Tests
         }
 
         [Fact]
+        public void AddingAnEmptySlotToTheFavouritesAnswersAnErrorAndTheProgramGoesOn()
+        {
+            using var run = new ProgramRun();
+            Assert.Contains("[ERROR]", run.Reply("{\"Command\":\"AddToFavoritesSecondDevice\"}"));
+            Assert.Equal("{\"Status\":\"OK\",\"Error\":\"\"}", run.Reply("{\"Command\":\"GetError\"}"));
+        }
+
+        [Fact]
         public void AFavouriteMacIsTheSameInEitherCase()
         {
             using var run = new ProgramRun();

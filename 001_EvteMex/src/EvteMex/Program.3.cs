@@ -248,7 +248,7 @@ internal partial class Program
         }
     }
 
-    private async void AddToFavorites(MacAddress address, int deviceNr, HAND_SIDE handSide)
+    private async Task AddToFavorites(MacAddress address, int deviceNr, HAND_SIDE handSide)
     {
         // Duplicates are rejected by MAC string, so the list holds at most one entry per address.
         if (await CheckMacAddressAlreadyExists(address.ToString()))

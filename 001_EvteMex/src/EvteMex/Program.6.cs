@@ -702,7 +702,7 @@ namespace EvteMex
                         {
                             // The second argument is the slot number: 1 for the first bracelet, 2
                             // for the second.
-                            AddToFavorites(firstBracelet.MacAddress, 1, firstBracelet.handSide);
+                            await AddToFavorites(firstBracelet.MacAddress, 1, firstBracelet.handSide);
                             await args.Request.SendResponseAsync(new ValueSet
                             {
                                 { "Status", "OK" }
@@ -720,7 +720,7 @@ namespace EvteMex
                     case "AddToFavoritesSecondDevice":
                         try
                         {
-                            AddToFavorites(secondBracelet.MacAddress, 2, secondBracelet.handSide);
+                            await AddToFavorites(secondBracelet.MacAddress, 2, secondBracelet.handSide);
                             await args.Request.SendResponseAsync(new ValueSet
                             {
                                 { "Status", "OK" }
