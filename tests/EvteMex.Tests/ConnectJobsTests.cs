@@ -57,6 +57,10 @@ namespace EvteMex.Tests
             Assert.Contains("\"Value\":\"FAIL\",\"Description\":\"Couldn't connect device\"", run.Message("OutcomeConnection"));
             Assert.Equal("{\"Status\":\"OK\"}", run.Reply("{\"Command\":\"PingDeviceRight\"}"));
             run.WaitFor(l => l.Contains("[RES]     PingDevice"));
+
+            // The refused MAC gave up the second slot: the next device takes it at once.
+            run.Reply("{\"Command\":\"ConnectDevice\",\"DeviceToConnect\":[0,0,0,0,0,0]}");
+            Status(run, "second device: connected " + A);
         }
 
         [Fact]

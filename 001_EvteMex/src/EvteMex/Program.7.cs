@@ -33,6 +33,9 @@ namespace EvteMex
                     {
                         if (outcomes[i])
                             await ReleaseDevice(addresses[i]);
+                        // a refused address gives up the slot it was given before connecting
+                        else
+                            new[] { firstBracelet, secondBracelet }.FirstOrDefault(b => !b.isConnected && addresses[i].Equals(b.MacAddress))?.Release();
                     }
 
                     // With autoconnection on, failures are not reported, so repeated automatic
