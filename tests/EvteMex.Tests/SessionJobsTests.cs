@@ -99,6 +99,18 @@ namespace EvteMex.Tests
         }
 
         [Fact]
+        public void StartRunsRightAfterTheConnection()
+        {
+            // The README's flow: the status replies asked for at the connection are enough.
+            using var run = new ProgramRun();
+            run.Reply(OpenDongle);
+            run.Send(Gui("BLEConnDev", ",\"Devices\":[" + Both + "]"));
+            run.WaitFor(l => l.StartsWith("@GUI message {\"Command\":\"Status\",\"Description\":\"IDLE;") && l.Contains("second device: connected"));
+            Assert.Equal(Ok, run.Reply(Start));
+            Status(run, "RUNNING");
+        }
+
+        [Fact]
         public void ClientStartsAndStopsTheSession()
         {
             using var run = Connected(First);

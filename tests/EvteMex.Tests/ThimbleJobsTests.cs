@@ -15,8 +15,8 @@ namespace EvteMex.Tests
             run.Reply("{\"Command\":\"ConnectDevice\",\"DeviceToConnect\":[0,0,0,0,0,0]}");
             run.WaitFor(l => l.StartsWith("@GUI message {\"Command\":\"Status\"") && l.Contains("\"Description\":\"IDLE")
                 && l.Contains("first device: connected 00:00:00:00:00:00"), 15000);
-            // The device's status reply fills in the thimbles; the GUI's AskForInfo brings them
-            // into the status the reads look at.
+            // The device's status reply fills in the thimbles of the status the reads look at;
+            // the GUI's AskForInfo shows when it has come.
             for (int i = 0; !run.Reply("{\"Command\":\"AskForInfo\"}").Contains("isMasterConnected\\\":true"); i++)
             {
                 Assert.True(i < 10, "the thimbles never showed as connected");

@@ -283,8 +283,9 @@ namespace EvteMex
         }
 
         /// <summary>
-        /// A device-status reply (pack id 4) updates the bracelet with its device id and counts as
-        /// that device's acknowledgement; every other message is left alone.
+        /// A device-status reply (pack id 4) updates the bracelet with its device id, and the status
+        /// the start checks read, and counts as that device's acknowledgement; every other message
+        /// is left alone.
         /// </summary>
         void handleDeviceStatusResponse(object sender, DongleMessageReceivedEventArgs e)
         {
@@ -302,6 +303,7 @@ namespace EvteMex
                 bracelet.sensorSlave1 = status.Slave1;
                 bracelet.sensorSlave2 = status.Slave2;
                 bracelet.ChargeDetected = status.ChargeDetected;
+                _statusDevices.UpdateStatusDevices(firstBracelet, secondBracelet);
             }
             infoAckReceived.Add(status.DeviceID);
         }
