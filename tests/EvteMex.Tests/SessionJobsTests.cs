@@ -111,6 +111,17 @@ namespace EvteMex.Tests
         }
 
         [Fact]
+        public void StartRunsOnceTheSensorOnMaskStatesAgree()
+        {
+            using var run = Connected(First, "EVTEMEX_SIM_SENSOR_ON_MASK=01");
+            run.Reply(Start);
+            Assert.Equal(StartError("FlashingProcessActive"), run.Message("StartError"));
+            Status(run, "IDLE");
+            run.Reply(Start);
+            Status(run, "RUNNING");
+        }
+
+        [Fact]
         public void ClientStartsAndStopsTheSession()
         {
             using var run = Connected(First);

@@ -879,6 +879,8 @@ namespace EvteMex
                 // Cannot send an EnableRunning request on flashing status
                 // By design, rawSensorOnMaskActive won't change without a DISCONNECTED state 
                 // (EnableRunning not applicable in that state)
+                // This read's change is refused here, not again by the check below.
+                switchSensorOnMaskOccured = false;
                 SetStatusCode(StatusCode.FlashingProcessActive);
                 SendStartError(StatusCode.FlashingProcessActive);
                 _statusDevices.status = STATUS.DISCONNECTED;
