@@ -157,6 +157,17 @@ namespace EvteMex.Tests
         }
 
         [Fact]
+        public void StopSendsTheZeroActuation()
+        {
+            using var run = Running();
+            using var client = new SdkClient();
+            client.Send("force:1:1:1:right");
+            Arrives(run, RightThumb, All("FAFA647D007DFFFF"));
+            run.Send(Gui("stop"));
+            Arrives(run, RightThumb, All(Reset));
+        }
+
+        [Fact]
         public void ValuesAreClampedAndScaledIntoTheLoopRanges()
         {
             var bracelet = new Bracelet(HAND_SIDE.left);

@@ -1093,8 +1093,8 @@ namespace EvteMex
             actBytesToSend = Program.nullPacket;
             firstBracelet.ResetActuation();
             secondBracelet.ResetActuation();
-            SendBytesActToDongle();
             queue.Clear();
+            SendBytesActToDongle();
             Thread.Sleep(200);
             // Both output buffers are locked in the order right then left. Other code that takes
             // both should use the same order to avoid deadlock.
