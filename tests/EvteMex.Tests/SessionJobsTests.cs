@@ -171,6 +171,21 @@ namespace EvteMex.Tests
         }
 
         [Fact]
+        public void AHandWithoutADeviceGetsZerosInTheNextSession()
+        {
+            using var run = Connected(First);
+            using var client = new SdkClient();
+            run.Reply(Start);
+            // The device is the left hand, the last four fields.
+            client.Receive(m => m.StartsWith("Tracking:0:0:0:0:") && !m.EndsWith(":0:0:0:0"));
+            run.Send(Gui("stop"));
+            Status(run, "IDLE");
+            Assert.Equal(Ok, run.Reply("{\"Command\":\"SetDevicesSide\",\"SideFirstDevice\":1}"));
+            run.Reply(Start);
+            Assert.EndsWith(":0:0:0:0", client.Receive(m => m.StartsWith("Tracking:") && !m.StartsWith("Tracking:0:0:0:0:")));
+        }
+
+        [Fact]
         public void TrackingSettingsReachTheDevice()
         {
             using var run = Connected(First);

@@ -76,7 +76,7 @@ namespace EvteMex
         /// 3 closures x 2 hands.
         /// </summary>
         internal static byte[] oldToSDK_SpecifiedClient = new byte[6];
-        byte[] oldToSDK_DefaultClient_Local = new byte[8];
+        static byte[] oldToSDK_DefaultClient_Local = new byte[8];
         /// <summary>
         /// Twelve zero bytes: the six int16 accelerometer and gyroscope values of one 13-byte sensor
         /// block all zero.
@@ -401,6 +401,7 @@ namespace EvteMex
                 }
             }
             QuatelinTracking.InitializeTrackingDATA(_desiredClient);
+            oldToSDK_DefaultClient_Local = new byte[8];
         }
 
         /// <summary>
