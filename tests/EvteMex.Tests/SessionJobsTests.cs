@@ -122,6 +122,17 @@ namespace EvteMex.Tests
         }
 
         [Fact]
+        public void StartAndStopWithoutADongleLeaveTheProgramRunning()
+        {
+            using var run = new ProgramRun();
+            run.Reply(Start);
+            Status(run, "IDLE");
+            run.Send(Gui("stop"));
+            Status(run, "IDLE");
+            Assert.Equal(0, run.End());
+        }
+
+        [Fact]
         public void ClientStartsAndStopsTheSession()
         {
             using var run = Connected(First);

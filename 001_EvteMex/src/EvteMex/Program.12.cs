@@ -428,11 +428,18 @@ namespace EvteMex
 
         /// <summary>
         /// Reads the sensor-on-mask param of the connected devices; handleSensorOnMaskResponse
-        /// takes each reply into rawSensorOnMaskActive, which is returned.
+        /// takes each reply into rawSensorOnMaskActive, which is returned (unchanged when the
+        /// dongle is not connected).
         /// </summary>
         async Task<bool> ReadSensorOnMask()
         {
-            await donglePort.ReadParam(ConfigParam.SENSOR_ON_MASK, _statusDevices.GetNumberDeviceConnected());
+            try
+            {
+                await donglePort.ReadParam(ConfigParam.SENSOR_ON_MASK, _statusDevices.GetNumberDeviceConnected());
+            }
+            catch (DongleNotConnected)
+            {
+            }
             return rawSensorOnMaskActive;
         }
 

@@ -1117,7 +1117,15 @@ namespace EvteMex
                 Thread.Sleep(100);
                 List<MacAddress> macAddresses = await donglePort.GetConnectedDevices();
                 int numberOfDevicesConnected = macAddresses.Count;
-                STATUS_CODE[] results = await donglePort.EnableRunning(false, _trackDataSelectionMode, _trackingAlgoMode, firstBracelet.handSide, secondBracelet.handSide, numberOfDevicesConnected);
+                STATUS_CODE[] results = new STATUS_CODE[0];
+                try
+                {
+                    results = await donglePort.EnableRunning(false, _trackDataSelectionMode, _trackingAlgoMode, firstBracelet.handSide, secondBracelet.handSide, numberOfDevicesConnected);
+                }
+                catch (DongleNotConnected)
+                {
+                    // No dongle: no device to stop, and no reply.
+                }
                 // A stop failure is recorded only when no earlier error code is set, so the first
                 // error is kept.
                 if (results.Any(r => r != STATUS_CODE.SUCCESS) && _statusDevices.StatusCode == StatusCode._NoError)

@@ -253,7 +253,7 @@ namespace ZenmeTec
         /// </summary>
         public void Write(string action, byte[] requestBytesPack, LOG_TYPE logLevel = LOG_TYPE.RAW)
         {
-            if (!donglePort.IsOpen)
+            if (!this.IsOpen)
             {
                 throw new DongleNotConnected();
             }
