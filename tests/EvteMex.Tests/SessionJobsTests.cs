@@ -99,6 +99,40 @@ namespace EvteMex.Tests
         }
 
         [Fact]
+        public void StartRunsRightAfterTheConnection()
+        {
+            // The README's flow: the status replies asked for at the connection are enough.
+            using var run = new ProgramRun();
+            run.Reply(OpenDongle);
+            run.Send(Gui("BLEConnDev", ",\"Devices\":[" + Both + "]"));
+            run.WaitFor(l => l.StartsWith("@GUI message {\"Command\":\"Status\",\"Description\":\"IDLE;") && l.Contains("second device: connected"));
+            Assert.Equal(Ok, run.Reply(Start));
+            Status(run, "RUNNING");
+        }
+
+        [Fact]
+        public void StartRunsOnceTheSensorOnMaskStatesAgree()
+        {
+            using var run = Connected(First, "EVTEMEX_SIM_SENSOR_ON_MASK=01");
+            run.Reply(Start);
+            Assert.Equal(StartError("FlashingProcessActive"), run.Message("StartError"));
+            Status(run, "IDLE");
+            run.Reply(Start);
+            Status(run, "RUNNING");
+        }
+
+        [Fact]
+        public void StartAndStopWithoutADongleLeaveTheProgramRunning()
+        {
+            using var run = new ProgramRun();
+            run.Reply(Start);
+            Status(run, "IDLE");
+            run.Send(Gui("stop"));
+            Status(run, "IDLE");
+            Assert.Equal(0, run.End());
+        }
+
+        [Fact]
         public void ClientStartsAndStopsTheSession()
         {
             using var run = Connected(First);
@@ -145,6 +179,21 @@ namespace EvteMex.Tests
             Assert.Equal(Ok, run.Reply("{\"Command\":\"SetTrackingAlgoMode\",\"AlgoMode\":1}"));
             run.Reply(Start);
             Assert.Equal("Tracking:TrackTypeTK:LEFT:30:-20:10:2:0:0:0", client.Receive(m => m.Contains("TrackTypeTK")));
+        }
+
+        [Fact]
+        public void AHandWithoutADeviceGetsZerosInTheNextSession()
+        {
+            using var run = Connected(First);
+            using var client = new SdkClient();
+            run.Reply(Start);
+            // The device is the left hand, the last four fields.
+            client.Receive(m => m.StartsWith("Tracking:0:0:0:0:") && !m.EndsWith(":0:0:0:0"));
+            run.Send(Gui("stop"));
+            Status(run, "IDLE");
+            Assert.Equal(Ok, run.Reply("{\"Command\":\"SetDevicesSide\",\"SideFirstDevice\":1}"));
+            run.Reply(Start);
+            Assert.EndsWith(":0:0:0:0", client.Receive(m => m.StartsWith("Tracking:") && !m.StartsWith("Tracking:0:0:0:0:")));
         }
 
         [Fact]

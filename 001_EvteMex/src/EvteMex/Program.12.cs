@@ -76,7 +76,7 @@ namespace EvteMex
         /// 3 closures x 2 hands.
         /// </summary>
         internal static byte[] oldToSDK_SpecifiedClient = new byte[6];
-        byte[] oldToSDK_DefaultClient_Local = new byte[8];
+        static byte[] oldToSDK_DefaultClient_Local = new byte[8];
         /// <summary>
         /// Twelve zero bytes: the six int16 accelerometer and gyroscope values of one 13-byte sensor
         /// block all zero.
@@ -283,8 +283,9 @@ namespace EvteMex
         }
 
         /// <summary>
-        /// A device-status reply (pack id 4) updates the bracelet with its device id and counts as
-        /// that device's acknowledgement; every other message is left alone.
+        /// A device-status reply (pack id 4) updates the bracelet with its device id, and the status
+        /// the start checks read, and counts as that device's acknowledgement; every other message
+        /// is left alone.
         /// </summary>
         void handleDeviceStatusResponse(object sender, DongleMessageReceivedEventArgs e)
         {
@@ -302,6 +303,7 @@ namespace EvteMex
                 bracelet.sensorSlave1 = status.Slave1;
                 bracelet.sensorSlave2 = status.Slave2;
                 bracelet.ChargeDetected = status.ChargeDetected;
+                _statusDevices.UpdateStatusDevices(firstBracelet, secondBracelet);
             }
             infoAckReceived.Add(status.DeviceID);
         }
@@ -399,6 +401,7 @@ namespace EvteMex
                 }
             }
             QuatelinTracking.InitializeTrackingDATA(_desiredClient);
+            oldToSDK_DefaultClient_Local = new byte[8];
         }
 
         /// <summary>
@@ -425,11 +428,18 @@ namespace EvteMex
 
         /// <summary>
         /// Reads the sensor-on-mask param of the connected devices; handleSensorOnMaskResponse
-        /// takes each reply into rawSensorOnMaskActive, which is returned.
+        /// takes each reply into rawSensorOnMaskActive, which is returned (unchanged when the
+        /// dongle is not connected).
         /// </summary>
         async Task<bool> ReadSensorOnMask()
         {
-            await donglePort.ReadParam(ConfigParam.SENSOR_ON_MASK, _statusDevices.GetNumberDeviceConnected());
+            try
+            {
+                await donglePort.ReadParam(ConfigParam.SENSOR_ON_MASK, _statusDevices.GetNumberDeviceConnected());
+            }
+            catch (DongleNotConnected)
+            {
+            }
             return rawSensorOnMaskActive;
         }
 

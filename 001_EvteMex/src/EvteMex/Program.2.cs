@@ -879,6 +879,8 @@ namespace EvteMex
                 // Cannot send an EnableRunning request on flashing status
                 // By design, rawSensorOnMaskActive won't change without a DISCONNECTED state 
                 // (EnableRunning not applicable in that state)
+                // This read's change is refused here, not again by the check below.
+                switchSensorOnMaskOccured = false;
                 SetStatusCode(StatusCode.FlashingProcessActive);
                 SendStartError(StatusCode.FlashingProcessActive);
                 _statusDevices.status = STATUS.DISCONNECTED;
@@ -1091,8 +1093,8 @@ namespace EvteMex
             actBytesToSend = Program.nullPacket;
             firstBracelet.ResetActuation();
             secondBracelet.ResetActuation();
-            SendBytesActToDongle();
             queue.Clear();
+            SendBytesActToDongle();
             Thread.Sleep(200);
             // Both output buffers are locked in the order right then left. Other code that takes
             // both should use the same order to avoid deadlock.
@@ -1115,7 +1117,15 @@ namespace EvteMex
                 Thread.Sleep(100);
                 List<MacAddress> macAddresses = await donglePort.GetConnectedDevices();
                 int numberOfDevicesConnected = macAddresses.Count;
-                STATUS_CODE[] results = await donglePort.EnableRunning(false, _trackDataSelectionMode, _trackingAlgoMode, firstBracelet.handSide, secondBracelet.handSide, numberOfDevicesConnected);
+                STATUS_CODE[] results = new STATUS_CODE[0];
+                try
+                {
+                    results = await donglePort.EnableRunning(false, _trackDataSelectionMode, _trackingAlgoMode, firstBracelet.handSide, secondBracelet.handSide, numberOfDevicesConnected);
+                }
+                catch (DongleNotConnected)
+                {
+                    // No dongle: no device to stop, and no reply.
+                }
                 // A stop failure is recorded only when no earlier error code is set, so the first
                 // error is kept.
                 if (results.Any(r => r != STATUS_CODE.SUCCESS) && _statusDevices.StatusCode == StatusCode._NoError)
