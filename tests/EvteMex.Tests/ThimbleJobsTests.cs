@@ -33,7 +33,10 @@ namespace EvteMex.Tests
         static string Configure(ProgramRun run, string param, string values)
         {
             Assert.Equal(Ok, run.Reply("{\"Command\":\"ConfigureThimble\",\"Param\":\"" + param + "\",\"Values\":" + values + "}"));
-            return run.Message("ValveConfigurationResult");
+            string result = run.Message("ValveConfigurationResult");
+            // Then the value read back (on success), the outcome and, last, the status back to IDLE.
+            run.WaitFor(l => l.StartsWith("@GUI message {\"Command\":\"Status\",\"Description\":\"IDLE;"));
+            return result;
         }
 
         [Fact]
@@ -74,7 +77,8 @@ namespace EvteMex.Tests
 
         /// <summary>
         /// Each parameter goes on the wire as master, slave 1, slave 2 values in its own encoding
-        /// (byte, Int16, signed byte, UInt16, little-endian) and is read back the same.
+        /// (byte, Int16, signed byte, UInt16, little-endian) and is read back the same; each
+        /// configuration ends in the IDLE status.
         /// </summary>
         [Fact]
         public void ConfiguresEachParameterPerThimbleAndReadsItBack()
@@ -102,6 +106,10 @@ namespace EvteMex.Tests
             Assert.Contains("\"Values\":[-5.0,0.0,7.0]", Read(run, "PTP"));
             Assert.Contains("\"Value\":\"KO\"", Configure(run, "NO_SUCH_PARAM", "[1.0,2.0,3.0]"));
             Assert.Contains("\"Value\":\"KO\"", Configure(run, "GYRO_X", "[1.0,2.0,3.0]"));
+
+            // Back in IDLE, the GUI's requests go on: the second device connects.
+            run.Send(Gui("BLEConnDev", ",\"Devices\":[\"01:01:01:01:01:01\"]"));
+            run.WaitFor(l => l.Contains("\"Description\":\"IDLE;") && l.Contains("second device: connected 01:01:01:01:01:01"), 15000);
         }
     }
 }

@@ -1081,6 +1081,7 @@ internal partial class Program
             { "Value", success ? "OK" : "KO" }
         };
         await conn.SendMessageAsync(message);
+        await SendConfigureThimbleOutcome(success, param);
     }
 
     private async Task<bool> ConfigureThimbleHwRev(Bracelet bracelet, float[] thimbleRev)
