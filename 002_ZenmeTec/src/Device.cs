@@ -235,6 +235,7 @@ namespace ZenmeTec{
 		/// <summary>
 		/// Fractions are scaled by 100, so 0.42 gives 42. This output includes a third force value
 		/// and no volume, unlike dataToString.
+		/// A temperature of 255 (off) stays 255, as in the temperature setter.
 		/// </summary>
 		public  byte[] dataToBin() {
 		    return new byte[] {
@@ -244,7 +245,7 @@ namespace ZenmeTec{
 		        Convert.ToByte(_velocity[0] * MAX_VOLUME),
 		        Convert.ToByte(_velocity[1] * MAX_VOLUME),
 		        Convert.ToByte(_velocity[2] * MAX_VOLUME), //velocity
-		        Convert.ToByte(temperature * MAX_VOLUME),
+		        temperature != 255 ? Convert.ToByte(temperature * MAX_VOLUME) : Convert.ToByte(255),
 		        Convert.ToByte(textureId)
 		    };
 		}

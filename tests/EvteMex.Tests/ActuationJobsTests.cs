@@ -154,6 +154,10 @@ namespace EvteMex.Tests
             Array.Fill(points, "7E7E647D007DFFFF");
             points[RightIndex] = "BCFA647D007DFFFF";
             Arrives(run, LeftPalm, "7E7E647D007D7DFF");
+
+            // The GUI's Stop turns the temperature off (255); the bytes still answer it.
+            Assert.Equal(Ok, run.Reply("{\"Command\":\"Stop\"}"));
+            Assert.Equal(255, Bin("GetHandInfoB_L")[6]);
         }
 
         [Fact]
