@@ -180,6 +180,19 @@ namespace EvteMex.Tests
             Assert.StartsWith("left:", lines[1]);
         }
 
+        [Fact]
+        public void RawSamplesAreLoggedWhenActivatedDuringASession()
+        {
+            using var run = SessionJobsTests.Connected("\"" + ConnectJobsTests.A + "\"");
+            run.Reply("{\"Command\":\"Start\"}");
+            SessionJobsTests.Status(run, "RUNNING");
+            run.Reply("{\"Command\":\"ActivateRawDataLog\",\"Value\":true}");
+            string folder = Path.Combine(run.DataFolder, "LocalCache", "Raw_Tracking");
+            string[] lines = Eventually(() => Directory.GetFiles(folder, "Tracking_*_RawDataLocal.log").Select(File.ReadAllLines).SingleOrDefault(l => l.Length > 2));
+            Assert.StartsWith("HandSide:Timestamp:IndexClosure:", lines[0]);
+            Assert.StartsWith("left:", lines[1]);
+        }
+
         /// <summary>Logger's own raw-data log code, which a session reaches; the header and each line have the same columns.</summary>
         [Fact]
         public async Task RawDataLogsGoToTheirFoldersWithTheHeaderAndLineLayout()

@@ -315,8 +315,8 @@ namespace EvteMex
 
 
         /// <summary>
-        /// Requires SetRawDataLogPath to have been called first; otherwise the path is null and
-        /// AppendAllText throws.
+        /// Writes to the file of the last SetRawDataLogPath, which StartDevice and ActivateRawDataLog
+        /// (switched on during a session) call before the samples are logged.
         /// </summary>
         public static void LogRawData(TrackingData master, TrackingData slave_1, TrackingData slave_2, TrackingData slave_3, double TimeStamp, int Block, bool isRightHand)
         {

@@ -963,6 +963,19 @@ namespace EvteMex
             QuatelinTracking.prevResetEvent_sx = -1;
             QuatelinTracking.prevWarningValue_sx = -1;
 
+            // The raw log's path is set before the devices run, so no sample is logged before it.
+            if (_enableRawDataLog)
+            {
+                if (!rawSensorOnMaskActive)
+                {
+                    Logger.SetRawDataLogPath(_trackingAlgoMode, _trackDataSelectionMode);
+                }
+                else
+                {
+                    Logger.SetAnalogSensorsRawDataLogPath();
+                }
+            }
+
             Thread.Sleep(100);
             new Thread(async () =>
             {   
@@ -1045,18 +1058,6 @@ namespace EvteMex
                 _statusDevices.status = STATUS.RUNNING;
                 SetStatusCode(StatusCode._NoError);
                 NotifyStatus();
-
-                if (_enableRawDataLog)
-                {
-                    if (!rawSensorOnMaskActive)
-                    {
-                        Logger.SetRawDataLogPath(_trackingAlgoMode, _trackDataSelectionMode);
-                    }
-                    else
-                    {
-                        Logger.SetAnalogSensorsRawDataLogPath();
-                    }
-                }
             }).Start();
         }
 

@@ -830,6 +830,20 @@ namespace EvteMex
                     case "ActivateRawDataLog":
                         if (receivedMessage.TryGetValue("Value", out object rawDataLogData))
                         {
+                            // Switched on during a session (from the Start), the raw log's path is
+                            // set first, as StartDevice sets it when the log is on before the Start.
+                            if ((bool)rawDataLogData && !_enableRawDataLog
+                                && (_statusDevices.status == STATUS.START_CHECKS || _statusDevices.status == STATUS.RUNNING))
+                            {
+                                if (!rawSensorOnMaskActive)
+                                {
+                                    Logger.SetRawDataLogPath(_trackingAlgoMode, _trackDataSelectionMode);
+                                }
+                                else
+                                {
+                                    Logger.SetAnalogSensorsRawDataLogPath();
+                                }
+                            }
                             // The flag and the status object are updated together, so the GUI
                             // notification reports the new value.
                             _enableRawDataLog = (bool)rawDataLogData;
