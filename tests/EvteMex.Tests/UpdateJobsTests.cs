@@ -1,6 +1,4 @@
-using EvteMex.Mock;
 using Xunit;
-using ZenmeTec;
 using static EvteMex.Tests.ProgramRun;
 
 namespace EvteMex.Tests
@@ -42,34 +40,23 @@ namespace EvteMex.Tests
         }
 
         /// <summary>
-        /// What BLEAppStart runs once the wireless dongle is open (its ClientBlePlugin.Initializez
-        /// is [wired]'s): 2.9 is older than the packaged 2.15, though not as text.
+        /// The BLE start updates a dongle whose firmware is older than the packaged 2.15 (2.9 is
+        /// older, though not as text) as the GUI's StartDongleUpdate does; a 2.15 one it leaves.
         /// </summary>
         [Fact]
-        public async Task OnlyAnOlderDongleFirmwareStartsTheUpdate()
+        public void TheBleStartUpdatesOnlyAnOlderDongleFirmware()
         {
-            var updater = new BleDongleUpdater();
-            var finished = new TaskCompletionSource<bool>();
-            updater.UpdateFinished += result => finished.TrySetResult(result);
-            try
+            using (var run = new ProgramRun())
             {
-                await Program.donglePort.Open("COM3", DongleType.USB);
-                updater.CheckForDongleUpdates();
-                Assert.False(updater.UpdateInProgress());
-                Assert.True(Program.donglePort.IsOpen);
-
-                SimulatedDongle.Instance.FirmwareVersion = new byte[] { 2, 9 };
-                await Program.donglePort.Open("COM3", DongleType.USB);
-                updater.CheckForDongleUpdates();
-                Assert.True(updater.UpdateInProgress());
-                Assert.False(Program.donglePort.IsOpen);
-                Assert.True(await finished.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+                run.Send(Gui("BLEAppStart"));
+                run.WaitFor(l => l.Contains("Dongle firmware 2.15, packaged firmware 2.15"));
+                Assert.Contains("\"Status\":\"OK\"", run.Reply("{\"Command\":\"GetError\"}"));
+                Assert.DoesNotContain(run.Seen, l => l.Contains("Starting dongle update"));
             }
-            finally
-            {
-                SimulatedDongle.Instance.FirmwareVersion = new byte[] { 2, 15 };
-                Program.donglePort.Close();
-            }
+            using var older = new ProgramRun("EVTEMEX_SIM_DONGLE_FIRMWARE=0209");
+            older.Send(Gui("BLEAppStart"));
+            older.Message("Dongle_Update_Updating");
+            Assert.Contains("\"Value\":\"OK\"", older.Message("Dongle_Update_Result"));
         }
     }
 }

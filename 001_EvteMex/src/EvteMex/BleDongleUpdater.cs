@@ -44,9 +44,10 @@ namespace EvteMex
 
         /// <summary>
         /// Updates the open dongle when its firmware is older than the packaged one, whose version
-        /// is in its file name (QUATELIN_Dongle_2_15.zip holds 2.15).
+        /// is in its file name (QUATELIN_Dongle_2_15.zip holds 2.15), through startUpdate, the
+        /// program's StartDongleUpdate with its GUI messages.
         /// </summary>
-        public void CheckForDongleUpdates()
+        public void CheckForDongleUpdates(Action startUpdate)
         {
             Dongle dongle = Program.donglePort;
             string[] nameParts = System.IO.Path.GetFileNameWithoutExtension(FirmwarePackage).Split('_');
@@ -54,7 +55,7 @@ namespace EvteMex
             Logger.Debug("Dongle firmware " + dongle.FirmwareVersion + ", packaged firmware " + packaged);
             if (Version.TryParse(dongle.FirmwareVersion, out Version current) && current < packaged)
             {
-                StartDongleUpdate(dongle);
+                startUpdate();
             }
         }
 

@@ -982,7 +982,7 @@ namespace EvteMex
                                     }
                                     else
                                     {
-                                        bleDongleUpdater.CheckForDongleUpdates();
+                                        bleDongleUpdater.CheckForDongleUpdates(StartDongleUpdate);
                                     }
                                 }
                                 else

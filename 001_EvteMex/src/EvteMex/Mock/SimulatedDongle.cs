@@ -51,7 +51,9 @@ namespace EvteMex.Mock
         };
         internal bool ScanEnabled { get; private set; }
 
-        internal byte[] FirmwareVersion { get; set; } = { 2, 15 };
+        // EVTEMEX_SIM_DONGLE_FIRMWARE in the program's environment gives another version, in hex
+        // (e.g. "0209" for 2.9).
+        internal byte[] FirmwareVersion { get; set; } = Environment.GetEnvironmentVariable("EVTEMEX_SIM_DONGLE_FIRMWARE") is string hex ? Convert.FromHexString(hex) : new byte[] { 2, 15 };
         private string scanName = "";
         // Slot k holds the device linked with id k.
         private readonly SimulatedDevice[] slots = new SimulatedDevice[2];
