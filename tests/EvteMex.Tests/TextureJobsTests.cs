@@ -63,6 +63,7 @@ namespace EvteMex.Tests
             Assert.Equal("Smooth", (string)progress["CurrentName"]);
             WaitForStatus(run, "IDLE");
             Assert.DoesNotContain("\"Success\":false", UploadInfo(run).ToString(Formatting.None));
+            Assert.Equal(100, (int)UploadInfo(run)["alreadyUploadedPerc"]);
             Assert.Equal("[{\"Id\":0,\"Name\":\"Smooth\"},{\"Id\":1,\"Name\":\"Rough\"}]", TextureItems(run));
 
             Assert.Equal(Ok, run.Reply("{\"Command\":\"LoadTextures\",\"Value\":true}"));

@@ -554,10 +554,10 @@ internal partial class Program
 
                 countPacks++;
 
-                // Progress assumes every pack carries 181 values, so the last partial pack can
-                // push this above 100. The log line below clamps it to 100. Integer math
-                // truncates: for example, 2 packs of a 500-value texture gives 362*100/500 = 72.
-                _textureUploadInfo.alreadyUploadedPerc = ((countPacks * 181) * 100) / _textureUploadInfo.CurrentLength;
+                // Progress counts 181 values a pack and at most the texture's length, so it is 100
+                // once the last (partial) pack is sent. Integer math truncates: for example, 2
+                // packs of a 500-value texture gives 362*100/500 = 72.
+                _textureUploadInfo.alreadyUploadedPerc = (Math.Min(countPacks * 181, _textureUploadInfo.CurrentLength) * 100) / _textureUploadInfo.CurrentLength;
 
                 float printPercentageUploadedDevice = _textureUploadInfo.alreadyUploadedPerc < 100 ? _textureUploadInfo.alreadyUploadedPerc : 100;
                 Logger.Debug("Percentage Uploaded: " + printPercentageUploadedDevice.ToString() + " %");
