@@ -30,9 +30,9 @@ namespace EvteMex.Tests
         }
 
         /// <summary>The dongle open and the first device connected.</summary>
-        static ProgramRun Connected()
+        static ProgramRun Connected(Action<string> prepare = null)
         {
-            var run = new ProgramRun();
+            var run = new ProgramRun(prepare);
             run.Reply(OpenDongle);
             run.Reply("{\"Command\":\"ConnectDevice\",\"DeviceToConnect\":[0,0,0,0,0,0]}");
             run.Message("ImuSampleRateSelection");
@@ -100,7 +100,8 @@ namespace EvteMex.Tests
         [Fact]
         public void UploadsCustomTexturesAfterTheOverwriteWarningAndListsThem()
         {
-            using var run = Connected();
+            // A name saved by an earlier run.
+            using var run = Connected(folder => File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "LocalState")).FullName, "custom_texture_items.json"), "{\"01:01:01:01:01:01\":[{\"Id\":3,\"Name\":\"Kept\"}]}"));
             WriteCustomTextures(run, "custom.zip", 10, "Wave");
             run.Send(Gui("LoadTextureMap"));
             WaitForStatus(run, "texture_upload_screen");
@@ -119,6 +120,7 @@ namespace EvteMex.Tests
             WaitForStatus(run, "IDLE");
             Assert.Equal("[{\"Id\":10,\"Name\":\"Wave\"}]", TextureItems(run));
             Assert.Contains("\"00:00:00:00:00:00\":[{\"Id\":10,\"Name\":\"Wave\"}]", File.ReadAllText(Path.Combine(run.DataFolder, "LocalState", "custom_texture_items.json")));
+            Assert.Contains("\"01:01:01:01:01:01\":[{\"Id\":3,\"Name\":\"Kept\"}]", File.ReadAllText(Path.Combine(run.DataFolder, "LocalState", "custom_texture_items.json")));
         }
 
         [Fact]

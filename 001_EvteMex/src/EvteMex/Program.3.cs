@@ -727,7 +727,9 @@ internal partial class Program
     public async Task WriteTextureItemsOnJson(string macAddress, int id, string name)
     {
         // Upserts by id within the MAC's list: an existing item is renamed, otherwise a new one is
-        // added. The whole map is then rewritten to disk.
+        // added. The whole map is then rewritten to disk. The map saved before (by an earlier run
+        // too) is the base; an empty file leaves the map as it is.
+        textureItemsByMacAddress = await LoadCustomTextureItems() ?? textureItemsByMacAddress;
         if (textureItemsByMacAddress.ContainsKey(macAddress))
         {
             List<TextureUtils.TextureItem>? textureList = textureItemsByMacAddress[macAddress];
