@@ -14,7 +14,6 @@ namespace EvteMex.Tests
     public class TextureJobsTests
     {
         const string AskForTextureUpdate = "{\"Command\":\"AskForTextureUpdate\"}";
-        const string UploadedItems = "{\"Command\":\"AskForUploadedTextureItems\",\"Value\":\"00:00:00:00:00:00\"}";
 
         static void WaitForStatus(ProgramRun run, string status) =>
             run.WaitFor(l => l.StartsWith("@GUI message {\"Command\":\"Status\",\"Description\":\"" + status), 30000);
@@ -23,9 +22,9 @@ namespace EvteMex.Tests
         static JObject UploadInfo(ProgramRun run) => JObject.Parse((string)JObject.Parse(run.Reply(AskForTextureUpdate))["Info"]);
 
         /// <summary>The textures that the device's map holds, with their names.</summary>
-        static string TextureItems(ProgramRun run)
+        static string TextureItems(ProgramRun run, string mac = "00:00:00:00:00:00")
         {
-            run.Send(UploadedItems);
+            run.Send("{\"Command\":\"AskForUploadedTextureItems\",\"Value\":\"" + mac + "\"}");
             return (string)JObject.Parse(run.Message("TextureItemsReady"))["Description"];
         }
 
@@ -121,6 +120,11 @@ namespace EvteMex.Tests
             Assert.Equal("[{\"Id\":10,\"Name\":\"Wave\"}]", TextureItems(run));
             Assert.Contains("\"00:00:00:00:00:00\":[{\"Id\":10,\"Name\":\"Wave\"}]", File.ReadAllText(Path.Combine(run.DataFolder, "LocalState", "custom_texture_items.json")));
             Assert.Contains("\"01:01:01:01:01:01\":[{\"Id\":3,\"Name\":\"Kept\"}]", File.ReadAllText(Path.Combine(run.DataFolder, "LocalState", "custom_texture_items.json")));
+
+            // The second device's memory is empty: its items, not the first device's.
+            run.Reply("{\"Command\":\"ConnectDevice\",\"DeviceToConnect\":[1,1,1,1,1,1]}");
+            run.Message("ImuSampleRateSelection");
+            Assert.Equal("[]", TextureItems(run, "01:01:01:01:01:01"));
         }
 
         [Fact]

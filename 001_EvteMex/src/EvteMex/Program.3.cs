@@ -661,9 +661,11 @@ internal partial class Program
         var responsePacks = new List<byte[]>();
 
         var getIdsList = zenmeTecProtocol.RequestConfigParams(ConfigParam.TEXT_LOADED);
-        // Assumes a reply arrives: responsePacks[0] throws when the list is empty.
-        responsePacks = await donglePort.WritePackAndWaitResponseAsync("GetConfigParamsText", getIdsList, 1, 1000, 2000);
-        var quateLinResponse = zenmeTecProtocol.ProcessResponseDataProtocol(responsePacks[0], (byte)ProtocolPackIDs.GET_CONFIG_PARAM);
+        // Every connected device answers, its device id first; the reply of the device with this
+        // MAC address is taken. Assumes it arrives: the Find gives null and this throws otherwise.
+        int deviceId = string.Equals(macAddress, secondBracelet.MacAddressString, StringComparison.OrdinalIgnoreCase) ? secondBracelet.DeviceID : firstBracelet.DeviceID;
+        responsePacks = await donglePort.WritePackAndWaitResponseAsync("GetConfigParamsText", getIdsList, _statusDevices.GetNumberDeviceConnected(), 1000, 2000);
+        var quateLinResponse = zenmeTecProtocol.ProcessResponseDataProtocol(responsePacks.Find(pack => pack[5] == deviceId), (byte)ProtocolPackIDs.GET_CONFIG_PARAM);
 
         if (!quateLinResponse.InteralError)
         {
