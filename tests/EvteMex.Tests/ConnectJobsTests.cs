@@ -3,7 +3,7 @@ using static EvteMex.Tests.ProgramRun;
 
 namespace EvteMex.Tests
 {
-    /// <summary>The [connect] jobs: scan, connect, status, release and favourites on the simulated dongle.</summary>
+    /// <summary>The connection jobs: scan, connect, status, release and favourites on the simulated dongle.</summary>
     public class ConnectJobsTests
     {
         internal const string A = "00:00:00:00:00:00", B = "01:01:01:01:01:01";

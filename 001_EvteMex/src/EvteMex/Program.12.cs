@@ -15,8 +15,9 @@ using ZenmeTec.Client;
 namespace EvteMex
 {
     /// <summary>
-    /// Program state shared by the other parts of Program, and the members that the later issues
-    /// fill (their bodies name the issue).
+    /// Program state shared by the other parts of Program, and members they call: the dongle port,
+    /// device connection and status, the session start, the tracking sent to the client,
+    /// actuation, IMU calibration, textures, thimble configuration and the log.
     /// </summary>
     partial class Program
     {
@@ -125,7 +126,7 @@ namespace EvteMex
         /// </summary>
         const string MAC_ADDRESS_DEVICE_1 = "00:00:00:00:00:00";
 
-        // [dongle]
+        // Dongle port: reopening, probing and resetting it
 
         /// <summary>
         /// Reopens the dongle port with its last port name and type when it was opened before but is
@@ -195,7 +196,7 @@ namespace EvteMex
             }
         }
 
-        // [connect]
+        // Device connection and status
 
         /// <summary>
         /// Connects the devices the GUI picked from the scan list ("Devices": their MAC
@@ -379,7 +380,7 @@ namespace EvteMex
             NotifyDevicesStatusToClient(true);
         }
 
-        // [session]
+        // Session start: buffers, client parameters, sensor-on-mask
 
         /// <summary>
         /// Empties the algorithm output queues (right then left, the order StopDevice locks them
@@ -454,7 +455,7 @@ namespace EvteMex
             rawSensorOnMaskActive = active;
         }
 
-        // [algo]
+        // Tracking sent to the client
 
         /// <summary>
         /// Last algorithm output of each hand that went to the client; null before the first.
@@ -502,7 +503,7 @@ namespace EvteMex
             }
         }
 
-        // [actuation]
+        // Actuation of the hands' points
 
         /// <summary>
         /// Force of the hand's actuation points (fx, fy, fz, each 0..1 of the loop's force range).
@@ -625,7 +626,7 @@ namespace EvteMex
             }
         }
 
-        // [calibration]
+        // IMU calibration
 
         /// <summary>
         /// IMU calibration offsets (ConfigParam.ICO) by device id, as GetConfigParam_ICO last read
@@ -671,7 +672,7 @@ namespace EvteMex
                 .All(equal => equal));
         }
 
-        // [textures]
+        // Textures: tactile library file, single texture, texture memory
 
         /// <summary>
         /// Reads one tactile-library file into jsonInfo and textureInfos: a JSON list of
@@ -779,7 +780,7 @@ namespace EvteMex
             await ReadConfigParamsTexture(nDevices);
         }
 
-        // [thimble]
+        // Thimble configuration
 
         /// <summary>
         /// Writes one value per thimble, master, slave 1 and slave 2 one after the other, as the
@@ -813,7 +814,7 @@ namespace EvteMex
             return value ?? new byte[HwConfigParams.ConfigParamLength(param)];
         }
 
-        // [logs]
+        // Debug switches and the log
 
         /// <summary>
         /// The GUI's debug switches, sent with a password-checked request while radioDebug is on.
