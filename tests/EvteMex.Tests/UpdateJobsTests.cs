@@ -41,22 +41,16 @@ namespace EvteMex.Tests
 
         /// <summary>
         /// The BLE start updates a dongle whose firmware is older than the packaged 2.15 (2.9 is
-        /// older, though not as text) as the GUI's StartDongleUpdate does; a 2.15 one it leaves.
+        /// older, though not as text) as the GUI's StartDongleUpdate does; a 2.15 one it leaves
+        /// (WiredJobsTests).
         /// </summary>
         [Fact]
-        public void TheBleStartUpdatesOnlyAnOlderDongleFirmware()
+        public void TheBleStartUpdatesAnOlderDongleFirmware()
         {
-            using (var run = new ProgramRun())
-            {
-                run.Send(Gui("BLEAppStart"));
-                run.WaitFor(l => l.Contains("Dongle firmware 2.15, packaged firmware 2.15"));
-                Assert.Contains("\"Status\":\"OK\"", run.Reply("{\"Command\":\"GetError\"}"));
-                Assert.DoesNotContain(run.Seen, l => l.Contains("Starting dongle update"));
-            }
-            using var older = new ProgramRun("EVTEMEX_SIM_DONGLE_FIRMWARE=0209");
-            older.Send(Gui("BLEAppStart"));
-            older.Message("Dongle_Update_Updating");
-            Assert.Contains("\"Value\":\"OK\"", older.Message("Dongle_Update_Result"));
+            using var run = new ProgramRun("EVTEMEX_SIM_DONGLE_FIRMWARE=0209");
+            run.Send(Gui("BLEAppStart"));
+            run.Message("Dongle_Update_Updating");
+            Assert.Contains("\"Value\":\"OK\"", run.Message("Dongle_Update_Result"));
         }
     }
 }
