@@ -14,7 +14,6 @@ namespace EvteMex.Tests
     public class TextureJobsTests
     {
         const string AskForTextureUpdate = "{\"Command\":\"AskForTextureUpdate\"}";
-        const string UploadedItems = "{\"Command\":\"AskForUploadedTextureItems\",\"Value\":\"00:00:00:00:00:00\"}";
 
         static void WaitForStatus(ProgramRun run, string status) =>
             run.WaitFor(l => l.StartsWith("@GUI message {\"Command\":\"Status\",\"Description\":\"" + status), 30000);
@@ -23,16 +22,16 @@ namespace EvteMex.Tests
         static JObject UploadInfo(ProgramRun run) => JObject.Parse((string)JObject.Parse(run.Reply(AskForTextureUpdate))["Info"]);
 
         /// <summary>The textures that the device's map holds, with their names.</summary>
-        static string TextureItems(ProgramRun run)
+        static string TextureItems(ProgramRun run, string mac = "00:00:00:00:00:00")
         {
-            run.Send(UploadedItems);
+            run.Send("{\"Command\":\"AskForUploadedTextureItems\",\"Value\":\"" + mac + "\"}");
             return (string)JObject.Parse(run.Message("TextureItemsReady"))["Description"];
         }
 
         /// <summary>The dongle open and the first device connected.</summary>
-        static ProgramRun Connected()
+        static ProgramRun Connected(Action<string> prepare = null)
         {
-            var run = new ProgramRun();
+            var run = new ProgramRun(prepare);
             run.Reply(OpenDongle);
             run.Reply("{\"Command\":\"ConnectDevice\",\"DeviceToConnect\":[0,0,0,0,0,0]}");
             run.Message("ImuSampleRateSelection");
@@ -63,6 +62,7 @@ namespace EvteMex.Tests
             Assert.Equal("Smooth", (string)progress["CurrentName"]);
             WaitForStatus(run, "IDLE");
             Assert.DoesNotContain("\"Success\":false", UploadInfo(run).ToString(Formatting.None));
+            Assert.Equal(100, (int)UploadInfo(run)["alreadyUploadedPerc"]);
             Assert.Equal("[{\"Id\":0,\"Name\":\"Smooth\"},{\"Id\":1,\"Name\":\"Rough\"}]", TextureItems(run));
 
             Assert.Equal(Ok, run.Reply("{\"Command\":\"LoadTextures\",\"Value\":true}"));
@@ -99,7 +99,8 @@ namespace EvteMex.Tests
         [Fact]
         public void UploadsCustomTexturesAfterTheOverwriteWarningAndListsThem()
         {
-            using var run = Connected();
+            // A name saved by an earlier run.
+            using var run = Connected(folder => File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "LocalState")).FullName, "custom_texture_items.json"), "{\"01:01:01:01:01:01\":[{\"Id\":3,\"Name\":\"Kept\"}]}"));
             WriteCustomTextures(run, "custom.zip", 10, "Wave");
             run.Send(Gui("LoadTextureMap"));
             WaitForStatus(run, "texture_upload_screen");
@@ -118,6 +119,12 @@ namespace EvteMex.Tests
             WaitForStatus(run, "IDLE");
             Assert.Equal("[{\"Id\":10,\"Name\":\"Wave\"}]", TextureItems(run));
             Assert.Contains("\"00:00:00:00:00:00\":[{\"Id\":10,\"Name\":\"Wave\"}]", File.ReadAllText(Path.Combine(run.DataFolder, "LocalState", "custom_texture_items.json")));
+            Assert.Contains("\"01:01:01:01:01:01\":[{\"Id\":3,\"Name\":\"Kept\"}]", File.ReadAllText(Path.Combine(run.DataFolder, "LocalState", "custom_texture_items.json")));
+
+            // The second device's memory is empty: its items, not the first device's.
+            run.Reply("{\"Command\":\"ConnectDevice\",\"DeviceToConnect\":[1,1,1,1,1,1]}");
+            run.Message("ImuSampleRateSelection");
+            Assert.Equal("[]", TextureItems(run, "01:01:01:01:01:01"));
         }
 
         [Fact]

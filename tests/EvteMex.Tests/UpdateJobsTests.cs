@@ -1,6 +1,4 @@
-using EvteMex.Mock;
 using Xunit;
-using ZenmeTec;
 using static EvteMex.Tests.ProgramRun;
 
 namespace EvteMex.Tests
@@ -42,34 +40,17 @@ namespace EvteMex.Tests
         }
 
         /// <summary>
-        /// What BLEAppStart runs once the wireless dongle is open (its ClientBlePlugin.Initializez
-        /// is [wired]'s): 2.9 is older than the packaged 2.15, though not as text.
+        /// The BLE start updates a dongle whose firmware is older than the packaged 2.15 (2.9 is
+        /// older, though not as text) as the GUI's StartDongleUpdate does; a 2.15 one it leaves
+        /// (WiredJobsTests).
         /// </summary>
         [Fact]
-        public async Task OnlyAnOlderDongleFirmwareStartsTheUpdate()
+        public void TheBleStartUpdatesAnOlderDongleFirmware()
         {
-            var updater = new BleDongleUpdater();
-            var finished = new TaskCompletionSource<bool>();
-            updater.UpdateFinished += result => finished.TrySetResult(result);
-            try
-            {
-                await Program.donglePort.Open("COM3", DongleType.USB);
-                updater.CheckForDongleUpdates();
-                Assert.False(updater.UpdateInProgress());
-                Assert.True(Program.donglePort.IsOpen);
-
-                SimulatedDongle.Instance.FirmwareVersion = new byte[] { 2, 9 };
-                await Program.donglePort.Open("COM3", DongleType.USB);
-                updater.CheckForDongleUpdates();
-                Assert.True(updater.UpdateInProgress());
-                Assert.False(Program.donglePort.IsOpen);
-                Assert.True(await finished.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-            }
-            finally
-            {
-                SimulatedDongle.Instance.FirmwareVersion = new byte[] { 2, 15 };
-                Program.donglePort.Close();
-            }
+            using var run = new ProgramRun("EVTEMEX_SIM_DONGLE_FIRMWARE=0209");
+            run.Send(Gui("BLEAppStart"));
+            run.Message("Dongle_Update_Updating");
+            Assert.Contains("\"Value\":\"OK\"", run.Message("Dongle_Update_Result"));
         }
     }
 }

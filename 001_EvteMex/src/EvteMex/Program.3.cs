@@ -554,10 +554,10 @@ internal partial class Program
 
                 countPacks++;
 
-                // Progress assumes every pack carries 181 values, so the last partial pack can
-                // push this above 100. The log line below clamps it to 100. Integer math
-                // truncates: for example, 2 packs of a 500-value texture gives 362*100/500 = 72.
-                _textureUploadInfo.alreadyUploadedPerc = ((countPacks * 181) * 100) / _textureUploadInfo.CurrentLength;
+                // Progress counts 181 values a pack and at most the texture's length, so it is 100
+                // once the last (partial) pack is sent. Integer math truncates: for example, 2
+                // packs of a 500-value texture gives 362*100/500 = 72.
+                _textureUploadInfo.alreadyUploadedPerc = (Math.Min(countPacks * 181, _textureUploadInfo.CurrentLength) * 100) / _textureUploadInfo.CurrentLength;
 
                 float printPercentageUploadedDevice = _textureUploadInfo.alreadyUploadedPerc < 100 ? _textureUploadInfo.alreadyUploadedPerc : 100;
                 Logger.Debug("Percentage Uploaded: " + printPercentageUploadedDevice.ToString() + " %");
@@ -661,9 +661,11 @@ internal partial class Program
         var responsePacks = new List<byte[]>();
 
         var getIdsList = zenmeTecProtocol.RequestConfigParams(ConfigParam.TEXT_LOADED);
-        // Assumes a reply arrives: responsePacks[0] throws when the list is empty.
-        responsePacks = await donglePort.WritePackAndWaitResponseAsync("GetConfigParamsText", getIdsList, 1, 1000, 2000);
-        var quateLinResponse = zenmeTecProtocol.ProcessResponseDataProtocol(responsePacks[0], (byte)ProtocolPackIDs.GET_CONFIG_PARAM);
+        // Every connected device answers, its device id first; the reply of the device with this
+        // MAC address is taken. Assumes it arrives: the Find gives null and this throws otherwise.
+        int deviceId = string.Equals(macAddress, secondBracelet.MacAddressString, StringComparison.OrdinalIgnoreCase) ? secondBracelet.DeviceID : firstBracelet.DeviceID;
+        responsePacks = await donglePort.WritePackAndWaitResponseAsync("GetConfigParamsText", getIdsList, _statusDevices.GetNumberDeviceConnected(), 1000, 2000);
+        var quateLinResponse = zenmeTecProtocol.ProcessResponseDataProtocol(responsePacks.Find(pack => pack[5] == deviceId), (byte)ProtocolPackIDs.GET_CONFIG_PARAM);
 
         if (!quateLinResponse.InteralError)
         {
@@ -727,7 +729,9 @@ internal partial class Program
     public async Task WriteTextureItemsOnJson(string macAddress, int id, string name)
     {
         // Upserts by id within the MAC's list: an existing item is renamed, otherwise a new one is
-        // added. The whole map is then rewritten to disk.
+        // added. The whole map is then rewritten to disk. The map saved before (by an earlier run
+        // too) is the base; an empty file leaves the map as it is.
+        textureItemsByMacAddress = await LoadCustomTextureItems() ?? textureItemsByMacAddress;
         if (textureItemsByMacAddress.ContainsKey(macAddress))
         {
             List<TextureUtils.TextureItem>? textureList = textureItemsByMacAddress[macAddress];
