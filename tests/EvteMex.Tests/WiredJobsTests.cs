@@ -58,6 +58,9 @@ namespace EvteMex.Tests
             run.Send(Gui("BLEAppStart"));
             run.WaitFor(l => l.Contains("Dongle firmware 2.15, packaged firmware 2.15"));
             run.Send(Gui("ChangeRunningMode", ",\"runningMode\":0"));
+            run.WaitFor(l => l.Contains("New runningMode: wireless"));
+            // Program.6.cs's tracked/untracked choice leaves the wireless mode as it is.
+            run.Reply("{\"Command\":\"ChangeRunningMode\",\"Value\":1}");
             run.Send(Gui("BLEAppStart"));
             run.WaitFor(l => l.Contains("Dongle firmware 2.15, packaged firmware 2.15"));
 

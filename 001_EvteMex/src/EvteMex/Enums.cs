@@ -1,12 +1,10 @@
 namespace EvteMex
 {
     /// <summary>
-    /// Running mode, set by the two "ChangeRunningMode" handlers. Program.cs casts the GUI's int:
-    /// 0 wireless, 1 wired, which the dongle requests of Program.cs read. Program.6.cs maps its
-    /// int by name (0 TRACKED, any other UNTRACKED), which a session Start reads: it sets tracking
-    /// up again only in UNTRACKED. The four values differ, so that the wired dongle does not read
-    /// as UNTRACKED at a session start; both handlers write one field, so after Program.6.cs's
-    /// the mode is neither wireless nor wired.
+    /// Running mode, set by the two "ChangeRunningMode" handlers, each in its own field. Program.cs
+    /// casts the GUI's int into _runningMode: 0 wireless, 1 wired, which the dongle requests of
+    /// Program.cs read. Program.6.cs maps its int by name into _trackingMode (0 TRACKED, any other
+    /// UNTRACKED), which a session Start reads: it sets tracking up again only in UNTRACKED.
     /// </summary>
     public enum RUNNING_MODE
     {

@@ -349,7 +349,7 @@ namespace EvteMex
                             // Tracking state is reinitialized here only in UNTRACKED mode, after a
                             // calibration that did not go wrong, and not on the first session. In
                             // any other case the tracking state is left untouched.
-                            if (_runningMode == RUNNING_MODE.UNTRACKED && !lastCalibrationGoneWrong && !firstSession)
+                            if (_trackingMode == RUNNING_MODE.UNTRACKED && !lastCalibrationGoneWrong && !firstSession)
                             {
                                 remote_algo_activated = true;
                                 lastPacketSent = false;
@@ -1077,7 +1077,7 @@ namespace EvteMex
                         {
                             // 0 selects TRACKED and any other int selects UNTRACKED. The Start
                             // command reads this to decide whether tracking is reinitialized.
-                            _runningMode = (int)mode_value == 0 ? RUNNING_MODE.TRACKED : RUNNING_MODE.UNTRACKED;
+                            _trackingMode = (int)mode_value == 0 ? RUNNING_MODE.TRACKED : RUNNING_MODE.UNTRACKED;
                         }
                         await args.Request.SendResponseAsync(new ValueSet
                         {

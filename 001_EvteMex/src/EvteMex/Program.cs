@@ -22,6 +22,7 @@ namespace EvteMex
     {
         // Running mode properties
         private RUNNING_MODE _runningMode;
+        private RUNNING_MODE _trackingMode = RUNNING_MODE.TRACKED;
         private bool _enableActuation = true;
 
         private float TOF_ResetTime = 1f;
