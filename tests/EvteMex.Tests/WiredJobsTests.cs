@@ -69,6 +69,22 @@ namespace EvteMex.Tests
         }
 
         /// <summary>
+        /// The BLE start opens the dongle as SetDonglePort does: the devices connect with their
+        /// status and a session runs.
+        /// </summary>
+        [Fact]
+        public void AfterTheWirelessStartDevicesConnectAndASessionRuns()
+        {
+            using var run = new ProgramRun();
+            run.Send(Gui("BLEAppStart"));
+            run.Message("ScanList");
+            ConnectJobsTests.ConnectBoth(run);
+            Assert.Contains("\"StatusInfo\"", run.Reply("{\"Command\":\"AskForInfo\"}"));
+            run.Reply("{\"Command\":\"Start\"}");
+            SessionJobsTests.Status(run, "RUNNING");
+        }
+
+        /// <summary>
         /// Program.6.cs's running mode: an UNTRACKED start turns the PC's tracking algorithm on at
         /// once (its calibration reaches the client), a TRACKED start leaves it off.
         /// </summary>
@@ -106,7 +122,7 @@ namespace EvteMex.Tests
             await holder.Open(SimulatedDongle.PortName, DongleType.USB);
             try
             {
-                Assert.False(ClientBlePlugin.Initializez());
+                Assert.False(ClientBlePlugin.Initializez(Program.donglePort.Open));
                 Assert.False(Program.donglePort.IsOpen);
             }
             finally

@@ -977,7 +977,7 @@ namespace EvteMex
                                 
                                 if(_runningMode == RUNNING_MODE.wireless)
                                 {
-                                    if (!ClientBlePlugin.Initializez())
+                                    if (!ClientBlePlugin.Initializez(setDonglePort))
                                     {
                                         resetDongle();
                                     }

@@ -22,10 +22,11 @@ namespace EvteMex
     {
         /// <summary>
         /// True when Program's dongle is open and answered the firmware request. A dongle that is
-        /// not open is looked for first: it is opened, as a BLE dongle, on the first serial port
-        /// that answers; a port that opens but does not answer is closed again.
+        /// not open is looked for first: it is opened by open (the BLE start passes
+        /// Program.setDonglePort), as a BLE dongle, on the first serial port that answers; a port
+        /// that opens but does not answer is closed again.
         /// </summary>
-        public static bool Initializez()
+        public static bool Initializez(Func<string, DongleType, Task> open)
         {
             Dongle dongle = Program.donglePort;
             foreach (string portName in SerialPort.GetPortNames())
@@ -36,7 +37,7 @@ namespace EvteMex
                 }
                 try
                 {
-                    dongle.Open(portName, DongleType.Ble).GetAwaiter().GetResult();
+                    open(portName, DongleType.Ble).GetAwaiter().GetResult();
                 }
                 catch (Exception ex)
                 {
