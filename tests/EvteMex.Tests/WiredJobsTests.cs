@@ -11,13 +11,13 @@ namespace EvteMex.Tests
     /// </summary>
     public class WiredJobsTests
     {
-        const string Devices = ",\"Devices\":[\"00:00:00:00:00:00\",\"01:01:01:01:01:01\"]";
+        const string Devices = ",\"Devices\":[\"01:01:01:01:01:01\",\"00:00:00:00:00:00\"]";
 
         static int Count(string text, string part) => text.Split(part).Length - 1;
 
         /// <summary>
         /// The wired start reports the devices before it opens the gateway: a first start finds none
-        /// linked, a start after the GUI connected them finds both.
+        /// linked, a start after the GUI connected them (in either order) finds both.
         /// </summary>
         [Fact]
         public void TheWiredStartOpensTheGatewayAndReportsItsDevices()
@@ -38,7 +38,7 @@ namespace EvteMex.Tests
             Assert.Contains("\"Type\":\"UI\",\"PortName\":\"COM_UI\"", run.Reply("{\"Command\":\"SetDonglePort\",\"PortName\":\"COM_UI\",\"Type\":1}"));
 
             run.Send(Gui("BLEConnDev", Devices));
-            run.WaitFor(l => l.Contains("second device: connected 01:01:01:01:01:01"));
+            ConnectJobsTests.Status(run, "second device: connected 00:00:00:00:00:00");
             run.WaitFor(l => l.Contains("[RES]     BleScanEnable_OFF"));
             run.Send(Gui("UI_CHECK_AGAIN"));
             run.WaitFor(l => l.Contains("[RES]     [GET DEVICE STATUS]"));

@@ -290,7 +290,7 @@ namespace EvteMex
             MacAddress macAddress = bracelet.MacAddress;
             // With a wired dongle the id comes from the two fixed wired MACs. Any other MAC, or
             // any other dongle type, takes its id from the slot: 0 for first, 1 for second.
-            if (donglePort.Type == DongleType.WIRED)
+            if (donglePort.Type == DongleType.UI)
             {
 
                 if (macAddress.Equals(wiredFirstDeviceMac))
@@ -573,7 +573,7 @@ namespace EvteMex
             await ReadSerialNumber(bracelet, count);
             // Textures are read only for non-wired dongles, and the IMU rate only when the
             // bracelet asks for it. The 100 ms gaps space out the requests to the dongle.
-            if(donglePort.Type != DongleType.WIRED)
+            if(donglePort.Type != DongleType.UI)
             {
                 await Task.Delay(100);
                 await ReadConfigParamsTexture(count);
