@@ -17,7 +17,8 @@ namespace EvteMex.Tests
 
         /// <summary>
         /// The wired start reports the devices before it opens the gateway: a first start finds none
-        /// linked, a start after the GUI connected them (in either order) finds both.
+        /// linked, a start after the GUI connected them (in either order) finds both and connects
+        /// them again.
         /// </summary>
         [Fact]
         public void TheWiredStartOpensTheGatewayAndReportsItsDevices()
@@ -45,6 +46,9 @@ namespace EvteMex.Tests
 
             run.Send(Gui("BLEAppStart"));
             Assert.Equal(2, Count(run.Message("StatusInfo"), "\\\"wiredConnected\\\":true"));
+            // The reopened port releases them; they end connected again.
+            bool released = false;
+            run.WaitFor(l => (released |= l.Contains("IDLE; first device: not connected")) && l.Contains("IDLE; first device: connected") && l.Contains("second device: connected"));
         }
 
         /// <summary>

@@ -1009,6 +1009,13 @@ namespace EvteMex
                                         await setDonglePort(Constant.UI_COM_PORT, DongleType.UI);
                                         await donglePort.AddConnectedDevicesFromGateway(wiredFirstDeviceMac);
                                         await donglePort.AddConnectedDevicesFromGateway(wiredSecondDeviceMac);
+                                        // The devices found connected above, which the reopen released, are connected again.
+                                        var reconnect = new List<string>();
+                                        if (_statusDevices.firstDevice.wiredConnected)
+                                            reconnect.Add(wiredFirstDeviceMac.ToString());
+                                        if (_statusDevices.secondDevice.wiredConnected)
+                                            reconnect.Add(wiredSecondDeviceMac.ToString());
+                                        await BLEConnDev(new ValueSet { { "Devices", reconnect.ToArray() } });
                                     });
                                 }
 
