@@ -11,13 +11,14 @@ namespace EvteMex.Tests
     /// </summary>
     public class WiredJobsTests
     {
-        const string Devices = ",\"Devices\":[\"00:00:00:00:00:00\",\"01:01:01:01:01:01\"]";
+        const string Devices = ",\"Devices\":[\"01:01:01:01:01:01\",\"00:00:00:00:00:00\"]";
 
         static int Count(string text, string part) => text.Split(part).Length - 1;
 
         /// <summary>
         /// The wired start reports the devices before it opens the gateway: a first start finds none
-        /// linked, a start after the GUI connected them finds both.
+        /// linked, a start after the GUI connected them (in either order) finds both and connects
+        /// them again.
         /// </summary>
         [Fact]
         public void TheWiredStartOpensTheGatewayAndReportsItsDevices()
@@ -38,13 +39,16 @@ namespace EvteMex.Tests
             Assert.Contains("\"Type\":\"UI\",\"PortName\":\"COM_UI\"", run.Reply("{\"Command\":\"SetDonglePort\",\"PortName\":\"COM_UI\",\"Type\":1}"));
 
             run.Send(Gui("BLEConnDev", Devices));
-            run.WaitFor(l => l.Contains("second device: connected 01:01:01:01:01:01"));
+            ConnectJobsTests.Status(run, "second device: connected 00:00:00:00:00:00");
             run.WaitFor(l => l.Contains("[RES]     BleScanEnable_OFF"));
             run.Send(Gui("UI_CHECK_AGAIN"));
             run.WaitFor(l => l.Contains("[RES]     [GET DEVICE STATUS]"));
 
             run.Send(Gui("BLEAppStart"));
             Assert.Equal(2, Count(run.Message("StatusInfo"), "\\\"wiredConnected\\\":true"));
+            // The reopened port releases them; they end connected again.
+            bool released = false;
+            run.WaitFor(l => (released |= l.Contains("IDLE; first device: not connected")) && l.Contains("IDLE; first device: connected") && l.Contains("second device: connected"));
         }
 
         /// <summary>
@@ -58,11 +62,30 @@ namespace EvteMex.Tests
             run.Send(Gui("BLEAppStart"));
             run.WaitFor(l => l.Contains("Dongle firmware 2.15, packaged firmware 2.15"));
             run.Send(Gui("ChangeRunningMode", ",\"runningMode\":0"));
+            run.WaitFor(l => l.Contains("New runningMode: wireless"));
+            // Program.6.cs's tracked/untracked choice leaves the wireless mode as it is.
+            run.Reply("{\"Command\":\"ChangeRunningMode\",\"Value\":1}");
             run.Send(Gui("BLEAppStart"));
             run.WaitFor(l => l.Contains("Dongle firmware 2.15, packaged firmware 2.15"));
 
             // Opened by the BLE start, as a BLE dongle: the request finds it open.
             Assert.Contains("\"Type\":\"Ble\",\"PortName\":\"COM3\"", run.Reply(OpenDongle));
+        }
+
+        /// <summary>
+        /// The BLE start opens the dongle as SetDonglePort does: the devices connect with their
+        /// status and a session runs.
+        /// </summary>
+        [Fact]
+        public void AfterTheWirelessStartDevicesConnectAndASessionRuns()
+        {
+            using var run = new ProgramRun();
+            run.Send(Gui("BLEAppStart"));
+            run.Message("ScanList");
+            ConnectJobsTests.ConnectBoth(run);
+            Assert.Contains("\"StatusInfo\"", run.Reply("{\"Command\":\"AskForInfo\"}"));
+            run.Reply("{\"Command\":\"Start\"}");
+            SessionJobsTests.Status(run, "RUNNING");
         }
 
         /// <summary>
@@ -103,7 +126,7 @@ namespace EvteMex.Tests
             await holder.Open(SimulatedDongle.PortName, DongleType.USB);
             try
             {
-                Assert.False(ClientBlePlugin.Initializez());
+                Assert.False(ClientBlePlugin.Initializez(Program.donglePort.Open));
                 Assert.False(Program.donglePort.IsOpen);
             }
             finally

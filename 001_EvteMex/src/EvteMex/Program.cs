@@ -22,6 +22,7 @@ namespace EvteMex
     {
         // Running mode properties
         private RUNNING_MODE _runningMode;
+        private RUNNING_MODE _trackingMode = RUNNING_MODE.TRACKED;
         private bool _enableActuation = true;
 
         private float TOF_ResetTime = 1f;
@@ -976,7 +977,7 @@ namespace EvteMex
                                 
                                 if(_runningMode == RUNNING_MODE.wireless)
                                 {
-                                    if (!ClientBlePlugin.Initializez())
+                                    if (!ClientBlePlugin.Initializez(setDonglePort))
                                     {
                                         resetDongle();
                                     }
@@ -1008,6 +1009,13 @@ namespace EvteMex
                                         await setDonglePort(Constant.UI_COM_PORT, DongleType.UI);
                                         await donglePort.AddConnectedDevicesFromGateway(wiredFirstDeviceMac);
                                         await donglePort.AddConnectedDevicesFromGateway(wiredSecondDeviceMac);
+                                        // The devices found connected above, which the reopen released, are connected again.
+                                        var reconnect = new List<string>();
+                                        if (_statusDevices.firstDevice.wiredConnected)
+                                            reconnect.Add(wiredFirstDeviceMac.ToString());
+                                        if (_statusDevices.secondDevice.wiredConnected)
+                                            reconnect.Add(wiredSecondDeviceMac.ToString());
+                                        await BLEConnDev(new ValueSet { { "Devices", reconnect.ToArray() } });
                                     });
                                 }
 
