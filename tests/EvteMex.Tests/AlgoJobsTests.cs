@@ -131,6 +131,20 @@ namespace EvteMex.Tests
         }
 
         [Fact]
+        public void AHandMovedWhileItCalibratesGivesCalibrationWrongAlsoWhenItFinishesSecond()
+        {
+            using var run = Remote(Both);
+            using var client = new SdkClient();
+            Start(run);
+            // Device B's packs follow device A's: its hand, the right, is the second to finish.
+            run.Send("{\"Command\":\"StartCalibration\"}");
+            run.Message("StartCalibration");
+            Assert.Equal(Ok, run.Reply("{\"Command\":\"TEST_MODE\",\"TestCommand\":\"TestPingDevice2\"}"));
+            run.Message("CalibrationWrong");
+            Receive(client, "CalibrationResult:LEFT:0", "CalibrationResult:RIGHT:1");
+        }
+
+        [Fact]
         public void RawDataOnAndOffSwitchTheRawImuMessages()
         {
             using var run = Remote(First);

@@ -59,7 +59,7 @@ namespace EvteMex
         internal static bool firstSession;
         internal static bool calibrationStartedSent;
         internal static byte lastCalibrationStatus_dx;
-        byte lastCalibrationStatus_sx;
+        internal static byte lastCalibrationStatus_sx;
 
         // Closures sent to the SDK client
         internal static byte closurePercentageIndex;

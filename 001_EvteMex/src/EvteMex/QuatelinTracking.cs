@@ -779,7 +779,7 @@ namespace EvteMex
 
 
                     //Send Calibration message only when state switch from state_not=2 to state_done=2 and checking for an error in calibration
-                    if (!lastCalibrationStatus_dx.Equals(clapOutput.outputbus_b_clap.CALIBRATION_STATUS) && clapOutput.outputbus_b_clap.CALIBRATION_STATUS.Equals(2) && clapOutput.outputbus_b_clap.CALIBRATION_WRONG.Equals(1))
+                    if (!(isRight ? lastCalibrationStatus_dx : lastCalibrationStatus_sx).Equals(clapOutput.outputbus_b_clap.CALIBRATION_STATUS) && clapOutput.outputbus_b_clap.CALIBRATION_STATUS.Equals(2) && clapOutput.outputbus_b_clap.CALIBRATION_WRONG.Equals(1))
                     {
                         lastCalibrationGoneWrong = true;
                         firstSession = true;
@@ -788,7 +788,7 @@ namespace EvteMex
                         // Staying in status 2 on later samples does not resend it.
                         conn.SendMessageAsync(new ValueSet { { "Command", "CalibrationWrong" } });
                     }
-                    else if (!lastCalibrationStatus_dx.Equals(clapOutput.outputbus_b_clap.CALIBRATION_STATUS)
+                    else if (!(isRight ? lastCalibrationStatus_dx : lastCalibrationStatus_sx).Equals(clapOutput.outputbus_b_clap.CALIBRATION_STATUS)
                       && clapOutput.outputbus_b_clap.CALIBRATION_STATUS.Equals(2)
                       && !clapOutput.outputbus_b_clap.CALIBRATION_WRONG.Equals(1))
                     {
@@ -805,7 +805,7 @@ namespace EvteMex
 
                     }
 
-                    lastCalibrationStatus_dx = clapOutput.outputbus_b_clap.CALIBRATION_STATUS;
+                    if (isRight) lastCalibrationStatus_dx = clapOutput.outputbus_b_clap.CALIBRATION_STATUS; else lastCalibrationStatus_sx = clapOutput.outputbus_b_clap.CALIBRATION_STATUS;
 
                     byte checkOutput = 0;
                     // Any nonzero RESET_TOF_COUNT byte counts as one reset. Both hands increment
