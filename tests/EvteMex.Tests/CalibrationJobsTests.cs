@@ -113,12 +113,16 @@ namespace EvteMex.Tests
             // No tracking offsets were given: the device's own do not match them.
             Assert.Contains("\"Value\":\"FAIL\"", run.Message("InfoCalibration_OFFSETS"));
 
-            // The result comes once the panel is closed, in the status it is taken in.
+            // The panel's calibration reports each unit; closed, a new calibration may start.
             Assert.Equal(Ok, run.Reply("{\"Command\":\"StartCalibrationProcess\"}"));
             Assert.Contains("\"Value\":\"OK\"", run.Message("calibrationStarted"));
+            foreach (string unit in new[] { "Master", "Slave1", "Slave2" })
+                run.WaitFor(l => l.Contains(Result(unit, "OK")));
+            run.Message("BraceletFoundInfo");
             Assert.Equal(Ok, run.Reply("{\"Command\":\"ClosedCalibrationPanel\"}"));
             run.WaitFor(l => l.Contains("\"Description\":\"IDLE;"));
-            run.WaitFor(l => l.Contains(Result("Slave2", "OK")));
+            run.Send(Gui("StartIMUCalibration"));
+            Assert.Contains("\"Value\":\"OK\"", run.Message("calibrationStarted"));
         }
 
         [Fact]

@@ -30,10 +30,11 @@ internal partial class Program
     {
         // check if received response is the one expected: 
         // STATUS: CONNECTED
+        //   or CALIBRATION_IMU (the calibration panel)
         // TRACKING MODE: IMU
         // CALIBRATING IMU STARTED
         // SAME MESSAGEID = 0x06
-        if (_statusDevices.status != STATUS.Connected)
+        if (_statusDevices.status != STATUS.Connected && _statusDevices.status != STATUS.CALIBRATION_IMU)
         {
             return;
         }
