@@ -145,6 +145,23 @@ namespace EvteMex.Tests
         }
 
         [Fact]
+        public void SwitchingTheClientVersionWhileTheTrackingRunsKeepsItGoing()
+        {
+            using var run = Remote(First);
+            using var client = new SdkClient();
+            Start(run);
+            run.Send(Gui("ChangeRemoteActive", ",\"active\":true"));
+            client.Receive(m => m.StartsWith("TrackType0:"));
+            // Each sample composes into the pack it picked (6 bytes for 0, 8 for 1), whatever
+            // the version turns to meanwhile.
+            var until = DateTime.UtcNow.AddSeconds(1);
+            for (int version = 0; DateTime.UtcNow < until; version = 1 - version)
+                Assert.Equal(Ok, run.Reply("{\"Command\":\"SetClientVersion\",\"ClientVersion\":" + version + "}"));
+            Assert.Equal(Ok, run.Reply("{\"Command\":\"SetClientVersion\",\"ClientVersion\":1}"));
+            client.Receive(m => Fields(m, "TrackType0:")?.Length == 18);
+        }
+
+        [Fact]
         public void RawDataOnAndOffSwitchTheRawImuMessages()
         {
             using var run = Remote(First);

@@ -265,13 +265,17 @@ namespace EvteMex
             // Device(left or right), number of sample and 53 bytes for each sample
 
             byte[] oldToSDK;
+            // The client settings are read once: the pack is picked and composed from the same
+            // values, even when a client changes them while the samples are computed.
+            CLIENT_VERSION clientVersion = _clientVersion;
+            TRACKING_CLIENT_VERSION desiredClient = _desiredClient;
             // Selects which persistent pack to start from. Only the STANDARD choice in manual mode
             // starts from the default-client pack; other manual choices start from the
             // specified-client pack. The composers return copies, so the stored field itself is
             // not changed here.
-            if (_clientVersion == CLIENT_VERSION.MANUAL)
+            if (clientVersion == CLIENT_VERSION.MANUAL)
             {
-                if (_desiredClient == TRACKING_CLIENT_VERSION.STANDARD)
+                if (desiredClient == TRACKING_CLIENT_VERSION.STANDARD)
                 {
                     oldToSDK = oldToSDK_DefaultClient;
                 }
@@ -815,9 +819,9 @@ namespace EvteMex
                         Reset_TOF_Count_Right++;
                     }
 
-                    if (_clientVersion == CLIENT_VERSION.MANUAL)
+                    if (clientVersion == CLIENT_VERSION.MANUAL)
                     {
-                        if (_desiredClient == TRACKING_CLIENT_VERSION.STANDARD)
+                        if (desiredClient == TRACKING_CLIENT_VERSION.STANDARD)
                         {
                             // The default client pack has four closures per hand: thumb, index,
                             // middle, palm. The argument order here is index, middle, thumb, palm,
