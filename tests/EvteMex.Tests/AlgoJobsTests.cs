@@ -131,6 +131,37 @@ namespace EvteMex.Tests
         }
 
         [Fact]
+        public void AHandMovedWhileItCalibratesGivesCalibrationWrongAlsoWhenItFinishesSecond()
+        {
+            using var run = Remote(Both);
+            using var client = new SdkClient();
+            Start(run);
+            // Device B's packs follow device A's: its hand, the right, is the second to finish.
+            run.Send("{\"Command\":\"StartCalibration\"}");
+            run.Message("StartCalibration");
+            Assert.Equal(Ok, run.Reply("{\"Command\":\"TEST_MODE\",\"TestCommand\":\"TestPingDevice2\"}"));
+            run.Message("CalibrationWrong");
+            Receive(client, "CalibrationResult:LEFT:0", "CalibrationResult:RIGHT:1");
+        }
+
+        [Fact]
+        public void SwitchingTheClientVersionWhileTheTrackingRunsKeepsItGoing()
+        {
+            using var run = Remote(First);
+            using var client = new SdkClient();
+            Start(run);
+            run.Send(Gui("ChangeRemoteActive", ",\"active\":true"));
+            client.Receive(m => m.StartsWith("TrackType0:"));
+            // Each sample composes into the pack it picked (6 bytes for 0, 8 for 1), whatever
+            // the version turns to meanwhile.
+            var until = DateTime.UtcNow.AddSeconds(1);
+            for (int version = 0; DateTime.UtcNow < until; version = 1 - version)
+                Assert.Equal(Ok, run.Reply("{\"Command\":\"SetClientVersion\",\"ClientVersion\":" + version + "}"));
+            Assert.Equal(Ok, run.Reply("{\"Command\":\"SetClientVersion\",\"ClientVersion\":1}"));
+            client.Receive(m => Fields(m, "TrackType0:")?.Length == 18);
+        }
+
+        [Fact]
         public void RawDataOnAndOffSwitchTheRawImuMessages()
         {
             using var run = Remote(First);

@@ -265,13 +265,17 @@ namespace EvteMex
             // Device(left or right), number of sample and 53 bytes for each sample
 
             byte[] oldToSDK;
+            // The client settings are read once: the pack is picked and composed from the same
+            // values, even when a client changes them while the samples are computed.
+            CLIENT_VERSION clientVersion = _clientVersion;
+            TRACKING_CLIENT_VERSION desiredClient = _desiredClient;
             // Selects which persistent pack to start from. Only the STANDARD choice in manual mode
             // starts from the default-client pack; other manual choices start from the
             // specified-client pack. The composers return copies, so the stored field itself is
             // not changed here.
-            if (_clientVersion == CLIENT_VERSION.MANUAL)
+            if (clientVersion == CLIENT_VERSION.MANUAL)
             {
-                if (_desiredClient == TRACKING_CLIENT_VERSION.STANDARD)
+                if (desiredClient == TRACKING_CLIENT_VERSION.STANDARD)
                 {
                     oldToSDK = oldToSDK_DefaultClient;
                 }
@@ -779,7 +783,7 @@ namespace EvteMex
 
 
                     //Send Calibration message only when state switch from state_not=2 to state_done=2 and checking for an error in calibration
-                    if (!lastCalibrationStatus_dx.Equals(clapOutput.outputbus_b_clap.CALIBRATION_STATUS) && clapOutput.outputbus_b_clap.CALIBRATION_STATUS.Equals(2) && clapOutput.outputbus_b_clap.CALIBRATION_WRONG.Equals(1))
+                    if (!(isRight ? lastCalibrationStatus_dx : lastCalibrationStatus_sx).Equals(clapOutput.outputbus_b_clap.CALIBRATION_STATUS) && clapOutput.outputbus_b_clap.CALIBRATION_STATUS.Equals(2) && clapOutput.outputbus_b_clap.CALIBRATION_WRONG.Equals(1))
                     {
                         lastCalibrationGoneWrong = true;
                         firstSession = true;
@@ -788,7 +792,7 @@ namespace EvteMex
                         // Staying in status 2 on later samples does not resend it.
                         conn.SendMessageAsync(new ValueSet { { "Command", "CalibrationWrong" } });
                     }
-                    else if (!lastCalibrationStatus_dx.Equals(clapOutput.outputbus_b_clap.CALIBRATION_STATUS)
+                    else if (!(isRight ? lastCalibrationStatus_dx : lastCalibrationStatus_sx).Equals(clapOutput.outputbus_b_clap.CALIBRATION_STATUS)
                       && clapOutput.outputbus_b_clap.CALIBRATION_STATUS.Equals(2)
                       && !clapOutput.outputbus_b_clap.CALIBRATION_WRONG.Equals(1))
                     {
@@ -805,7 +809,7 @@ namespace EvteMex
 
                     }
 
-                    lastCalibrationStatus_dx = clapOutput.outputbus_b_clap.CALIBRATION_STATUS;
+                    if (isRight) lastCalibrationStatus_dx = clapOutput.outputbus_b_clap.CALIBRATION_STATUS; else lastCalibrationStatus_sx = clapOutput.outputbus_b_clap.CALIBRATION_STATUS;
 
                     byte checkOutput = 0;
                     // Any nonzero RESET_TOF_COUNT byte counts as one reset. Both hands increment
@@ -815,9 +819,9 @@ namespace EvteMex
                         Reset_TOF_Count_Right++;
                     }
 
-                    if (_clientVersion == CLIENT_VERSION.MANUAL)
+                    if (clientVersion == CLIENT_VERSION.MANUAL)
                     {
-                        if (_desiredClient == TRACKING_CLIENT_VERSION.STANDARD)
+                        if (desiredClient == TRACKING_CLIENT_VERSION.STANDARD)
                         {
                             // The default client pack has four closures per hand: thumb, index,
                             // middle, palm. The argument order here is index, middle, thumb, palm,
