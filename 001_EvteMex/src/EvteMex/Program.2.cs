@@ -857,6 +857,21 @@ namespace EvteMex
             appServiceConnection1.SendMessageAsync(message);
         }
 
+        /// <summary>
+        /// The raw log's file of a session: tracking samples, or analog ones with sensor-on-mask on.
+        /// </summary>
+        void SetRawDataLogPath()
+        {
+            if (!rawSensorOnMaskActive)
+            {
+                Logger.SetRawDataLogPath(_trackingAlgoMode, _trackDataSelectionMode);
+            }
+            else
+            {
+                Logger.SetAnalogSensorsRawDataLogPath();
+            }
+        }
+
         private async void StartDevice()
         {
             // Status polling is paused for the whole start sequence and resumed only when
@@ -968,14 +983,7 @@ namespace EvteMex
             // The raw log's path is set before the devices run, so no sample is logged before it.
             if (_enableRawDataLog)
             {
-                if (!rawSensorOnMaskActive)
-                {
-                    Logger.SetRawDataLogPath(_trackingAlgoMode, _trackDataSelectionMode);
-                }
-                else
-                {
-                    Logger.SetAnalogSensorsRawDataLogPath();
-                }
+                SetRawDataLogPath();
             }
 
             Thread.Sleep(100);

@@ -835,14 +835,7 @@ namespace EvteMex
                             if ((bool)rawDataLogData && !_enableRawDataLog
                                 && (_statusDevices.status == STATUS.START_CHECKS || _statusDevices.status == STATUS.RUNNING))
                             {
-                                if (!rawSensorOnMaskActive)
-                                {
-                                    Logger.SetRawDataLogPath(_trackingAlgoMode, _trackDataSelectionMode);
-                                }
-                                else
-                                {
-                                    Logger.SetAnalogSensorsRawDataLogPath();
-                                }
+                                SetRawDataLogPath();
                             }
                             // The flag and the status object are updated together, so the GUI
                             // notification reports the new value.
