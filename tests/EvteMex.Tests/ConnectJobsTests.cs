@@ -86,6 +86,26 @@ namespace EvteMex.Tests
             run.WaitFor(l => l.Contains("[REQ]     CheckResponse"));
         }
 
+        /// <summary>
+        /// The GUI's OpenDongle opens an ordinary dongle, not the wired gateway: device B alone
+        /// connects with its slot's id, its texture map is read, and a session runs with it.
+        /// </summary>
+        [Fact]
+        public void AfterOpenDongleOneDeviceConnectsAndASessionRunsWithIt()
+        {
+            using var run = new ProgramRun();
+            run.Send(Gui("BLEStopScan"));
+            run.Send(Gui("OpenDongle", ",\"DonglePort\":\"3\",\"VersionNr\":\"1\",\"SdkType\":\"0\",\"TrackType\":\"0\""));
+            run.WaitFor(l => l.Contains("[RES]     GetConnectedDevices"));
+            run.Send(Gui("BLEConnDev", ",\"Devices\":[\"" + B + "\"]"));
+            Assert.Contains("\"Value\":\"OK\"", run.Message("OutcomeConnection"));
+            run.WaitFor(l => l.Contains("[RES]     GetConfigParam_TXT"));
+            Status(run, "first device: connected " + B);
+            run.Reply("{\"Command\":\"AskForInfo\"}");
+            run.Reply("{\"Command\":\"Start\"}");
+            run.WaitFor(l => l.Contains("\"Description\":\"RUNNING; first device: connected " + B));
+        }
+
         [Fact]
         public void ReleasesOneHandThenTheOther()
         {

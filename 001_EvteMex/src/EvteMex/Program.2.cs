@@ -289,8 +289,8 @@ namespace EvteMex
 
             MacAddress macAddress = bracelet.MacAddress;
             // With a wired dongle the id comes from the two fixed wired MACs. Any other MAC, or
-            // any other dongle type, takes its id from the slot: 0 for first, 1 for second.
-            if (donglePort.Type == DongleType.UI)
+            // any other dongle port, takes its id from the slot: 0 for first, 1 for second.
+            if (donglePort.PortName == Constant.UI_COM_PORT)
             {
 
                 if (macAddress.Equals(wiredFirstDeviceMac))
@@ -573,7 +573,7 @@ namespace EvteMex
             await ReadSerialNumber(bracelet, count);
             // Textures are read only for non-wired dongles, and the IMU rate only when the
             // bracelet asks for it. The 100 ms gaps space out the requests to the dongle.
-            if(donglePort.Type != DongleType.UI)
+            if(donglePort.PortName != Constant.UI_COM_PORT)
             {
                 await Task.Delay(100);
                 await ReadConfigParamsTexture(count);
