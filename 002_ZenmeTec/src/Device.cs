@@ -160,20 +160,20 @@ namespace ZenmeTec{
 		    // Parsing uses the current culture.
 		    string[] array = str.Split(new[] { ';' });
 
-		    // Only fewer than 3 fields returns early; 3 to 7 fields will index past the end and
-		    // throw.
-		    if (array.Length < 3){ 
+		    // Fewer than the 8 fields returns early.
+		    if (array.Length < 8){ 
 		        return;
 		    }
 
 		    uint index = 0;
 
-		    // Writes through the getter into the existing array, so the setter and the packet
-		    // bytes are not refreshed here.
+		    // Writes through the getter into the existing array; the setter, run after the loop,
+		    // refreshes the packet bytes.
 		    for (int i = 0; i < 2; i++){
 		        // Force
 		        force[i] = float.Parse(array[index++]);
 		    }
+		    force = _force;
 
 		    
 		    // Volume
@@ -183,6 +183,7 @@ namespace ZenmeTec{
 		        // Velocity
 		        velocity[i] = float.Parse(array[index++]);
 		    }
+		    velocity = _velocity;
 
 		    // Temperature
 		    temperature = float.Parse(array[index++]);
@@ -204,12 +205,13 @@ namespace ZenmeTec{
 
 		    int index = 0;
 
-		    // As in updateFromString, indexing the array bypasses the setter, so bytes keeps its
-		    // old force and velocity values.
+		    // As in updateFromString, the setters, run after the loops, refresh the force and
+		    // velocity bytes.
 		    for (i = 0; i < 2; i++){
 		        // Force
 		        force[i] = b[index++] / MAX_VOLUME;
 		    }
+		    force = _force;
 
 		    
 		    // Volume
@@ -219,6 +221,7 @@ namespace ZenmeTec{
 		        // Velocity
 		        velocity[i] = b[index++] / MAX_VOLUME;
 		    }
+		    velocity = _velocity;
 
 		    // Temperature
 		    temperature = b[index++] / MAX_VOLUME;

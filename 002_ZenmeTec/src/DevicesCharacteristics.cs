@@ -268,12 +268,10 @@ namespace ZenmeTec
         {
             public DebugLeftHand()
             {
-                // These fingers carry HAND_SIDE.RIGHT, so left and right hands built with defaults
-                // compare equal under DebugFinger.Equals.
-                this.thumb = new DebugInfoUI.DebugFinger(HAND_SIDE.RIGHT, ACTUATION_POINT.THUMB);
-                this.index = new DebugInfoUI.DebugFinger(HAND_SIDE.RIGHT, ACTUATION_POINT.INDEX);
-                this.middle = new DebugInfoUI.DebugFinger(HAND_SIDE.RIGHT, ACTUATION_POINT.MIDDLE);
-                this.palm = new DebugInfoUI.DebugFinger(HAND_SIDE.RIGHT, ACTUATION_POINT.PALM);
+                this.thumb = new DebugInfoUI.DebugFinger(HAND_SIDE.LEFT, ACTUATION_POINT.THUMB);
+                this.index = new DebugInfoUI.DebugFinger(HAND_SIDE.LEFT, ACTUATION_POINT.INDEX);
+                this.middle = new DebugInfoUI.DebugFinger(HAND_SIDE.LEFT, ACTUATION_POINT.MIDDLE);
+                this.palm = new DebugInfoUI.DebugFinger(HAND_SIDE.LEFT, ACTUATION_POINT.PALM);
             }
         }
 

@@ -152,8 +152,7 @@ namespace ZenmeTec
             BleConnected = bitArray2[0];
             TextureUploadSessionOn = bitArray2[1];
 
-            // Reads the same bit as TextureUploadSessionOn, so these two flags always match.
-            ButtonPushed = bitArray2[1];
+            ButtonPushed = bitArray2[2];
 
             EolSessionOn = bitArray2[3];
             EepromFound = bitArray2[4];

@@ -424,14 +424,13 @@ namespace ZenmeTec{
 			    // Scales 0..255 to 0..100 percent, rounded to two decimals; 128 gives 50.2.
 			    return (float)Math.Round((Convert.ToInt32(data) *100f/ 255f), 2);
 			}
+			static double previousOutput = 0;
 			public static byte LowPassFilter(byte inputData, double sampleRate, double cutoffFreq)
 			{
 			    double rc = 1 / (2 * Math.PI * cutoffFreq);
 			    double dt = 1 / sampleRate;
 			    double alpha = dt / (rc + dt);
-			    // previousOutput is a local reset to 0 on every call, so the result is always
-			    // alpha*input.
-			    double previousOutput = 0;
+			    // previousOutput keeps the last output from one call to the next.
 			    double output = alpha * (double)(inputData) + (1 - alpha) * previousOutput;
 			    previousOutput = output;
 			    byte a=(byte)output;
