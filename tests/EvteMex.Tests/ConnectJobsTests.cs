@@ -96,7 +96,8 @@ namespace EvteMex.Tests
             using var run = new ProgramRun();
             run.Send(Gui("BLEStopScan"));
             run.Send(Gui("OpenDongle", ",\"DonglePort\":\"3\",\"VersionNr\":\"1\",\"SdkType\":\"0\",\"TrackType\":\"0\""));
-            run.WaitFor(l => l.Contains("[RES]     GetConnectedDevices"));
+            // Logged once the dongle is open and its start sequence has run.
+            run.WaitFor(l => l.EndsWith("Remote Active: False"));
             run.Send(Gui("BLEConnDev", ",\"Devices\":[\"" + B + "\"]"));
             Assert.Contains("\"Value\":\"OK\"", run.Message("OutcomeConnection"));
             run.WaitFor(l => l.Contains("[RES]     GetConfigParam_TXT"));

@@ -37,7 +37,7 @@ namespace EvteMex
 
             // Check ZERO sensor data
             int idx_ = CheckForZeros(trackingPack, Program.patternToFind_Zeros);
-            if (idx_ > 0)
+            if (idx_ >= 0)
             {
                 string right_left_hand = isHandRight ? "RIGHT" : "LEFT";
                 Logger.Verbose("ZERO sensor data detected on " + right_left_hand + " Hand");
@@ -102,7 +102,7 @@ namespace EvteMex
             if (patternToFind_Zeros.Length > trackingPack.Length)
                 return -1;
 
-            for (int i = 0; i < trackingPack.Length - patternToFind_Zeros.Length; i++)
+            for (int i = 0; i <= trackingPack.Length - patternToFind_Zeros.Length; i++)
             {
                 bool found = true;
                 for (int j = 0; j < patternToFind_Zeros.Length; j++)

@@ -177,8 +177,8 @@ namespace EvteMex
         /// </summary>
         private static void KillProcess(int pid)
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ParentProcessID=" + pid);
-            ManagementObjectCollection moc = searcher.Get();
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ParentProcessID=" + pid);
+            using ManagementObjectCollection moc = searcher.Get();
             if (moc != null)
             {
                 foreach (ManagementObject mo in moc)

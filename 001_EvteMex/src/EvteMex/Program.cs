@@ -647,7 +647,8 @@ namespace EvteMex
                                 if (d.ContainsKey("sensitivity123")) //DiverSensorsConfig
                                 {
                                     var val1 = Constant.DEFAULT_CONFIG_SENSITIVITY_123;
-                                    byte.TryParse((string)d["sensitivity123"], out val1);
+                                    if (!byte.TryParse((string)d["sensitivity123"], out val1))
+                                        val1 = Constant.DEFAULT_CONFIG_SENSITIVITY_123;
                                     var newDiverSensorsConfig = val1;
                                     var dataPack = zenmeTecProtocol.RequestSetParam(ConfigParam.algo, newDiverSensorsConfig);
                                     if (_statusDevices.status == STATUS.activated)
@@ -1034,7 +1035,7 @@ namespace EvteMex
                                     {
                                         try
                                         {
-                                            _ = this.setDonglePort(port, DongleType.UI);
+                                            await this.setDonglePort(port, DongleType.UI);
                                         }
                                         catch (Exception e)
                                         {

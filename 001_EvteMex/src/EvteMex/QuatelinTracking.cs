@@ -1605,7 +1605,7 @@ namespace EvteMex
             }
 
             // Iterate through the data to find the pattern
-            for (int i = 0; i < trackingPack.Length - patternToFind_Zeros.Length; i++)
+            for (int i = 0; i <= trackingPack.Length - patternToFind_Zeros.Length; i++)
             {
                 bool isMatch = true;
 

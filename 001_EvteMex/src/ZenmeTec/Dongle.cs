@@ -203,7 +203,7 @@ namespace ZenmeTec
                 {
                     e.Processed();
                     EvteMex.Logger.LogResponse(packTag, e.Message.RawPacket, LOG_TYPE.RAW);
-                    responses.Add(e.Message);
+                    lock (responses) responses.Add(e.Message);
                 }
 
                 // Cancelling the delay ends the wait early. The resulting
@@ -240,11 +240,11 @@ namespace ZenmeTec
             catch (OperationCanceledException) { }
             finally
             {
-                readAndWriteSemaphore.Release();
                 MessageReceived -= onMessageReceived;
+                readAndWriteSemaphore.Release();
             }
 
-            return responses.Select(resp => resp.RawPacket).ToList();
+            lock (responses) return responses.Select(resp => resp.RawPacket).ToList();
         }
 
         /// <summary>
