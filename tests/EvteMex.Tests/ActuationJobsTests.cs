@@ -81,10 +81,9 @@ namespace EvteMex.Tests
             client.Send("stopTexture:right");
             Arrives(run, RightThumb, "FFFF647D007DFFFF", "7E7E647D007DFFFF", Reset, Reset);
 
-            // With actuation disabled (the GUI's ChangeDisableActuation stores its value as the
-            // enabling flag), only the stops act.
-            run.Send(Gui("ChangeDisableActuation", ",\"disableActuation\":false"));
-            run.WaitFor(l => l.EndsWith("New Disable Actuation: False"));
+            // With actuation disabled (the GUI's ChangeDisableActuation), only the stops act.
+            run.Send(Gui("ChangeDisableActuation", ",\"disableActuation\":true"));
+            run.WaitFor(l => l.EndsWith("New Disable Actuation: True"));
             client.Send("force:1:1:1:right");
             client.Send("stopForce:left:THUMB");
             Arrives(run, LeftThumb, "7E7E647D007DFFFF");
@@ -122,6 +121,10 @@ namespace EvteMex.Tests
             Assert.Equal(Ok, run.Reply("{\"Command\":\"ChangeTimerInterval\",\"Value\":40.0}"));
             Assert.Equal("{\"Status\":\"Fail\"}", run.Reply("{\"Command\":\"ChangeTimerInterval\"}"));
             Assert.Equal(Ok, run.Reply("{\"Command\":\"ChangeResetTime\",\"Value\":2.0}"));
+            Assert.Equal("{\"Status\":\"Fail\"}", run.Reply("{\"Command\":\"ChangeResetTime\"}"));
+            // A value of another type than the request's is logged, and the program goes on.
+            run.Send("{\"Command\":\"ChangeResetTime\",\"Value\":2}");
+            run.WaitFor(l => l.Contains("[ERROR]") && l.Contains("Unable to cast"));
             Assert.Equal("{\"Status\":\"Fail\"}", run.Reply("{\"Command\":\"ChangeResetTime\"}"));
         }
 

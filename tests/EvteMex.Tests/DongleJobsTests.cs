@@ -13,16 +13,15 @@ namespace EvteMex.Tests
         {
             using var run = new ProgramRun();
             Assert.Equal("{\"PortNames\":[\"COM3\"],\"Status\":\"OK\"}", run.Reply("{\"Command\":\"GetPortNames\"}"));
+            // Without PortName and Type the first port that answers as a dongle is opened.
+            Assert.Equal("{\"Status\":\"OK\",\"FirmwareVersion\":\"2.15\",\"Type\":\"QUATELIN_START_DONGLE\",\"PortName\":\"COM3\"}",
+                run.Reply("{\"Command\":\"SetDonglePort\"}"));
 
             run.Send("{\"password\":\"" + ProgramRun.Password + "\",\"command\":\"OpenDongle\",\"DonglePort\":\"3\",\"VersionNr\":\"1\",\"SdkType\":\"sdk\",\"TrackType\":\"t\"}");
             run.WaitFor(l => l.Contains("[RES]     GetConnectedDevices"));
             Assert.Equal("{\"Status\":\"OK\",\"FirmwareVersion\":\"2.15\",\"Type\":\"UI\",\"PortName\":\"COM3\"}", run.Reply(OpenDongle));
 
             Assert.Equal("{\"Status\":\"Fail: Exception while setting port\"}", run.Reply("{\"Command\":\"SetDonglePort\",\"PortName\":\"COM9\",\"Type\":1}"));
-
-            // Without PortName and Type every port is probed; the reply is FAIL as the code says.
-            Assert.Equal("{\"Status\":\"FAIL\"}", run.Reply("{\"Command\":\"SetDonglePort\"}"));
-            run.WaitFor(l => l.Contains("[RES]     FirmwareRev"));
         }
 
         [Fact]

@@ -75,6 +75,13 @@ namespace EvteMex.Tests
             Assert.Equal(1, Count(log, Verbose));
             Assert.Equal(2, Count(log, Debug));
             Assert.Equal(0, Count(log, "Received command OPEN_SYSTEM_EXPLORER"));
+
+            // What is logged right before the end still reaches the file.
+            run.Reply("{\"Command\":\"ChangeLogType\",\"Value\":2}");
+            run.Send(Gui("StartPerch"));
+            run.WaitFor(l => l.EndsWith(Debug));
+            Assert.Equal(0, run.End());
+            Assert.Equal(3, Count(PlainLog(cache), Debug));
         }
 
         [Fact]

@@ -150,6 +150,10 @@ namespace EvteMex.Tests
 
             client.Send("StartFromClient");
             run.Message("StartFromClient");
+            // With some of its fields only, as without them.
+            run.Send("{\"Command\":\"GetError\"}");
+            client.Send("StartFromClient:Unity:1.0");
+            run.Message("StartFromClient");
         }
 
         [Fact]

@@ -33,6 +33,17 @@ namespace EvteMex.Tests
             run.Reply("{\"Command\":\"TEST_MODE\",\"TestCommand\":\"TestStartMockRun\"}");
             var pushed = JObject.Parse(client.Receive(m => m.Contains("MiddlewareStatusMessage")));
             Assert.Equal("RUNNING", (string)pushed["Status"]);
+
+            // A second client connects: each message of the first is still read, and the answers
+            // go to the newest client.
+            run.Send("{\"Command\":\"GetError\"}");
+            using var second = new SdkClient();
+            run.WaitFor(l => l.Contains("Client sdk connected"));
+            for (int i = 0; i < 2; i++)
+            {
+                client.Send("{\"Type\":\"GetDevicesStatusMessage\"}");
+                second.Receive(m => m.Contains("DevicesStatusMessage"));
+            }
         }
 
         [Fact]
@@ -78,6 +89,10 @@ namespace EvteMex.Tests
             Assert.DoesNotContain(run.Seen.Skip(before), l => l.StartsWith("@GUI message"));
             run.Send("{\"password\":\"" + ProgramRun.Password + "\",\"command\":\"DISCONNECTED\"}");
             Assert.Contains("IDLE", run.Message("Status"));
+
+            // The connection check with no dongle gives up after its retries.
+            run.Send(ProgramRun.Gui("CheckAllConnections"));
+            Assert.Equal("{\"Status\":\"OK\",\"Error\":\"\"}", run.Reply("{\"Command\":\"GetError\"}"));
         }
     }
 }

@@ -102,6 +102,9 @@ namespace EvteMex
                 }
             };
             toolInstall.Start();
+            // Both outputs are drained, so a tool that writes much cannot block on a full pipe.
+            toolInstall.BeginOutputReadLine();
+            toolInstall.BeginErrorReadLine();
             toolInstall.WaitForExit();
         }
 
@@ -136,6 +139,10 @@ namespace EvteMex
             update.StartInfo.CreateNoWindow = true;
 
             update.Start();
+            // Both outputs are read while the tool runs, so its progress cannot fill a pipe and
+            // block it.
+            var outputRead = update.StandardOutput.ReadToEndAsync();
+            var errRead = update.StandardError.ReadToEndAsync();
 
             // Watchdog that checks every 500 ms for up to 60000 ms, which is 120 checks. Any
             // sighting of the port resets missing_time. For example, absent, absent, present gives
@@ -165,8 +172,8 @@ namespace EvteMex
             }
 
             // Success needs "Device programmed" on stdout and nothing at all on stderr.
-            string output = update.StandardOutput.ReadToEnd();
-            string err = update.StandardError.ReadToEnd();
+            string output = outputRead.Result;
+            string err = errRead.Result;
 
             return output.Contains("Device programmed") && err.Length == 0;
         }

@@ -148,7 +148,7 @@ namespace EvteMex
             }
 
             // Each accepted connection replaces clientSocket, so Send always targets the newest
-            // client while older receive threads keep reading from the shared field.
+            // client; each receive thread reads the socket it was started with.
             while (tcpListenerRunning)
             {
                 try
@@ -161,7 +161,7 @@ namespace EvteMex
                     Logger.Debug(string.Format("Client sdk connected (ip: {0})", remoteAddress));
                     OnClientConnected?.Invoke(remoteAddress);
 
-                    new Thread(ReceiveThread).Start();
+                    new Thread(ReceiveThread).Start(clientSocket);
                 }
                 catch (Exception ex)
                 {
@@ -170,17 +170,17 @@ namespace EvteMex
             }
         }
 
-        void ReceiveThread()
+        void ReceiveThread(object socket)
         {
+            Socket client = (Socket)socket;
             byte[] buffer = new byte[1024];
             bool terminateReceiveThread = false;
-            // Reads clientSocket on each pass, so after a reconnect this thread reads from the new
-            // socket.
-            while (!terminateReceiveThread && clientSocket.Connected)
+            // Reads the socket of its own connection, also after another client connected.
+            while (!terminateReceiveThread && client.Connected)
             {
                 try
                 {
-                    var received = clientSocket.Receive(buffer);
+                    var received = client.Receive(buffer);
 
                     // A zero-byte read means the peer closed the connection; the empty string
                     // split below is still dispatched once before the loop exits.

@@ -414,14 +414,16 @@ namespace EvteMex
         /////////////////////////////////////////////////////////
         ///////////FILE RELATED METHODS//////////////////////////
 
-        private static async void writeLogToDisk()
+        private static void writeLogToDisk()
         {
             while (!stop)
             {                
-                await Flush();
+                Flush().GetAwaiter().GetResult();
 
                 Thread.Sleep(1000);
             }
+            // What was logged since the last pass is written before StopLogThread's Join returns.
+            Flush().GetAwaiter().GetResult();
         }
 
         private static async Task Flush()

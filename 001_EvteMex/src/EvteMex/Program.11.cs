@@ -36,7 +36,7 @@ namespace EvteMex
                     if (_statusDevices.GetNumberDeviceConnected() < 1)
                         return;
                     Logger.Verbose("StartFromClient ");
-                    if (splitMsg.Length > 1)
+                    if (splitMsg.Length > 3)
                     {
                         SdkType = splitMsg[1];
                         VersionNr = splitMsg[2];

@@ -681,14 +681,15 @@ namespace EvteMex
                     string fw = "" + major + "." + minor + "." + revision;
 
                     Logger.Verbose("[EVENTS] Firmware version of Device " + index + " => " + fw);
-                    // The requests started from device 1 here, so the index is flipped to map the
-                    // reply onto the matching bracelet slot.
+                    // The requests started from device 1 here, so the slot is the flipped index to
+                    // map the reply onto the matching bracelet; the index itself is not changed.
+                    int slot = index;
                     if (bracelet.DeviceID == 1) // Command was read controlled
                     {
-                        index = index == 0 ? 1 : 0;
+                        slot = index == 0 ? 1 : 0;
                     }
 
-                    if (index == 0)
+                    if (slot == 0)
                     {
                         firstBracelet.fwVersion = fw;
                     }
@@ -1219,8 +1220,8 @@ namespace EvteMex
                     if (waitForResponse)
                     {
                         DateTime start = DateTime.UtcNow;
-                        // TimeSpan.FromSeconds(2000) is a limit of 2000 seconds.
-                        while (!StatusReceivedForConnectedDevices() && DateTime.UtcNow - start < TimeSpan.FromSeconds(2000))
+                        // The replies are awaited for at most 2000 ms.
+                        while (!StatusReceivedForConnectedDevices() && DateTime.UtcNow - start < TimeSpan.FromMilliseconds(2000))
                         {
                             await Task.Delay(100);
                         }

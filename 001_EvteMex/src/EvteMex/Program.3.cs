@@ -368,8 +368,8 @@ internal partial class Program
     {
         try
         {
-            // Loads custom textures into jsonCustomInfo. A null result reports false, but an
-            // exception only logs and still returns true.
+            // Loads custom textures into jsonCustomInfo. A null result or an exception reports
+            // false.
             jsonCustomInfo = QuatelinFileManager.DecodeCustomTextureJSON();
             if (jsonCustomInfo == null)
             {
@@ -379,6 +379,7 @@ internal partial class Program
         } catch (Exception ex)
         {
             Logger.Error(ex.Message + " >> Error reading Custom Texture File!");
+            return false;
         }
         return true;
     }
@@ -653,7 +654,7 @@ internal partial class Program
     /// </summary>
     private async void AskForUploadedTextureItems(string macAddress)
     {
-        int[] IDs = null;
+        int[] IDs = new int[0];
 
         await ReadFromLocalFileAsync();
 
@@ -676,7 +677,7 @@ internal partial class Program
 
         ObservableCollection<TextureUtils.TextureItem> listOfTextureItems = new ObservableCollection<TextureUtils.TextureItem>();
 
-        // IDs stays null when the response had an internal error, and the loop then throws.
+        // IDs stays empty when the response had an internal error, so no item is listed.
         foreach (var presentation in IDs)
         {
             var name = "-";

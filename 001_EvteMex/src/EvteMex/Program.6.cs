@@ -24,13 +24,15 @@ namespace EvteMex
 
         private async void OnRequestReceived(AppServiceConnection sender, AppServiceRequestReceivedEventArgs args)
         {
-            // The deferral keeps the request open across the awaits below. It is completed only at
-            // the end of this method, so any exception thrown outside a case's own try block
-            // leaves the method before Complete is reached.
+            // The deferral keeps the request open across the awaits below. It is completed at the
+            // end of this method; an exception thrown outside a case's own try block is logged by
+            // the catch below, so Complete is still reached.
             var messageDeferral = args.GetDeferral();
             var receivedMessage = args.Request.Message;
 
 
+            try
+            {
             // A message without a "Command" key gets no response at all. It only falls through to
             // the deferral completion.
             if (receivedMessage.TryGetValue("Command", out object value))
@@ -72,8 +74,9 @@ namespace EvteMex
                             DongleType dongleType = DongleType.QUATELIN_START_DONGLE;
 
                             // The port lookup runs on a worker thread so it does not hold the App
-                            // Service handler thread. If "PortName" or "Type" is missing, portName
-                            // stays empty and the reply further down is FAIL.
+                            // Service handler thread. If "PortName" or "Type" is missing, the first
+                            // port that answers as a dongle is taken; with none, portName stays
+                            // empty and the reply further down is FAIL.
                             await Task.Run(() =>
                             {
                                 if (receivedMessage.TryGetValue("PortName", out object portNameValue) &&
@@ -92,6 +95,8 @@ namespace EvteMex
                                 {
                                     if (!RealDongleConnect(port))
                                         continue;
+                                    portName = port;
+                                    break;
                                 }
                             });
 
@@ -276,8 +281,8 @@ namespace EvteMex
                         if (receivedMessage.TryGetValue("Value", out object resetTime))
                         {
                             // The value must be boxed as a float (Single). A double or an int
-                            // fails the unbox with an InvalidCastException, and this case has no
-                            // catch.
+                            // fails the unbox with an InvalidCastException, which the handler's
+                            // catch logs.
                             TOF_ResetTime = (float)resetTime;
                             await args.Request.SendResponseAsync(new ValueSet
                             {
@@ -1426,6 +1431,11 @@ namespace EvteMex
                     default:
                         break;
                 }
+            }
+            }
+            catch (Exception e)
+            {
+                Logger.Error("Exception " + e.Message);
             }
 
             // Every case must reach this line so the App Service request is released. Some cases

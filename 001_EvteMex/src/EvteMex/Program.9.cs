@@ -216,8 +216,9 @@ namespace EvteMex
                 await Finished.Task;
                 Logger.Verbose("Closing...");
             }
-            catch
+            catch (Exception e)
             {
+                Logger.Error("Exception " + e.Message);
             }
         }
 

@@ -694,8 +694,8 @@ namespace EvteMex
                             case "ChangeDisableActuation":
                                 if (d.ContainsKey("disableActuation"))
                                 {
-                                    _enableActuation = Convert.ToBoolean(d["disableActuation"]);
-                                    Logger.LogRawCommand("New Disable Actuation: " + _enableActuation);
+                                    _enableActuation = !Convert.ToBoolean(d["disableActuation"]);
+                                    Logger.LogRawCommand("New Disable Actuation: " + !_enableActuation);
                                 }
                                 break;
                             case "ChangeAlgoTiming":
@@ -799,12 +799,15 @@ namespace EvteMex
                                 break;
                             case "CheckAllConnections":
                                 bool result = false;
-                                // Repeats until the connection check returns true. There is no
-                                // retry limit.
+                                int checkLoops = 0;
+                                // Repeats until the connection check returns true: up to five
+                                // retries after the first check, 500 ms apart.
                                 do
                                 {
                                     result = await CheckBTLEconnected();
-                                } while (!result);
+                                    if (!result)
+                                        await Task.Delay(500);
+                                } while (!result && ++checkLoops <= 5);
 
                                 var resultCheck = _statusDevices.firstDevice.isConnected
                                     ? "CheckFirstBracelet"

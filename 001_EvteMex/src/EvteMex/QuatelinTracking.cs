@@ -436,13 +436,13 @@ namespace EvteMex
                     {
                         algo_steps_right++;
                         // The sample counter is one byte, so a negative difference means it
-                        // wrapped past 255. In that case the code adds 256 - previous to the
-                        // total. Example: previous 250 and bsc 4 adds 6. Without a wrap, previous
+                        // wrapped past 255. In that case the code adds 256 - previous + bsc to
+                        // the total. Example: previous 250 and bsc 4 adds 10. Without a wrap, previous
                         // 10 and bsc 15 adds 5. previous_bsc_right starts at 0, so the first
                         // sample adds its own bsc value.
                         if (bsc - previous_bsc_right < 0)
                         {
-                            total_bsc_right = 256 - previous_bsc_right + total_bsc_right;
+                            total_bsc_right = 256 - previous_bsc_right + bsc + total_bsc_right;
                         }
                         else
                         {
@@ -457,7 +457,7 @@ namespace EvteMex
                         // two bracelets' counters never mix.
                         if (bsc - previous_bsc_left < 0)
                         {
-                            total_bsc_left = 256 - previous_bsc_left + total_bsc_left;
+                            total_bsc_left = 256 - previous_bsc_left + bsc + total_bsc_left;
                         }
                         else
                         {
@@ -812,11 +812,11 @@ namespace EvteMex
                     if (isRight) lastCalibrationStatus_dx = clapOutput.outputbus_b_clap.CALIBRATION_STATUS; else lastCalibrationStatus_sx = clapOutput.outputbus_b_clap.CALIBRATION_STATUS;
 
                     byte checkOutput = 0;
-                    // Any nonzero RESET_TOF_COUNT byte counts as one reset. Both hands increment
-                    // the right-hand counter.
+                    // Any nonzero RESET_TOF_COUNT byte counts as one reset, on the counter of the
+                    // sample's hand.
                     if (clapOutput.outputbus_b_clap.RESET_TOF_COUNT != checkOutput)
                     {
-                        Reset_TOF_Count_Right++;
+                        if (isRight) Reset_TOF_Count_Right++; else Reset_TOF_Count_Left++;
                     }
 
                     if (clientVersion == CLIENT_VERSION.MANUAL)
@@ -1218,7 +1218,7 @@ namespace EvteMex
             {
                 if (clientVersion == TRACKING_CLIENT_VERSION.STANDARD)
                 {
-                    oldToSDK_SpecifiedClient = new byte[6];
+                    oldToSDK_DefaultClient = new byte[8];
                 }
                 else if (clientVersion == TRACKING_CLIENT_VERSION.SPECIFIED3)
                 {

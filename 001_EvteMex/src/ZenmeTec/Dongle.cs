@@ -123,8 +123,7 @@ namespace ZenmeTec
         /// </summary>
         private void OnDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            // Stays empty if the port is closed, has nothing buffered or the read throws.
-            // Subscribers are still notified, with a zero-length payload.
+            // Nothing is raised if the port is closed, has nothing buffered or the read throws.
             byte[] data = new byte[0];
             try
             {
@@ -146,9 +145,10 @@ namespace ZenmeTec
                 donglePort.Read(data, 0, length);
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                EvteMex.Logger.Error("[EVENTS] Dongle read error: " + ex.Message);
+                return;
             }
             finally
             {
