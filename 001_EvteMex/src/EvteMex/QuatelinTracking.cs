@@ -437,9 +437,9 @@ namespace EvteMex
                         algo_steps_right++;
                         // The sample counter is one byte, so a negative difference means it
                         // wrapped past 255. In that case the code adds 256 - previous + bsc to
-                        // the total. Example: previous 250 and bsc 4 adds 10. Without a wrap, previous
-                        // 10 and bsc 15 adds 5. previous_bsc_right starts at 0, so the first
-                        // sample adds its own bsc value.
+                        // the total. Example: previous 250 and bsc 4 adds 10. Without a wrap,
+                        // previous 10 and bsc 15 adds 5. previous_bsc_right starts at 0, so the
+                        // first sample adds its own bsc value.
                         if (bsc - previous_bsc_right < 0)
                         {
                             total_bsc_right = 256 - previous_bsc_right + bsc + total_bsc_right;
