@@ -63,7 +63,7 @@ namespace EvteMex.Tests
             run.WaitFor(l => l.Contains("Dongle firmware 2.15, packaged firmware 2.15"));
             run.Send(Gui("ChangeRunningMode", ",\"runningMode\":0"));
             run.WaitFor(l => l.Contains("New runningMode: wireless"));
-            // Program.6.cs's tracked/untracked choice leaves the wireless mode as it is.
+            // Program.GuiRequests.cs's tracked/untracked choice leaves the wireless mode as it is.
             run.Reply("{\"Command\":\"ChangeRunningMode\",\"Value\":1}");
             run.Send(Gui("BLEAppStart"));
             run.WaitFor(l => l.Contains("Dongle firmware 2.15, packaged firmware 2.15"));
@@ -89,7 +89,7 @@ namespace EvteMex.Tests
         }
 
         /// <summary>
-        /// Program.6.cs's running mode: an UNTRACKED start turns the PC's tracking algorithm on at
+        /// Program.GuiRequests.cs's running mode: an UNTRACKED start turns the PC's tracking algorithm on at
         /// once (its calibration reaches the client), a TRACKED start leaves it off.
         /// </summary>
         [Fact]

@@ -7,7 +7,7 @@ namespace EvteMex.Mock
 {
     /// <summary>
     /// The project's simulated dongle for the Mock build configuration (define MOCK): it stands in
-    /// for System.IO.Ports.SerialPort in ZenmeTec.Dongle and Program.6.cs. Port "COM3", and the
+    /// for System.IO.Ports.SerialPort in ZenmeTec.Dongle and Program.GuiRequests.cs. Port "COM3", and the
     /// wired gateway's port Constant.UI_COM_PORT, reach SimulatedDongle.Instance and its two
     /// devices (one port at a time); written bytes go to that firmware, its replies are queued
     /// here and announced with DataReceived from the port's own thread.

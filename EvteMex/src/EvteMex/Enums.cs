@@ -3,8 +3,9 @@ namespace EvteMex
     /// <summary>
     /// Running mode, set by the two "ChangeRunningMode" handlers, each in its own field. Program.cs
     /// casts the GUI's int into _runningMode: 0 wireless, 1 wired, which the dongle requests of
-    /// Program.cs read. Program.6.cs maps its int by name into _trackingMode (0 TRACKED, any other
-    /// UNTRACKED), which a session Start reads: it sets tracking up again only in UNTRACKED.
+    /// Program.cs read. Program.GuiRequests.cs maps its int by name into _trackingMode (0 TRACKED,
+    /// any other UNTRACKED), which a session Start reads: it sets tracking up again only in
+    /// UNTRACKED.
     /// </summary>
     public enum RUNNING_MODE
     {
