@@ -21,7 +21,7 @@ namespace ZenmeTec{
 		public static float Rmid = 10000.0f; //Ohm
 
 
-		public static class FileManagment{
+		public static class FileManagement{
 		    //Delete the folder target_dir
 		    public static void DeleteDirectory(string target_dir){
 		        if (!Directory.Exists(target_dir)){
@@ -250,7 +250,7 @@ namespace ZenmeTec{
 			}
 
 			//Converts an array of bytes to hexadecimal string
-			public static string hextToString(byte[] bytes){
+			public static string hexToString(byte[] bytes){
 			    // Gives lowercase hex with no separators, for example {0xAB, 0x01} becomes "ab01".
 			    return BitConverter.ToString(bytes).Replace("-", string.Empty).ToLower();
 			}
@@ -276,7 +276,7 @@ namespace ZenmeTec{
 			            macAddressString.Append(":");
 			        }
 
-			        macAddressString.Append(hextToString(new byte[] {b}));
+			        macAddressString.Append(hexToString(new byte[] {b}));
 			    }
 
 			    return macAddressString.ToString();
@@ -298,7 +298,7 @@ namespace ZenmeTec{
 			//Get an array of bits
 			public static bool[] GetBitArray(byte b){
 			    //Convert byte to bit string
-			    char[] bits = Convert.ToString(Convert.ToInt32(hextToString(new byte[]{ b }), 16), 2)
+			    char[] bits = Convert.ToString(Convert.ToInt32(hexToString(new byte[]{ b }), 16), 2)
 			                        .PadLeft(8, '0').ToCharArray();
 			    // After reversing, index 0 holds the least significant bit.
 			    Array.Reverse(bits, 0, bits.Length);

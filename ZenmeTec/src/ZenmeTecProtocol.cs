@@ -364,7 +364,7 @@ namespace ZenmeTec
         /// </summary>
         public static string computeConnectionProtocol()
         {
-            return Utils.hextToString(Frame(ConnectionConfirm));
+            return Utils.hexToString(Frame(ConnectionConfirm));
         }
 
         /// <summary>

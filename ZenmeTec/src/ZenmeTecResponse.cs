@@ -10,7 +10,7 @@ namespace ZenmeTec
         /// <summary>
         /// True when the frame is malformed or carries a status other than SUCCESS.
         /// </summary>
-        public bool InteralError { get; protected set; }
+        public bool InternalError { get; protected set; }
     }
 
     /// <summary>
@@ -57,7 +57,7 @@ namespace ZenmeTec
             InvalidChecksum = !wholeFrame || rawPacket[^1] != ZenmeTecProtocol.Checksum(rawPacket);
             InvalidPackIdIntegrity = rawPacket.Length < 3 || rawPacket[2] != (byte)~rawPacket[1]
                 || (expectedPackId.HasValue && RawPackId != expectedPackId.Value);
-            InteralError = InvalidChecksum || InvalidPackIdIntegrity || InvalidPayloadSize || StatusCode != STATUS_CODE.SUCCESS;
+            InternalError = InvalidChecksum || InvalidPackIdIntegrity || InvalidPayloadSize || StatusCode != STATUS_CODE.SUCCESS;
         }
     }
 }

@@ -193,7 +193,7 @@ namespace EvteMex.Tests
             Assert.Equal(new byte[] { 37, 250, 0, 125 }, Set(d => { d.volume = 37; d.velocity = new[] { 1f, 0f, 0.5f }; }).Skip(2).Take(4));
 
             // Closed force loop 0..125; open temperature loop 126..250.
-            bracelet.UpdateForceModelLoop(MODE_LOOP.CLOSE);
+            bracelet.UpdateForceModeLoop(MODE_LOOP.CLOSE);
             bracelet.UpdateTemperatureLoop(MODE_LOOP.OPEN);
             Assert.Equal(new byte[] { 62, 125 }, Set(d => d.force = new[] { 0.5f, 1f, 0f }).Take(2));
             Assert.Equal(126, Set(d => d.temperature = 0f)[6]);

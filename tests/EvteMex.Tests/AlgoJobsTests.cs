@@ -248,8 +248,8 @@ namespace EvteMex.Tests
             // Closures given as index 1, middle 2, thumb 3, palm 4: the default pack holds thumb,
             // index, middle and palm, the left hand from byte 4; the specified pack index, thumb
             // and middle, the left hand from byte 3.
-            Assert.Equal(new byte[] { 3, 1, 2, 4, 0, 0, 0, 0 }, QuatelinTracking.ComposeTrackingPackToSDK_DefualtClient(new byte[8], true, 1, 2, 3, 4));
-            Assert.Equal(new byte[] { 0, 0, 0, 0, 3, 1, 2, 4 }, QuatelinTracking.ComposeTrackingPackToSDK_DefualtClient(new byte[8], false, 1, 2, 3, 4));
+            Assert.Equal(new byte[] { 3, 1, 2, 4, 0, 0, 0, 0 }, QuatelinTracking.ComposeTrackingPackToSDK_DefaultClient(new byte[8], true, 1, 2, 3, 4));
+            Assert.Equal(new byte[] { 0, 0, 0, 0, 3, 1, 2, 4 }, QuatelinTracking.ComposeTrackingPackToSDK_DefaultClient(new byte[8], false, 1, 2, 3, 4));
             Assert.Equal(new byte[] { 0, 0, 0, 1, 3, 2 }, QuatelinTracking.ComposeTrackingPackToSDK_SpecifiedClient(new byte[6], false, 1, 3, 2));
 
             // The right hand's angles: thumb X, Y, Z and the index and middle abductions.

@@ -17,16 +17,16 @@ namespace EvteMex.Tests
         {
             var protocol = new ZenmeTecProtocol();
             ZenmeTecResponse good = protocol.ProcessResponseDataProtocol(FirmwareReply, 1);
-            Assert.False(good.InteralError);
+            Assert.False(good.InternalError);
             Assert.Equal(new byte[] { 2, 15 }, good.DataPack);
 
             byte[] badChecksum = (byte[])FirmwareReply.Clone();
             badChecksum[^1] ^= 0x01;
             ZenmeTecResponse checksum = protocol.ProcessResponseDataProtocol(badChecksum, 1);
             Assert.True(checksum.InvalidChecksum);
-            Assert.True(checksum.InteralError);
+            Assert.True(checksum.InternalError);
 
-            Assert.True(protocol.ProcessResponseDataProtocol(FirmwareReply, 2).InteralError);
+            Assert.True(protocol.ProcessResponseDataProtocol(FirmwareReply, 2).InternalError);
             byte[] badIntegrity = (byte[])FirmwareReply.Clone();
             badIntegrity[2] = 0x00;
             Assert.True(new ZenmeTecResponse(badIntegrity).InvalidPackIdIntegrity);
@@ -34,7 +34,7 @@ namespace EvteMex.Tests
             ZenmeTecResponse status = protocol.ProcessResponseDataProtocol(ImuAck, 6);
             Assert.False(status.InvalidChecksum);
             Assert.Equal(7, (int)status.StatusCode);
-            Assert.True(status.InteralError);
+            Assert.True(status.InternalError);
         }
 
         [Fact]

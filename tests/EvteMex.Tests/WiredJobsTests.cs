@@ -126,7 +126,7 @@ namespace EvteMex.Tests
             await holder.Open(SimulatedDongle.PortName, DongleType.USB);
             try
             {
-                Assert.False(ClientBlePlugin.Initializez(Program.donglePort.Open));
+                Assert.False(ClientBlePlugin.Initialize(Program.donglePort.Open));
                 Assert.False(Program.donglePort.IsOpen);
             }
             finally

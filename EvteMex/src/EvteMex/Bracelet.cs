@@ -110,7 +110,7 @@ namespace EvteMex
         /// Force range of every actuation point (Device.UpdateForceModeLoop); it applies from the
         /// next force set.
         /// </summary>
-        public void UpdateForceModelLoop(MODE_LOOP modeLoop)
+        public void UpdateForceModeLoop(MODE_LOOP modeLoop)
         {
             foreach (Device device in Devices)
             {

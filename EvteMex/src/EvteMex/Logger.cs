@@ -58,7 +58,7 @@ namespace EvteMex
 
         public static async Task Initialize()
         {
-            FileManagment.DeleteDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\QUATELIN\");
+            FileManagement.DeleteDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\QUATELIN\");
 
 
             storageFolder = ApplicationData.Current.LocalCacheFolder;

@@ -255,12 +255,12 @@ namespace EvteMex
             }
         }
 
-        public async Task DonglScan()
+        public async Task DongleScan()
         {
             ResetIfDongleDisconnected("");
-            List<ZenmeTec.MacAddress> scanedlist = await donglePort.ScanDevices();
+            List<ZenmeTec.MacAddress> scannedList = await donglePort.ScanDevices();
 
-            List<byte[]> scannedListByte = scanedlist.Select(mac => mac.Bytes).ToList();
+            List<byte[]> scannedListByte = scannedList.Select(mac => mac.Bytes).ToList();
 
             foreach (byte[] d in scannedListByte)
                 Logger.Debug("Scan List Device: " + Utils.GetMacAddressString(d));

@@ -152,7 +152,7 @@ namespace EvteMex
             // device is linked: it goes to the GUI, or to the automatic connection.
             if (enable && isScanEnabled && _statusDevices.status == STATUS.DISCONNECTED)
             {
-                await DonglScan();
+                await DongleScan();
             }
 
             // The flag follows the dongle only when the enable or disable command succeeds. On
@@ -896,7 +896,7 @@ namespace EvteMex
                 // By design, rawSensorOnMaskActive won't change without a DISCONNECTED state 
                 // (EnableRunning not applicable in that state)
                 // This read's change is refused here, not again by the check below.
-                switchSensorOnMaskOccured = false;
+                switchSensorOnMaskOccurred = false;
                 SetStatusCode(StatusCode.FlashingProcessActive);
                 SendStartError(StatusCode.FlashingProcessActive);
                 _statusDevices.status = STATUS.DISCONNECTED;
@@ -918,10 +918,10 @@ namespace EvteMex
                 return;
             }
 
-            if (switchSensorOnMaskOccured)
+            if (switchSensorOnMaskOccurred)
             {
                 // sensorOnMask might have been toggled from the Device since last read
-                switchSensorOnMaskOccured = false;
+                switchSensorOnMaskOccurred = false;
                 SetStatusCode(StatusCode.FlashingProcessActive);
                 NotifyStatus();
 

@@ -54,7 +54,7 @@ internal partial class Program
 
         // remove the handler, not needed anymore
         e.Processed();
-        if (e.Message.InteralError)
+        if (e.Message.InternalError)
         {
             Logger.LogErrorResponse("Calibrate_IMU", e.Message);
             // A lot of times, the Middleware receives a calibration response 
@@ -458,7 +458,7 @@ internal partial class Program
         // Only the first response packet is examined, since one reply is requested.
         var isTextSessionResponse = zenmeTecProtocol.ProcessResponseDataProtocol(responsePackets[0], (byte)ProtocolPackIDs.GET_DEVICE_STATUS);
 
-        if (isTextSessionResponse.InteralError)
+        if (isTextSessionResponse.InternalError)
         {
             return false;
         }
@@ -490,7 +490,7 @@ internal partial class Program
             {
                 var responseStartUpload =
                     zenmeTecProtocol.ProcessResponseDataProtocol(responsePacks[0], (byte)ProtocolPackIDs.TEXTURE_UPLOAD);
-                result = result && !responseStartUpload.InteralError;
+                result = result && !responseStartUpload.InternalError;
             }
 
             if (!result)
@@ -545,7 +545,7 @@ internal partial class Program
                     return false;
                 }
                 var response = zenmeTecProtocol.ProcessResponseDataProtocol(res[0], (byte)ProtocolPackIDs.TEXTURE_DATA_UPLOAD);
-                if (response.InteralError)
+                if (response.InternalError)
                 {
                     Logger.Debug("Error on TextureDataUpload response packet");
                     _textureUploadInfo.IsUploading = false;
@@ -598,7 +598,7 @@ internal partial class Program
 
         var responseStopUpload =
             zenmeTecProtocol.ProcessResponseDataProtocol(responsePacks_Stop[0], (byte)ProtocolPackIDs.STOP_TEXTURE_UPLOAD);
-        if (responseStopUpload.InteralError)
+        if (responseStopUpload.InternalError)
         {
             Logger.Debug("Could not stop upload texture session!");
             return false;
@@ -669,7 +669,7 @@ internal partial class Program
         responsePacks = await donglePort.WritePackAndWaitResponseAsync("GetConfigParamsText", getIdsList, _statusDevices.GetNumberDeviceConnected(), 1000, 2000);
         var quateLinResponse = zenmeTecProtocol.ProcessResponseDataProtocol(responsePacks.Find(pack => pack[5] == deviceId), (byte)ProtocolPackIDs.GET_CONFIG_PARAM);
 
-        if (!quateLinResponse.InteralError)
+        if (!quateLinResponse.InternalError)
         {
             var bitTextureMap = TextureUtils.BuildBitTextureMap(quateLinResponse.DataPack.Skip(2).ToArray());
             IDs = TextureUtils.GetIndicesSetToOne(bitTextureMap);
@@ -970,7 +970,7 @@ internal partial class Program
             // Several devices may answer. The first error-free response whose first byte matches
             // the bracelet's DeviceID is kept, and null is returned when none matches or anything
             // throws.
-            var response = pingResponses.Where(resp => resp.InteralError == false && resp.DataPack.Length > 0 &&
+            var response = pingResponses.Where(resp => resp.InternalError == false && resp.DataPack.Length > 0 &&
                         resp.DataPack[0] == bracelet.DeviceID).FirstOrDefault();
 
             return response;

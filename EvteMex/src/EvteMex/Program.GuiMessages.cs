@@ -201,7 +201,7 @@ namespace EvteMex
         // A response with an internal error is only logged. The loop goes on, and the read-back
         // below still decides the outcome.
         QuatelinResponseData quatelinResponseData = zenmeTecProtocol.ProcessResponseDataProtocol(item, 3);
-        if (quatelinResponseData.InteralError)
+        if (quatelinResponseData.InternalError)
         {
           Logger.Error(text + " Error Setting Imu Sample Rate to TARGET Sample Rate (100 Hz)");
         }

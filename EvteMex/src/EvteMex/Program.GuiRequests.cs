@@ -781,8 +781,8 @@ namespace EvteMex
                         {
                             // The value must unbox directly to MODE_LOOP. The same mode is applied
                             // to both bracelets.
-                            firstBracelet.UpdateForceModelLoop((MODE_LOOP)forceLoopData);
-                            secondBracelet.UpdateForceModelLoop((MODE_LOOP)forceLoopData);
+                            firstBracelet.UpdateForceModeLoop((MODE_LOOP)forceLoopData);
+                            secondBracelet.UpdateForceModeLoop((MODE_LOOP)forceLoopData);
                         }
                         await args.Request.SendResponseAsync(new ValueSet
                         {

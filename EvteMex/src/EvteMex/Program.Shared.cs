@@ -43,7 +43,7 @@ namespace EvteMex
         internal static FINGER_CLOSURE _fingerClosure;
         internal static bool remote_algo_activated;
         bool rawSensorOnMaskActive;
-        bool switchSensorOnMaskOccured;
+        bool switchSensorOnMaskOccurred;
         internal static bool rawData2Client;
         static bool stopCommunication;
         internal static bool new_data_dx;
@@ -64,7 +64,7 @@ namespace EvteMex
 
         // Closures sent to the SDK client
         internal static byte closurePercentageIndex;
-        internal static byte clousurePercentaThumb;
+        internal static byte closurePercentageThumb;
         internal static byte closurePercentageMiddle;
         internal static byte closurePercentagePalm;
         internal static Vector3 _PERCENTAGE_CLOSURES;
@@ -290,7 +290,7 @@ namespace EvteMex
         /// </summary>
         void handleDeviceStatusResponse(object sender, DongleMessageReceivedEventArgs e)
         {
-            if (e.Message.RawPackId != (byte)ProtocolPackIDs.GET_DEVICE_STATUS || e.Message.InteralError)
+            if (e.Message.RawPackId != (byte)ProtocolPackIDs.GET_DEVICE_STATUS || e.Message.InternalError)
             {
                 return;
             }
@@ -451,7 +451,7 @@ namespace EvteMex
         void handleSensorOnMaskResponse(object sender, DongleMessageReceivedEventArgs e)
         {
             byte[] data = e.Message.DataPack;
-            if (e.Message.RawPackId != (byte)ProtocolPackIDs.GET_CONFIG_PARAM || e.Message.InteralError || data.Length < 3 || data[1] != (byte)ConfigParam.SENSOR_ON_MASK)
+            if (e.Message.RawPackId != (byte)ProtocolPackIDs.GET_CONFIG_PARAM || e.Message.InternalError || data.Length < 3 || data[1] != (byte)ConfigParam.SENSOR_ON_MASK)
             {
                 return;
             }
@@ -460,7 +460,7 @@ namespace EvteMex
             bool active = data[2] != 0;
             if (active != rawSensorOnMaskActive)
             {
-                switchSensorOnMaskOccured = true;
+                switchSensorOnMaskOccurred = true;
             }
             rawSensorOnMaskActive = active;
         }
@@ -753,7 +753,7 @@ namespace EvteMex
             }
             List<byte[]> responses = await donglePort.WritePackAndWaitResponseAsync("GetSingleTextureCleanMem", zenmeTecProtocol.RequestConfigParams(ConfigParam.sync), 1, 1000, 2000);
             ZenmeTecResponse response = zenmeTecProtocol.ProcessResponseDataProtocol(responses[0], Constant.RESPONSE_CONFIG_PARAMS);
-            if (response.InteralError)
+            if (response.InternalError)
             {
                 Logger.Error("[TEXTURE UPLOAD]Error on GetConfigParamsText Response!");
                 _statusDevices.status = STATUS.initialized;

@@ -262,7 +262,7 @@ namespace EvteMex
                 // responses[0] throws if no response came back. The exception reaches the command
                 // handler's catch.
                 ZenmeTecResponse getResponse = zenmeTecProtocol.ProcessResponseDataProtocol(responses[0], 2);
-                if (!getResponse.InteralError)
+                if (!getResponse.InternalError)
                 {
                     if (CheckIfOverwritingTextures(getResponse))
                     {
@@ -335,7 +335,7 @@ namespace EvteMex
                 var responsePack = responsesState[0];
                 await Task.Delay(250);
                 zenmeTecProtocol.ProcessResponseDataProtocol(responsePack, 2);
-                if (response.InteralError)
+                if (response.InternalError)
                 {
                     Logger.Error("[TEXTURE UPLOAD] Error cleaning memory");
                     _statusDevices.status = STATUS.initialized;
@@ -472,7 +472,7 @@ namespace EvteMex
             await Task.Delay(250);
             ZenmeTecResponse getResponseGetTextures = zenmeTecProtocol.ProcessResponseDataProtocol(responseGetTextures, 2);
 
-            if (getResponseGetTextures.InteralError)
+            if (getResponseGetTextures.InternalError)
             {
                 Logger.Error("[TEXTURE UPLOAD] Error cleaning memory");
                 _statusDevices.status = STATUS.initialized;
@@ -500,7 +500,7 @@ namespace EvteMex
                 await Task.Delay(250);
                 ZenmeTecResponse getResponseGetNewTextures = zenmeTecProtocol.ProcessResponseDataProtocol(responseNewTextures, 2);
 
-                if (getResponseGetNewTextures.InteralError)
+                if (getResponseGetNewTextures.InternalError)
                 {
                     Logger.Error("[TEXTURE UPLOAD] Error cleaning memory");
                     _statusDevices.status = STATUS.initialized;
@@ -840,7 +840,7 @@ namespace EvteMex
                                         List<byte[]> responses = await donglePort.WritePackAndWaitResponseAsync("GetSingleTextureCleanMem", zenmeTecProtocol.RequestConfigParams(ConfigParam.sync), Constant.SLEEP_TIME, Constant.SLEEP_TIME, 2000);
                                         byte[] response = responses[0];
                                         ZenmeTecResponse getResponse = zenmeTecProtocol.ProcessResponseDataProtocol(response, Constant.RESPONSE_CONFIG_PARAMS);
-                                        if (!getResponse.InteralError)
+                                        if (!getResponse.InternalError)
                                         {
                                             if (CheckIfOverwritingTextures(getResponse))
                                             {
@@ -981,7 +981,7 @@ namespace EvteMex
                                 
                                 if(_runningMode == RUNNING_MODE.wireless)
                                 {
-                                    if (!ClientBlePlugin.Initializez(setDonglePort))
+                                    if (!ClientBlePlugin.Initialize(setDonglePort))
                                     {
                                         resetDongle();
                                     }
@@ -1171,10 +1171,10 @@ namespace EvteMex
                                                 "\n****************************************\n"); // new session
                                         }
 
-                                        string checkStausResult = "";
-                                        checkStausResult = _statusDevices.SetActivationStatus();
+                                        string checkStatusResult = "";
+                                        checkStatusResult = _statusDevices.GetActivationStatus();
 
-                                        InformGUI("CheckPairedDevices" + checkStausResult);
+                                        InformGUI("CheckPairedDevices" + checkStatusResult);
                                         break;
                                 }
 
@@ -1381,16 +1381,16 @@ namespace EvteMex
         }
 
         //// NATIVE FUNCTIONS FOR STATUS EVENT - PROGRAM LOGIC => GRPC => UI 
-        public static bool CheckErrorsSensorDiagMask(bool[] bitDialogMask, int deviceId)
+        public static bool CheckErrorsSensorDiagMask(bool[] bitDiagMask, int deviceId)
         {
             // Check if running sensor diagnostic error(s) need to be considered based on devices connected
             StatusDevices.Device device = deviceId == 0 ? _statusDevices.firstDevice : _statusDevices.secondDevice ;
             bool hasErrors = false;
             // Index 0 is never examined. Bits 2–3 map to slave 2, bits 4–5 to slave 1 and bits 6–7
             // to the master. A set bit counts only when that sensor is reported connected.
-            for (int i = 1; i < bitDialogMask.Length; ++i)
+            for (int i = 1; i < bitDiagMask.Length; ++i)
             {
-                bool isBitSet = bitDialogMask[i];
+                bool isBitSet = bitDiagMask[i];
                 switch (i)
                 {
                     case 2:
@@ -1425,7 +1425,7 @@ namespace EvteMex
         /// The session is stopped only when the count exceeds toleratedConsecutiveErrors. For
         /// example, with a tolerance of 5, the sixth error in a row stops it.
         /// </summary>
-        public static void CheckConsecutiveTrackingError(bool errorTrackingPack, int deviceID, bool isRight , byte sensorDialogMask, byte[] dataPack)
+        public static void CheckConsecutiveTrackingError(bool errorTrackingPack, int deviceID, bool isRight , byte sensorDiagMask, byte[] dataPack)
         {
             if (errorTrackingPack)
             {
@@ -1449,9 +1449,9 @@ namespace EvteMex
                 Program.SetStatusCode(StatusCode.CONNECTION_ERROR_DONGLE);
                 
                 
-                string sensorDialog = Utils.hextToString(new byte[] { sensorDialogMask });
+                string sensorDiag = Utils.hexToString(new byte[] { sensorDiagMask });
                 string logdump = Utils.logHexPack(dataPack);
-                Logger.Error($"{toleratedConsecutiveErrors} consecutive Running Sensor errors: ({sensorDialog}) ---- {logdump}");
+                Logger.Error($"{toleratedConsecutiveErrors} consecutive Running Sensor errors: ({sensorDiag}) ---- {logdump}");
                 Logger.Error("GOING TO STOP MIDDLEWARE...");
 
                 remote_algo_activated = false;
@@ -1592,7 +1592,7 @@ namespace EvteMex
             e.Processed(); // Prevent duplicate processing by other listeners
             
             // check tracking pack integrity
-            if (message.InteralError)
+            if (message.InternalError)
             {
                 handleTrackingInvalidResponse(message);
                 return;
@@ -1640,8 +1640,8 @@ namespace EvteMex
             int device = Convert.ToInt32(dataPack[0]);
             // Byte 2 carries the sensor diagnostic mask that is checked for running-sensor errors
             // below.
-            byte sensorDialogMask = dataPack[2];
-            bool[] bitDialogMask = Utils.GetBitArray(sensorDialogMask);
+            byte sensorDiagMask = dataPack[2];
+            bool[] bitDiagMask = Utils.GetBitArray(sensorDiagMask);
 
 
             // Only device ids 0 and 1 are accepted. Any other id is logged as a side error and
@@ -1663,7 +1663,7 @@ namespace EvteMex
 
                 // retrieve the hand closure value from the pack from dongle
                 closurePercentageIndex = dataPack[3];
-                clousurePercentaThumb = dataPack[6];
+                closurePercentageThumb = dataPack[6];
                 closurePercentageMiddle = dataPack[9];
                 closurePercentagePalm = dataPack[12];
 
@@ -1673,12 +1673,12 @@ namespace EvteMex
                 // and before anything is sent to clients.
                 if (!_statusDevices.BraceletHasDevices(condition))
                     return;
-                bool isErrorRunningSensors = CheckErrorsSensorDiagMask(bitDialogMask, device);
-                CheckConsecutiveTrackingError(isErrorRunningSensors, device, condition, sensorDialogMask, message.RawPacket);
+                bool isErrorRunningSensors = CheckErrorsSensorDiagMask(bitDiagMask, device);
+                CheckConsecutiveTrackingError(isErrorRunningSensors, device, condition, sensorDiagMask, message.RawPacket);
 
                 // The closure values are passed in the order index, middle, thumb, palm, which is
                 // not the order they are read from the pack.
-                composed = QuatelinTracking.ComposeTrackingPackToSDK_DefualtClient(composed, condition, closurePercentageIndex, closurePercentageMiddle, clousurePercentaThumb, closurePercentagePalm);
+                composed = QuatelinTracking.ComposeTrackingPackToSDK_DefaultClient(composed, condition, closurePercentageIndex, closurePercentageMiddle, closurePercentageThumb, closurePercentagePalm);
                 if (CommandServer.IsClientConnected)
                 {
                     byte[] data = composed;

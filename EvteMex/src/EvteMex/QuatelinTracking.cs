@@ -259,7 +259,7 @@ namespace EvteMex
         {
             // Taken once per packet, so every sample in the packet is timed relative to this
             // single callback time.
-            long sampleingCallbackTimestamp = DateTimeOffset.Now.ToUnixTimeMilliseconds();
+            long samplingCallbackTimestamp = DateTimeOffset.Now.ToUnixTimeMilliseconds();
 
             // PACK FROM SDK strucure:
             // Device(left or right), number of sample and 53 bytes for each sample
@@ -396,7 +396,7 @@ namespace EvteMex
                 {
                     //Logging RAW data in a file
 
-                    double _sampleTimestampMillis = sampleingCallbackTimestamp + 10 * i;
+                    double _sampleTimestampMillis = samplingCallbackTimestamp + 10 * i;
                     Logger.LogRawData(thumbData, indexData, middleData, palmData, _sampleTimestampMillis, i, isRight);
                 }
 
@@ -472,7 +472,7 @@ namespace EvteMex
                         HAND_SIDE rawHandSide = isRight ? HAND_SIDE.RIGHT : HAND_SIDE.LEFT;
                         // Raw data sent to the client uses a 20 ms spacing per sample. For
                         // example, sample 3 is 60 ms after the callback.
-                        DateTime rawSampleTime = DateTimeOffset.FromUnixTimeMilliseconds(sampleingCallbackTimestamp + 20 * i).DateTime;
+                        DateTime rawSampleTime = DateTimeOffset.FromUnixTimeMilliseconds(samplingCallbackTimestamp + 20 * i).DateTime;
                         string rawDataMessage = MessageSerializer.Serialize(GenerateRawSensorData(rawHandSide, rawSampleTime, thumbData, indexData, middleData, palmData));
                         Program.CommandServer.Send(rawDataMessage);
                     }
@@ -646,11 +646,11 @@ namespace EvteMex
                         clap_set_input_left(ref clapInput);
                     }
 
-                    Thread secondSemaphore;
+                    Thread clapStepThread;
 
                     if (isRight)
                     {
-                        secondSemaphore = new Thread(() =>
+                        clapStepThread = new Thread(() =>
                         {
                             lock (lockObject)
                             {
@@ -658,26 +658,26 @@ namespace EvteMex
                             }
                         });
 
-                        secondSemaphore.Priority = ThreadPriority.Highest;
-                        secondSemaphore.Start();
+                        clapStepThread.Priority = ThreadPriority.Highest;
+                        clapStepThread.Start();
                     }
                     else
                     {
-                        secondSemaphore = new Thread(() =>
+                        clapStepThread = new Thread(() =>
                         {
                             lock (lockObject)
                             {
                                 clap_step_left();
                             }
                         });
-                        secondSemaphore.Priority = ThreadPriority.Highest;
+                        clapStepThread.Priority = ThreadPriority.Highest;
 
-                        secondSemaphore.Start();
+                        clapStepThread.Start();
                     }
 
                     // As with the tracking step, Join guarantees that clap_step has finished
                     // before its output is read.
-                    secondSemaphore.Join(); // Wait until the secondSemaphore is done
+                    clapStepThread.Join(); // Wait until the clapStepThread is done
 
                     //Output of clap algo:
                     ExtY_State_Identification_Gen_T_Clap clapOutput = new ExtY_State_Identification_Gen_T_Clap();
@@ -729,14 +729,14 @@ namespace EvteMex
                             // closure sent is the _fingerClosure value instead of the algorithm
                             // output. Palm closure is always 0 here.
                             closurePercentageIndex = firstBracelet.sensorMaster.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_I;
-                            clousurePercentaThumb = firstBracelet.sensorSlave1.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_P;
+                            closurePercentageThumb = firstBracelet.sensorSlave1.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_P;
                             closurePercentageMiddle = firstBracelet.sensorSlave2.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_M;
                             closurePercentagePalm = 0;
                         }
                         else
                         {
                             closurePercentageIndex = secondBracelet.sensorMaster.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_I;
-                            clousurePercentaThumb = secondBracelet.sensorSlave1.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_P;
+                            closurePercentageThumb = secondBracelet.sensorSlave1.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_P;
                             closurePercentageMiddle = secondBracelet.sensorSlave2.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_M;
                             closurePercentagePalm = 0;
 
@@ -751,14 +751,14 @@ namespace EvteMex
                         if (firstBracelet.handSide == HAND_SIDE.LEFT && firstBracelet.isConnected)
                         {
                             closurePercentageIndex = firstBracelet.sensorMaster.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_I;
-                            clousurePercentaThumb = firstBracelet.sensorSlave1.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_P;
+                            closurePercentageThumb = firstBracelet.sensorSlave1.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_P;
                             closurePercentageMiddle = firstBracelet.sensorSlave2.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_M;
                             closurePercentagePalm = 0;
                         }
                         else
                         {
                             closurePercentageIndex = secondBracelet.sensorMaster.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_I;
-                            clousurePercentaThumb = secondBracelet.sensorSlave1.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_P;
+                            closurePercentageThumb = secondBracelet.sensorSlave1.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_P;
                             closurePercentageMiddle = secondBracelet.sensorSlave2.SensorIDNotFound ? (byte)(int)_fingerClosure : clapOutput.outputbus_b_clap.OUTPUT_M;
                             closurePercentagePalm = 0;
 
@@ -826,10 +826,10 @@ namespace EvteMex
                             // The default client pack has four closures per hand: thumb, index,
                             // middle, palm. The argument order here is index, middle, thumb, palm,
                             // which matches that method's parameter list.
-                            oldToSDK = ComposeTrackingPackToSDK_DefualtClient(oldToSDK, isRight,
+                            oldToSDK = ComposeTrackingPackToSDK_DefaultClient(oldToSDK, isRight,
                                                                  closurePercentageIndex, //_INDEX
                                                                  closurePercentageMiddle, //_MIDDLE
-                                                                 clousurePercentaThumb, //_THUMB
+                                                                 closurePercentageThumb, //_THUMB
                                                                  closurePercentagePalm //_PALM
                                                                  );
                         }
@@ -839,7 +839,7 @@ namespace EvteMex
                             // order index, thumb, middle.
                             oldToSDK = ComposeTrackingPackToSDK_SpecifiedClient(oldToSDK, isRight,
                                                                  closurePercentageIndex, //_INDEX
-                                                                 clousurePercentaThumb, //_THUMB
+                                                                 closurePercentageThumb, //_THUMB
                                                                  closurePercentageMiddle //_MIDDLE
                                                                  );
                         }
@@ -847,10 +847,10 @@ namespace EvteMex
                     }
                     else
                     {
-                        oldToSDK = ComposeTrackingPackToSDK_DefualtClient(oldToSDK, isRight,
+                        oldToSDK = ComposeTrackingPackToSDK_DefaultClient(oldToSDK, isRight,
                                                  closurePercentageIndex, //_INDEX
                                                  closurePercentageMiddle, //_MIDDLE
-                                                 clousurePercentaThumb, //_THUMB
+                                                 closurePercentageThumb, //_THUMB
                                                  closurePercentagePalm //_PALM
                                                  );
                     }
@@ -1522,7 +1522,7 @@ namespace EvteMex
             return trackingString;
         }
         //Adapt byte[] pack coming from the Algo with the old structure of manual calibration data:
-        public static byte[] ComposeTrackingPackToSDK_DefualtClient(byte[] packToSDK, bool isRight,
+        public static byte[] ComposeTrackingPackToSDK_DefaultClient(byte[] packToSDK, bool isRight,
                                                     byte indexClosure, byte middleClosure, byte thumbClosure, byte palmClosure)
         {
             byte[] packComposed;

@@ -26,7 +26,7 @@ namespace EvteMex
         /// Program.setDonglePort), as a BLE dongle, on the first serial port that answers; a port
         /// that opens but does not answer is closed again.
         /// </summary>
-        public static bool Initializez(Func<string, DongleType, Task> open)
+        public static bool Initialize(Func<string, DongleType, Task> open)
         {
             Dongle dongle = Program.donglePort;
             foreach (string portName in SerialPort.GetPortNames())

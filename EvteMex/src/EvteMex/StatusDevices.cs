@@ -59,7 +59,7 @@ namespace EvteMex
         /// Which devices the activation found connected, as the end of "CheckPairedDevices...":
         /// "Both", "First", "Second" or "None".
         /// </summary>
-        public string SetActivationStatus()
+        public string GetActivationStatus()
         {
             if (firstDevice.isConnected && secondDevice.isConnected)
                 return "Both";

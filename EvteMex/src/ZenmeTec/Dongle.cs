@@ -292,7 +292,7 @@ namespace ZenmeTec
             ZenmeTecResponse resp = this.zenmeTecProtocol.ProcessResponseDataProtocol(response, (byte)ProtocolTag.FWREV_TAG);
 
             EvteMex.Logger.Verbose("[SIZE DATA] " + resp.DataPack.Length.ToString());
-            if (resp.InteralError)
+            if (resp.InternalError)
             {
                 EvteMex.Logger.LogErrorResponse("FirmwareRev (Dongle)", resp);
                 return "";
@@ -330,13 +330,13 @@ namespace ZenmeTec
                 // Process response
                 ZenmeTecResponse resp = this.zenmeTecProtocol.ProcessResponseDataProtocol(responses[0], (byte)ProtocolTag.BleScan);
 
-                if (resp.InteralError)
+                if (resp.InternalError)
                 {
                     EvteMex.Logger.LogErrorResponse(packTag, resp);
                     return false;
                 }
 
-                return !resp.InteralError;
+                return !resp.InternalError;
             }
             catch (Exception)
             {
@@ -357,7 +357,7 @@ namespace ZenmeTec
 
                 var results = new List<MacAddress>();
 
-                if (resp.InteralError)
+                if (resp.InternalError)
                 {
                     return results;
                 }
@@ -406,9 +406,9 @@ namespace ZenmeTec
                 // Result
                 foreach (var r in resp)
                 {
-                    results.Add(!r.InteralError);
+                    results.Add(!r.InternalError);
 
-                    if (r.InteralError)
+                    if (r.InternalError)
                     {
                         EvteMex.Logger.LogErrorResponse("SelectDeviceToConnect", r);
                     }
@@ -453,7 +453,7 @@ namespace ZenmeTec
                 // Process response
                 ZenmeTecResponse resp = this.zenmeTecProtocol.ProcessResponseDataProtocol(responses[0], (byte)ProtocolTag.BleConnectedDevList);
 
-                if (resp.InteralError)
+                if (resp.InternalError)
                 {
                     EvteMex.Logger.LogErrorResponse("GetConnectedDevices", resp);
                     return devices;
@@ -494,12 +494,12 @@ namespace ZenmeTec
                 // Process response
                 ZenmeTecResponse resp = this.zenmeTecProtocol.ProcessResponseDataProtocol(responses[0], (byte)ProtocolTag.ReleaseBleDevice);
 
-                if (resp.InteralError)
+                if (resp.InternalError)
                 {
                     EvteMex.Logger.LogErrorResponse("ReleaseDevice", resp);
                 }
 
-                return !resp.InteralError;
+                return !resp.InternalError;
             }
             catch (Exception)
             {
@@ -527,12 +527,12 @@ namespace ZenmeTec
                 // Process response
                 ZenmeTecResponse resp = this.zenmeTecProtocol.ProcessResponseDataProtocol(responses[0], (byte)ProtocolTag.ReleaseBleDevice);
 
-                if (resp.InteralError)
+                if (resp.InternalError)
                 {
                     EvteMex.Logger.LogErrorResponse("ReleaseDevice", resp);
                 }
 
-                return !resp.InteralError;
+                return !resp.InternalError;
             }
             catch (Exception)
             {
@@ -558,14 +558,14 @@ namespace ZenmeTec
                 ZenmeTecResponse resp = this.zenmeTecProtocol.ProcessResponseDataProtocol(responses[i], (byte)ProtocolTag.EnableRunning);
                 STATUS_CODE status_code = resp.StatusCode;
 
-                if (resp.InteralError)
+                if (resp.InternalError)
                 {
                     EvteMex.Logger.LogErrorResponse("EnableRunning", resp);
                 }
 
                 // An error reply that still carries CONNECTION_OK is reported as CONNECTION_KO, so
                 // callers never read it as success.
-                if (resp.InteralError && status_code == STATUS_CODE.CONNECTION_OK)
+                if (resp.InternalError && status_code == STATUS_CODE.CONNECTION_OK)
                 {
                     status_code = STATUS_CODE.CONNECTION_KO;
                 }
@@ -585,7 +585,7 @@ namespace ZenmeTec
             // Process response
             ZenmeTecResponse resp = this.zenmeTecProtocol.ProcessResponseDataProtocol(response, (byte)ProtocolTag.PING_TAG);
 
-            if (resp.InteralError)
+            if (resp.InternalError)
             {
                 EvteMex.Logger.LogErrorResponse("PingDevice", resp);
             }
@@ -676,7 +676,7 @@ namespace ZenmeTec
             foreach (byte[] response_pack in responses)
             {
                 ZenmeTecResponse resp = this.zenmeTecProtocol.ProcessResponseDataProtocol(response_pack, (byte)ProtocolTag.ConfigParams);
-                if (resp.InteralError)
+                if (resp.InternalError)
                 {
                     EvteMex.Logger.LogErrorResponse(tag, resp);
                     continue;
@@ -727,7 +727,7 @@ namespace ZenmeTec
             foreach (byte[] response_pack in responses)
             {
                 ZenmeTecResponse resp = this.zenmeTecProtocol.ProcessResponseDataProtocol(response_pack, (byte)ProtocolTag.ConfigParamsSetup);
-                if (resp.InteralError)
+                if (resp.InternalError)
                 {
                     EvteMex.Logger.LogErrorResponse(tag, resp);
                     continue;
@@ -842,7 +842,7 @@ namespace ZenmeTec
             // shorter than nDevices.
             return (await WritePackAndWaitResponseAsync("GetDeviceStatus", request, nDevices))
                 .Select(responseBytes => new ZenmeTecResponse(responseBytes))
-                .Where(response => !response.InteralError)
+                .Where(response => !response.InternalError)
                 .Select(response => new DeviceStatusResponse(response.DataPack))
                 .ToArray();
         }
@@ -859,7 +859,7 @@ namespace ZenmeTec
             {
                 ZenmeTecResponse resp = new ZenmeTecResponse(response);
 
-                if (resp.InteralError || resp.DataPack.Length == 0)
+                if (resp.InternalError || resp.DataPack.Length == 0)
                 {
                     continue;
                 }
@@ -912,12 +912,12 @@ namespace ZenmeTec
                 }
 
                 ZenmeTecResponse resp = this.zenmeTecProtocol.ProcessResponseDataProtocol(responses[0], (byte)ProtocolTag.PING_TAG);
-                if (resp.InteralError)
+                if (resp.InternalError)
                 {
                     EvteMex.Logger.LogErrorResponse("PingDevice", resp);
                 }
 
-                return !resp.InteralError;
+                return !resp.InternalError;
             }
             catch (Exception)
             {
@@ -1007,7 +1007,7 @@ namespace ZenmeTec
             foreach (byte[] response_pack in responses)
             {
                 ZenmeTecResponse resp = this.zenmeTecProtocol.ProcessResponseDataProtocol(response_pack, (byte)ProtocolTag.ConfigParams);
-                if (resp.InteralError)
+                if (resp.InternalError)
                 {
                     EvteMex.Logger.LogErrorResponse("ReadMultipleConfigParam", resp);
                     continue;
