@@ -195,11 +195,11 @@ namespace ZenmeTec
         }
 
         /// <summary>
-        /// flag true discards the uploaded texture, false stores it.
+        /// discard true discards the uploaded texture, false stores it.
         /// </summary>
-        public byte[] RequestStopTextureUpload(byte textureId, bool flag)
+        public byte[] RequestStopTextureUpload(byte textureId, bool discard)
         {
-            return Frame(StopTextureUpload, textureId, Convert.ToByte(flag));
+            return Frame(StopTextureUpload, textureId, Convert.ToByte(discard));
         }
 
         /// <summary>

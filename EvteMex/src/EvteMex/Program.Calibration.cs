@@ -108,16 +108,16 @@ namespace EvteMex
                 });
 
                 await Task.Delay(100);
-                bool ret_val=true;
+                bool calibrated=true;
                 // With one unit connected, only one of the two bracelets is expected to pass this
                 // test, so one OFFSETS message is sent.
                 if (firstBracelet.isConnected)
                 {
                     // Right-hand units are checked against the right offsets; any other hand side
                     // falls back to the left offsets.
-                    ThimblesTrackingData temp_data = (firstBracelet.handSide == HAND_SIDE.HAND_RIGHT) ? this.dxTrackingOffsets : this.sxTrackingOffsets;
-                    ret_val = await CheckTrackingValues(firstBracelet, temp_data, nDevice);
-                    if (ret_val == true)
+                    ThimblesTrackingData offsets = (firstBracelet.handSide == HAND_SIDE.HAND_RIGHT) ? this.dxTrackingOffsets : this.sxTrackingOffsets;
+                    calibrated = await CheckTrackingValues(firstBracelet, offsets, nDevice);
+                    if (calibrated == true)
                     {
                         await conn.SendMessageAsync(new ValueSet()
                         {
@@ -126,7 +126,7 @@ namespace EvteMex
                             { "Description", "Device is calibrated!" }
                         });
                     }
-                    else if(ret_val==false)
+                    else if(calibrated==false)
                     {
                         // Ack KO
                         await conn.SendMessageAsync(new ValueSet()
@@ -140,9 +140,9 @@ namespace EvteMex
                 }
                 if (secondBracelet.isConnected)
                 {
-                    ThimblesTrackingData temp_data = (secondBracelet.handSide == HAND_SIDE.HAND_RIGHT) ? this.dxTrackingOffsets : this.sxTrackingOffsets;
-                    ret_val = await CheckTrackingValues(secondBracelet, temp_data, nDevice);
-                    if (ret_val == true)
+                    ThimblesTrackingData offsets = (secondBracelet.handSide == HAND_SIDE.HAND_RIGHT) ? this.dxTrackingOffsets : this.sxTrackingOffsets;
+                    calibrated = await CheckTrackingValues(secondBracelet, offsets, nDevice);
+                    if (calibrated == true)
                     {
                         await conn.SendMessageAsync(new ValueSet()
                         {
@@ -151,7 +151,7 @@ namespace EvteMex
                             { "Description", "Device is calibrated!" }
                         });
                     }
-                    else if(ret_val==false)
+                    else if(calibrated==false)
                     {
                         // Ack KO
                         await conn.SendMessageAsync(new ValueSet()

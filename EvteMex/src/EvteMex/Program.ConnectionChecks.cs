@@ -28,7 +28,7 @@ namespace EvteMex
                 if (_statusDevices.status == STATUS.DEVICE_CONNECTED)
                 {
                     List<MacAddress> macAddresses = await donglePort.GetConnectedDevices();
-                    List<DeviceData> facepads = await FavoriteDevicesUtils.Load();
+                    List<DeviceData> favoriteDevices = await FavoriteDevicesUtils.Load();
 
                     // An empty device list means the connect failed outright, so both bracelets
                     // are released and READY is restored before the failure is sent.
@@ -53,12 +53,12 @@ namespace EvteMex
                     {
                         if (macAddress.Equals(firstBracelet.MacAddress))
                         {
-                            await DeviceConnected(macAddress, firstBracelet.DeviceID, facepads, macAddresses);
+                            await DeviceConnected(macAddress, firstBracelet.DeviceID, favoriteDevices, macAddresses);
                         }
                         else if (macAddress.Equals(secondBracelet.MacAddress))
                         {
 
-                            await DeviceConnected(macAddress, secondBracelet.DeviceID, facepads, macAddresses);
+                            await DeviceConnected(macAddress, secondBracelet.DeviceID, favoriteDevices, macAddresses);
                         }
                         else
                         {

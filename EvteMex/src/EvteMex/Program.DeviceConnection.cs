@@ -83,7 +83,7 @@ namespace EvteMex
             // The device whose ID matches firstBracelet is logged as RIGHT and every other ID as
             // LEFT; the other bracelet is treated as the already connected peer.
             Bracelet confirmingDevice = deviceId == firstBracelet.DeviceID ? firstBracelet : secondBracelet;
-            Bracelet connectedDevice = deviceId == firstBracelet.DeviceID ? secondBracelet : firstBracelet;
+            Bracelet otherBracelet = deviceId == firstBracelet.DeviceID ? secondBracelet : firstBracelet;
 
             string braceletSide = deviceId == firstBracelet.DeviceID ? "RIGHT" : "LEFT";
             Logger.Verbose($"[EVENTS] CONFIRM DEVICE {braceletSide}: {address.ToString()}");
@@ -110,10 +110,10 @@ namespace EvteMex
                         // The saved hand side is applied only if the peer is not connected or
                         // would sit on the opposite hand anyway, and the peer is then given the
                         // other hand so both never share a side.
-                        if (!connectedDevice.isConnected || connectedDevice.handSide != preferredDevice.HandSide)
+                        if (!otherBracelet.isConnected || otherBracelet.handSide != preferredDevice.HandSide)
                         {
                             confirmingDevice.handSide = preferredDevice.HandSide;
-                            connectedDevice.handSide = preferredDevice.HandSide == HAND_SIDE.RIGHT ? HAND_SIDE.LEFT : HAND_SIDE.RIGHT;
+                            otherBracelet.handSide = preferredDevice.HandSide == HAND_SIDE.RIGHT ? HAND_SIDE.LEFT : HAND_SIDE.RIGHT;
                         }
                     }
 

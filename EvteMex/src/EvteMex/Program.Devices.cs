@@ -95,23 +95,23 @@ namespace EvteMex
 
         static void handleTrackingInvalidResponse(ZenmeTecResponse message)
         {
-            string handHand = "UNKNOWN";
+            string handName = "UNKNOWN";
             // An empty data pack has no device id, so the hand is reported as UNKNOWN. An id that
             // matches neither bracelet also stays UNKNOWN.
             if (message.DataPack.Length != 0)
             {
-                int DeviceId = Convert.ToInt32(message.DataPack[0]);
-                if (DeviceId == Program.firstBracelet.DeviceID)
+                int deviceId = Convert.ToInt32(message.DataPack[0]);
+                if (deviceId == Program.firstBracelet.DeviceID)
                 {
-                    handHand = (Program.firstBracelet.handSide == HAND_SIDE.RIGHT) ? "RIGHT" : "LEFT";
+                    handName = (Program.firstBracelet.handSide == HAND_SIDE.RIGHT) ? "RIGHT" : "LEFT";
                 }
-                else if (DeviceId == Program.secondBracelet.DeviceID)
+                else if (deviceId == Program.secondBracelet.DeviceID)
                 {
-                    handHand = (Program.secondBracelet.handSide == HAND_SIDE.RIGHT) ? "RIGHT" : "LEFT";
+                    handName = (Program.secondBracelet.handSide == HAND_SIDE.RIGHT) ? "RIGHT" : "LEFT";
                 }
             }
             Logger.LogErrorResponse("Act&TrackData", message);
-            Logger.Debug("[PACK]    " + handHand + " HAND -- " + Utils.logHexPack(message.RawPacket));
+            Logger.Debug("[PACK]    " + handName + " HAND -- " + Utils.logHexPack(message.RawPacket));
         }
 
 
@@ -169,7 +169,7 @@ namespace EvteMex
             
             while (isScanEnabled)
             {
-                List<byte[]> macaddressDevicesByte = await donglePort.GetScanListDevice();
+                List<byte[]> scannedDevices = await donglePort.GetScanListDevice();
 
                 // isScanEnabled is checked again after the awaited read because scanning may have
                 // been turned off while waiting. A result that arrives late is then discarded.
@@ -178,9 +178,9 @@ namespace EvteMex
                     break;
                 }
 
-                if (macaddressDevicesByte != null)
+                if (scannedDevices != null)
                 {
-                    await CheckIfNeedToConnectDevice_Automatic(macaddressDevicesByte);
+                    await CheckIfNeedToConnectDevice_Automatic(scannedDevices);
                 }
                         
                 
@@ -633,10 +633,10 @@ namespace EvteMex
             }
 
             int index = 0;
-            foreach (Dictionary<int, byte[]> TextureMap in results)
+            foreach (Dictionary<int, byte[]> replyMap in results)
             {
                 // Expected 1 single value.
-                foreach (KeyValuePair<int, byte[]> kvp in TextureMap)
+                foreach (KeyValuePair<int, byte[]> kvp in replyMap)
                 {
                     byte sampleRate = kvp.Value[0];
                     if(bracelets[index] == bracelet.DeviceID)
@@ -668,10 +668,10 @@ namespace EvteMex
                 return;
             }
             int index = 0;
-            foreach (Dictionary<int, byte[]> TextureMap in results)
+            foreach (Dictionary<int, byte[]> replyMap in results)
             {
                 // Expected 1 single value.
-                foreach (KeyValuePair<int, byte[]> kvp in TextureMap)
+                foreach (KeyValuePair<int, byte[]> kvp in replyMap)
                 {
                     byte[] value = kvp.Value;
                     byte major = value[0];
@@ -790,13 +790,13 @@ namespace EvteMex
             int minValue =  0;
             // An empty battery level reads as 0, and a disconnected device counts as 100. Any
             // other non-numeric string makes int.Parse throw.
-            string _minvalue_firstDevice = _statusDevices.firstDevice.batteryLevel.Equals("") ? "0" : _statusDevices.firstDevice.batteryLevel;
-            minValue = int.Parse(_statusDevices.firstDevice.isConnected ? _minvalue_firstDevice : "100");
+            string firstBatteryLevel = _statusDevices.firstDevice.batteryLevel.Equals("") ? "0" : _statusDevices.firstDevice.batteryLevel;
+            minValue = int.Parse(_statusDevices.firstDevice.isConnected ? firstBatteryLevel : "100");
 
-            string _minvalue_secondDevice = _statusDevices.secondDevice.batteryLevel.Equals("") ? "0" : _statusDevices.secondDevice.batteryLevel;
-            int _minvalue_secondDevice_value = int.Parse(_statusDevices.secondDevice.isConnected ? _minvalue_secondDevice : "100");
+            string secondBatteryLevel = _statusDevices.secondDevice.batteryLevel.Equals("") ? "0" : _statusDevices.secondDevice.batteryLevel;
+            int secondBatteryLevelValue = int.Parse(_statusDevices.secondDevice.isConnected ? secondBatteryLevel : "100");
 
-            minValue = minValue < _minvalue_secondDevice_value ? minValue : _minvalue_secondDevice_value;
+            minValue = minValue < secondBatteryLevelValue ? minValue : secondBatteryLevelValue;
             // A start is refused below 10 on the lowest connected device, e.g. levels 45 and 8
             // give 8 and fail.
             if(minValue < 10)
@@ -808,18 +808,18 @@ namespace EvteMex
 
         private bool AtLeastOneThimbleConnected()
         {
-            bool atLeastOneThimbleConnected = false;
+            bool braceletWithoutThimble = false;
             // This returns false when a connected bracelet has no master and no slaves connected.
             // A bracelet that is not connected does not count against it.
             if (_statusDevices.firstDevice.isConnected && !_statusDevices.firstDevice.isSlave1Connected && !_statusDevices.firstDevice.isSlave2Connected && !_statusDevices.firstDevice.isMasterConnected)
             {
-                atLeastOneThimbleConnected = true;
+                braceletWithoutThimble = true;
             }
             if (_statusDevices.secondDevice.isConnected && !_statusDevices.secondDevice.isSlave1Connected && !_statusDevices.secondDevice.isSlave2Connected && !_statusDevices.secondDevice.isMasterConnected)
             {
-                atLeastOneThimbleConnected = true;
+                braceletWithoutThimble = true;
             }
-            return !atLeastOneThimbleConnected;
+            return !braceletWithoutThimble;
         }
 
         private bool AllThimblesOk()

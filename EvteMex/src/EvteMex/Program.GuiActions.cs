@@ -456,14 +456,14 @@ internal partial class Program
         }
 
         // Only the first response packet is examined, since one reply is requested.
-        var isTextSessionResponse = zenmeTecProtocol.ProcessResponseDataProtocol(responsePackets[0], (byte)ProtocolPackIDs.GET_DEVICE_STATUS);
+        var statusResponse = zenmeTecProtocol.ProcessResponseDataProtocol(responsePackets[0], (byte)ProtocolPackIDs.GET_DEVICE_STATUS);
 
-        if (isTextSessionResponse.InternalError)
+        if (statusResponse.InternalError)
         {
             return false;
         }
 
-        var deviceStatus = new DeviceStatusResponse(isTextSessionResponse.DataPack);
+        var deviceStatus = new DeviceStatusResponse(statusResponse.DataPack);
         return deviceStatus.IsTextureSessionOn;
     }
 
@@ -575,20 +575,20 @@ internal partial class Program
     /// <summary>
     /// Method that checks if the texture session is on and try to stop it.
     /// </summary>
-    private async Task<bool> StopTextureUploadIfActive(int id, bool flag)
+    private async Task<bool> StopTextureUploadIfActive(int id, bool discard)
     {
         // Short-circuits: when no texture session is open, this returns true without sending a
         // stop packet.
-        return !await CheckIfTextSessionIsOpen() || await StopTextureUpload(id, flag);
+        return !await CheckIfTextSessionIsOpen() || await StopTextureUpload(id, discard);
     }
 
 
     /// <summary>
     /// Method that sends the stop packet to the device.
     /// </summary>
-    private async Task<bool> StopTextureUpload(int id, bool flag)
+    private async Task<bool> StopTextureUpload(int id, bool discard)
     {
-        var stopUpload = zenmeTecProtocol.RequestStopTextureUpload(Convert.ToByte(id), flag);
+        var stopUpload = zenmeTecProtocol.RequestStopTextureUpload(Convert.ToByte(id), discard);
         var responsePacks_Stop = await donglePort.WritePackAndWaitResponseAsync(STOP_TAG, stopUpload, 1, 2000, 2000);
         if (responsePacks_Stop.Count == 0)
         {
@@ -712,14 +712,14 @@ internal partial class Program
             listOfTextureItems.Add(item_local);
         }
 
-        var crypted = JsonConvert.SerializeObject(listOfTextureItems);
+        var serializedItems = JsonConvert.SerializeObject(listOfTextureItems);
 
-        Logger.Debug(crypted.ToString());
+        Logger.Debug(serializedItems);
 
         var cc = new ValueSet
             {
                 { "Command", "TextureItemsReady" },
-                {"Description", crypted }
+                {"Description", serializedItems }
             };
         _ = conn.SendMessageAsync(cc);
     }
@@ -750,13 +750,13 @@ internal partial class Program
         }
         else
         {
-            var test2 = new List<TextureUtils.TextureItem>();
+            var newList = new List<TextureUtils.TextureItem>();
 
-            var test = new TextureUtils.TextureItem(id, name);
+            var newItem = new TextureUtils.TextureItem(id, name);
 
-            test2.Add(test);
+            newList.Add(newItem);
 
-            textureItemsByMacAddress.Add(macAddress, test2);
+            textureItemsByMacAddress.Add(macAddress, newList);
         }
 
         await SaveTextureItemsConfigurationToFile();
@@ -965,12 +965,12 @@ internal partial class Program
             var getStatus = zenmeTecProtocol.RequestGetDeviceStatus();
             var packets = await donglePort.WritePackAndWaitResponseAsync(PACK_TAG_STATUS, getStatus, nDevices, 1000, 2000);
 
-            var pingResponses = packets.Select(bytes => zenmeTecProtocol.ProcessResponseDataProtocol(bytes, (byte)ProtocolPackIDs.GET_DEVICE_STATUS));
+            var statusResponses = packets.Select(bytes => zenmeTecProtocol.ProcessResponseDataProtocol(bytes, (byte)ProtocolPackIDs.GET_DEVICE_STATUS));
 
             // Several devices may answer. The first error-free response whose first byte matches
             // the bracelet's DeviceID is kept, and null is returned when none matches or anything
             // throws.
-            var response = pingResponses.Where(resp => resp.InternalError == false && resp.DataPack.Length > 0 &&
+            var response = statusResponses.Where(resp => resp.InternalError == false && resp.DataPack.Length > 0 &&
                         resp.DataPack[0] == bracelet.DeviceID).FirstOrDefault();
 
             return response;

@@ -80,14 +80,14 @@ namespace EvteMex
                             await Task.Run(() =>
                             {
                                 if (receivedMessage.TryGetValue("PortName", out object portNameValue) &&
-                                    receivedMessage.TryGetValue("Type", out object donTypeValue))
+                                    receivedMessage.TryGetValue("Type", out object dongleTypeValue))
                                 {
                                     portName = (string)portNameValue;
                                     // "Type" must arrive as a boxed int. It is unboxed to int
                                     // first and only then converted to DongleType, so a value
                                     // boxed as any other numeric type throws here and the catch
                                     // below replies with a failure.
-                                    dongleType = (DongleType)(int)donTypeValue;
+                                    dongleType = (DongleType)(int)dongleTypeValue;
                                     return;
                                 }
 
@@ -545,15 +545,15 @@ namespace EvteMex
                         break;
 
                     case "SetDevicesSide":
-                        if (receivedMessage.TryGetValue("SideFirstDevice", out object dataFST))
+                        if (receivedMessage.TryGetValue("SideFirstDevice", out object sideFirstDevice))
                         {
                             // 0 means LEFT and any other int means RIGHT. The value must be a
                             // boxed int, and this case has no catch.
-                            firstBracelet.handSide = (int)dataFST == 0 ? HAND_SIDE.LEFT : HAND_SIDE.RIGHT;
+                            firstBracelet.handSide = (int)sideFirstDevice == 0 ? HAND_SIDE.LEFT : HAND_SIDE.RIGHT;
                         }
-                        if (receivedMessage.TryGetValue("SideSecondDevice", out object dataSND))
+                        if (receivedMessage.TryGetValue("SideSecondDevice", out object sideSecondDevice))
                         {
-                            secondBracelet.handSide = (int)dataSND == 0 ? HAND_SIDE.LEFT : HAND_SIDE.RIGHT;
+                            secondBracelet.handSide = (int)sideSecondDevice == 0 ? HAND_SIDE.LEFT : HAND_SIDE.RIGHT;
                         }
                         await args.Request.SendResponseAsync(new ValueSet
                         {
@@ -824,8 +824,8 @@ namespace EvteMex
                         break;
 
                     case "ZipFileCreate":
-                        if (receivedMessage.TryGetValue("Value", out object loggerData))
-                            Logger.CreateZipFile = (bool)loggerData;
+                        if (receivedMessage.TryGetValue("Value", out object createZipFile))
+                            Logger.CreateZipFile = (bool)createZipFile;
                         await args.Request.SendResponseAsync(new ValueSet
                         {
                             { "Status", "OK" }
@@ -979,9 +979,9 @@ namespace EvteMex
                         if (receivedMessage.TryGetValue("AlgoMode", out object mode))
                         {
                             // 0 selects LOCAL and any other int selects CUSTOM.
-                            TRACKING_ALGO_MODE _guiMode = (int)mode == 0 ? TRACKING_ALGO_MODE.LOCAL : TRACKING_ALGO_MODE.CUSTOM;
-                            _trackingAlgoMode = _guiMode;
-                            _statusDevices.TrackingMode = _guiMode;
+                            TRACKING_ALGO_MODE algoMode = (int)mode == 0 ? TRACKING_ALGO_MODE.LOCAL : TRACKING_ALGO_MODE.CUSTOM;
+                            _trackingAlgoMode = algoMode;
+                            _statusDevices.TrackingMode = algoMode;
                             await NotifyMiddlewareStatusToGui();
                         }
                         await args.Request.SendResponseAsync(new ValueSet
@@ -1037,9 +1037,9 @@ namespace EvteMex
 
                     case "SetClientVersion":
 
-                        if (receivedMessage.TryGetValue("ClientVersion", out object appVersion))
+                        if (receivedMessage.TryGetValue("ClientVersion", out object clientVersionValue))
                         {
-                            int clientVersion = (int)appVersion;
+                            int clientVersion = (int)clientVersionValue;
                             // Only values 0 to 3 are mapped to CLIENT_VERSION. Anything outside
                             // that range keeps the previous version and still returns OK.
                             if (clientVersion >= 0 && clientVersion <= 3)

@@ -150,7 +150,7 @@ namespace EvteMex
         private static async Task<Dictionary<string,List<TextureItem>>> LoadCustomTextureItems()
         {
 
-            Dictionary<string, List<TextureItem>> objCTId = new Dictionary<string, List<TextureItem>>();
+            Dictionary<string, List<TextureItem>> textureItems = new Dictionary<string, List<TextureItem>>();
 
             try
             {
@@ -178,21 +178,21 @@ namespace EvteMex
                 }
 
                 // Read the JSON file content
-                string json_obj = await Windows.Storage.FileIO.ReadTextAsync(localItemIdFile);
+                string json = await Windows.Storage.FileIO.ReadTextAsync(localItemIdFile);
 
 
                 // A freshly created empty file deserializes to null, not an empty dictionary, so
                 // callers can get null back.
-                objCTId = JsonConvert.DeserializeObject<Dictionary<String, List<TextureItem>>>(json_obj);
-                return objCTId;
+                textureItems = JsonConvert.DeserializeObject<Dictionary<String, List<TextureItem>>>(json);
+                return textureItems;
 
             }
             catch (Exception)
             {
                 // Any read or parse failure yields an empty mapping, so the caller cannot tell it
                 // apart from having no saved items.
-                objCTId = new Dictionary<String, List<TextureItem>>();
-                return objCTId;
+                textureItems = new Dictionary<String, List<TextureItem>>();
+                return textureItems;
             }
         }
 
