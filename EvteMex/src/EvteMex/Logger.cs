@@ -289,11 +289,11 @@ namespace EvteMex
             _pathFileTDLog = Path.Combine(rawDataFolder.Path, "Tracking_" + DateTime.Now.ToString("yyyyMMddTHHmmss") + "_" + addLog_name);
             if (trackingAlgoMode == TRACKING_ALGO_MODE.GLOVE_BASED)
             {
-                File.AppendAllText(_pathFileTDLog, ("HandSide:Timestamp:IndexClosure:Index" + trackingMeasureName + ":ThumbClosure:Thumb" + trackingMeasureName + ":MiddleClosure:Middle" + trackingMeasureName + ":WristClosure:Wrist" + "ImuTemperature" + "\n").ToString());
+                File.AppendAllText(_pathFileTDLog, "HandSide:Timestamp:IndexClosure:Index" + trackingMeasureName + ":ThumbClosure:Thumb" + trackingMeasureName + ":MiddleClosure:Middle" + trackingMeasureName + ":WristClosure:Wrist" + "ImuTemperature" + "\n");
             }
             else
             {
-                File.AppendAllText(_pathFileTDLog, "HandSide:Timestamp:BscNr:IndexAccelX:IndexAccelY:IndexAccelZ:IndexGyroX:IndexGyroY:IndexGyroZ:IndexToFDistance:ThumbAccelX:ThumbAccelY:ThumbAccelZ:ThumbGyroX:ThumbGyroY:ThumbGyroZ:ThumbToFDistance:MiddleAccelX:MiddleAccelY:MiddleAccelZ:MiddleGyroX:MiddleGyroY:MiddleGyroZ:MiddleToFDistance:WristAccelX:WristAccelY:WristAccelZ:WristGyroX:WristGyroY:WristGyroZ:WristToFDistance\n".ToString());
+                File.AppendAllText(_pathFileTDLog, "HandSide:Timestamp:BscNr:IndexAccelX:IndexAccelY:IndexAccelZ:IndexGyroX:IndexGyroY:IndexGyroZ:IndexToFDistance:ThumbAccelX:ThumbAccelY:ThumbAccelZ:ThumbGyroX:ThumbGyroY:ThumbGyroZ:ThumbToFDistance:MiddleAccelX:MiddleAccelY:MiddleAccelZ:MiddleGyroX:MiddleGyroY:MiddleGyroZ:MiddleToFDistance:WristAccelX:WristAccelY:WristAccelZ:WristGyroX:WristGyroY:WristGyroZ:WristToFDistance\n");
             }
         }
 
@@ -309,7 +309,7 @@ namespace EvteMex
             _pathFileTDLog_AnalogSensors = Path.Combine(rawSensorOnMaskData.Path, "AnalogSensors_" + DateTime.Now.ToString("yyyyMMddTHHmmss") + "_" + addLog_name);
 
             File.AppendAllText(_pathFileTDLog_AnalogSensors,
-                        "HandSide:Timestamp:BscNr:IndexNTCTemperatureRaw:IndexNTCTemperatureConverted:IndexForceSensingRaw:IndexForceSensingConverted:ThumbNTCTemperatureRaw:ThumbNTCTemperatureConverted:ThumbForceSensingRaw:ThumbForceSensingConverted:MiddleNTCTemperatureRaw:MiddleNTCTemperatureConverted:MiddleForceSensingRaw:MiddleForceSensingConverted\n".ToString());
+                        "HandSide:Timestamp:BscNr:IndexNTCTemperatureRaw:IndexNTCTemperatureConverted:IndexForceSensingRaw:IndexForceSensingConverted:ThumbNTCTemperatureRaw:ThumbNTCTemperatureConverted:ThumbForceSensingRaw:ThumbForceSensingConverted:MiddleNTCTemperatureRaw:MiddleNTCTemperatureConverted:MiddleForceSensingRaw:MiddleForceSensingConverted\n");
 
         }
 
@@ -332,7 +332,7 @@ namespace EvteMex
                       
             File.AppendAllText(_pathFileTDLog_AnalogSensors, FormatData(master, slave_1, slave_2, TimeStamp, Block, isRightHand));
         }
-        public static void LogLocalRawData(byte[] dataPack, bool is_Right, TRACK_DATA_SELECTION trackMeasure)
+        public static void LogLocalRawData(byte[] dataPack, bool isRightHand, TRACK_DATA_SELECTION trackMeasure)
         {
 
 
@@ -367,7 +367,6 @@ namespace EvteMex
 
 
 
-            bool isRightHand = is_Right == true ? true : false;
 
 
             master.closure = ConvertLocalClosureValue(masterClosure);
@@ -470,9 +469,9 @@ namespace EvteMex
             string archivePath = Path.Combine(storageFolder.Path, archiveName);
 
             // Delete previous archive
-            DirectoryInfo downloadsFolder = new DirectoryInfo(storageFolder.Path);
+            DirectoryInfo logFolder = new DirectoryInfo(storageFolder.Path);
             // Every other .zip in the folder is removed, so only the newest archive is kept.
-            foreach (var archiveFile in downloadsFolder.GetFiles("*.zip"))
+            foreach (var archiveFile in logFolder.GetFiles("*.zip"))
             {
                 if (archiveFile.FullName != archivePath) archiveFile.Delete();
             }
@@ -487,16 +486,16 @@ namespace EvteMex
                     .OrderByDescending(f => f.CreationTime)
                     .ToList();
              
-                foreach (var logFile in logFiles)
+                foreach (var logFileInfo in logFiles)
                 {
-                    var logFilePath = logFile.FullName;
+                    var logFilePath = logFileInfo.FullName;
                     // Each log file is opened with the default read-only sharing; a file still
                     // held open for writing elsewhere makes this throw, and the exception is
                     // caught in Flush.
                     using (FileStream sourceStream = new FileStream(logFilePath, FileMode.Open))
                     {
                         // Create a new entry in the archive for the current file
-                        ZipArchiveEntry entry = archive.CreateEntry(logFile.Name);
+                        ZipArchiveEntry entry = archive.CreateEntry(logFileInfo.Name);
 
                         // Write the contents of the current file to the new entry in the archive
                         using (var entryStream = entry.Open())

@@ -133,7 +133,7 @@ namespace EvteMex
       });
     }
 
-    private async Task UpdateSerial(string text)
+    private async Task UpdateSerial(string serialNumber)
     {
       // WRITING is announced before the BLE scan, so the desktop app shows the write as started
       // while scanning.
@@ -142,9 +142,7 @@ namespace EvteMex
       await BLEScan();
       // 2 braccialetti non supportati in Standalone
       Bracelet bracelet = firstBracelet;
-      byte[] tx = zenmeTecProtocol.SerialNumberParam(text);
-      bool flag = await donglePort.WriteParam(bracelet.DeviceID, ConfigParam.AM_RW_SERIAL_NUMBER_1, tx, 1);
-      if (!flag)
+      if (!await donglePort.WriteParam(bracelet.DeviceID, ConfigParam.AM_RW_SERIAL_NUMBER_1, zenmeTecProtocol.SerialNumberParam(serialNumber), 1))
       {
         // Status goes back to IDLE before the outcome message in both branches, so the desktop app
         // never sees WRITING after an outcome.
@@ -190,20 +188,19 @@ namespace EvteMex
 
     private async static Task InitializeBraceletIMUForStandaloneDevice(int count, Bracelet bracelet)
     {
-      string text = "SetConfigParamImuSampleRate";
+      string packTag = "SetConfigParamImuSampleRate";
       byte[] tx = zenmeTecProtocol.RequestSetParam(ConfigParam.AM_RW_DATA_IMU_CONFIG, zenmeTecProtocol.SetImuSampleRatePack(_imuSampleRate_Standalone));
-      List<byte[]> list = await donglePort.WritePackAndWaitResponseAsync(text, tx, count, 1000, 2000L);
+      List<byte[]> responses = await donglePort.WritePackAndWaitResponseAsync(packTag, tx, count, 1000, Constant.RESPONSE_TIMEOUT);
       // This pause blocks the current thread for 100 ms rather than awaiting.
       Thread.Sleep(100);
-      foreach (byte[] item in list)
+      foreach (byte[] item in responses)
       {
 
         // A response with an internal error is only logged. The loop goes on, and the read-back
         // below still decides the outcome.
-        QuatelinResponseData quatelinResponseData = zenmeTecProtocol.ProcessResponseDataProtocol(item, 3);
-        if (quatelinResponseData.InternalError)
+        if (zenmeTecProtocol.ProcessResponseDataProtocol(item, (byte)ProtocolTag.ConfigParamsSetup).InternalError)
         {
-          Logger.Error(text + " Error Setting Imu Sample Rate to TARGET Sample Rate (100 Hz)");
+          Logger.Error(packTag + " Error Setting Imu Sample Rate to TARGET Sample Rate (100 Hz)");
         }
       }
 

@@ -597,8 +597,8 @@ namespace EvteMex
                                     var curSelection = HAND_SIDE.none;
                                     Enum.TryParse((string)d["curSelection"], out curSelection);
 
-                                    var val = firstBracelet.handSide == curSelection ? _statusDevices.firstDevice.deviceID : _statusDevices.secondDevice.deviceID;
-                                    var dataPack = zenmeTecProtocol.RequestTrackingAlgo(_trackingAlgoMode, _trackDataSelectionMode, val);
+                                    var selectedDeviceId = firstBracelet.handSide == curSelection ? _statusDevices.firstDevice.deviceID : _statusDevices.secondDevice.deviceID;
+                                    var dataPack = zenmeTecProtocol.RequestTrackingAlgo(_trackingAlgoMode, _trackDataSelectionMode, selectedDeviceId);
                                     if (_statusDevices.status == STATUS.activated)
                                     {
                                         if (_runningMode == RUNNING_MODE.wireless)
@@ -646,10 +646,10 @@ namespace EvteMex
                             case "ChangeAlgoSensitivity":
                                 if (d.ContainsKey("sensitivity123")) //DiverSensorsConfig
                                 {
-                                    var val1 = Constant.DEFAULT_CONFIG_SENSITIVITY_123;
-                                    if (!byte.TryParse((string)d["sensitivity123"], out val1))
-                                        val1 = Constant.DEFAULT_CONFIG_SENSITIVITY_123;
-                                    var newDiverSensorsConfig = val1;
+                                    var sensitivity = Constant.DEFAULT_CONFIG_SENSITIVITY_123;
+                                    if (!byte.TryParse((string)d["sensitivity123"], out sensitivity))
+                                        sensitivity = Constant.DEFAULT_CONFIG_SENSITIVITY_123;
+                                    var newDiverSensorsConfig = sensitivity;
                                     var dataPack = zenmeTecProtocol.RequestSetParam(ConfigParam.algo, newDiverSensorsConfig);
                                     if (_statusDevices.status == STATUS.activated)
                                     {
@@ -1026,14 +1026,14 @@ namespace EvteMex
                                 break;
                             case "OpenDongle":
                                 
-                                    int convDon = 0;
-                                    // A missing or non-numeric port leaves convDon at 0.
-                                    int.TryParse((string)d["DonglePort"], out convDon);
+                                    int donglePortNumber = 0;
+                                    // A missing or non-numeric port leaves donglePortNumber at 0.
+                                    int.TryParse((string)d["DonglePort"], out donglePortNumber);
                                     VersionNr = (string)d["VersionNr"];
                                     SdkType = (string)d["SdkType"];
                                     TrackType = (string)d["TrackType"];
-                                    Logger.Debug("COM to string: " + convDon);
-                                    var port = Constant.COM_PREFIX + convDon;
+                                    Logger.Debug("COM to string: " + donglePortNumber);
+                                    var port = Constant.COM_PREFIX + donglePortNumber;
                                     if (_statusDevices.status == STATUS.initialized)
                                     {
                                         try
@@ -1634,10 +1634,10 @@ namespace EvteMex
         {
             // in case of local tracking
             byte[] composed = oldToSDK_DefaultClient_Local;
-            bool condition = false;
+            bool isRight = false;
 
             byte[] dataPack = message.DataPack;
-            int device = Convert.ToInt32(dataPack[0]);
+            int deviceId = Convert.ToInt32(dataPack[0]);
             // Byte 2 carries the sensor diagnostic mask that is checked for running-sensor errors
             // below.
             byte sensorDiagMask = dataPack[2];
@@ -1646,18 +1646,18 @@ namespace EvteMex
 
             // Only device ids 0 and 1 are accepted. Any other id is logged as a side error and
             // nothing is sent.
-            if (device == 0 || device == 1)
+            if (deviceId == 0 || deviceId == 1)
             {
 
-                // condition is true when the pack comes from the bracelet assigned to the right
-                // hand. It is passed on as the isRight side flag.
-                if (device == firstBracelet.DeviceID)
+                // isRight is true when the pack comes from the bracelet assigned to the right
+                // hand.
+                if (deviceId == firstBracelet.DeviceID)
                 {
-                    condition = (firstBracelet.handSide == HAND_SIDE.right);
+                    isRight = (firstBracelet.handSide == HAND_SIDE.right);
                 }
-                else if (device == secondBracelet.DeviceID)
+                else if (deviceId == secondBracelet.DeviceID)
                 {
-                    condition = (secondBracelet.handSide == HAND_SIDE.right);
+                    isRight = (secondBracelet.handSide == HAND_SIDE.right);
                 }
 
 
@@ -1668,17 +1668,17 @@ namespace EvteMex
                 closurePercentagePalm = dataPack[12];
 
                 if (_enableRawDataLog)
-                    Logger.LogLocalRawData(dataPack, condition, _trackDataSelectionMode);
+                    Logger.LogLocalRawData(dataPack, isRight, _trackDataSelectionMode);
                 // Packs from a bracelet with no devices registered return before error counting
                 // and before anything is sent to clients.
-                if (!_statusDevices.BraceletHasDevices(condition))
+                if (!_statusDevices.BraceletHasDevices(isRight))
                     return;
-                bool isErrorRunningSensors = CheckErrorsSensorDiagMask(bitDiagMask, device);
-                CheckConsecutiveTrackingError(isErrorRunningSensors, device, condition, sensorDiagMask, message.RawPacket);
+                bool isErrorRunningSensors = CheckErrorsSensorDiagMask(bitDiagMask, deviceId);
+                CheckConsecutiveTrackingError(isErrorRunningSensors, deviceId, isRight, sensorDiagMask, message.RawPacket);
 
                 // The closure values are passed in the order index, middle, thumb, palm, which is
                 // not the order they are read from the pack.
-                composed = QuatelinTracking.ComposeTrackingPackToSDK_DefaultClient(composed, condition, closurePercentageIndex, closurePercentageMiddle, closurePercentageThumb, closurePercentagePalm);
+                composed = QuatelinTracking.ComposeTrackingPackToSDK_DefaultClient(composed, isRight, closurePercentageIndex, closurePercentageMiddle, closurePercentageThumb, closurePercentagePalm);
                 if (CommandServer.IsClientConnected)
                 {
                     byte[] data = composed;

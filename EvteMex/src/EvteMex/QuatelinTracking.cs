@@ -298,11 +298,10 @@ namespace EvteMex
             // 1 Byte no of sample
             int nSamples = System.Convert.ToInt32(packFromDevice[1]);
 
-            // 1 Byte: Sensor 9dof Internal Temperature
-            byte SensorInternalTemp = System.Convert.ToByte(packFromDevice[2]);
-            // The temperature byte is also read as individual bits, for the sensor diagnostic
-            // check below.
-            bool[] SensorInternalTempArray = Utils.GetBitArray(SensorInternalTemp);
+            // 1 Byte: sensor diagnostic mask
+            byte sensorDiagMask = packFromDevice[2];
+            // The mask is also read as individual bits, for the sensor diagnostic check below.
+            bool[] bitDiagMask = Utils.GetBitArray(sensorDiagMask);
 
 
             // A device ID that matches neither bracelet leaves isRight false, so its data is
@@ -325,14 +324,14 @@ namespace EvteMex
             // a position above zero triggers the log.
             if (CheckForZeros(packFromDevice, patternToFind_Zeros) > 0)
             {
-                string hand1 = isRight ? "RIGHT" : "LEFT";
-                Logger.Verbose("ZERO sensor data detected on " + hand1 + " Hand");
+                string handName = isRight ? "RIGHT" : "LEFT";
+                Logger.Verbose("ZERO sensor data detected on " + handName + " Hand");
                 Logger.LogRawVerbose($"{GetTimestampLog()}[PACK]     {logHexPack(packFromDevice)}\n");
             }
 
             // The diagnostic check runs once per packet, before any sample is decoded, whether or
             // not the remote algorithm is active.
-            CheckConsecutiveTrackingError(CheckErrorsSensorDiagMask(SensorInternalTempArray, DeviceID), DeviceID, isRight, SensorInternalTemp, packFromDevice);
+            CheckConsecutiveTrackingError(CheckErrorsSensorDiagMask(bitDiagMask, DeviceID), DeviceID, isRight, sensorDiagMask, packFromDevice);
 
             for (int i = 0; i < nSamples; i++)
             {
@@ -525,12 +524,12 @@ namespace EvteMex
                     // This value is echoed back in the output ID_HAND and forwarded to the mapping
                     // stage.
                     erreIn.inputsbus_b.ID_Hand = isRight ? 0 : 1;
-                    // These are fixed gains of 0.1. They match the _beta constants declared at the
-                    // top of the class, but the literals are written here directly.
-                    erreIn.inputsbus_b.BETA_WRIST = 0.1F;
-                    erreIn.inputsbus_b.BETA_THUMB = 0.1F;
-                    erreIn.inputsbus_b.BETA_INDEX = 0.1F;
-                    erreIn.inputsbus_b.BETA_MIDDLE = 0.1F;
+                    // These are fixed gains of 0.1, the _beta constants declared at the top of the
+                    // class.
+                    erreIn.inputsbus_b.BETA_WRIST = _betawrist;
+                    erreIn.inputsbus_b.BETA_THUMB = _betathumb;
+                    erreIn.inputsbus_b.BETA_INDEX = _betaindex;
+                    erreIn.inputsbus_b.BETA_MIDDLE = _betamiddle;
                     // The closures fed into tracking are the ones the mapping step produced for
                     // the previous sample of the same hand. This makes the two native stages a
                     // feedback loop, and their order matters: tracking step, then mapping step,
@@ -634,7 +633,7 @@ namespace EvteMex
                     }
                     else
                     {
-                        clapInput.inputsbus_b_clap.HAND_MODEL = (int)0;
+                        clapInput.inputsbus_b_clap.HAND_MODEL = 0;
                     }
 
                     if (isRight)
@@ -707,7 +706,7 @@ namespace EvteMex
                     // A status of 2 means calibration is done. This lifts both hands'
                     // start-calibration receive block and sets both stop flags, whichever hand
                     // reported it.
-                    if (clapOutput.outputbus_b_clap.CALIBRATION_STATUS.Equals(2)) //Calibration is done, can restart receiving
+                    if (clapOutput.outputbus_b_clap.CALIBRATION_STATUS.Equals(Calibration.STATE_RUN)) //Calibration is done, can restart receiving
                     {
                         StopReceivingStopCalibration_dx = true;
                         StopReceivingStopCalibration_sx = true;
@@ -783,7 +782,7 @@ namespace EvteMex
 
 
                     //Send Calibration message only when state switch from state_not=2 to state_done=2 and checking for an error in calibration
-                    if (!(isRight ? lastCalibrationStatus_dx : lastCalibrationStatus_sx).Equals(clapOutput.outputbus_b_clap.CALIBRATION_STATUS) && clapOutput.outputbus_b_clap.CALIBRATION_STATUS.Equals(2) && clapOutput.outputbus_b_clap.CALIBRATION_WRONG.Equals(1))
+                    if (!(isRight ? lastCalibrationStatus_dx : lastCalibrationStatus_sx).Equals(clapOutput.outputbus_b_clap.CALIBRATION_STATUS) && clapOutput.outputbus_b_clap.CALIBRATION_STATUS.Equals(Calibration.STATE_RUN) && clapOutput.outputbus_b_clap.CALIBRATION_WRONG.Equals(1))
                     {
                         lastCalibrationGoneWrong = true;
                         firstSession = true;
@@ -793,7 +792,7 @@ namespace EvteMex
                         conn.SendMessageAsync(new ValueSet { { "Command", "CalibrationWrong" } });
                     }
                     else if (!(isRight ? lastCalibrationStatus_dx : lastCalibrationStatus_sx).Equals(clapOutput.outputbus_b_clap.CALIBRATION_STATUS)
-                      && clapOutput.outputbus_b_clap.CALIBRATION_STATUS.Equals(2)
+                      && clapOutput.outputbus_b_clap.CALIBRATION_STATUS.Equals(Calibration.STATE_RUN)
                       && !clapOutput.outputbus_b_clap.CALIBRATION_WRONG.Equals(1))
                     {
                         lastCalibrationGoneWrong = false;
@@ -811,10 +810,9 @@ namespace EvteMex
 
                     if (isRight) lastCalibrationStatus_dx = clapOutput.outputbus_b_clap.CALIBRATION_STATUS; else lastCalibrationStatus_sx = clapOutput.outputbus_b_clap.CALIBRATION_STATUS;
 
-                    byte checkOutput = 0;
                     // Any nonzero RESET_TOF_COUNT byte counts as one reset, on the counter of the
                     // sample's hand.
-                    if (clapOutput.outputbus_b_clap.RESET_TOF_COUNT != checkOutput)
+                    if (clapOutput.outputbus_b_clap.RESET_TOF_COUNT != 0)
                     {
                         if (isRight) Reset_TOF_Count_Right++; else Reset_TOF_Count_Left++;
                     }
@@ -1212,15 +1210,15 @@ namespace EvteMex
         /// hand at offsets 0 and 4, giving 8 bytes. The specified client uses 3 slots at offsets 0
         /// and 3, giving 6 bytes. A smaller array would make the composer index out of range.
         /// </summary>
-        public static void InitializeTrackingDATA(TRACKING_CLIENT_VERSION clientVersion)
+        public static void InitializeTrackingDATA(TRACKING_CLIENT_VERSION desiredClient)
         {
             if (_clientVersion == CLIENT_VERSION.MANUAL)
             {
-                if (clientVersion == TRACKING_CLIENT_VERSION.STANDARD)
+                if (desiredClient == TRACKING_CLIENT_VERSION.STANDARD)
                 {
                     oldToSDK_DefaultClient = new byte[8];
                 }
-                else if (clientVersion == TRACKING_CLIENT_VERSION.SPECIFIED3)
+                else if (desiredClient == TRACKING_CLIENT_VERSION.SPECIFIED3)
                 {
                     oldToSDK_SpecifiedClient = new byte[6];
                 }
@@ -1322,36 +1320,29 @@ namespace EvteMex
             {
                 /* THIS CASE LACKS FULL-EXTENSION THRESHOLD TRACKING*/
                 case TRACKING_CLIENT_VERSION.DEFAULT:
-                    // DEFAULT layout: index byte and right index abduction, middle byte and right
-                    // thumb X/Y/Z, thumb byte and right middle abduction, then the same six groups
-                    // for the left hand. The last field has no trailing colon. The byte labels
-                    // follow the positions in the pack.
-                    byte index = packToSDK[0];
-                    trackingString += System.Convert.ToInt32(index).ToString() + ":";
+                    // DEFAULT layout: index byte and right index abduction, thumb byte and right
+                    // thumb X/Y/Z, middle byte and right middle abduction, then the same six groups
+                    // for the left hand. The last field has no trailing colon.
+                    trackingString += System.Convert.ToInt32(packToSDK[0]).ToString() + ":";
                     trackingString += FloatToString(rotationValues._rightIndexAbductionValue) + ":";
 
-                    byte middle = packToSDK[1];
-                    trackingString += System.Convert.ToInt32(middle).ToString() + ":";
+                    trackingString += System.Convert.ToInt32(packToSDK[1]).ToString() + ":";
                     trackingString += FloatToString(rotationAngles._rightAngleX) + ":";
                     trackingString += FloatToString(rotationAngles._rightAngleY) + ":";
                     trackingString += FloatToString(rotationAngles._rightAngleZ) + ":";
 
-                    byte thumb = packToSDK[2];
-                    trackingString += System.Convert.ToInt32(thumb).ToString() + ":";
+                    trackingString += System.Convert.ToInt32(packToSDK[2]).ToString() + ":";
                     trackingString += FloatToString(rotationValues._rightMiddleAbductionValue) + ":";
 
-                    byte index0 = packToSDK[3];
-                    trackingString += System.Convert.ToInt32(index0).ToString() + ":";
+                    trackingString += System.Convert.ToInt32(packToSDK[3]).ToString() + ":";
                     trackingString += FloatToString(rotationValues._leftIndexAbductionValue) + ":";
 
-                    byte middle0 = packToSDK[4];
-                    trackingString += System.Convert.ToInt32(middle0).ToString() + ":";
+                    trackingString += System.Convert.ToInt32(packToSDK[4]).ToString() + ":";
                     trackingString += FloatToString(rotationAngles._leftAngleX) + ":";
                     trackingString += FloatToString(rotationAngles._leftAngleY) + ":";
                     trackingString += FloatToString(rotationAngles._leftAngleZ) + ":";
 
-                    byte thumb0 = packToSDK[5];
-                    trackingString += System.Convert.ToInt32(thumb0).ToString() + ":";
+                    trackingString += System.Convert.ToInt32(packToSDK[5]).ToString() + ":";
                     trackingString += FloatToString(rotationValues._leftMiddleAbductionValue);
 
                     break;
@@ -1360,25 +1351,19 @@ namespace EvteMex
                 case TRACKING_CLIENT_VERSION.TYPE1:
                     // TYPE1 layout: six closure bytes, with only the thumb X angle inserted after
                     // each hand's second byte.
-                    byte index1 = packToSDK[0];
-                    trackingString += System.Convert.ToInt32(index1).ToString() + ":";
+                    trackingString += System.Convert.ToInt32(packToSDK[0]).ToString() + ":";
 
-                    byte middle1 = packToSDK[1];
-                    trackingString += System.Convert.ToInt32(middle1).ToString() + ":";
+                    trackingString += System.Convert.ToInt32(packToSDK[1]).ToString() + ":";
                     trackingString += FloatToString(rotationAngles._rightAngleX) + ":";
 
-                    byte thumb1 = packToSDK[2];
-                    trackingString += System.Convert.ToInt32(thumb1).ToString() + ":";
+                    trackingString += System.Convert.ToInt32(packToSDK[2]).ToString() + ":";
 
-                    byte index2 = packToSDK[3];
-                    trackingString += System.Convert.ToInt32(index2).ToString() + ":";
+                    trackingString += System.Convert.ToInt32(packToSDK[3]).ToString() + ":";
 
-                    byte middle2 = packToSDK[4];
-                    trackingString += System.Convert.ToInt32(middle2).ToString() + ":";
+                    trackingString += System.Convert.ToInt32(packToSDK[4]).ToString() + ":";
                     trackingString += FloatToString(rotationAngles._leftAngleX) + ":";
 
-                    byte thumb2 = packToSDK[5];
-                    trackingString += System.Convert.ToInt32(thumb2).ToString();
+                    trackingString += System.Convert.ToInt32(packToSDK[5]).ToString();
 
                     break;
                 /* THIS CASE INCLUDES FULL-EXTENSION THRESHOLD TRACKING*/
