@@ -67,7 +67,7 @@ namespace ZenmeTec
             {
                 // The id is compared only with the first 6 bytes of each entry; an id of any other
                 // length never matches.
-                if (pairs.Take(6).SequenceEqual(id))
+                if (pairs.Take(MacAddress.MAC_ADDRESS_LENGTH).SequenceEqual(id))
                     return true;
             }
 
@@ -78,7 +78,7 @@ namespace ZenmeTec
         {
             foreach (byte[] pairs in values)
             {
-                if (pairs.Take(6).SequenceEqual(id))
+                if (pairs.Take(MacAddress.MAC_ADDRESS_LENGTH).SequenceEqual(id))
                 {
                     switch (param)
                     {

@@ -157,7 +157,7 @@ namespace EvteMex
 
             // The flag follows the dongle only when the enable or disable command succeeds. On
             // failure it keeps its previous value.
-            if (await donglePort.EnableScan(enable, "QuatelinTd"))
+            if (await donglePort.EnableScan(enable, DEVICE_TYPE.TOUCH_DIVER))
             {
                 isScanEnabled = enable;
             }
@@ -408,7 +408,7 @@ namespace EvteMex
         {
             // Byte 4 of the raw confirm packet equal to 255 marks a failed connection, which is
             // reported to the client as CouldNotConnectDevices.
-            if (message.RawPacket[4] == 255)  // Error during connection
+            if (message.RawPacket[4] == (byte)STATUS_CODE.CONNECTION_KO)  // Error during connection
             {
                 SetStatusCode(StatusCode.CouldNotConnectDevices);
                 SendStartError(StatusCode.CouldNotConnectDevices);

@@ -446,7 +446,7 @@ internal partial class Program
     {
         var getStatus = zenmeTecProtocol.RequestGetDeviceStatus();
         //Aspetto risposta dal device
-        var responsePackets = await donglePort.WritePackAndWaitResponseAsync(PACK_TAG_STATUS, getStatus, 1, 1000, 2000);
+        var responsePackets = await donglePort.WritePackAndWaitResponseAsync(PACK_TAG_STATUS, getStatus, 1, 1000, Constant.RESPONSE_TIMEOUT);
 
         // Returns false when no response arrives or the response carries an error, so a silent
         // device counts as "no session open".
@@ -536,7 +536,7 @@ internal partial class Program
             }
             else
             {
-                var res = await donglePort.WritePackAndWaitResponseAsync(DATA_TAG, pack, 1, 1000, 2000);
+                var res = await donglePort.WritePackAndWaitResponseAsync(DATA_TAG, pack, 1, 1000, Constant.RESPONSE_TIMEOUT);
                 if (res.Count == 0)
                 {
                     Logger.Debug("Error on TextureDataUpload response packet");
@@ -589,7 +589,7 @@ internal partial class Program
     private async Task<bool> StopTextureUpload(int id, bool discard)
     {
         var stopUpload = zenmeTecProtocol.RequestStopTextureUpload(Convert.ToByte(id), discard);
-        var responsePacks_Stop = await donglePort.WritePackAndWaitResponseAsync(STOP_TAG, stopUpload, 1, 2000, 2000);
+        var responsePacks_Stop = await donglePort.WritePackAndWaitResponseAsync(STOP_TAG, stopUpload, 1, 2000, Constant.RESPONSE_TIMEOUT);
         if (responsePacks_Stop.Count == 0)
         {
             Logger.Debug("Could not stop upload texture session!");
@@ -666,7 +666,7 @@ internal partial class Program
         // Every connected device answers, its device id first; the reply of the device with this
         // MAC address is taken. Assumes it arrives: the Find gives null and this throws otherwise.
         int deviceId = string.Equals(macAddress, secondBracelet.MacAddressString, StringComparison.OrdinalIgnoreCase) ? secondBracelet.DeviceID : firstBracelet.DeviceID;
-        responsePacks = await donglePort.WritePackAndWaitResponseAsync("GetConfigParamsText", getIdsList, _statusDevices.GetNumberDeviceConnected(), 1000, 2000);
+        responsePacks = await donglePort.WritePackAndWaitResponseAsync("GetConfigParamsText", getIdsList, _statusDevices.GetNumberDeviceConnected(), 1000, Constant.RESPONSE_TIMEOUT);
         var quateLinResponse = zenmeTecProtocol.ProcessResponseDataProtocol(responsePacks.Find(pack => pack[5] == deviceId), (byte)ProtocolPackIDs.GET_CONFIG_PARAM);
 
         if (!quateLinResponse.InternalError)
@@ -963,7 +963,7 @@ internal partial class Program
         {
 
             var getStatus = zenmeTecProtocol.RequestGetDeviceStatus();
-            var packets = await donglePort.WritePackAndWaitResponseAsync(PACK_TAG_STATUS, getStatus, nDevices, 1000, 2000);
+            var packets = await donglePort.WritePackAndWaitResponseAsync(PACK_TAG_STATUS, getStatus, nDevices, 1000, Constant.RESPONSE_TIMEOUT);
 
             var statusResponses = packets.Select(bytes => zenmeTecProtocol.ProcessResponseDataProtocol(bytes, (byte)ProtocolPackIDs.GET_DEVICE_STATUS));
 

@@ -331,7 +331,7 @@ namespace EvteMex
 
             e.Processed();
             Logger.LogResponse("ConnectionConfirm", e.Message.RawPacket);
-            if (e.Message.RawPacket[4] == 255)
+            if (e.Message.RawPacket[4] == (byte)STATUS_CODE.CONNECTION_KO)
             {
                 await CheckErrorOnConnectionConfirm(e.Message);
                 return;
@@ -751,7 +751,7 @@ namespace EvteMex
                 NotifyStatus();
                 return;
             }
-            List<byte[]> responses = await donglePort.WritePackAndWaitResponseAsync("GetSingleTextureCleanMem", zenmeTecProtocol.RequestConfigParams(ConfigParam.sync), 1, 1000, 2000);
+            List<byte[]> responses = await donglePort.WritePackAndWaitResponseAsync("GetSingleTextureCleanMem", zenmeTecProtocol.RequestConfigParams(ConfigParam.sync), 1, 1000, Constant.RESPONSE_TIMEOUT);
             ZenmeTecResponse response = zenmeTecProtocol.ProcessResponseDataProtocol(responses[0], Constant.RESPONSE_CONFIG_PARAMS);
             if (response.InternalError)
             {
@@ -786,7 +786,7 @@ namespace EvteMex
                 return;
             }
             byte[] erasedMap = new byte[HwConfigParams.ConfigParamLength(ConfigParam.sync)];
-            await donglePort.WritePackAndWaitResponseAsync("SetConfigParamText", zenmeTecProtocol.RequestSetParam(ConfigParam.sync, erasedMap), nDevices, 1000, 2000);
+            await donglePort.WritePackAndWaitResponseAsync("SetConfigParamText", zenmeTecProtocol.RequestSetParam(ConfigParam.sync, erasedMap), nDevices, 1000, Constant.RESPONSE_TIMEOUT);
             await ReadConfigParamsTexture(nDevices);
         }
 

@@ -258,10 +258,10 @@ namespace EvteMex
                 // Reads the current texture map so the overwrite check can compare it with the
                 // textures to be loaded.
                 var dataPack = zenmeTecProtocol.RequestConfigParams(ConfigParam.sync);
-                responses = await donglePort.WritePackAndWaitResponseAsync("GetConfigParamsText", dataPack, 1, 1000, 2000);
+                responses = await donglePort.WritePackAndWaitResponseAsync("GetConfigParamsText", dataPack, 1, 1000, Constant.RESPONSE_TIMEOUT);
                 // responses[0] throws if no response came back. The exception reaches the command
                 // handler's catch.
-                ZenmeTecResponse getResponse = zenmeTecProtocol.ProcessResponseDataProtocol(responses[0], 2);
+                ZenmeTecResponse getResponse = zenmeTecProtocol.ProcessResponseDataProtocol(responses[0], Constant.RESPONSE_CONFIG_PARAMS);
                 if (!getResponse.InternalError)
                 {
                     if (CheckIfOverwritingTextures(getResponse))
@@ -318,8 +318,8 @@ namespace EvteMex
                 // erase previous texture
                 var packSetParam = zenmeTecProtocol.RequestSetParam(ConfigParam.sync, TextureUtils.GetErasedTextureMap(TextureMap[deviceId], keyList));
 
-                List<byte[]> responses = await donglePort.WritePackAndWaitResponseAsync("SetConfigParamText", packSetParam, countDev, 1000, 2000);
-                ZenmeTecResponse response = zenmeTecProtocol.ProcessResponseDataProtocol(responses[0], 3);
+                List<byte[]> responses = await donglePort.WritePackAndWaitResponseAsync("SetConfigParamText", packSetParam, countDev, 1000, Constant.RESPONSE_TIMEOUT);
+                ZenmeTecResponse response = zenmeTecProtocol.ProcessResponseDataProtocol(responses[0], (byte)ProtocolTag.ConfigParamsSetup);
                 await Task.Delay(250);
                 if (_stopUploadTextureProcess)
                 {
@@ -331,10 +331,10 @@ namespace EvteMex
                 var dataPackGetParam = zenmeTecProtocol.RequestConfigParams(ConfigParam.sync);
                 // The map is read back after the erase. The erase result itself is judged from
                 // response, taken earlier.
-                var responsesState = await donglePort.WritePackAndWaitResponseAsync("GetConfigParamsText", dataPackGetParam, countDev, 1000, 2000);
+                var responsesState = await donglePort.WritePackAndWaitResponseAsync("GetConfigParamsText", dataPackGetParam, countDev, 1000, Constant.RESPONSE_TIMEOUT);
                 var responsePack = responsesState[0];
                 await Task.Delay(250);
-                zenmeTecProtocol.ProcessResponseDataProtocol(responsePack, 2);
+                zenmeTecProtocol.ProcessResponseDataProtocol(responsePack, Constant.RESPONSE_CONFIG_PARAMS);
                 if (response.InternalError)
                 {
                     Logger.Error("[TEXTURE UPLOAD] Error cleaning memory");
@@ -467,10 +467,10 @@ namespace EvteMex
         {
             // retrieve and check updated response
             var packGetTextures = zenmeTecProtocol.RequestConfigParams(ConfigParam.sync);
-            var responses = await donglePort.WritePackAndWaitResponseAsync("GetConfigParamsText", packGetTextures, countDev, 1000, 2000);
+            var responses = await donglePort.WritePackAndWaitResponseAsync("GetConfigParamsText", packGetTextures, countDev, 1000, Constant.RESPONSE_TIMEOUT);
             var responseGetTextures = responses[0];
             await Task.Delay(250);
-            ZenmeTecResponse getResponseGetTextures = zenmeTecProtocol.ProcessResponseDataProtocol(responseGetTextures, 2);
+            ZenmeTecResponse getResponseGetTextures = zenmeTecProtocol.ProcessResponseDataProtocol(responseGetTextures, Constant.RESPONSE_CONFIG_PARAMS);
 
             if (getResponseGetTextures.InternalError)
             {
@@ -490,15 +490,15 @@ namespace EvteMex
                 TextureUtils.ClearBit(loadedTextures, currentID);
                 byte[] packSetParam = TextureUtils.BuildByteTextureMaps(loadedTextures);
                 var packSetTextures = zenmeTecProtocol.RequestSetParam(ConfigParam.sync, packSetParam);
-                var responsesSetTextures = await donglePort.WritePackAndWaitResponseAsync("SetConfigParamText", packSetTextures, countDev, 1000, 2000);
-                ZenmeTecResponse response = zenmeTecProtocol.ProcessResponseDataProtocol(responsesSetTextures[0], 3);
+                var responsesSetTextures = await donglePort.WritePackAndWaitResponseAsync("SetConfigParamText", packSetTextures, countDev, 1000, Constant.RESPONSE_TIMEOUT);
+                ZenmeTecResponse response = zenmeTecProtocol.ProcessResponseDataProtocol(responsesSetTextures[0], (byte)ProtocolTag.ConfigParamsSetup);
                 await Task.Delay(250);
                 // retrieve and check updated response
                 var packGetNewTextures = zenmeTecProtocol.RequestConfigParams(ConfigParam.sync);
-                var responsesNewTextures = await donglePort.WritePackAndWaitResponseAsync("GetConfigParamsText", packGetNewTextures, countDev, 1000, 2000);
+                var responsesNewTextures = await donglePort.WritePackAndWaitResponseAsync("GetConfigParamsText", packGetNewTextures, countDev, 1000, Constant.RESPONSE_TIMEOUT);
                 var responseNewTextures = responsesNewTextures[0];
                 await Task.Delay(250);
-                ZenmeTecResponse getResponseGetNewTextures = zenmeTecProtocol.ProcessResponseDataProtocol(responseNewTextures, 2);
+                ZenmeTecResponse getResponseGetNewTextures = zenmeTecProtocol.ProcessResponseDataProtocol(responseNewTextures, Constant.RESPONSE_CONFIG_PARAMS);
 
                 if (getResponseGetNewTextures.InternalError)
                 {
@@ -837,7 +837,7 @@ namespace EvteMex
                                     NotifyStatus();
                                     if (_runningMode == RUNNING_MODE.wireless)
                                     {
-                                        List<byte[]> responses = await donglePort.WritePackAndWaitResponseAsync("GetSingleTextureCleanMem", zenmeTecProtocol.RequestConfigParams(ConfigParam.sync), Constant.SLEEP_TIME, Constant.SLEEP_TIME, 2000);
+                                        List<byte[]> responses = await donglePort.WritePackAndWaitResponseAsync("GetSingleTextureCleanMem", zenmeTecProtocol.RequestConfigParams(ConfigParam.sync), Constant.SLEEP_TIME, Constant.SLEEP_TIME, Constant.RESPONSE_TIMEOUT);
                                         byte[] response = responses[0];
                                         ZenmeTecResponse getResponse = zenmeTecProtocol.ProcessResponseDataProtocol(response, Constant.RESPONSE_CONFIG_PARAMS);
                                         if (!getResponse.InternalError)
@@ -882,7 +882,7 @@ namespace EvteMex
                                     NotifyStatus();
                                     if (_runningMode == RUNNING_MODE.wireless)
                                     {
-                                        await donglePort.WritePackAndWaitResponseAsync("GetSingleTextureCleanMem", zenmeTecProtocol.RequestConfigParams(ConfigParam.sync), Constant.SLEEP_TIME, Constant.SLEEP_TIME, 2000);
+                                        await donglePort.WritePackAndWaitResponseAsync("GetSingleTextureCleanMem", zenmeTecProtocol.RequestConfigParams(ConfigParam.sync), Constant.SLEEP_TIME, Constant.SLEEP_TIME, Constant.RESPONSE_TIMEOUT);
                                     }
                                     _ = CheckSingleTextureMemory(false);
                                 }
@@ -1583,7 +1583,7 @@ namespace EvteMex
 
             // Only packs with raw id 15 are tracking responses. Others are left for the remaining
             // MessageReceived listeners.
-            if (message.RawPackId != 15) // track response
+            if (message.RawPackId != (byte)ZenmeTecProtocol.ActAndTrackData) // track response
             {
                 return ;
             }

@@ -187,13 +187,13 @@ namespace ZenmeTec
         /// timeoutResponse ms pass. It returns whatever arrived, which can be fewer than n or none.
         /// The timeout argument is not used.
         /// </summary>
-        async public Task<List<byte[]>> WritePackAndWaitResponseAsync(string packTag, byte[] request, int n, int timeout = 1000, long timeoutResponse = 2000)
+        async public Task<List<byte[]>> WritePackAndWaitResponseAsync(string packTag, byte[] request, int n, int timeout = 1000, long timeoutResponse = EvteMex.Constant.RESPONSE_TIMEOUT)
         {
             List<ZenmeTecResponse> responses = new List<ZenmeTecResponse>();
             CancellationTokenSource source = new CancellationTokenSource();
             // The pack id is the low 5 bits of the second request byte. For example, 0x47 & 0x1F
             // gives 0x07. A request shorter than 2 bytes matches id 0.
-            byte expectedPackId = request.Length > 1 ? (byte)(request[1] & 0x1F) : (byte)0x00;
+            byte expectedPackId = request.Length > 1 ? (byte)(request[1] & ZenmeTecProtocol.PACK_ID_MASK) : (byte)0x00;
 
             dZenmeTecMessageReceived onMessageReceived = (object sender, DongleMessageReceivedEventArgs e) =>
             {
@@ -311,7 +311,7 @@ namespace ZenmeTec
         /// Returns false on a closed port, no reply, an error reply or any exception. It never
         /// throws.
         /// </summary>
-        async public Task<bool> EnableScan(bool enable, string deviceName = "QuatelinTd")
+        async public Task<bool> EnableScan(bool enable, string deviceName = DEVICE_TYPE.TOUCH_DIVER)
         {
             if (!this.IsOpen)
             {
@@ -366,10 +366,10 @@ namespace ZenmeTec
                 byte[] data = resp.DataPack;
                 // Addresses are packed as 6-byte groups. A trailing partial group is ignored, so
                 // 14 bytes yield 2 addresses.
-                for (int i = 0; i + 6 - 1 < data.Length; i+= 6)
+                for (int i = 0; i + MacAddress.MAC_ADDRESS_LENGTH - 1 < data.Length; i+= MacAddress.MAC_ADDRESS_LENGTH)
                 {
-                    byte[] bytes = new byte[6];
-                    Array.Copy(data, i, bytes, 0, 6);
+                    byte[] bytes = new byte[MacAddress.MAC_ADDRESS_LENGTH];
+                    Array.Copy(data, i, bytes, 0, MacAddress.MAC_ADDRESS_LENGTH);
                     results.Add(new MacAddress(bytes));
                 }
 
@@ -461,10 +461,10 @@ namespace ZenmeTec
 
                 // Extract devices list from data
                 byte[] data = resp.DataPack;
-                for (int i = 0; i + 6 - 1< data.Length; i += 6)
+                for (int i = 0; i + MacAddress.MAC_ADDRESS_LENGTH - 1< data.Length; i += MacAddress.MAC_ADDRESS_LENGTH)
                 {
-                    byte[] bytes = new byte[6];
-                    Array.Copy(data, i, bytes, 0, 6);
+                    byte[] bytes = new byte[MacAddress.MAC_ADDRESS_LENGTH];
+                    Array.Copy(data, i, bytes, 0, MacAddress.MAC_ADDRESS_LENGTH);
                     devices.Add(new MacAddress(bytes));
                 }
 
@@ -484,7 +484,7 @@ namespace ZenmeTec
 
                 // Mode 0x00 releases the one given address. ReleaseAllDevices below sends 0x01
                 // with no address.
-                byte[] request = this.zenmeTecProtocol.RequestReleaseDevice(0x00, address.Bytes);
+                byte[] request = this.zenmeTecProtocol.RequestReleaseDevice(RELEASE_DEVICE.SEL_ADDRESS, address.Bytes);
                 var responses = await this.WritePackAndWaitResponseAsync("ReleaseDevice", request, 1);
                 if (responses.Count == 0)
                 {
@@ -517,7 +517,7 @@ namespace ZenmeTec
             {
                 await connectionSemaphore.WaitAsync();
 
-                byte[] request = this.zenmeTecProtocol.RequestReleaseDevice(0x01, null);
+                byte[] request = this.zenmeTecProtocol.RequestReleaseDevice(RELEASE_DEVICE.ALL, null);
                 var responses = await this.WritePackAndWaitResponseAsync("ReleaseDevice", request, 1);
                 if (responses.Count == 0)
                 {
