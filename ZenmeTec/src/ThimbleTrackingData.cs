@@ -45,9 +45,8 @@ namespace ZenmeTec
         {
             // Floats are converted with the current culture, so the decimal separator can differ
             // between machines.
-            String logString = "accX: " + accelX + " - accY: " + accelY + " - accZ: " + accelZ
+            return "accX: " + accelX + " - accY: " + accelY + " - accZ: " + accelZ
               + " - gryoX: " + gyroX + " - gyroY: " + gyroY + " - gyroZ: " + gyroZ + " - TOF: " + TOF;
-            return logString;
         }
 
         /// <summary>
@@ -60,9 +59,8 @@ namespace ZenmeTec
         {
             // Fields joined by SEPARATOR in a fixed order: accelX, accelY, accelZ, gyroX, gyroY,
             // gyroZ, TOF.
-            String logString = accelX + SEPARATOR + accelY + SEPARATOR + accelZ + SEPARATOR
+            return accelX + SEPARATOR + accelY + SEPARATOR + accelZ + SEPARATOR
                 + gyroX + SEPARATOR + gyroY + SEPARATOR + gyroZ + SEPARATOR + TOF;
-            return logString;
         }
     }
 
@@ -73,8 +71,7 @@ namespace ZenmeTec
 
         public string getLogString()
         {
-            String logString = "closure: " + closure + " - tofDistance: " + trackDataSelection;
-            return logString;
+            return "closure: " + closure + " - tofDistance: " + trackDataSelection;
         }
 
         public static string SEPARATOR = ":";
@@ -83,8 +80,7 @@ namespace ZenmeTec
         {
             // Where the culture uses a decimal comma, the output is still split by ":", but the
             // numbers inside contain commas.
-            String logString = closure + SEPARATOR + trackDataSelection;
-            return logString;
+            return closure + SEPARATOR + trackDataSelection;
         }
     }
 
@@ -133,9 +129,8 @@ namespace ZenmeTec
         public static string SEPARATOR = ":";
         public string getPackLog()
         {
-            String logString = NTCTemperatureRaw + SEPARATOR + NTCTemperatureConverted + SEPARATOR
+            return NTCTemperatureRaw + SEPARATOR + NTCTemperatureConverted + SEPARATOR
                 + ForceSensingRaw + SEPARATOR + ForceSensingConverted;
-            return logString;
         }
     }
 

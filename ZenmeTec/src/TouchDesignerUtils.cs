@@ -88,14 +88,11 @@ namespace ZenmeTec
 
             // Bytes 1 to 3 go to master, 4 to 6 to slave1, 7 to 9 to slave2; any bytes after the
             // tenth are ignored.
-            byte[] MasterBytes = new ArraySegment<byte>(thimbleStatuses, 0, 3).ToArray();
-            Master = new ThimbleStatusResponse(MasterBytes);
+            Master = new ThimbleStatusResponse(new ArraySegment<byte>(thimbleStatuses, 0, 3).ToArray());
 
-            byte[] Slave1Bytes = new ArraySegment<byte>(thimbleStatuses, 3, 3).ToArray();
-            Slave1 = new ThimbleStatusResponse(Slave1Bytes);
+            Slave1 = new ThimbleStatusResponse(new ArraySegment<byte>(thimbleStatuses, 3, 3).ToArray());
 
-            byte[] Slave2Bytes = new ArraySegment<byte>(thimbleStatuses, 6, 3).ToArray();
-            Slave2 = new ThimbleStatusResponse(Slave2Bytes);
+            Slave2 = new ThimbleStatusResponse(new ArraySegment<byte>(thimbleStatuses, 6, 3).ToArray());
         }
     }
 

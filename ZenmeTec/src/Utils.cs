@@ -260,8 +260,7 @@ namespace ZenmeTec{
 			public static string logHexPack(byte[] bytes){
 			    string hex_str = "";
 			    foreach (byte current in bytes){
-			        string str3 = BitConverter.ToString(new byte[] {current}).ToUpper() + "  ";
-			        hex_str += str3;
+			        hex_str += BitConverter.ToString(new byte[] {current}).ToUpper() + "  ";
 			    }
 
 			    return hex_str;
@@ -431,10 +430,9 @@ namespace ZenmeTec{
 			    double dt = 1 / sampleRate;
 			    double alpha = dt / (rc + dt);
 			    // previousOutput keeps the last output from one call to the next.
-			    double output = alpha * (double)(inputData) + (1 - alpha) * previousOutput;
+			    double output = alpha * inputData + (1 - alpha) * previousOutput;
 			    previousOutput = output;
-			    byte a=(byte)output;
-			    return a;
+			    return (byte)output;
 			}
 
 

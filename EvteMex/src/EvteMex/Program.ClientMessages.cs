@@ -64,7 +64,7 @@ namespace EvteMex
 
                     ValueSet valueStart = new ValueSet();
                     valueStart.Add("Command", "StartFromClient");
-                    var responseStart = await conn.SendMessageAsync(valueStart);
+                    await conn.SendMessageAsync(valueStart);
                     break;
 
                 case "StopFromClient":
@@ -73,7 +73,7 @@ namespace EvteMex
                     ValueSet valueStop = new ValueSet();
                     valueStop.Add("Command", "StopFromClient");
 
-                    var responseStop = await conn.SendMessageAsync(valueStop);
+                    await conn.SendMessageAsync(valueStop);
                     break;
 
                 // Start Calibration
@@ -114,7 +114,7 @@ namespace EvteMex
                     ValueSet valueStopCalib = new ValueSet();
                     valueStopCalib.Add("Command", "StopCalibration");
 
-                    var responseStopCalib = await conn.SendMessageAsync(valueStopCalib);
+                    await conn.SendMessageAsync(valueStopCalib);
                     break;
 
                 case "force":
@@ -251,7 +251,7 @@ namespace EvteMex
             {
                 ValueSet valueDebug = new ValueSet();
                 valueDebug.Add("DebugInfo", JsonConvert.SerializeObject(debugInfoUI));
-                var responseDebug = await conn.SendMessageAsync(valueDebug);
+                await conn.SendMessageAsync(valueDebug);
             }
         }
 
@@ -274,7 +274,7 @@ namespace EvteMex
                 ValueSet valueScan = new ValueSet();
                 valueScan.Add("Command", "ScanList");
                 valueScan.Add("Devices", scannedListByte.Select(d => Utils.GetMacAddressString(d)).ToArray());
-                var responseScan = await conn.SendMessageAsync(valueScan);
+                await conn.SendMessageAsync(valueScan);
             }
         }
     }

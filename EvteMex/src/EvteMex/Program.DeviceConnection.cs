@@ -51,7 +51,6 @@ namespace EvteMex
                 }
 
                 var source = new CancellationTokenSource();
-                var token = source.Token;
 
                 void messageReceived(object sender, DongleMessageReceivedEventArgs message)
                 {
@@ -65,7 +64,7 @@ namespace EvteMex
 
                 try
                 {
-                    await WaitForConnectionConfirm(timeout, token);
+                    await WaitForConnectionConfirm(timeout, source.Token);
                 }
                 catch (Exception) { }
                 finally

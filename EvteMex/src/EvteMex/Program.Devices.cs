@@ -87,7 +87,7 @@ namespace EvteMex
                 {
                     if (Program.CommandServer.Send(track))
                     {
-                        Logger.Verbose("[SENT_TO_SDK_CLIENT]  - Tracking : " + track.ToString());
+                        Logger.Verbose("[SENT_TO_SDK_CLIENT]  - Tracking : " + track);
                     }
                 }
             }
@@ -850,12 +850,11 @@ namespace EvteMex
 
         private static void SendStartError(StatusCode code)
         {
-            AppServiceConnection appServiceConnection1 = Program.conn;
             ValueSet message = new ValueSet();
-            message["Command"] = (object)"StartError";
-            message["Value"] = (object)code.ToString();
+            message["Command"] = "StartError";
+            message["Value"] = code.ToString();
             // The send is fire-and-forget; its result is not awaited.
-            appServiceConnection1.SendMessageAsync(message);
+            Program.conn.SendMessageAsync(message);
         }
 
         /// <summary>

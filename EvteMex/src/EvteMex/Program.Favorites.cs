@@ -46,9 +46,9 @@ namespace EvteMex
                     // Each unit is a 16-bit value at offsets 0, 2 and 4, so at least 6 bytes are
                     // needed. BitConverter uses machine byte order, which is little-endian on
                     // Windows x86/x64.
-                    values[0] = (int) BitConverter.ToUInt16(bytes, 0);
-                    values[1] = (int) BitConverter.ToUInt16(bytes, 2);
-                    values[2] = (int) BitConverter.ToUInt16(bytes, 4);
+                    values[0] = BitConverter.ToUInt16(bytes, 0);
+                    values[1] = BitConverter.ToUInt16(bytes, 2);
+                    values[2] = BitConverter.ToUInt16(bytes, 4);
                     break;
                 case ConfigParam.CPU_TEMPERATURE:
                     // Each byte is read as signed, so a raw 0xF6 becomes -10 rather than 246.

@@ -64,8 +64,7 @@ internal partial class Program
         }
 
         // result received, send to the GUI and show
-        byte[] rx = e.Message.RawPacket;
-        Logger.LogResponse("Calibrate_IMU", rx, LOG_TYPE.NONE);
+        Logger.LogResponse("Calibrate_IMU", e.Message.RawPacket, LOG_TYPE.NONE);
         var response = e.Message;
         // DataPack[1..3] hold the master, slave1 and slave2 result codes. A shorter pack skips all
         // GUI result messages, but the offsets check still runs.
@@ -163,8 +162,7 @@ internal partial class Program
     {
         byte[] bytes = { b3, b2, b1, b0 };
         float offsetFloat = BitConverter.ToSingle(bytes, 0);
-        float nOffsetFloat = (float)Math.Round(offsetFloat, 6);
-        return nOffsetFloat;
+        return (float)Math.Round(offsetFloat, 6);
     }
 
     private void StartDongleUpdate()
@@ -970,10 +968,8 @@ internal partial class Program
             // Several devices may answer. The first error-free response whose first byte matches
             // the bracelet's DeviceID is kept, and null is returned when none matches or anything
             // throws.
-            var response = statusResponses.Where(resp => resp.InternalError == false && resp.DataPack.Length > 0 &&
+            return statusResponses.Where(resp => resp.InternalError == false && resp.DataPack.Length > 0 &&
                         resp.DataPack[0] == bracelet.DeviceID).FirstOrDefault();
-
-            return response;
         }
         catch (Exception ex)
         {

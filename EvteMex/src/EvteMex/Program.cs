@@ -649,8 +649,7 @@ namespace EvteMex
                                     var sensitivity = Constant.DEFAULT_CONFIG_SENSITIVITY_123;
                                     if (!byte.TryParse((string)d["sensitivity123"], out sensitivity))
                                         sensitivity = Constant.DEFAULT_CONFIG_SENSITIVITY_123;
-                                    var newDiverSensorsConfig = sensitivity;
-                                    var dataPack = zenmeTecProtocol.RequestSetParam(ConfigParam.algo, newDiverSensorsConfig);
+                                    var dataPack = zenmeTecProtocol.RequestSetParam(ConfigParam.algo, sensitivity);
                                     if (_statusDevices.status == STATUS.activated)
                                     {
                                         if (_runningMode == RUNNING_MODE.wireless)
@@ -676,14 +675,12 @@ namespace EvteMex
                                     {
                                         if (dict.ContainsKey("dx"))
                                         {
-                                            string _dx = dict["dx"].ToString();
-                                            dxTrackingOffsets = JsonConvert.DeserializeObject<ThimblesTrackingData>(_dx);
+                                            dxTrackingOffsets = JsonConvert.DeserializeObject<ThimblesTrackingData>(dict["dx"].ToString());
                                             Logger.LogRawCommand("New dx T_offsets: " + dxTrackingOffsets.ToString());
                                         }   
                                         if(dict.ContainsKey("sx"))
                                         {
-                                            string _sx = dict["sx"].ToString();
-                                            sxTrackingOffsets = JsonConvert.DeserializeObject<ThimblesTrackingData>(_sx);
+                                            sxTrackingOffsets = JsonConvert.DeserializeObject<ThimblesTrackingData>(dict["sx"].ToString());
                                             Logger.LogRawCommand("New sx T_offsets: " + sxTrackingOffsets.ToString());
                                         }
                                         
@@ -703,13 +700,11 @@ namespace EvteMex
                                 {
                                     if(_runningMode == RUNNING_MODE.wireless)
                                     {
-                                        float val2 = (float)(Convert.ToDouble(d["timing"]));
-                                        _timer_Interval = val2;
+                                        _timer_Interval = (float)(Convert.ToDouble(d["timing"]));
                                     }
                                     else
                                     {
-                                        float val2 = (float)(Convert.ToDouble(d["timing"]));
-                                        _timer_Interval_Wired = val2;
+                                        _timer_Interval_Wired = (float)(Convert.ToDouble(d["timing"]));
                                     }
                                     // HighResolutionTimer takes its interval at construction, so
                                     // both timers are disposed and rebuilt to apply a new timing.
@@ -743,8 +738,7 @@ namespace EvteMex
                             case "ChangeRemoteActive":
                                 if (d.ContainsKey("active"))
                                 {
-                                    var newActive = Convert.ToBoolean(d["active"]);
-                                    remote_algo_activated = newActive;
+                                    remote_algo_activated = Convert.ToBoolean(d["active"]);
                                     Logger.LogRawCommand("Remote Active: " + remote_algo_activated);
                                 }
                                 break;
@@ -752,8 +746,7 @@ namespace EvteMex
                             case CommandStrings.CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST:
                                 if(d.ContainsKey(CommandStrings.CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST))
                                 {
-                                    var newActive = Convert.ToBoolean(d[CommandStrings.CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST]);
-                                    rawSensorOnMaskActive = newActive;
+                                    rawSensorOnMaskActive = Convert.ToBoolean(d[CommandStrings.CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST]);
                                     Logger.LogRawCommand("SensorOnMask Raw Data Active: " + rawSensorOnMaskActive);
                                 }
                                 break;
@@ -838,8 +831,7 @@ namespace EvteMex
                                     if (_runningMode == RUNNING_MODE.wireless)
                                     {
                                         List<byte[]> responses = await donglePort.WritePackAndWaitResponseAsync("GetSingleTextureCleanMem", zenmeTecProtocol.RequestConfigParams(ConfigParam.sync), Constant.SLEEP_TIME, Constant.SLEEP_TIME, Constant.RESPONSE_TIMEOUT);
-                                        byte[] response = responses[0];
-                                        ZenmeTecResponse getResponse = zenmeTecProtocol.ProcessResponseDataProtocol(response, Constant.RESPONSE_CONFIG_PARAMS);
+                                        ZenmeTecResponse getResponse = zenmeTecProtocol.ProcessResponseDataProtocol(responses[0], Constant.RESPONSE_CONFIG_PARAMS);
                                         if (!getResponse.InternalError)
                                         {
                                             if (CheckIfOverwritingTextures(getResponse))
@@ -933,7 +925,6 @@ namespace EvteMex
                                 // and is not empty.
                                 if (File.Exists("output.json") && new FileInfo("output.json").Length != 0)
                                     break;
-                                bool success = false;
                                 bool successTry = await ReadFromLocalFileAsync();
                                 int loops = 0;
                                 // Up to five retries are made after the first attempt, 500 ms
@@ -945,9 +936,7 @@ namespace EvteMex
                                     await Task.Delay(500);
                                 }
 
-                                success = successTry;
-
-                                if (!success)
+                                if (!successTry)
                                 {
                                     Logger.Error("[TEXTURE UPLOAD]Error reading files");
                                     _statusDevices.status = STATUS.initialized;
@@ -1171,8 +1160,7 @@ namespace EvteMex
                                                 "\n****************************************\n"); // new session
                                         }
 
-                                        string checkStatusResult = "";
-                                        checkStatusResult = _statusDevices.GetActivationStatus();
+                                        string checkStatusResult = _statusDevices.GetActivationStatus();
 
                                         InformGUI("CheckPairedDevices" + checkStatusResult);
                                         break;
@@ -1681,11 +1669,10 @@ namespace EvteMex
                 composed = QuatelinTracking.ComposeTrackingPackToSDK_DefaultClient(composed, isRight, closurePercentageIndex, closurePercentageMiddle, closurePercentageThumb, closurePercentagePalm);
                 if (CommandServer.IsClientConnected)
                 {
-                    byte[] data = composed;
                     try
                     {
                         String message_str = "";
-                        message_str += string.Join(':'.ToString(), data);
+                        message_str += string.Join(':'.ToString(), composed);
 
                         // 3 compose algo remote message
                         byte[] messageSDK = ZenmeTecProtocol.ComposeTrackingMessage(message_str, _trackingAlgoMode, _desiredClient);

@@ -78,9 +78,7 @@ namespace EvteMex
 			}
 
 			// changes Bit texturemap to Byte texture map
-			byte[] byteTextureMaps = TextureUtils.BuildByteTextureMaps(bitTextureMap);
-
-			return byteTextureMaps;
+			return TextureUtils.BuildByteTextureMaps(bitTextureMap);
 		}
 
 
@@ -176,11 +174,9 @@ namespace EvteMex
 		/// <returns>Corresponding byte texture map</returns>
 		public static byte[] BuildByteTextureMaps(int[] bitTextureMap) {
 			string bitArrayString = string.Join("", bitTextureMap);
-			byte[] updatedTextureMap = Enumerable.Range(0, bitArrayString.Length / 8)
+			return Enumerable.Range(0, bitArrayString.Length / 8)
 											   .Select(pos => Convert.ToByte(bitArrayString.Substring(pos * 8, 8), 2))
 											   .ToArray();
-
-			return updatedTextureMap;
 		}
 
 
