@@ -67,10 +67,10 @@ namespace EvteMex
         private void UpdateDongleThread()
         {
             InstallTool();
-            string donglePort = WaitDongleBootloader();
+            string bootloaderPort = WaitDongleBootloader();
 
             UpdateStarted?.Invoke();
-            bool result = UpdateDongle(System.IO.Path.Combine("DongleFwVersion", FirmwarePackage), donglePort);
+            bool result = UpdateDongle(System.IO.Path.Combine("DongleFwVersion", FirmwarePackage), bootloaderPort);
 
             Logger.Debug("Dongle update procedure finished (result " + (result ? "OK" : "KO") + ")");
 

@@ -92,8 +92,8 @@ namespace EvteMex
         {
             try
             {
-                StorageFile sampleFile = await StorageFile.GetFileFromPathAsync(System.IO.Path.Combine(ApplicationData.Current.LocalFolder.Path, "favorites.json"));
-                string contents = await Windows.Storage.FileIO.ReadTextAsync(sampleFile);
+                StorageFile file = await StorageFile.GetFileFromPathAsync(System.IO.Path.Combine(ApplicationData.Current.LocalFolder.Path, "favorites.json"));
+                string contents = await Windows.Storage.FileIO.ReadTextAsync(file);
                 // The ?? covers a file whose content is the JSON literal null.
                 return JsonConvert.DeserializeObject<List<DeviceData>>(contents) ?? new List<DeviceData>();
             }

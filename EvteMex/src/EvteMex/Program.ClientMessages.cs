@@ -204,9 +204,9 @@ namespace EvteMex
                     break;
 
                 default:
-                    IQuateLinMessage mex = MessageFactory.Deserialize(msg);
+                    IQuateLinMessage message = MessageFactory.Deserialize(msg);
 
-                    if (mex is RawDataOnMessage)
+                    if (message is RawDataOnMessage)
                     {
                         if (_statusDevices.GetNumberDeviceConnected() < 1)
                             return;
@@ -219,27 +219,27 @@ namespace EvteMex
                         }
                         rawData2Client = true;
                     }
-                    else if (mex is RawDataOffMessage)
+                    else if (message is RawDataOffMessage)
                     {
                         if (_statusDevices.GetNumberDeviceConnected() < 1)
                             return;
                         rawData2Client = false;
                     }
-                    else if (mex is GetMiddlewareStatusMessage)
+                    else if (message is GetMiddlewareStatusMessage)
                     {
                         NotifyMiddlewareStatusToClient(true);
                     }
-                    else if (mex is GetDevicesStatusMessage)
+                    else if (message is GetDevicesStatusMessage)
                     {
                         NotifyDevicesStatusToClient(true);
                     }
-                    else if (mex is RawSensorOnMaskOnMessage)
+                    else if (message is RawSensorOnMaskOnMessage)
                     {
                         rawSensorOnMaskActive = true;
                         _statusDevices.SensorOnMaskEnabled = true;
                         await NotifyMiddlewareStatusToGui(false);
                     }
-                    else if (mex is RawSensorOnMaskOffMessage)
+                    else if (message is RawSensorOnMaskOffMessage)
                     {
                         rawSensorOnMaskActive = false;
                         _statusDevices.SensorOnMaskEnabled = false;

@@ -204,15 +204,15 @@ namespace EvteMex
         }
       }
 
-      // When RetryImuSampleRate is 0 or 1, the rate is read back and checked. At 2 or more, the
+      // When imuSampleRateRetries is 0 or 1, the rate is read back and checked. At 2 or more, the
       // counter is reset and a FAIL is reported instead.
-      if(RetryImuSampleRate < 2)
+      if(imuSampleRateRetries < 2)
       {
         await ReadImuSampleRate(bracelet, count);
       }
       else
       {
-        RetryImuSampleRate = 0;
+        imuSampleRateRetries = 0;
         await conn.SendMessageAsync(new ValueSet
         {
             {

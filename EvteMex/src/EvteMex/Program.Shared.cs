@@ -108,7 +108,7 @@ namespace EvteMex
         /// </summary>
         static int[] consecutiveErrors = new int[2];
         static int toleratedConsecutiveErrors = 5;
-        static int RetryImuSampleRate;
+        static int imuSampleRateRetries;
         static int _countMessagesFromClient;
         static int _countMessagesToClient;
         /// <summary>

@@ -207,7 +207,7 @@ namespace EvteMex
             if(check != null && check.Value.Integrity)
             {
                 // Success resets the shared retry counter so the next bracelet starts from zero.
-                RetryImuSampleRate = 0;
+                imuSampleRateRetries = 0;
                 bracelet.ImuSampleRate = check.Value.Master;
                 Logger.Debug(string.Format("Master IMU Sample Rate: {0} Hz", check.Value.Master));
                 Logger.Debug(string.Format("Slave1 IMU Sample Rate: {0} Hz", check.Value.Slave1));
@@ -221,7 +221,7 @@ namespace EvteMex
                 // counter is only reset on success and nothing here bounds it, so any retry cap
                 // lives with the caller.
                 await SetImuSampleRate(bracelet, count);
-                RetryImuSampleRate++;
+                imuSampleRateRetries++;
             }
 
         }

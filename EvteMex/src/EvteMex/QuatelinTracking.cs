@@ -476,73 +476,73 @@ namespace EvteMex
                         Program.CommandServer.Send(rawDataMessage);
                     }
 
-                    ExtU_State_Identification_Gen_T erreIn = new ExtU_State_Identification_Gen_T();
+                    ExtU_State_Identification_Gen_T trackingInput = new ExtU_State_Identification_Gen_T();
 
 
                     //----- INDEX -----
-                    erreIn.inputsbus_b.Accel_DitaleI.X = thumbData.accelX;
-                    erreIn.inputsbus_b.Accel_DitaleI.Y = thumbData.accelY;
-                    erreIn.inputsbus_b.Accel_DitaleI.Z = thumbData.accelZ;
+                    trackingInput.inputsbus_b.Accel_DitaleI.X = thumbData.accelX;
+                    trackingInput.inputsbus_b.Accel_DitaleI.Y = thumbData.accelY;
+                    trackingInput.inputsbus_b.Accel_DitaleI.Z = thumbData.accelZ;
 
-                    erreIn.inputsbus_b.Gyro_DitaleI.X = thumbData.gyroX;
-                    erreIn.inputsbus_b.Gyro_DitaleI.Y = thumbData.gyroY;
-                    erreIn.inputsbus_b.Gyro_DitaleI.Z = thumbData.gyroZ;
+                    trackingInput.inputsbus_b.Gyro_DitaleI.X = thumbData.gyroX;
+                    trackingInput.inputsbus_b.Gyro_DitaleI.Y = thumbData.gyroY;
+                    trackingInput.inputsbus_b.Gyro_DitaleI.Z = thumbData.gyroZ;
 
-                    erreIn.inputsbus_b.Tof_I = thumbData.TOF;
+                    trackingInput.inputsbus_b.Tof_I = thumbData.TOF;
 
                     //----- THUMB -----
-                    erreIn.inputsbus_b.Accel_DitaleP.X = indexData.accelX;
-                    erreIn.inputsbus_b.Accel_DitaleP.Y = indexData.accelY;
-                    erreIn.inputsbus_b.Accel_DitaleP.Z = indexData.accelZ;
+                    trackingInput.inputsbus_b.Accel_DitaleP.X = indexData.accelX;
+                    trackingInput.inputsbus_b.Accel_DitaleP.Y = indexData.accelY;
+                    trackingInput.inputsbus_b.Accel_DitaleP.Z = indexData.accelZ;
 
-                    erreIn.inputsbus_b.Gyro_DitaleP.X = indexData.gyroX;
-                    erreIn.inputsbus_b.Gyro_DitaleP.Y = indexData.gyroY;
-                    erreIn.inputsbus_b.Gyro_DitaleP.Z = indexData.gyroZ;
+                    trackingInput.inputsbus_b.Gyro_DitaleP.X = indexData.gyroX;
+                    trackingInput.inputsbus_b.Gyro_DitaleP.Y = indexData.gyroY;
+                    trackingInput.inputsbus_b.Gyro_DitaleP.Z = indexData.gyroZ;
 
-                    erreIn.inputsbus_b.Tof_P = indexData.TOF;
+                    trackingInput.inputsbus_b.Tof_P = indexData.TOF;
                     //----- MIDDLE -----
-                    erreIn.inputsbus_b.Accel_DitaleM.X = middleData.accelX;
-                    erreIn.inputsbus_b.Accel_DitaleM.Y = middleData.accelY;
-                    erreIn.inputsbus_b.Accel_DitaleM.Z = middleData.accelZ;
+                    trackingInput.inputsbus_b.Accel_DitaleM.X = middleData.accelX;
+                    trackingInput.inputsbus_b.Accel_DitaleM.Y = middleData.accelY;
+                    trackingInput.inputsbus_b.Accel_DitaleM.Z = middleData.accelZ;
 
-                    erreIn.inputsbus_b.Gyro_DitaleM.X = middleData.gyroX;
-                    erreIn.inputsbus_b.Gyro_DitaleM.Y = middleData.gyroY;
-                    erreIn.inputsbus_b.Gyro_DitaleM.Z = middleData.gyroZ;
+                    trackingInput.inputsbus_b.Gyro_DitaleM.X = middleData.gyroX;
+                    trackingInput.inputsbus_b.Gyro_DitaleM.Y = middleData.gyroY;
+                    trackingInput.inputsbus_b.Gyro_DitaleM.Z = middleData.gyroZ;
 
-                    erreIn.inputsbus_b.Tof_M = middleData.TOF;
+                    trackingInput.inputsbus_b.Tof_M = middleData.TOF;
                     //----- WRIST -----
-                    erreIn.inputsbus_b.Accel_Bracciale.X = palmData.accelX;
-                    erreIn.inputsbus_b.Accel_Bracciale.Y = palmData.accelY;
-                    erreIn.inputsbus_b.Accel_Bracciale.Z = palmData.accelZ;
+                    trackingInput.inputsbus_b.Accel_Bracciale.X = palmData.accelX;
+                    trackingInput.inputsbus_b.Accel_Bracciale.Y = palmData.accelY;
+                    trackingInput.inputsbus_b.Accel_Bracciale.Z = palmData.accelZ;
 
-                    erreIn.inputsbus_b.Gyro_Bracciale.X = palmData.gyroX;
-                    erreIn.inputsbus_b.Gyro_Bracciale.Y = palmData.gyroY;
-                    erreIn.inputsbus_b.Gyro_Bracciale.Z = palmData.gyroZ;
+                    trackingInput.inputsbus_b.Gyro_Bracciale.X = palmData.gyroX;
+                    trackingInput.inputsbus_b.Gyro_Bracciale.Y = palmData.gyroY;
+                    trackingInput.inputsbus_b.Gyro_Bracciale.Z = palmData.gyroZ;
 
 
                     // The hand ID passed to the native tracking is 0 for right and 1 for left.
                     // This value is echoed back in the output ID_HAND and forwarded to the mapping
                     // stage.
-                    erreIn.inputsbus_b.ID_Hand = isRight ? 0 : 1;
+                    trackingInput.inputsbus_b.ID_Hand = isRight ? 0 : 1;
                     // These are fixed gains of 0.1, the _beta constants declared at the top of the
                     // class.
-                    erreIn.inputsbus_b.BETA_WRIST = _betawrist;
-                    erreIn.inputsbus_b.BETA_THUMB = _betathumb;
-                    erreIn.inputsbus_b.BETA_INDEX = _betaindex;
-                    erreIn.inputsbus_b.BETA_MIDDLE = _betamiddle;
+                    trackingInput.inputsbus_b.BETA_WRIST = _betawrist;
+                    trackingInput.inputsbus_b.BETA_THUMB = _betathumb;
+                    trackingInput.inputsbus_b.BETA_INDEX = _betaindex;
+                    trackingInput.inputsbus_b.BETA_MIDDLE = _betamiddle;
                     // The closures fed into tracking are the ones the mapping step produced for
                     // the previous sample of the same hand. This makes the two native stages a
                     // feedback loop, and their order matters: tracking step, then mapping step,
                     // then store closures for the next call.
-                    erreIn.inputsbus_b.PERCENTAGE_CLOSURES = isRight ? _PERCENTAGE_CLOSURES : _PERCENTAGE_CLOSURES_SX;
+                    trackingInput.inputsbus_b.PERCENTAGE_CLOSURES = isRight ? _PERCENTAGE_CLOSURES : _PERCENTAGE_CLOSURES_SX;
 
                     if (isRight)
                     {
-                        tracking_set_input_right(ref erreIn);
+                        tracking_set_input_right(ref trackingInput);
                     }
                     else
                     {
-                        tracking_set_input_left(ref erreIn);
+                        tracking_set_input_left(ref trackingInput);
                     }
 
                     object lockObject = new object();
@@ -581,7 +581,7 @@ namespace EvteMex
                     // therefore processes its samples strictly one after another.
                     thread.Join(); // Wait until the thread is done
 
-                    ExtY_State_Identification_Gen_T erreOut = new ExtY_State_Identification_Gen_T();
+                    ExtY_State_Identification_Gen_T trackingOutput = new ExtY_State_Identification_Gen_T();
 
                     //IMPORTANT: Lock used to avoid the output to be changed before getting fetched
                     lock (lockObject)
@@ -591,11 +591,11 @@ namespace EvteMex
                             // The output must be fetched after the step and before the next
                             // set_input for this hand, because the native side holds one state per
                             // hand.
-                            tracking_get_output_right(ref erreOut);
+                            tracking_get_output_right(ref trackingOutput);
                         }
                         else
                         {
-                            tracking_get_output_left(ref erreOut);
+                            tracking_get_output_left(ref trackingOutput);
                         }
                     }
 
@@ -604,19 +604,19 @@ namespace EvteMex
                     ExtU_State_Identification_Gen_T_Clap clapInput = new ExtU_State_Identification_Gen_T_Clap();
 
 
-                    clapInput.inputsbus_b_clap.QUATERNION_WRIST_INDEX = erreOut.outputbus_b.QUATERNION_WRIST_INDEX;
-                    clapInput.inputsbus_b_clap.QUATERNION_WRIST_MIDDLE = erreOut.outputbus_b.QUATERNION_WRIST_MIDDLE;
-                    clapInput.inputsbus_b_clap.QUATERNION_WRIST_THUMB = erreOut.outputbus_b.QUATERNION_WRIST_THUMB;
+                    clapInput.inputsbus_b_clap.QUATERNION_WRIST_INDEX = trackingOutput.outputbus_b.QUATERNION_WRIST_INDEX;
+                    clapInput.inputsbus_b_clap.QUATERNION_WRIST_MIDDLE = trackingOutput.outputbus_b.QUATERNION_WRIST_MIDDLE;
+                    clapInput.inputsbus_b_clap.QUATERNION_WRIST_THUMB = trackingOutput.outputbus_b.QUATERNION_WRIST_THUMB;
 
-                    clapInput.inputsbus_b_clap.QUATERNION_INDEX = erreOut.outputbus_b.QUATERNION_INDEX;
-                    clapInput.inputsbus_b_clap.QUATERNION_MIDDLE = erreOut.outputbus_b.QUATERNION_MIDDLE;
-                    clapInput.inputsbus_b_clap.QUATERNION_THUMB = erreOut.outputbus_b.QUATERNION_THUMB;
+                    clapInput.inputsbus_b_clap.QUATERNION_INDEX = trackingOutput.outputbus_b.QUATERNION_INDEX;
+                    clapInput.inputsbus_b_clap.QUATERNION_MIDDLE = trackingOutput.outputbus_b.QUATERNION_MIDDLE;
+                    clapInput.inputsbus_b_clap.QUATERNION_THUMB = trackingOutput.outputbus_b.QUATERNION_THUMB;
 
 
 
-                    clapInput.inputsbus_b_clap.ID_HAND = erreOut.outputbus_b.ID_HAND;
-                    clapInput.inputsbus_b_clap.STATUS = erreOut.outputbus_b.STATUS;
-                    clapInput.inputsbus_b_clap.RESET_TH = erreOut.outputbus_b.RESET_TH;
+                    clapInput.inputsbus_b_clap.ID_HAND = trackingOutput.outputbus_b.ID_HAND;
+                    clapInput.inputsbus_b_clap.STATUS = trackingOutput.outputbus_b.STATUS;
+                    clapInput.inputsbus_b_clap.RESET_TH = trackingOutput.outputbus_b.RESET_TH;
 
                     // In manual client mode the hand model is the numeric value of _desiredClient,
                     // whichever branch runs. In every other mode it is 0.

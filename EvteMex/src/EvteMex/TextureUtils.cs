@@ -186,12 +186,12 @@ namespace EvteMex
 		/// <param name="textureInfos">Input json, deserialized in a TextureInfo object.</param>
 		/// <returns>An array of int texture ids</returns>
 		public static int[] GetIdsToWrite(List<TextureJSON> textureInfos) {
-			int[] idsToErase = new int[textureInfos.Count];
+			int[] ids = new int[textureInfos.Count];
 			int i = 0;
 			foreach (TextureJSON textureContainer in textureInfos) {
-				idsToErase[i++] = textureContainer.id;
+				ids[i++] = textureContainer.id;
 			}
-			return idsToErase;
+			return ids;
 		}
 
 
@@ -229,12 +229,12 @@ namespace EvteMex
 		/// <param name="textureId">The texture Id to check</param>
 		/// <returns>true if the texture id is already taken; false otherwise</returns>
 		public static bool IsTexturePresent(byte[] textureMap, int textureId) {
-			int actualBitIndex = (textureId / 8);
-			int actualBit = 7 - (textureId % 8);
-			if (actualBitIndex >= textureMap.Length) {
+			int byteIndex = (textureId / 8);
+			int bitPosition = 7 - (textureId % 8);
+			if (byteIndex >= textureMap.Length) {
 				return false;
 			}
-			return ((byte)(textureMap[actualBitIndex] >> actualBit) & 1) == 1;
+			return ((byte)(textureMap[byteIndex] >> bitPosition) & 1) == 1;
 		}
 
 		/// <summary>
