@@ -143,14 +143,14 @@ internal partial class Program
 
     private async Task SendCalibrationResult(string actuationPoint, bool ok, string message)
     {
-        var cc = new ValueSet
+        var guiMessage = new ValueSet
         {
             { "Command", "CalibrationResult" },
             { "APoint", actuationPoint },
             { "Value", ok ? "OK" : "KO" },
             { "Msg", message }
         };
-        await conn.SendMessageAsync(cc);
+        await conn.SendMessageAsync(guiMessage);
     }
 
     /// <summary>
@@ -170,12 +170,12 @@ internal partial class Program
         // A conflict message is sent when an update is already running, and nothing else is done.
         if (bleDongleUpdater.UpdateInProgress())
         {
-            var cc = new ValueSet
+            var guiMessage = new ValueSet
             {
                 { "Command", "Dongle_Update_Conflict" },
                 { "Description", "Dongle update already running" }
             };
-            _ = conn.SendMessageAsync(cc);
+            _ = conn.SendMessageAsync(guiMessage);
             return;
         }
 
@@ -183,23 +183,23 @@ internal partial class Program
         // update messages.
         bleDongleUpdater.UpdateStarted += (() =>
         {
-            var cc = new ValueSet
+            var guiMessage = new ValueSet
             {
                 { "Command", "Dongle_Update_Updating" }
             };
-            _ = conn.SendMessageAsync(cc);
+            _ = conn.SendMessageAsync(guiMessage);
         });
 
         bleDongleUpdater.UpdateFinished += ((bool result) =>
         {
             Logger.Debug("Dongle update procedure finished (result " + (result ? "OK" : "KO") + ")");
-            var cc = new ValueSet
+            var guiMessage = new ValueSet
             {
                 { "Command", "Dongle_Update_Result" },
                 { "Value", result ? "OK" : "KO" },
                 { "Description", result ? "Dongle update finished successfully" : "Dongle update error" }
             };
-            _ = conn.SendMessageAsync(cc);
+            _ = conn.SendMessageAsync(guiMessage);
         });
 
         bleDongleUpdater.StartDongleUpdate(donglePort);
@@ -232,11 +232,11 @@ internal partial class Program
             QuatelinTracking.tracking_initialize_right();
             QuatelinTracking.tracking_initialize_left();
 
-            var cc = new ValueSet
+            var guiMessage = new ValueSet
             {
                 {"Command", "StartCalibration"}
             };
-            _ = conn.SendMessageAsync(cc);
+            _ = conn.SendMessageAsync(guiMessage);
 
             // Hide wrong calibration before starting
             var ccc = new ValueSet
@@ -252,21 +252,21 @@ internal partial class Program
         // Duplicates are rejected by MAC string, so the list holds at most one entry per address.
         if (await CheckMacAddressAlreadyExists(address.ToString()))
         {
-            var cc = new ValueSet
+            var guiMessage = new ValueSet
             {
                 { "Command", "DevicePairingRejected" },
                 { "Value", "Device already in favourites list" }
             };
-            await conn.SendMessageAsync(cc);
+            await conn.SendMessageAsync(guiMessage);
         }
         else
         {
-            var cc = new ValueSet
+            var guiMessage = new ValueSet
             {
                 { "Command", "DevicePairingAccepted" },
                 { "Value", "Device added to favourites list" }
             };
-            await conn.SendMessageAsync(cc);
+            await conn.SendMessageAsync(guiMessage);
             await SaveFavoriteDevice(address.ToString(), "quatelin" + deviceNr.ToString(), false, handSide);
 
             bool autoconnect;
@@ -311,12 +311,12 @@ internal partial class Program
             {
                 Logger.Debug("removed MAC item " + address.ToString());
 
-                var cc = new ValueSet
+                var guiMessage = new ValueSet
                 {
                     { "Command", "DevicePairingAccepted" },
                     { "Value", "Device removed from favourites list" }
                 };
-                await conn.SendMessageAsync(cc);
+                await conn.SendMessageAsync(guiMessage);
 
             }
         }
@@ -338,12 +338,12 @@ internal partial class Program
             {
                 Logger.Debug("removed MAC item " + MAC_address);
 
-                var cc = new ValueSet
+                var guiMessage = new ValueSet
                 {
                     { "Command", "DevicePairingAccepted" },
                     { "Value", "Device removed from favourites list" }
                 };
-                await conn.SendMessageAsync(cc);
+                await conn.SendMessageAsync(guiMessage);
 
             }
         }
@@ -429,12 +429,12 @@ internal partial class Program
 
     public static void InformGUI(string message)
     {
-        var cc = new ValueSet
+        var guiMessage = new ValueSet
                 {
                     { "Command", "TextureError" },
                     {"Description", message }
                 };
-        _ = conn.SendMessageAsync(cc);
+        _ = conn.SendMessageAsync(guiMessage);
     }
 
     /// <summary>
@@ -630,11 +630,11 @@ internal partial class Program
     /// </summary>
     private async void ShowTextUploadWarningWindow_Program()
     {
-        var cc = new ValueSet
+        var guiMessage = new ValueSet
             {
                 { "Command", "ShowTextUploadWarningWindow" },
             };
-        _ = conn.SendMessageAsync(cc);
+        _ = conn.SendMessageAsync(guiMessage);
 
     }
 
@@ -714,12 +714,12 @@ internal partial class Program
 
         Logger.Debug(serializedItems);
 
-        var cc = new ValueSet
+        var guiMessage = new ValueSet
             {
                 { "Command", "TextureItemsReady" },
                 {"Description", serializedItems }
             };
-        _ = conn.SendMessageAsync(cc);
+        _ = conn.SendMessageAsync(guiMessage);
     }
 
     /// <summary>
@@ -888,7 +888,7 @@ internal partial class Program
                                 (secondBracelet?.isConnected ?? false);
 
 
-        var cc = new ValueSet
+        var guiMessage = new ValueSet
             {
                 { "Command", "Status" },
                 { "Description", _statusDevices.ToString() },
@@ -899,7 +899,7 @@ internal partial class Program
                 { "isAnyDeviceConnected", braceletConnected }
             };
 
-        var value = await conn.SendMessageAsync(cc);
+        var value = await conn.SendMessageAsync(guiMessage);
 
         if (value.Status != AppServiceResponseStatus.Success)
             return false;
@@ -982,13 +982,13 @@ internal partial class Program
         if (conn is null)
             return false;
 
-        var cc = new ValueSet
+        var guiMessage = new ValueSet
             {
                { "Command", "BraceletFoundInfo" },
                { "FavDevicesCalibrated1",  firstCalibrated.ToString() },
                { "FavDevicesCalibrated2", secondCalibrated.ToString() },
             };
-        _ = conn.SendMessageAsync(cc);
+        _ = conn.SendMessageAsync(guiMessage);
 
         return true;
     }

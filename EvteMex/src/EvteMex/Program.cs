@@ -552,14 +552,14 @@ namespace EvteMex
         {
             try
             {
-                var d = args.Request.Message;
+                var receivedMessage = args.Request.Message;
                 // Messages are processed only when they carry the expected password. All others
                 // are ignored.
-                if (d.Count > 0 && d.ContainsKey("password") && d["password"].Equals(QuateLinTypes.PASSWORD))
+                if (receivedMessage.Count > 0 && receivedMessage.ContainsKey("password") && receivedMessage["password"].Equals(QuateLinTypes.PASSWORD))
                 {
-                    if (d.ContainsKey("command"))
+                    if (receivedMessage.ContainsKey("command"))
                     {
-                        string command = d["command"].ToString();
+                        string command = receivedMessage["command"].ToString();
                         Dictionary<string, object> dict = null;
                         Logger.Verbose("[RECEIVED_FROM_CLIENT]  - command " + command + " received");
                         // Tracking event
@@ -592,10 +592,10 @@ namespace EvteMex
                                 deviceConnectConfirmSemaphore.Release(2);
                                 break;
                             case "ChangeTrackingAlgo":
-                                if (d.ContainsKey("curSelection"))
+                                if (receivedMessage.ContainsKey("curSelection"))
                                 {
                                     var curSelection = HAND_SIDE.none;
-                                    Enum.TryParse((string)d["curSelection"], out curSelection);
+                                    Enum.TryParse((string)receivedMessage["curSelection"], out curSelection);
 
                                     var selectedDeviceId = firstBracelet.handSide == curSelection ? _statusDevices.firstDevice.deviceID : _statusDevices.secondDevice.deviceID;
                                     var dataPack = zenmeTecProtocol.RequestTrackingAlgo(_trackingAlgoMode, _trackDataSelectionMode, selectedDeviceId);
@@ -613,10 +613,10 @@ namespace EvteMex
                                 }
                                 break;
                             case "ChangeTrackDataNormalisation":
-                                if (d.ContainsKey("NormSelection"))
+                                if (receivedMessage.ContainsKey("NormSelection"))
                                 {
                                     bool newNormSelection = false;
-                                    bool.TryParse((string)d["NormSelection"], out newNormSelection);
+                                    bool.TryParse((string)receivedMessage["NormSelection"], out newNormSelection);
                                     TRACK_DATA_SELECTION trackDataMode;
                                     if (newNormSelection)
                                         trackDataMode = TRACK_DATA_SELECTION.Normalised;
@@ -639,15 +639,15 @@ namespace EvteMex
                                 break;
                             case "ChangeTrackingClient":
                                 TRACKING_CLIENT_VERSION desiredClient = TRACKING_CLIENT_VERSION.DEFAULT;
-                                if (d.ContainsKey("desiredClient"))
-                                    Enum.TryParse((string)d["desiredClient"], out desiredClient);
+                                if (receivedMessage.ContainsKey("desiredClient"))
+                                    Enum.TryParse((string)receivedMessage["desiredClient"], out desiredClient);
                                 _desiredClient = desiredClient;
                                 break;
                             case "ChangeAlgoSensitivity":
-                                if (d.ContainsKey("sensitivity123")) //DiverSensorsConfig
+                                if (receivedMessage.ContainsKey("sensitivity123")) //DiverSensorsConfig
                                 {
                                     var sensitivity = Constant.DEFAULT_CONFIG_SENSITIVITY_123;
-                                    if (!byte.TryParse((string)d["sensitivity123"], out sensitivity))
+                                    if (!byte.TryParse((string)receivedMessage["sensitivity123"], out sensitivity))
                                         sensitivity = Constant.DEFAULT_CONFIG_SENSITIVITY_123;
                                     var dataPack = zenmeTecProtocol.RequestSetParam(ConfigParam.algo, sensitivity);
                                     if (_statusDevices.status == STATUS.activated)
@@ -665,9 +665,9 @@ namespace EvteMex
                                 break;
 
                             case "ChangeOfflineTrackingTOffsets":
-                                if(d.ContainsKey("offsets"))
+                                if(receivedMessage.ContainsKey("offsets"))
                                 {
-                                    string offsets = ((string)d["offsets"]);
+                                    string offsets = ((string)receivedMessage["offsets"]);
                                     // The client sends the offsets without outer braces. They are
                                     // added here to form a JSON object.
                                     dict = (Dictionary<string, object>)JsonConvert.DeserializeObject("{" + offsets + "}", typeof(Dictionary<string, object>));
@@ -689,22 +689,22 @@ namespace EvteMex
                                 break;
 
                             case "ChangeDisableActuation":
-                                if (d.ContainsKey("disableActuation"))
+                                if (receivedMessage.ContainsKey("disableActuation"))
                                 {
-                                    _enableActuation = !Convert.ToBoolean(d["disableActuation"]);
+                                    _enableActuation = !Convert.ToBoolean(receivedMessage["disableActuation"]);
                                     Logger.LogRawCommand("New Disable Actuation: " + !_enableActuation);
                                 }
                                 break;
                             case "ChangeAlgoTiming":
-                                if (d.ContainsKey("timing"))
+                                if (receivedMessage.ContainsKey("timing"))
                                 {
                                     if(_runningMode == RUNNING_MODE.wireless)
                                     {
-                                        _timer_Interval = (float)(Convert.ToDouble(d["timing"]));
+                                        _timer_Interval = (float)(Convert.ToDouble(receivedMessage["timing"]));
                                     }
                                     else
                                     {
-                                        _timer_Interval_Wired = (float)(Convert.ToDouble(d["timing"]));
+                                        _timer_Interval_Wired = (float)(Convert.ToDouble(receivedMessage["timing"]));
                                     }
                                     // HighResolutionTimer takes its interval at construction, so
                                     // both timers are disposed and rebuilt to apply a new timing.
@@ -728,25 +728,25 @@ namespace EvteMex
                                 break;
                             case "ChangeRunningMode":
                                 StopDevice();
-                                if (d.ContainsKey("runningMode"))
+                                if (receivedMessage.ContainsKey("runningMode"))
                                 {
-                                    _runningMode= (RUNNING_MODE)Convert.ToInt32(d["runningMode"]);
+                                    _runningMode= (RUNNING_MODE)Convert.ToInt32(receivedMessage["runningMode"]);
 
                                     Logger.LogRawCommand("New runningMode: " + _runningMode);
                                 }
                                 break;
                             case "ChangeRemoteActive":
-                                if (d.ContainsKey("active"))
+                                if (receivedMessage.ContainsKey("active"))
                                 {
-                                    remote_algo_activated = Convert.ToBoolean(d["active"]);
+                                    remote_algo_activated = Convert.ToBoolean(receivedMessage["active"]);
                                     Logger.LogRawCommand("Remote Active: " + remote_algo_activated);
                                 }
                                 break;
                             
                             case CommandStrings.CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST:
-                                if(d.ContainsKey(CommandStrings.CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST))
+                                if(receivedMessage.ContainsKey(CommandStrings.CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST))
                                 {
-                                    rawSensorOnMaskActive = Convert.ToBoolean(d[CommandStrings.CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST]);
+                                    rawSensorOnMaskActive = Convert.ToBoolean(receivedMessage[CommandStrings.CHECK_SENSOR_ON_MASK_RAW_DATA_REQUEST]);
                                     Logger.LogRawCommand("SensorOnMask Raw Data Active: " + rawSensorOnMaskActive);
                                 }
                                 break;
@@ -885,11 +885,11 @@ namespace EvteMex
 
                                 break;
                             case "ClearTexture":
-                                await CheckClearTextureMemory(d);
+                                await CheckClearTextureMemory(receivedMessage);
 
                                 break;
                             case "ClearTexturesWarningContinue":
-                                await CheckClearTextureMemory(d, true);
+                                await CheckClearTextureMemory(receivedMessage, true);
                                 break;
                             case "ClearTexturesWarningCancel":
                                 // The status passes through errorConnection before initialized, so
@@ -1017,10 +1017,10 @@ namespace EvteMex
                                 
                                     int donglePortNumber = 0;
                                     // A missing or non-numeric port leaves donglePortNumber at 0.
-                                    int.TryParse((string)d["DonglePort"], out donglePortNumber);
-                                    VersionNr = (string)d["VersionNr"];
-                                    SdkType = (string)d["SdkType"];
-                                    TrackType = (string)d["TrackType"];
+                                    int.TryParse((string)receivedMessage["DonglePort"], out donglePortNumber);
+                                    VersionNr = (string)receivedMessage["VersionNr"];
+                                    SdkType = (string)receivedMessage["SdkType"];
+                                    TrackType = (string)receivedMessage["TrackType"];
                                     Logger.Debug("COM to string: " + donglePortNumber);
                                     var port = Constant.COM_PREFIX + donglePortNumber;
                                     if (_statusDevices.status == STATUS.initialized)
@@ -1047,7 +1047,7 @@ namespace EvteMex
                                 // Status requests are ignored while bipairing scan mode is
                                 // enabled.
                                 if(!isScanEnabled)
-                                    await this.GetDeviceStatus(d);
+                                    await this.GetDeviceStatus(receivedMessage);
                                 break;
                             case "BLEScan":
                                 if (_statusDevices.status == STATUS.initialized &&
@@ -1081,7 +1081,7 @@ namespace EvteMex
                                 if (_statusDevices.status == STATUS.scanning)
                                 {
                                     _statusDevices.status = STATUS.connected;
-                                    await BLEConnDev(d);
+                                    await BLEConnDev(receivedMessage);
                                     
                                     if (_runningMode == RUNNING_MODE.wireless)
                                     {
@@ -1106,11 +1106,11 @@ namespace EvteMex
                                 if (_statusDevices.status == STATUS.scanning)
                                 {
                                     _statusDevices.status = STATUS.connected;
-                                    string deviceID = (string)d["deviceID"];
-                                    string name = (string)d["name"];
-                                    string mac = (string)d["mac"];
-                                    string side = (string)d["side"];
-                                    string asideonsuccess = (string)d["asideonsuccess"];
+                                    string deviceID = (string)receivedMessage["deviceID"];
+                                    string name = (string)receivedMessage["name"];
+                                    string mac = (string)receivedMessage["mac"];
+                                    string side = (string)receivedMessage["side"];
+                                    string asideonsuccess = (string)receivedMessage["asideonsuccess"];
                                     await BLEConnSingleDev(deviceID, name, mac, side, asideonsuccess);
                                     _statusDevices.status = STATUS.initialized;
                                 }
@@ -1119,7 +1119,7 @@ namespace EvteMex
                             case "StartDeviceFlow":
                                 if (_statusDevices.status == STATUS.initialized)
                                 {
-                                    string booleanCalib = (string)d["booleanCalib"];
+                                    string booleanCalib = (string)receivedMessage["booleanCalib"];
                                     await StartSequenceProtocol();
                                     await Task.Delay(200);
                                     _statusDevices.status = STATUS.initialized;
@@ -1224,7 +1224,7 @@ namespace EvteMex
                                 NotifyStatus();
                                 break;
                             case "DisconnectFromSingleHand":
-                                string deviceIDDisconnect = (string)d["deviceID"];
+                                string deviceIDDisconnect = (string)receivedMessage["deviceID"];
                                 await DisconnectFromSingleHand(deviceIDDisconnect);
                                 if (_runningMode == RUNNING_MODE.wireless)
                                 {
@@ -1232,7 +1232,7 @@ namespace EvteMex
                                 }
                                 break;
                             case "DisconnectFromBoth":
-                                await DisconnectFromBoth(d);
+                                await DisconnectFromBoth(receivedMessage);
                                 if (_runningMode == RUNNING_MODE.wireless)
                                 {
                                     _statusDevices.status = STATUS.initialized;
@@ -1259,7 +1259,7 @@ namespace EvteMex
                                 StopDevice();
                                 break;
                             case CommandStrings.OPEN_SYSTEM_EXPLORER:
-                                var target = (string)d[PipesParams.TEXTURE_EXPLORER_PATH];
+                                var target = (string)receivedMessage[PipesParams.TEXTURE_EXPLORER_PATH];
                                 if (Directory.Exists(target))
                                 {
                                     System.Diagnostics.Process.Start("explorer.exe", $"\"{target}\"");
@@ -1277,18 +1277,18 @@ namespace EvteMex
 
                     // Every debug flag key must be present whenever radioDebug is true. A missing
                     // key throws, and the outer catch logs it.
-                    if (d.ContainsKey("radioDebug") && (bool)d["radioDebug"])
+                    if (receivedMessage.ContainsKey("radioDebug") && (bool)receivedMessage["radioDebug"])
                     {
-                        sendDebugSamples(Convert.ToBoolean(d["radioDebug"].ToString()),
-                                          Convert.ToBoolean(d["uiTrackingDebug"].ToString()),
-                                          Convert.ToBoolean(d["algoDebug"].ToString()),
-                                          Convert.ToBoolean(d["dataProtocolDebug"].ToString()),
-                                          Convert.ToBoolean(d["blesDebug"].ToString()),
-                                          Convert.ToBoolean(d["calibrationDebug"].ToString()),
-                                          Convert.ToBoolean(d["rawSensorDataDebug"].ToString()),
-                                          Convert.ToBoolean(d["sensorOnMaskDebug"].ToString()),
-                                          Convert.ToBoolean(d["disableEncryption"].ToString()),
-                                          Convert.ToBoolean(d["enableLogger"].ToString()));
+                        sendDebugSamples(Convert.ToBoolean(receivedMessage["radioDebug"].ToString()),
+                                          Convert.ToBoolean(receivedMessage["uiTrackingDebug"].ToString()),
+                                          Convert.ToBoolean(receivedMessage["algoDebug"].ToString()),
+                                          Convert.ToBoolean(receivedMessage["dataProtocolDebug"].ToString()),
+                                          Convert.ToBoolean(receivedMessage["blesDebug"].ToString()),
+                                          Convert.ToBoolean(receivedMessage["calibrationDebug"].ToString()),
+                                          Convert.ToBoolean(receivedMessage["rawSensorDataDebug"].ToString()),
+                                          Convert.ToBoolean(receivedMessage["sensorOnMaskDebug"].ToString()),
+                                          Convert.ToBoolean(receivedMessage["disableEncryption"].ToString()),
+                                          Convert.ToBoolean(receivedMessage["enableLogger"].ToString()));
                     }
                 }
 
